@@ -1,0 +1,69 @@
+using System;
+using System.Runtime.CompilerServices;
+using System.Windows;
+using System.Windows.Input;
+
+namespace PerfTune.Managers
+{
+  /// <summary>
+  /// Reference-counts wait-cursor requests, so nested start/stop pairs show one cursor until the
+  /// last stop.
+  /// </summary>
+  internal static class CursorManager
+  {
+    private static object _lock = new object();
+    private static int _waitCursorCount = 0;
+
+    public static void StartWaitCursor()
+    {
+      lock (CursorManager._lock)
+      {
+        // Only the change from 0 to 1 sets the cursor. Later starts just increase the count.
+        CursorManager._waitCursorCount = checked (CursorManager._waitCursorCount + 1);
+        if (CursorManager._waitCursorCount != 1)
+        {
+          return;
+        }
+
+        CursorManager.HandleWaitCursor();
+      }
+    }
+
+    public static void StopWaitCursor()
+    {
+      lock (CursorManager._lock)
+      {
+        // An unmatched stop drives the count negative, and the cursor is then not restored until
+        // enough starts balance it.
+        CursorManager._waitCursorCount = checked (CursorManager._waitCursorCount - 1);
+        if (CursorManager._waitCursorCount != 0)
+        {
+          return;
+        }
+
+        CursorManager.HandleWaitCursor();
+      }
+    }
+
+    private static void HandleWaitCursor()
+    {
+      if (Application.Current == null)
+      {
+        return;
+      }
+
+      // Invoke blocks while the lock is held. The callback reads the count at the moment it runs.
+      Application.Current.Dispatcher.Invoke((Action) (() =>
+      {
+        if (CursorManager._waitCursorCount > 0)
+        {
+          Mouse.OverrideCursor = Cursors.Wait;
+        }
+        else
+        {
+          Mouse.OverrideCursor = (Cursor) null;
+        }
+      }));
+    }
+  }
+}

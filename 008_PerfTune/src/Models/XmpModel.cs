@@ -1,0 +1,307 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Intel.Overclocking.SDK.ServiceInfo;
+using Intel.Overclocking.SDK.Tuning;
+using BravaRex.Common;
+using PerfTune.Interfaces;
+using PerfTune.Models.Common;
+
+namespace PerfTune.Models
+{
+    /// <summary>
+    /// Identifies one memory profile. After merging, one key can cover several slots.
+    /// </summary>
+    internal class XmpProfileKey
+    {
+        public int Id;
+        public string Name;
+        public int Number;
+        public DRAMType DRAMType;
+        public List<int> Slots;
+
+        /// <summary>
+        /// Only Name and Number are compared. Id, DRAMType and Slots are ignored, so the same
+        /// profile on different slots matches.
+        /// </summary>
+        public bool Compare(XmpProfileKey other)
+        {
+            return (other.Name == Name) && (other.Number == Number);
+        }
+
+        /// <summary>
+        /// Union of slots, without duplicates and sorted ascending. For example, {0} merged with
+        /// {2, 0} gives {0, 2}.
+        /// </summary>
+        public void Merge(XmpProfileKey other)
+        {
+            Slots = Slots.Concat(other.Slots).Distinct().OrderBy(x => x).ToList();
+        }
+    }
+
+    internal class XmpControlInfo : IXmpControlInfo
+    {
+        public string Name { get; set; }
+        public List<uint> ControlIds;
+        public string Description;
+
+        public ControlIdHelper.XmpControls XmpControlType { get; set; }
+
+        public XmpControlGroup Group;
+
+        public bool ReadOnly;
+
+        public decimal Value { get; set; }
+        public decimal MinValue;
+        public decimal MaxValue;
+        public string Units;
+        public PerfTuneCommon.DataClasses.TuningControl Control;
+
+        /// <summary>
+        /// Name, Description, Units and ControlIds are ignored, because the ids differ for each
+        /// slot even when the settings match.
+        /// </summary>
+        public bool Compare(XmpControlInfo other)
+        {
+            return XmpControlType == other.XmpControlType && Value.Equals(other.Value)
+                                                          && ReadOnly == other.ReadOnly && MinValue.Equals(other.MinValue)
+                                                          && MaxValue.Equals(other.MaxValue);
+        }
+
+        /// <summary>
+        /// Appends the other ids not already present and keeps the existing order. The first id
+        /// stays the same.
+        /// </summary>
+        public void Merge(XmpControlInfo other)
+        {
+            ControlIds = ControlIds.Concat(other.ControlIds).Distinct().ToList();
+        }
+    }
+
+    internal class XmpModel : IXmpModel
+    {
+        /// <summary>
+        /// The key class does not override Equals or GetHashCode, so lookups go by reference.
+        /// Changing Slots during a merge does not break hashing.
+        /// </summary>
+        private Dictionary<XmpProfileKey, List<XmpControlInfo>> _profiles;
+
+        public XmpModel(ITuningLibrary tuning, IServiceInfoLibrary serviceInfo)
+        {
+            _profiles = new Dictionary<XmpProfileKey, List<XmpControlInfo>>();
+
+            var tuningManager = IoC.Resolve<IManualTuningManager>();
+
+            // Counts across all DIMMs, so every key gets a unique Id even if it is later merged
+            // away.
+            var profileId = 0;
+
+            var xmpControlTypes = Enum.GetValues(typeof(ControlIdHelper.XmpControls));
+            var tuningControls = tuningManager.GetControls();
+
+            foreach (var dimm in serviceInfo.SpdInfo)
+            {
+                List<KeyValuePair<XmpProfileKey, List<XmpControlInfo>>> xmpProfileControlInfos = new List<KeyValuePair<XmpProfileKey, List<XmpControlInfo>>>();
+                var xmpNames = dimm.GetXmpNames();
+
+                foreach (var xmpNumber in xmpNames.Keys)
+                {
+                    var key = new XmpProfileKey
+                    {
+                        Name = xmpNames[xmpNumber],
+                        Number = (int)xmpNumber,
+                        DRAMType = dimm.DRAMType,
+                        Slots = new List<int> { (int)dimm.Index },
+                        Id = profileId++
+                    };
+
+                    var controlInfo = new List<XmpControlInfo>();
+                    var readOnly = IsProfileReadOnly(key);
+
+                    foreach (var xmpControlType in xmpControlTypes)
+                    {
+                        var controlId = ControlIdHelper.GetXmpControlId((ControlIdHelper.XmpControls)xmpControlType,
+                            (uint)dimm.Index, xmpNumber);
+                        // Control types the tuning manager does not expose are skipped, so a
+                        // profile can have fewer controls than the enum has members.
+                        // SingleOrDefault throws if two controls share an id.
+                        var tuningControl = tuningControls.Where(x => x.Id.Equals(controlId.ToString())).SingleOrDefault();
+                        if (tuningControl != null)
+                        {
+                            decimal max = 0;
+                            decimal min = 0;
+                            // Min and max are the first and last possible values. With no possible
+                            // values, both stay 0.
+                            if (tuningControl.PossibleValues != null && tuningControl.PossibleValues.Count > 0)
+                            {
+                                max = tuningControl.PossibleValues[tuningControl.PossibleValues.Count - 1].Value;
+                                min = tuningControl.PossibleValues[0].Value;
+                            }
+                            controlInfo.Add(new XmpControlInfo
+                            {
+                                Description = tuningControl.Description,
+                                ControlIds = new List<uint> { controlId },
+                                XmpControlType = (ControlIdHelper.XmpControls)xmpControlType,
+                                Group = XmpControlToXmpControlGroup((ControlIdHelper.XmpControls)xmpControlType),
+                                MaxValue = max,
+                                MinValue = min,
+                                Name = tuningControl.Name,
+                                ReadOnly = readOnly,
+                                Value = tuningControl.ActiveValue.Value,
+                                Units = tuningControl.Units,
+                                Control = tuningControl
+                            });
+                        }
+                    }
+                    xmpProfileControlInfos.Add(new KeyValuePair<XmpProfileKey, List<XmpControlInfo>>(key, controlInfo));
+                }
+                // When this DIMM matches profiles already stored, they absorb its slot and control
+                // ids. Otherwise its profiles are stored as separate entries.
+                if (!AggregateProfiles(xmpProfileControlInfos))
+                {
+                    foreach (var xmpProfileControlInfo in xmpProfileControlInfos)
+                    {
+                        _profiles[xmpProfileControlInfo.Key] = xmpProfileControlInfo.Value;
+                    }
+                }
+            }
+        }
+
+        private bool IsProfileReadOnly(XmpProfileKey key)
+        {
+            var xmpNumber = key.Number;
+            // Only profile numbers 3 and 4 are editable. For example, 1, 2 and 5 are read-only.
+            var isReadOnly = xmpNumber < 3 || xmpNumber > 4;
+            return isReadOnly;
+        }
+
+        private bool AggregateProfiles(List<KeyValuePair<XmpProfileKey, List<XmpControlInfo>>> slotProfiles)
+        {
+            // Groups the stored profiles by their lowest slot, so each group is the set from one
+            // earlier DIMM.
+            var groupedProfilesByName = _profiles.GroupBy(x => x.Key.Slots.First());
+
+            foreach (var profileByName in groupedProfilesByName)
+            {
+                bool isSameProfileScheme = true;
+
+                // A group matches only if it has the same number of profiles. A DIMM with no
+                // profiles therefore never matches and adds nothing.
+                if (profileByName.Count() != slotProfiles.Count())
+                {
+                    continue;
+                }
+
+                for (int i = 0; i < profileByName.Count() && isSameProfileScheme; i++)
+                {
+                    var existingSlotProfile = profileByName.ElementAt(i);
+                    // Profiles are paired by position, relying on both lists keeping the order in
+                    // which they were read.
+                    var newSlotProfile = slotProfiles.ElementAt(i);
+
+                    isSameProfileScheme &= existingSlotProfile.Key.Compare(newSlotProfile.Key);
+                    isSameProfileScheme &= existingSlotProfile.Value.Count() == newSlotProfile.Value.Count();
+                    if (isSameProfileScheme)
+                    {
+                        // Sorting by first control id lines the controls up by position before
+                        // they are compared.
+                        var orderedInfo1 = existingSlotProfile.Value.OrderBy(x => x.ControlIds.FirstOrDefault());
+                        var orderedInfo2 = newSlotProfile.Value.OrderBy(x => x.ControlIds.FirstOrDefault());
+
+                        for (int j = 0; j < orderedInfo2.Count() && isSameProfileScheme; j++)
+                        {
+                            isSameProfileScheme &= orderedInfo1.ElementAt(j).Compare(orderedInfo2.ElementAt(j));
+                        }
+                    }
+                }
+
+                if (isSameProfileScheme)
+                {
+                    // Merges into the first matching group only and stops.
+                    MergeSlotProfiles(profileByName, slotProfiles);
+                    return true;
+                }
+            }
+
+            return false;
+        }
+
+        private void MergeSlotProfiles(IEnumerable<KeyValuePair<XmpProfileKey, List<XmpControlInfo>>> existingSlotProfiles, IEnumerable<KeyValuePair<XmpProfileKey, List<XmpControlInfo>>> slotProfiles)
+        {
+            for (int i = 0; i < slotProfiles.Count(); i++)
+            {
+                var existingSlotProfile = existingSlotProfiles.ElementAt(i);
+                var newSlotProfile = slotProfiles.ElementAt(i);
+
+                existingSlotProfile.Key.Merge(newSlotProfile.Key);
+
+                var orderedInfo1 = existingSlotProfile.Value.OrderBy(x => x.ControlIds.FirstOrDefault());
+                var orderedInfo2 = newSlotProfile.Value.OrderBy(x => x.ControlIds.FirstOrDefault());
+
+                for (int j = 0; j < orderedInfo2.Count(); j++)
+                {
+                    orderedInfo1.ElementAt(j).Merge(orderedInfo2.ElementAt(j));
+                }
+            }
+        }
+
+        private XmpControlGroup XmpControlToXmpControlGroup(ControlIdHelper.XmpControls controlType)
+        {
+            switch (controlType)
+            {
+                case ControlIdHelper.XmpControls.MemoryFrequency:
+                    return XmpControlGroup.Frequency;
+
+                case ControlIdHelper.XmpControls.MemorySvOffset:
+                case ControlIdHelper.XmpControls.MemoryVccDimm:
+                case ControlIdHelper.XmpControls.MemoryVccsa:
+                case ControlIdHelper.XmpControls.MemoryVpp:
+                    return XmpControlGroup.Voltage;
+
+                case ControlIdHelper.XmpControls.MemoryTcl:
+                case ControlIdHelper.XmpControls.MemoryTrcd:
+                case ControlIdHelper.XmpControls.MemoryTrp:
+                case ControlIdHelper.XmpControls.MemoryCr:
+                case ControlIdHelper.XmpControls.MemoryTras:
+                case ControlIdHelper.XmpControls.MemoryTfaw:
+                    return XmpControlGroup.PrimaryTiming;
+
+                case ControlIdHelper.XmpControls.MemoryTrtl:
+                case ControlIdHelper.XmpControls.MemoryTrrds:
+                case ControlIdHelper.XmpControls.MemoryTrrdl:
+                case ControlIdHelper.XmpControls.MemoryTwtr:
+                case ControlIdHelper.XmpControls.MemoryTwtrs:
+                case ControlIdHelper.XmpControls.MemoryTwtrl:
+                case ControlIdHelper.XmpControls.MemoryTwr:
+                case ControlIdHelper.XmpControls.MemoryTrfc:
+                    return XmpControlGroup.SecondaryTiming;
+
+                case ControlIdHelper.XmpControls.MemoryRttNomWr:
+                case ControlIdHelper.XmpControls.MemoryRttWr:
+                case ControlIdHelper.XmpControls.MemoryRttPark:
+                case ControlIdHelper.XmpControls.MemoryCccd:
+                case ControlIdHelper.XmpControls.MemoryLpddrDqOdt:
+                case ControlIdHelper.XmpControls.MemoryLpddrCaOdt:
+                    return XmpControlGroup.TertiaryTiming;
+
+                default:
+                    Log.LogError(string.Format("Unknown XmpControl [{0}] passed to XmpControlToXmpControlGroup.", controlType));
+                    throw new ArgumentException("Unknown XmpControl passed to XmpControlToXmpControlGroup.");
+            }
+        }
+
+        /// <summary>
+        /// Returns the live key collection of the dictionary, not a copy.
+        /// </summary>
+        public IEnumerable<XmpProfileKey> GetAvailableProfiles()
+        {
+            return _profiles.Keys;
+        }
+
+        public IEnumerable<XmpControlInfo> GetControlsForProfile(int id)
+        {
+            // Returns null when no profile has this id.
+            return _profiles.Where(x => x.Key.Id == id).FirstOrDefault().Value;
+        }
+    }
+}

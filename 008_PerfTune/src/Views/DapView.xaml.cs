@@ -1,0 +1,29 @@
+using System.Windows;
+using System.Windows.Controls;
+
+namespace PerfTune.Views {
+    /// <summary>
+    /// Control for displaying the dynamic auto presets
+    /// </summary>
+    public partial class DapView : UserControl {
+        private bool initialized = false;
+
+        public DapView() {
+            InitializeComponent();
+        }
+
+        private void UserControl_Loaded(object sender, RoutedEventArgs e) {
+            if (!initialized) {
+                initialized = true;
+            }
+        }
+
+        private void Button_Click(object sender, RoutedEventArgs e) {
+            DapConfigurationView dapConfigView = new DapConfigurationView();
+            // Owning the dialog to the main window keeps it centred over and above the app, and
+            // ShowDialog blocks until it closes, so a second click cannot open another.
+            dapConfigView.Owner = Application.Current.MainWindow;
+            dapConfigView.ShowDialog();
+        }
+    }
+}

@@ -1,0 +1,12 @@
+namespace BctCore.DataStructures
+{
+    /// <summary>
+    /// Severity attached to a system status message.
+    /// </summary>
+    public enum StatusType
+    {
+        Info,
+        Warn,
+        Error
+    }
+}

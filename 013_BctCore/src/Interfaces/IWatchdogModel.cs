@@ -1,0 +1,10 @@
+namespace BctCore.Interfaces
+{
+    /// <summary>
+    /// Whether the watchdog is enabled.
+    /// </summary>
+    public interface IWatchdogModel
+    {
+        bool Enabled { get; }
+    }
+}
