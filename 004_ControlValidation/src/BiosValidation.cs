@@ -1,5 +1,6 @@
 using System.Diagnostics.CodeAnalysis;
 using System.Collections.Generic;
+using System.Linq;
 using BravaRex.Common;
 
 
@@ -50,11 +51,18 @@ namespace ControlValidation
 
             // Every validator runs even if an earlier one fails, so one control can collect
             // several errors.
+            int firstNew = ControlValidationManager.ValidationResults.Count;
             foreach (IControlValidator validator in validators)
             {
                 // The boolean each validator returns is not used here.
                 validator.ValidateControl(controlData);
             }            
+
+            // The result carries the failures this call recorded.
+            foreach (ControlValidationResult recorded in ControlValidationManager.ValidationResults.Skip(firstNew))
+            {
+                result.Errors.Add(new ValidationError { ErrorType = recorded.Error, Description = recorded.Description });
+            }
 
             return result;
         }        

@@ -90,6 +90,47 @@ namespace Intel
 		[DllImport(IntelAnalyticsNativeDll, SetLastError = false, CharSet = CharSet.Unicode, CallingConvention = CallingConvention.Cdecl)]
         [return: MarshalAs(UnmanagedType.Error)]
 		internal static extern int Flush(IntPtr sdk_handle);
+
+        [DllImport(IntelAnalyticsNativeDll, SetLastError = false, CharSet = CharSet.Unicode, CallingConvention = CallingConvention.Cdecl)]
+        [return: MarshalAs(UnmanagedType.Error)]
+        internal static extern int AttachFile(IntPtr sdk_handle, IntPtr handle,
+                                [In][MarshalAs(UnmanagedType.LPWStr)] string name,
+                                [In][MarshalAs(UnmanagedType.LPWStr)] string filepath,
+                                [In][MarshalAs(UnmanagedType.LPWStr)] string options,
+                                [In, Out, MarshalAs(UnmanagedType.LPArray, SizeParamIndex = 7, ArraySubType = UnmanagedType.LPWStr)] string[] keys,
+                                [In, Out, MarshalAs(UnmanagedType.LPArray, SizeParamIndex = 7, ArraySubType = UnmanagedType.LPWStr)] string[] values,
+                                uint segs, ref Guid guid);
+
+        [DllImport(IntelAnalyticsNativeDll, SetLastError = false, CharSet = CharSet.Unicode, CallingConvention = CallingConvention.Cdecl)]
+        [return: MarshalAs(UnmanagedType.Error)]
+        internal static extern int GetMetadata(IntPtr sdk_handle, [Out] char[] metadata, ref uint chars);
+
+        [DllImport(IntelAnalyticsNativeDll, SetLastError = false, CharSet = CharSet.Unicode, CallingConvention = CallingConvention.Cdecl)]
+        [return: MarshalAs(UnmanagedType.Error)]
+        internal static extern int Upload([In][MarshalAs(UnmanagedType.LPWStr)] string TelemetryId,
+                                [In][MarshalAs(UnmanagedType.LPWStr)] string Options);
+
+        [DllImport(IntelAnalyticsNativeDll, SetLastError = false, CharSet = CharSet.Unicode, CallingConvention = CallingConvention.Cdecl)]
+        [return: MarshalAs(UnmanagedType.Error)]
+        internal static extern int GenerateEventEx(IntPtr sdk_handle, ref IntPtr handle,
+                                [In][MarshalAs(UnmanagedType.LPWStr)] string name, uint count, double sum, ulong timestamp,
+                                [In, Out, MarshalAs(UnmanagedType.LPArray, SizeParamIndex = 8, ArraySubType = UnmanagedType.LPWStr)] string[] keys,
+                                [In, Out, MarshalAs(UnmanagedType.LPArray, SizeParamIndex = 8, ArraySubType = UnmanagedType.LPWStr)] string[] values,
+                                [In] uint segs);
+
+        [DllImport(IntelAnalyticsNativeDll, SetLastError = false, CharSet = CharSet.Unicode, CallingConvention = CallingConvention.Cdecl)]
+        [return: MarshalAs(UnmanagedType.Error)]
+        internal static extern int DestroyEvent(IntPtr sdk_handle, IntPtr handle);
+
+        [DllImport(IntelAnalyticsNativeDll, SetLastError = false, CharSet = CharSet.Unicode, CallingConvention = CallingConvention.Cdecl)]
+        [return: MarshalAs(UnmanagedType.Error)]
+        internal static extern int RecordSessionEx(IntPtr sdk_handle,
+                                [In][MarshalAs(UnmanagedType.LPWStr)] string name, ulong timestamp, uint duration,
+                                [In][MarshalAs(UnmanagedType.LPArray, SizeParamIndex = 5)] IntPtr[] events,
+                                uint evts,
+                                [In, Out, MarshalAs(UnmanagedType.LPArray, SizeParamIndex = 8, ArraySubType = UnmanagedType.LPWStr)] string[] keys,
+                                [In, Out, MarshalAs(UnmanagedType.LPArray, SizeParamIndex = 8, ArraySubType = UnmanagedType.LPWStr)] string[] values,
+                                [In] uint segs);
     }
 
     /// <summary>
@@ -166,5 +207,46 @@ namespace Intel
         [DllImport(IntelAnalyticsNativeDll, SetLastError = false, CharSet = CharSet.Unicode, CallingConvention = CallingConvention.Cdecl)]
         [return: MarshalAs(UnmanagedType.Error)]
         internal static extern int Flush(IntPtr sdk_handle);
+
+        [DllImport(IntelAnalyticsNativeDll, SetLastError = false, CharSet = CharSet.Unicode, CallingConvention = CallingConvention.Cdecl)]
+        [return: MarshalAs(UnmanagedType.Error)]
+        internal static extern int AttachFile(IntPtr sdk_handle, IntPtr handle,
+                                [In][MarshalAs(UnmanagedType.LPWStr)] string name,
+                                [In][MarshalAs(UnmanagedType.LPWStr)] string filepath,
+                                [In][MarshalAs(UnmanagedType.LPWStr)] string options,
+                                [In, Out, MarshalAs(UnmanagedType.LPArray, SizeParamIndex = 7, ArraySubType = UnmanagedType.LPWStr)] string[] keys,
+                                [In, Out, MarshalAs(UnmanagedType.LPArray, SizeParamIndex = 7, ArraySubType = UnmanagedType.LPWStr)] string[] values,
+                                uint segs, ref Guid guid);
+
+        [DllImport(IntelAnalyticsNativeDll, SetLastError = false, CharSet = CharSet.Unicode, CallingConvention = CallingConvention.Cdecl)]
+        [return: MarshalAs(UnmanagedType.Error)]
+        internal static extern int GetMetadata(IntPtr sdk_handle, [Out] char[] metadata, ref uint chars);
+
+        [DllImport(IntelAnalyticsNativeDll, SetLastError = false, CharSet = CharSet.Unicode, CallingConvention = CallingConvention.Cdecl)]
+        [return: MarshalAs(UnmanagedType.Error)]
+        internal static extern int Upload([In][MarshalAs(UnmanagedType.LPWStr)] string TelemetryId,
+                                [In][MarshalAs(UnmanagedType.LPWStr)] string Options);
+
+        [DllImport(IntelAnalyticsNativeDll, SetLastError = false, CharSet = CharSet.Unicode, CallingConvention = CallingConvention.Cdecl)]
+        [return: MarshalAs(UnmanagedType.Error)]
+        internal static extern int GenerateEventEx(IntPtr sdk_handle, ref IntPtr handle,
+                                [In][MarshalAs(UnmanagedType.LPWStr)] string name, uint count, double sum, ulong timestamp,
+                                [In, Out, MarshalAs(UnmanagedType.LPArray, SizeParamIndex = 8, ArraySubType = UnmanagedType.LPWStr)] string[] keys,
+                                [In, Out, MarshalAs(UnmanagedType.LPArray, SizeParamIndex = 8, ArraySubType = UnmanagedType.LPWStr)] string[] values,
+                                [In] uint segs);
+
+        [DllImport(IntelAnalyticsNativeDll, SetLastError = false, CharSet = CharSet.Unicode, CallingConvention = CallingConvention.Cdecl)]
+        [return: MarshalAs(UnmanagedType.Error)]
+        internal static extern int DestroyEvent(IntPtr sdk_handle, IntPtr handle);
+
+        [DllImport(IntelAnalyticsNativeDll, SetLastError = false, CharSet = CharSet.Unicode, CallingConvention = CallingConvention.Cdecl)]
+        [return: MarshalAs(UnmanagedType.Error)]
+        internal static extern int RecordSessionEx(IntPtr sdk_handle,
+                                [In][MarshalAs(UnmanagedType.LPWStr)] string name, ulong timestamp, uint duration,
+                                [In][MarshalAs(UnmanagedType.LPArray, SizeParamIndex = 5)] IntPtr[] events,
+                                uint evts,
+                                [In, Out, MarshalAs(UnmanagedType.LPArray, SizeParamIndex = 8, ArraySubType = UnmanagedType.LPWStr)] string[] keys,
+                                [In, Out, MarshalAs(UnmanagedType.LPArray, SizeParamIndex = 8, ArraySubType = UnmanagedType.LPWStr)] string[] values,
+                                [In] uint segs);
     }
 }

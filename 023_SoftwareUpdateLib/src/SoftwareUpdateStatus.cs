@@ -1,0 +1,9 @@
+namespace SoftwareUpdateLib
+{
+    /// <summary>
+    /// Final status of an update download.
+    /// </summary>
+    public enum SoftwareUpdateStatus
+    {
+    }
+}
