@@ -65,6 +65,7 @@ namespace BravaRex.Common
 
         public static void LogCritical(string message) { Write("CRITICAL", message); }
         public static void LogCritical(string format, params object[] args) { Write("CRITICAL", Format(format, args)); }
+        public static void LogCritical(Exception ex) { Write("CRITICAL", ex.ToString()); }
 
         private static string Format(string format, object[] args)
         {

@@ -120,7 +120,7 @@ namespace BravaRex.HardwareServices
             // constructor.
             if (_ipf is null)
             {
-                if (ipfRegistryInjection.Status == IpfRegistryInjectionStatus.SUCCESS)
+                if (ipfRegistryInjection.Status == IpfRegistryInjectionStatus.Success)
                 {
                     try
                     {
@@ -130,8 +130,8 @@ namespace BravaRex.HardwareServices
                         _ipf = new Ipf.ClientApiJson(json_config);
                         MinSupportedIpfVersion = _minSupportedVersion;
                         // Marked ready before the version check; an incompatible version
-                        // overwrites this with INCOMPATIBLE_PROVIDER.
-                        IpfStatus = IpfConnectionStatus.DRIVER_INTERFACE_READY;
+                        // overwrites this with IPF_UNSUPPORTED_VERSION.
+                        IpfStatus = IpfConnectionStatus.IPF_CONNECTION_OK;
 
                         Log.LogInformation("IPF has been initialized");
 
@@ -151,7 +151,7 @@ namespace BravaRex.HardwareServices
                         }
                         else
                         {
-                            IpfStatus = IpfConnectionStatus.INCOMPATIBLE_PROVIDER;
+                            IpfStatus = IpfConnectionStatus.IPF_UNSUPPORTED_VERSION;
                             Log.LogError("IPF version unsupported, Expected: " + MinSupportedIpfVersion + ", Actual: " + InstalledIpfVersion);
                         }
                     }
@@ -159,7 +159,7 @@ namespace BravaRex.HardwareServices
                     {
                         
                         Log.LogError($"IPF error code: {ipfEx.error}. IPF Exception Message: {ipfEx.Message}");
-                        IpfStatus = IpfConnectionStatus.DRIVER_INTERFACE_NOT_READY;
+                        IpfStatus = IpfConnectionStatus.IPF_NOT_RUNNING;
                         // Pulls the framework's own error list for extra detail; it logs but never
                         // throws, so the constructor still completes.
                         LogLastIpfErrors();
@@ -167,19 +167,19 @@ namespace BravaRex.HardwareServices
                     catch (Exception ex)
                     {
                         Log.LogError(ex.Message);
-                        IpfStatus = IpfConnectionStatus.DRIVER_INTERFACE_FAULT;
+                        IpfStatus = IpfConnectionStatus.IPF_ERROR;
                         LogLastIpfErrors();
                     }
                 }
-                else if (ipfRegistryInjection.Status == IpfRegistryInjectionStatus.REBOOT_REQUIRED)
+                else if (ipfRegistryInjection.Status == IpfRegistryInjectionStatus.RequiresReboot)
                 {
                     Log.LogError("Failed to restart IPF server. System reboot is required.");
-                    IpfStatus = IpfConnectionStatus.SYSTEM_REBOOT_REQUIRED;
+                    IpfStatus = IpfConnectionStatus.IPF_REQUIRES_REBOOT;
                 }
                 else
                 {
                     Log.LogError("Failed to activate XTU in IPF");
-                    IpfStatus = IpfConnectionStatus.DRIVER_INTERFACE_NOT_READY;
+                    IpfStatus = IpfConnectionStatus.IPF_NOT_RUNNING;
                 }
             }
         }
@@ -319,7 +319,7 @@ namespace BravaRex.HardwareServices
                     Log.LogError($"{path} is null, number of tries attempted and failed: { tries_IPF }");
                     // Sets the connection-wide fault status before throwing, the same as the value
                     // path.
-                    IpfStatus = IpfConnectionStatus.DRIVER_INTERFACE_FAULT;
+                    IpfStatus = IpfConnectionStatus.IPF_ERROR;
                     throw new Exception("Unable to get value from IPF, max number of tries attempted.");
                 }
 
@@ -427,11 +427,11 @@ namespace BravaRex.HardwareServices
                 }
 
                 // Reaching here with null marks the whole connection as faulted, not just this
-                // path, so later callers see DRIVER_INTERFACE_FAULT in IpfStatus.
+                // path, so later callers see IPF_ERROR in IpfStatus.
                 if (value is null)
                 {
                     Log.LogError($"{path} is null, number of tries attempted and failed: { tries_IPF }");
-                    IpfStatus = IpfConnectionStatus.DRIVER_INTERFACE_FAULT;
+                    IpfStatus = IpfConnectionStatus.IPF_ERROR;
                     throw new Exception("Unable to get value from IPF, max number of tries attempted.");
                 }
 
@@ -915,18 +915,18 @@ namespace BravaRex.HardwareServices
                 // Parsed as a byte, so a slot mask above 255 throws OverflowException.
                 output.EnabledMask = byte.Parse(jsonResponse[GET_MEMORY_MODULE_INFORMATION_NAME]["slot_mask"].ToString());
                 var dimmType = uint.Parse(jsonResponse[GET_MEMORY_MODULE_INFORMATION_NAME]["dimm_type"].ToString());
-                // Only codes 1 and 2 are recognized; any other dimm_type maps to UNKNOWN rather
+                // Only codes 1 and 2 are recognized; any other dimm_type maps to Unknown rather
                 // than failing.
                 switch (dimmType)
                 {
                     case 0x1:
-                        output.DRAMType = DRAMType.UDIMM;
+                        output.DRAMType = DRAMType.DDR4;
                         break;
                     case 0x2:
-                        output.DRAMType = DRAMType.SODIMM;
+                        output.DRAMType = DRAMType.DDR5;
                         break;
                     default:
-                        output.DRAMType = DRAMType.UNKNOWN;
+                        output.DRAMType = DRAMType.Unknown;
                         break;
                 }
             }
@@ -1016,9 +1016,9 @@ namespace BravaRex.HardwareServices
         {
             switch (status)
             {
-                case CoreParkingStatus.UNPARKED:
+                case CoreParkingStatus.UnParked:
                     return "UnParked";
-                case CoreParkingStatus.PARKED:
+                case CoreParkingStatus.Parked:
                     return "Parked";
                 default:
                     return "Unknown";
@@ -1030,7 +1030,7 @@ namespace BravaRex.HardwareServices
             var response = new CoreParkingResponse()
             {
                 IsSuccessful = false,
-                Status = Enumerable.Repeat(CoreParkingStatusToString(CoreParkingStatus.UNKNOWN), checked((int)CoreCount)).ToArray()
+                Status = Enumerable.Repeat(CoreParkingStatusToString(CoreParkingStatus.Unknown), checked((int)CoreCount)).ToArray()
             };
 
             var numCores = coreIndices.Count();
@@ -1113,7 +1113,7 @@ namespace BravaRex.HardwareServices
             var response = new CoreParkingResponse()
             {
                 IsSuccessful = false,
-                Status = Enumerable.Repeat(CoreParkingStatusToString(CoreParkingStatus.UNKNOWN), checked((int)CoreCount)).ToArray()
+                Status = Enumerable.Repeat(CoreParkingStatusToString(CoreParkingStatus.Unknown), checked((int)CoreCount)).ToArray()
             };
 
             // Rejects values outside the enum before any payload is built; on that path the

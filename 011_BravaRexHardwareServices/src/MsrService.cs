@@ -519,9 +519,8 @@ namespace BravaRex.HardwareServices
                 {
                     if (((affinities[a] >> c) & 1) == 1)
                     {
-                        // Slots are fixed per core, so core 65 is read from 32 + 64 + 8 = 104;
-                        // this offset is 8 bytes too small after the first group.
-                        var cur = offset + a * 64 + c * 8;
+                        // Slots are fixed per core, so core 65 is read from 32 + 65 * 8 = 552.
+                        var cur = offset + (a * 64 + c) * 8;
                         Contract.Assert(cur < length, "Current offset must be within the data's boundaries");
                         var msrOutput = BitConverter.ToUInt64(data, cur);
                         output.PerCoreMsrData[c + a * 64] = msrOutput;
@@ -543,8 +542,8 @@ namespace BravaRex.HardwareServices
             {
                 ulong affinity = BitConverter.ToUInt64(data, a * 8);
                 
-                // Group 1 starts 16 bytes after group 0 even though group 0 spans 64 records.
-                var currentOffset = 16 + a * 16;
+                // Group 1 starts after group 0's 64 records.
+                var currentOffset = 16 + a * 64 * 16;
                 for (int c = 0; c < 64; ++c)
                 {
                     if (((affinity >> c) & 1) == 1)

@@ -9,17 +9,17 @@ namespace BravaRex.HardwareServices
         {
         }
 
-        public uint ReadMailbox(byte command, byte param1, byte param2)
+        public uint ReadMailbox(byte command, byte param1, byte param2, bool doRetries = true)
         {
             return 0;
         }
 
-        public uint ReadMultiCoreMailbox(byte command, byte param1, byte param2, IEnumerable<int> cores)
+        public uint[] ReadMultiCoreMailbox(byte command, byte param1, byte param2, IEnumerable<int> cores)
         {
-            return 0;
+            return new uint[] { 0 };
         }
 
-        public uint WriteMailbox(ulong data, byte command, byte param1, byte param2)
+        public uint WriteMailbox(uint data, byte command, byte param1, byte param2)
         {
             return 0;
         }
@@ -29,9 +29,9 @@ namespace BravaRex.HardwareServices
             return 0;
         }
 
-        public uint WriteMultiCoreMailbox(ulong data, byte command, byte param1, byte param2, IEnumerable<int> cores)
+        public uint[] WriteMultiCoreMailbox(uint data, byte command, byte param1, byte param2, IEnumerable<int> cores)
         {
-            return 0;
+            return new uint[] { 0 };
         }
     }
 }

@@ -1,8 +1,8 @@
 using System;
 using System.Collections.Generic;
 using BravaRex.Common;
-using BravaRex.HardwareServiceInterfaces;
-using BravaRex.Common.CommonDefinitions;
+using BravaRex.HardwareServices;
+using static BravaRex.Common.CommonDefinitions;
 
 namespace BravaRex.HardwareServices
 {

@@ -73,7 +73,7 @@ namespace BravaRex.HardwareServices
                     MemoryModuleInformationOutput mmioOutput = _ipf.GetMemoryModuleInformation();
                     // Only DDR5 is read. Any other type leaves Slots empty but still marks the
                     // service as initialized.
-                    if (mmioOutput.DRAMType != DRAMType.SDRAM_DDR5)
+                    if (mmioOutput.DRAMType != DRAMType.DDR5)
                     {
                         Log.LogWarning($"XMP unsupported DRAM Type detected: {mmioOutput.DRAMType}");
                         _initialized = true;
@@ -88,7 +88,7 @@ namespace BravaRex.HardwareServices
                         {
                             SpdBytes readSpdInfo = ReadSPD(i, mmioOutput.DRAMType);
                             DRAMType dramType = readSpdInfo.DRAMType;
-                            if (dramType == DRAMType.SDRAM_DDR5)
+                            if (dramType == DRAMType.DDR5)
                             {
                                 SPDSlotDDR5 slotInfo = new SPDSlotDDR5(i, readSpdInfo.Bytes, readSpdInfo.ByteValid);
                                 // The slot is only kept when its SPD major version is 1. Its
@@ -202,7 +202,7 @@ namespace BravaRex.HardwareServices
             // Only the ranges below are read. Every other offset stays invalid, and a failed range
             // is skipped silently, leaving its bytes invalid.
             SpdBytes spdBytes = new SpdBytes(dramType);
-            if (dramType == DRAMType.SDRAM_DDR5)
+            if (dramType == DRAMType.DDR5)
             {
                 PopulateBytes(spdBytes, slotIndex, 1, 2);
                 PopulateBytes(spdBytes, slotIndex, 4, 1);

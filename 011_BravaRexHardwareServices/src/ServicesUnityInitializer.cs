@@ -21,6 +21,9 @@ namespace BravaRex.HardwareServices
             Log.LogImportant("Initializing ServicesUnityInitializer");
 
             IoC.RegisterSingleton<ISystemMethods, SystemMethods>();
+            IoC.RegisterSingleton<IRegistryAbstraction, RegistryAbstraction>();
+            IoC.RegisterSingleton<IIpfRegistryInjection, IpfRegistryInjection>();
+            IoC.Resolve<IIpfRegistryInjection>().ActivateXTURoleInIPF(3, 1000);
 
             IIpfService ipfService = new IpfService(IoC.Resolve<IRegistryAbstraction>(), IoC.Resolve<IIpfRegistryInjection>());
             IoC.RegisterInstance<IIpfService>(ipfService);

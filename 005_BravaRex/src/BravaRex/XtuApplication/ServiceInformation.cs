@@ -431,7 +431,7 @@ namespace BravaRex.XtuApplication
             // GetDynamicServiceInformation stays empty.
             var serviceInfoMap = ObtainCPUInfo();
 
-            if (_ipfService.IpfStatus == IpfConnectionStatus.Connected)
+            if (_ipfService.IpfStatus == IpfConnectionStatus.IPF_CONNECTION_OK)
             {
                 // The dictionaries are passed by ref but only mutated. Watchdog Running is stored
                 // as a delegate so that it is read on each request, while Present and Failed are

@@ -1,0 +1,71 @@
+using System.ComponentModel;
+using System.Runtime.InteropServices;
+using BravaRex.Common.Privileges;
+using Microsoft.Win32;
+
+namespace BravaRex.Common
+{
+    public interface ISystemMethods
+    {
+        void Reboot();
+    }
+
+    /// <summary>
+    /// Operating-system actions the service takes on the user's behalf.
+    /// </summary>
+    public class SystemMethods : ISystemMethods
+    {
+        private const uint ExitWindowsReboot = 0x2;
+        private const uint ReasonPlanned = 0x80000000;
+
+        public void Reboot()
+        {
+            using (Privilege.ElevatePrivileges(new[] { "SeShutdownPrivilege" }))
+            {
+                if (!ExitWindowsEx(ExitWindowsReboot, ReasonPlanned))
+                {
+                    throw new Win32Exception();
+                }
+            }
+        }
+
+        [DllImport("user32.dll", SetLastError = true)]
+        private static extern bool ExitWindowsEx(uint flags, uint reason);
+    }
+
+    public interface IRegistryAbstraction
+    {
+        string IpfNullOverride { get; }
+    }
+
+    /// <summary>
+    /// Settings an administrator can leave in the service's registry key; a missing value reads
+    /// as empty.
+    /// </summary>
+    public class RegistryAbstraction : IRegistryAbstraction
+    {
+        private const string ServiceKey = @"SOFTWARE\Intel\XTUService";
+
+        public string IpfNullOverride
+        {
+            get
+            {
+                using (RegistryKey key = Registry.LocalMachine.OpenSubKey(ServiceKey))
+                {
+                    return key?.GetValue("IpfNullOverride") as string ?? string.Empty;
+                }
+            }
+        }
+    }
+
+    /// <summary>
+    /// Native calls that the hosts resolve through the container; no member is called yet.
+    /// </summary>
+    public interface INativeMethodsWrapper
+    {
+    }
+
+    public class NativeMethodsWrapper : INativeMethodsWrapper
+    {
+    }
+}
