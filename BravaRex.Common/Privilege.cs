@@ -5,19 +5,37 @@ using System.Runtime.InteropServices;
 namespace BravaRex.Common.Privileges
 {
     /// <summary>
-    /// Enables named privileges (such as SeSystemEnvironmentPrivilege) on the process token for
-    /// as long as the returned object is not disposed.
+    /// Enables named privileges for as long as the returned object is not disposed.
     /// </summary>
-    public sealed class Privilege : IDisposable
+    public interface IPrivilege
+    {
+        IDisposable Elevate(string[] privileges);
+    }
+
+    /// <summary>
+    /// Enables named privileges (such as SeSystemEnvironmentPrivilege) on the process token for
+    /// as long as the returned object is not disposed. Token privileges exist only on Windows;
+    /// elsewhere the instance method Elevate enables nothing.
+    /// </summary>
+    public sealed class Privilege : IDisposable, IPrivilege
     {
         private const uint TokenAdjustPrivileges = 0x20;
         private const uint TokenQuery = 0x8;
         private const uint SePrivilegeEnabled = 0x2;
         private readonly string[] names;
 
+        public Privilege() : this(new string[0])
+        {
+        }
+
         private Privilege(string[] names)
         {
             this.names = names;
+        }
+
+        public IDisposable Elevate(string[] privileges)
+        {
+            return Environment.OSVersion.Platform == PlatformID.Win32NT ? ElevatePrivileges(privileges) : new Privilege();
         }
 
         public static Privilege ElevatePrivileges(string[] privileges)
@@ -34,6 +52,11 @@ namespace BravaRex.Common.Privileges
 
         private void Adjust(uint attributes)
         {
+            if (names.Length == 0)
+            {
+                return;
+            }
+
             IntPtr token;
             if (!OpenProcessToken(GetCurrentProcess(), TokenAdjustPrivileges | TokenQuery, out token))
             {

@@ -4,7 +4,8 @@ namespace BravaRex.Common
 {
     /// <summary>
     /// One tuning control as a hardware-access device reports it: its id, the values it accepts,
-    /// its current and default values, and how a change takes effect.
+    /// its current and default values, the value it had when the service started (AtBoot), and
+    /// how a change takes effect.
     /// </summary>
     public class TuningControlData
     {
@@ -13,6 +14,7 @@ namespace BravaRex.Common
         public bool Settable { get; set; }
         public decimal Active { get; set; }
         public decimal Default { get; set; }
+        public decimal AtBoot { get; set; }
         public bool SupportsDynamicMode { get; set; }
         public IEnumerable<decimal> SupportedValues { get; set; }
         public bool IsFavoredCore { get; set; }

@@ -11,6 +11,36 @@ namespace BravaRex.Common
         VoltageSafeguard,
         UndervoltProtectionFault,
         FIVRPluggedIn,
-        FIVRUnsupported
+        FIVRUnsupported,
+        ControlNotSettable,
+        ControlUndefined,
+        FailureToApplySetting,
+        InvalidControl,
+        InvalidDataToWrite,
+        IsoActivationFailed,
+        NoChangesFromProposal,
+        PermissionDenied,
+        SetRatiosFailed,
+        SettingError,
+        UVPViolation,
+        UndervoltProtectionEnabled,
+        ValueOutOfRange
+    }
+
+    public static class TuningErrorCodeExtensions
+    {
+        /// <summary>
+        /// The code that says more of two codes: any failure over Success, and a named failure
+        /// over the general Failure; between two named failures the first is kept.
+        /// </summary>
+        public static TuningErrorCode SelectMostSpecific(this TuningErrorCode code, TuningErrorCode other)
+        {
+            if (code == TuningErrorCode.Success || (code == TuningErrorCode.Failure && other != TuningErrorCode.Success))
+            {
+                return other;
+            }
+
+            return code;
+        }
     }
 }

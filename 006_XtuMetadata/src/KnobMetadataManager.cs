@@ -127,6 +127,17 @@ namespace XtuMetadata
                     return true;
                 }
             }
+            else if ((id & 0xFF000000) == 0xB0000000)
+            {
+                // An XMP id (0xB0 slot profile field) finds the entry of its field, whatever the
+                // slot and profile: 0xB0000305 looks up 0xB0000005.
+                uint xmpField = id & 0xFF0000FF;
+                if (knobList.Count(p => p.ControlId == xmpField) == 1)
+                {
+                    metadata = knobList.Single(p => p.ControlId == xmpField);
+                    return true;
+                }
+            }
             else
             {
                 // Requiring exactly one match makes a duplicated control id report failure here

@@ -9,7 +9,7 @@ namespace BravaRex.HardwareServices
     /// Registration order matters: IpfService is registered before the mailbox service that is
     /// built on it.
     /// </summary>
-    [InitializationFixture]
+    [InitializationFixture(Order = 0)]
     public static class ServicesUnityInitializer
     {
         [SuppressMessage("Microsoft.Maintainability", "CA1506:AvoidExcessiveClassCoupling", Justification = "Initialization method")]

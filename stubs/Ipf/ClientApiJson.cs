@@ -3,7 +3,8 @@
 // where the framework is not installed. It answers from a JSON description of one simulated
 // platform (platform.json beside this assembly, or the file named by PlatformFile), keeps the
 // values that are set on it, and answers mailbox and memory commands: a mailbox write stores its
-// data for the matching read command, and an SPD profile write is read back.
+// data for the matching read command, and an SPD profile write is read back. The per-core
+// thermal provider answers from the Platform.CPU.Thermal.CoreTemperature node.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -72,6 +73,9 @@ namespace Ipf
                     break;
                 case "Platform.SOC.Overclocking/ReadSpdBytes":
                     answer = ReadSpd((int)body["slot"], (int)body["start_byte"], (int)body["read_count"]);
+                    break;
+                case "Platform.CPU.Thermal/GetCoresTemperature":
+                    answer = PerCore(body, "Platform.CPU.Thermal.CoreTemperature");
                     break;
                 case "Platform.SOC.Overclocking/SetXmpProfile":
                     answer = WriteXmp((int)body["slot"], (int)body["profile"], body["profile_bytes"].Select(b => (byte)b).ToArray());
@@ -149,6 +153,24 @@ namespace Ipf
                 ["success"] = true,
                 ["return_code"] = 0,
                 ["response"] = new JArray(data.Select(d => new JObject { ["data"] = d, ["completion_code"] = known ? 0 : UnrecognizedCommand }))
+            };
+        }
+
+        /// <summary>
+        /// A per-core provider's answer: the node's value for each core the affinity masks select
+        /// (a zero mask selects every core), in core order.
+        /// </summary>
+        private JObject PerCore(JObject request, string node)
+        {
+            int cores = (int)Find("Platform.SOC.Info.CoreCount");
+            JToken values = Find(node);
+            IEnumerable<int> selected = request["AffinityData"].SelectMany(e => (ulong)e["AffinityMask"] == 0
+                ? Enumerable.Range(0, cores)
+                : Enumerable.Range(0, 64).Where(bit => (((ulong)e["AffinityMask"] >> bit) & 1) == 1).Select(bit => 64 * (int)e["Group"] + bit));
+            return new JObject
+            {
+                ["Success"] = true,
+                ["Values"] = new JArray(selected.Where(core => core < cores).Distinct().OrderBy(core => core).Select(core => values[core.ToString()]).Cast<object>().ToArray())
             };
         }
 

@@ -12,6 +12,7 @@ namespace BravaRex.Tests
     /// platform it describes: 16 cores, one DDR5 module whose XMP profile is DDR5-6000 36-36-36-76
     /// at 1.35 V.
     /// </summary>
+    [Collection(EngineTests.SharedContainer)]
     public class HardwareServicesTests
     {
         private class Injection : IIpfRegistryInjection

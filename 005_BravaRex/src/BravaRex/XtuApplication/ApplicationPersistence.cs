@@ -1,7 +1,7 @@
 using BravaRex.Common;
 using BravaRex.HardwareAccess;
 using BravaRex.HardwareServices;
-using Microsoft.Practices.Unity;
+using Unity;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;

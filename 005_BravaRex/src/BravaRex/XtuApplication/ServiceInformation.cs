@@ -6,7 +6,7 @@ namespace BravaRex.XtuApplication
     using System.Linq;
     using System.Text;
 
-    using Microsoft.Practices.Unity;
+    using Unity;
 
     using PlatformDetection;
 

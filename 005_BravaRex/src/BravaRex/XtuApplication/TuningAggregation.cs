@@ -1,5 +1,5 @@
 using BravaRex.Common;
-using Microsoft.Practices.Unity;
+using Unity;
 using System;
 using System.Collections.Generic;
 using System.Linq;

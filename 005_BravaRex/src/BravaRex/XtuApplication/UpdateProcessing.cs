@@ -1,15 +1,18 @@
-using IntelOverclockingSDK.Common.Constants;
+using BravaRex.Common;
 
 namespace BravaRex.XtuApplication
 {
     /// <summary>
-    /// The numeric values follow declaration order, starting at zero with DESKTOP.
+    /// The numeric values follow declaration order, starting at zero with DESKTOP. The ISO table
+    /// names a record that is not a mobile part Normal (the desktop value) and a mobile one Mobile.
     /// </summary>
     public enum SKU_TYPE : uint
     {
         DESKTOP,
         MOBILE,
         WORKSTATION,
+        Normal = DESKTOP,
+        Mobile = MOBILE,
     };
 }
 
@@ -29,6 +32,7 @@ namespace Intel.Overclocking.SDK.UpdateProcessing
         public const int V2 = 2;
         public const int V3 = 3;
         public const int V4 = 4;
+        public const int V5 = 5;
     }
     /// <summary>
     /// The purpose of this interface is to process the incoming update file
@@ -93,6 +97,22 @@ namespace Intel.Overclocking.SDK.UpdateProcessing
             get;
             set;
         }
+    }
+
+    /// <summary>
+    /// The ISO records of an update file, as XtuTuning applies them to its ISO table.
+    /// </summary>
+    public class UpdateManifest
+    {
+        public IEnumerable<ISOUpdateRecord> IsoUpdateRecords { get; set; } = new List<ISOUpdateRecord>();
+    }
+
+    /// <summary>
+    /// An update record that carries ISO values; each one also implements the IISOUpdateRecordN
+    /// interface of its EntryVersion.
+    /// </summary>
+    public interface ISOUpdateRecord : UpdateRecord
+    {
     }
 
     /// <summary>
@@ -231,7 +251,7 @@ namespace Intel.Overclocking.SDK.UpdateProcessing
     }
 
     /// <summary>
-    /// Adds only the IsoType on top of the version 3 fields.
+    /// Adds the IsoType and the favored-core and ring targets on top of the version 3 fields.
     /// </summary>
     public interface IISOUpdateRecord4 : IISOUpdateRecord3
     {
@@ -240,5 +260,27 @@ namespace Intel.Overclocking.SDK.UpdateProcessing
             get;
             set;
         }
+        uint TargetFavoredCoreRatio { get; set; }
+        uint TargetRingRatio { get; set; }
+        uint FavoredCoreTemp1 { get; set; }
+        uint FavoredCoreTemp2 { get; set; }
+        uint FavoredCoreTVBOffset1 { get; set; }
+        uint FavoredCoreTVBOffset2 { get; set; }
+    }
+
+    /// <summary>
+    /// Adds the E-core targets and the per-core TVB thresholds and offsets of P- and E-cores.
+    /// </summary>
+    public interface IISOUpdateRecord5 : IISOUpdateRecord4
+    {
+        List<uint> ActiveECoreTargetSet { get; set; }
+        uint PerCoreTvbTargetTemp1 { get; set; }
+        uint PerCoreTvbTargetTemp2 { get; set; }
+        uint PerCoreTvbTargetOffset1 { get; set; }
+        uint PerCoreTvbTargetOffset2 { get; set; }
+        uint PerECoreTvbTargetTemp1 { get; set; }
+        uint PerECoreTvbTargetTemp2 { get; set; }
+        uint PerECoreTvbTargetOffset1 { get; set; }
+        uint PerECoreTvbTargetOffset2 { get; set; }
     }
 }

@@ -4,7 +4,7 @@ using System.Collections.Concurrent;
 using System.Linq;
 using System.Threading;
 
-using Microsoft.Practices.Unity;
+using Unity;
 
 using BravaRex.Common;
 using BravaRex.Common.Privileges;

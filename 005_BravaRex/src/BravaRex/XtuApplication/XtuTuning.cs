@@ -9,8 +9,9 @@ namespace BravaRex.XtuApplication
     using BravaRex.Common;
     using BravaRex.HardwareAccess;
     using BravaRex.HardwareAccessInterfaces;
+    using Intel.Overclocking.SDK.UpdateProcessing;
     using Microsoft.Win32;
-    using Microsoft.Practices.Unity;
+    using Unity;
     using Log = BravaRex.Common.Log;
     using Constants = IntelOverclockingSDK.Common.Constants;
 

@@ -19,7 +19,7 @@ namespace Intel.Overclocking.SDK.UpdateProcessing
     /// Record read from an EntryVersion 1 or 2 manifest element. Numeric tuning fields default to
     /// TuningControlUndefinedValue, except the AVX offsets, which default to 0.
     /// </summary>
-    public class ISOUpdateRecord1: UpdateRecord, IISOUpdateRecord1
+    public class ISOUpdateRecord1: ISOUpdateRecord, IISOUpdateRecord1
     {
         public ISOUpdateRecord1():base()
         {
@@ -164,12 +164,35 @@ namespace Intel.Overclocking.SDK.UpdateProcessing
     public class ISOUpdateRecord4 : ISOUpdateRecord3, IISOUpdateRecord4
     {
         /** ISO Type for e.g., energy efficiency iso, battery life iso, gaming iso etc */
-        public Constants.IsoType IsoType { get; set; }
+        public IsoType IsoType { get; set; }
+
+        public uint TargetFavoredCoreRatio { get; set; } = Constants.TuningControlUndefinedValue;
+        public uint TargetRingRatio { get; set; } = Constants.TuningControlUndefinedValue;
+        public uint FavoredCoreTemp1 { get; set; }
+        public uint FavoredCoreTemp2 { get; set; }
+        public uint FavoredCoreTVBOffset1 { get; set; }
+        public uint FavoredCoreTVBOffset2 { get; set; }
 
         public ISOUpdateRecord4() : base()
         {
-            this.IsoType = Constants.IsoType.CpuTuningControlsIso;
+            this.IsoType = IsoType.CpuTuningControlsIso;
         }
+    }
+
+    /// <summary>
+    /// EntryVersion 5 record: the version 4 fields plus the E-core targets and per-core TVB values.
+    /// </summary>
+    public class ISOUpdateRecord5 : ISOUpdateRecord4, IISOUpdateRecord5
+    {
+        public List<uint> ActiveECoreTargetSet { get; set; } = new List<uint>();
+        public uint PerCoreTvbTargetTemp1 { get; set; }
+        public uint PerCoreTvbTargetTemp2 { get; set; }
+        public uint PerCoreTvbTargetOffset1 { get; set; }
+        public uint PerCoreTvbTargetOffset2 { get; set; }
+        public uint PerECoreTvbTargetTemp1 { get; set; }
+        public uint PerECoreTvbTargetTemp2 { get; set; }
+        public uint PerECoreTvbTargetOffset1 { get; set; }
+        public uint PerECoreTvbTargetOffset2 { get; set; }
     }
 
     /// <summary>
@@ -630,6 +653,22 @@ namespace Intel.Overclocking.SDK.UpdateProcessing
                                     };
                                     break;
 
+                                case 5:
+                                    var update5Record = new ISOUpdateRecord5();
+                                    parseResult = this.UpdateRecordValuesVersion2(platformBlock, EntryVersion, update5Record);
+                                    parseResult &= this.UpdateRecordValuesVersion3(platformBlock, update5Record);
+                                    parseResult &= this.UpdateRecordValuesVersion4(platformBlock, update5Record);
+                                    parseResult &= this.UpdateRecordValuesVersion5(platformBlock, update5Record);
+                                    if (parseResult)
+                                    {
+                                        updateRecordList.Add(update5Record);
+                                    }
+                                    else
+                                    {
+                                        Log.LogError("LoadUpdateISOValues: Record is missing key information. Discarding update record.");
+                                    };
+                                    break;
+
                                 default: 
                                     Log.LogWarning("UpdateProcessing: Encountered unknown ISO record type: " + EntryVersion);
                                     break;
@@ -649,7 +688,29 @@ namespace Intel.Overclocking.SDK.UpdateProcessing
         {
             // Enum.Parse is case-sensitive and throws on a missing or unknown name; the exception
             // ends parsing of the remaining elements in the outer catch.
-            updateRecord.IsoType = (Constants.IsoType) (Enum.Parse(typeof(Constants.IsoType), this.ParseString(platformBlock.Attribute("w"))));
+            updateRecord.IsoType = (IsoType) (Enum.Parse(typeof(IsoType), this.ParseString(platformBlock.Attribute("w"))));
+            // The favored-core and ring targets follow the single-letter run from "x".
+            updateRecord.TargetFavoredCoreRatio = this.ParseValue(platformBlock.Attribute("x"));
+            updateRecord.TargetRingRatio = this.ParseValue(platformBlock.Attribute("y"));
+            updateRecord.FavoredCoreTemp1 = this.ParseValue(platformBlock.Attribute("z"));
+            updateRecord.FavoredCoreTemp2 = this.ParseValue(platformBlock.Attribute("aa"));
+            updateRecord.FavoredCoreTVBOffset1 = this.ParseValue(platformBlock.Attribute("ab"));
+            updateRecord.FavoredCoreTVBOffset2 = this.ParseValue(platformBlock.Attribute("ac"));
+
+            return true;
+        }
+
+        private bool UpdateRecordValuesVersion5(XElement platformBlock, ISOUpdateRecord5 updateRecord)
+        {
+            updateRecord.ActiveECoreTargetSet = this.ParseUintList(platformBlock.Attribute("ad"));
+            updateRecord.PerCoreTvbTargetTemp1 = this.ParseValue(platformBlock.Attribute("ae"));
+            updateRecord.PerCoreTvbTargetTemp2 = this.ParseValue(platformBlock.Attribute("af"));
+            updateRecord.PerCoreTvbTargetOffset1 = this.ParseValue(platformBlock.Attribute("ag"));
+            updateRecord.PerCoreTvbTargetOffset2 = this.ParseValue(platformBlock.Attribute("ah"));
+            updateRecord.PerECoreTvbTargetTemp1 = this.ParseValue(platformBlock.Attribute("ai"));
+            updateRecord.PerECoreTvbTargetTemp2 = this.ParseValue(platformBlock.Attribute("aj"));
+            updateRecord.PerECoreTvbTargetOffset1 = this.ParseValue(platformBlock.Attribute("ak"));
+            updateRecord.PerECoreTvbTargetOffset2 = this.ParseValue(platformBlock.Attribute("al"));
 
             return true;
         }
