@@ -23,6 +23,10 @@ namespace BctServiceCore
             // An unlimited receive timeout keeps idle client sessions open instead of letting WCF
             // drop them after its default inactivity period.
             driverWrapperBinding.ReceiveTimeout = TimeSpan.MaxValue;
+            // Mono's named-pipe client works only with a streamed binding, and Mono's listener spins
+            // without answering on a timeout past int.MaxValue milliseconds (24.8 days).
+            driverWrapperBinding.TransferMode = TransferMode.Streamed;
+            driverWrapperBinding.ReceiveTimeout = TimeSpan.FromMilliseconds(int.MaxValue);
 
             try
             {

@@ -80,6 +80,16 @@ namespace BravaRex.Common
     }
 
     /// <summary>
+    /// The IOC ACPI driver (IOCACPI), served by BctServiceCore to the ACPI hardware services.
+    /// </summary>
+    public class AcpiDriverWrapper : DriverWrapper
+    {
+        public AcpiDriverWrapper() : base("IOCACPI")
+        {
+        }
+    }
+
+    /// <summary>
     /// The IOC BIOS driver behind the MSR, MCHBAR and PCI services.
     /// </summary>
     public class MsrDriverWrapper : DriverWrapper

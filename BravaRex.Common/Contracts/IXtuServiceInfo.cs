@@ -1,0 +1,24 @@
+using System.ServiceModel;
+
+namespace BravaRex.Common
+{
+    /// <summary>
+    /// The server's service information endpoint
+    /// (net.pipe://localhost/ExtremeTuningUtility/ServiceInfo).
+    /// </summary>
+    [ServiceContract]
+    public interface IXtuServiceInfo
+    {
+        [OperationContract]
+        bool Connect();
+
+        /// <summary>
+        /// The value of a named item (BrandString, ServiceVersion, …); empty or null when unknown.
+        /// </summary>
+        [OperationContract]
+        string LookupItem(string itemId);
+
+        [OperationContract]
+        bool IsWatchdogRunning();
+    }
+}

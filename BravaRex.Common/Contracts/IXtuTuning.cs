@@ -1,0 +1,50 @@
+using System.Collections.Generic;
+using System.ServiceModel;
+
+namespace BravaRex.Common
+{
+    /// <summary>
+    /// The server's tuning endpoint (net.pipe://localhost/ExtremeTuningUtility/Tuning). Changes
+    /// are proposed first, then applied or discarded.
+    /// </summary>
+    [ServiceContract]
+    public interface IXtuTuning
+    {
+        [OperationContract]
+        bool Connect();
+
+        [OperationContract]
+        List<uint> GetControlIds();
+
+        [OperationContract]
+        XtuTuningControl GetControl(uint id);
+
+        /// <summary>
+        /// proposalDelta lists the controls the proposal changed; requiresReboot is set when one
+        /// of them takes effect only after a restart.
+        /// </summary>
+        [OperationContract]
+        bool ProposeChange(List<XtuTuningProposal> proposals, out List<XtuTuningProposalResult> proposalDelta, out bool requiresReboot);
+
+        [OperationContract]
+        bool ApplyChanges(bool forceRestart);
+
+        /// <summary>
+        /// changeList reports the controls whose proposals were dropped.
+        /// </summary>
+        [OperationContract]
+        void DiscardChanges(out List<XtuTuningProposalResult> changeList);
+
+        /// <summary>
+        /// One list of control proposals per XMP memory profile.
+        /// </summary>
+        [OperationContract]
+        List<List<XtuTuningProposal>> GetXmpProfiles();
+
+        [OperationContract]
+        List<CoreDrive> GetDrives();
+
+        [OperationContract]
+        void Restart();
+    }
+}
