@@ -1,0 +1,12 @@
+using System.ServiceProcess;
+
+namespace XtuService
+{
+    static class Program
+    {
+        static void Main()
+        {
+            ServiceBase.Run(new XtuService1());
+        }
+    }
+}

@@ -1,0 +1,44 @@
+using System;
+using System.ServiceModel;
+using BravaRex.Common;
+using BravaRex.XtuApplication;
+
+namespace BravaRex.Core.Server
+{
+    /// <summary>
+    /// The service information endpoint over the engine's IServiceInformation.
+    /// </summary>
+    [ServiceBehavior(InstanceContextMode = InstanceContextMode.Single)]
+    internal class XtuServiceInfoService : IXtuServiceInfo
+    {
+        private readonly IServiceInformation information;
+
+        public XtuServiceInfoService(IServiceInformation information)
+        {
+            this.information = information;
+        }
+
+        public bool Connect()
+        {
+            return true;
+        }
+
+        /// <summary>
+        /// A static item, else a dynamic one read now; null when the engine has neither.
+        /// </summary>
+        public string LookupItem(string itemId)
+        {
+            if (information.GetServiceInformation().TryGetValue(itemId, out string value))
+            {
+                return value;
+            }
+
+            return information.GetDynamicServiceInformation().TryGetValue(itemId, out Func<string> read) ? read() : null;
+        }
+
+        public bool IsWatchdogRunning()
+        {
+            return information.IsWatchdogRunning();
+        }
+    }
+}
