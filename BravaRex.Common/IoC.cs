@@ -49,6 +49,11 @@ namespace BravaRex.Common
             container.RegisterInstance(type, instance);
         }
 
+        public static bool IsRegistered<T>()
+        {
+            return container.IsRegistered<T>();
+        }
+
         public static T Resolve<T>()
         {
             return container.Resolve<T>();

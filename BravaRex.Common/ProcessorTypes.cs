@@ -86,30 +86,63 @@ namespace BravaRex.Common.Structs
     }
 }
 
-namespace BravaRex.Common.ProcessorInfo
+namespace BravaRex.Common
 {
     /// <summary>
-    /// What a processor generation supports, fixed for the part.
+    /// What each known processor supports, by family and model; the engine and the client look
+    /// parts up here.
     /// </summary>
-    public class ProcessorInfoEntry
+    public static class ProcessorInfo
     {
-        public PlatformType PlatformType { get; set; }
-        public bool IsClient { get; set; }
-        public bool IsServer { get; set; }
-        public bool SupportsAVX2Instructions { get; set; }
-        public bool SupportsAVX512Instructions { get; set; }
-        public bool SupportsAVXDisable { get; set; }
-        public bool SupportsAVX512Disable { get; set; }
-        public bool SupportsFIVR { get; set; }
-        public bool SupportsFavoredCoreRatio { get; set; }
-        public bool SupportsPerCoreRatios { get; set; }
-        public bool SupportsPerCoreVoltage { get; set; }
-        public bool SupportsPCoreBucketing { get; set; }
-        public bool SupportsPerPointVoltageOffset { get; set; }
-        public bool SupportsSpeedOptimizer { get; set; }
-        public bool SupportsThermalVelocityBoost { get; set; }
-        public bool SupportsVFCurve { get; set; }
-        public uint MaxTurboRatioBuckets { get; set; }
-        public int MemoryFrequencyPointsCount { get; set; }
+        public static Dictionary<ProcessorFamily, Dictionary<ProcessorModel, ProcessorInfoEntry>> Entries { get; } =
+            new Dictionary<ProcessorFamily, Dictionary<ProcessorModel, ProcessorInfoEntry>>
+            {
+                {
+                    ProcessorFamily.ArrowLake, new Dictionary<ProcessorModel, ProcessorInfoEntry>
+                    {
+                        {
+                            ProcessorModel.ArrowLakeS, new ProcessorInfoEntry
+                            {
+                                PlatformType = PlatformType.Desktop, IsClient = true, SupportsAVX2Instructions = true,
+                                SupportsPerCoreRatios = true, SupportsFavoredCoreRatio = true, SupportsSpeedOptimizer = true,
+                                MaxTurboRatioBuckets = 8, MemoryFrequencyPointsCount = 4
+                            }
+                        },
+                        {
+                            ProcessorModel.ArrowLakeM, new ProcessorInfoEntry
+                            {
+                                PlatformType = PlatformType.Mobile, IsClient = true, SupportsAVX2Instructions = true,
+                                SupportsPerCoreRatios = true, SupportsFavoredCoreRatio = true, SupportsSpeedOptimizer = true,
+                                MaxTurboRatioBuckets = 8, MemoryFrequencyPointsCount = 4
+                            }
+                        }
+                    }
+                }
+            };
+
+        /// <summary>
+        /// What a processor generation supports, fixed for the part.
+        /// </summary>
+        public class ProcessorInfoEntry
+        {
+            public PlatformType PlatformType { get; set; }
+            public bool IsClient { get; set; }
+            public bool IsServer { get; set; }
+            public bool SupportsAVX2Instructions { get; set; }
+            public bool SupportsAVX512Instructions { get; set; }
+            public bool SupportsAVXDisable { get; set; }
+            public bool SupportsAVX512Disable { get; set; }
+            public bool SupportsFIVR { get; set; }
+            public bool SupportsFavoredCoreRatio { get; set; }
+            public bool SupportsPerCoreRatios { get; set; }
+            public bool SupportsPerCoreVoltage { get; set; }
+            public bool SupportsPCoreBucketing { get; set; }
+            public bool SupportsPerPointVoltageOffset { get; set; }
+            public bool SupportsSpeedOptimizer { get; set; }
+            public bool SupportsThermalVelocityBoost { get; set; }
+            public bool SupportsVFCurve { get; set; }
+            public uint MaxTurboRatioBuckets { get; set; }
+            public int MemoryFrequencyPointsCount { get; set; }
+        }
     }
 }

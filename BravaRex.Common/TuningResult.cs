@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using System.Runtime.Serialization;
 
 namespace BravaRex.Common
 {
@@ -9,8 +10,10 @@ namespace BravaRex.Common
     /// when the general code is Success. The default value, which a proposal that changed nothing
     /// returns, names no control and counts as success.
     /// </summary>
+    [DataContract]
     public struct TuningResult
     {
+        [DataMember]
         private readonly Dictionary<uint, TuningErrorCode> codes;
 
         public TuningResult(TuningErrorCode generalCode)
@@ -36,6 +39,7 @@ namespace BravaRex.Common
             }
         }
 
+        [DataMember]
         public TuningErrorCode GeneralCode { get; private set; }
 
         public IEnumerable<KeyValuePair<uint, TuningErrorCode>> AllCodes => Codes.ToList();

@@ -30,6 +30,7 @@ namespace BravaRex.Core.Client
         private ITuningLibrary tuningConnection;
         private IProfileLibrary profileLibrary;
         private IEventBroadcastLibrary eventBroadcastLibrary;
+        private IClientTuningProfiles profiles;
 
         public bool DirectConnect { get; private set; }
 
@@ -166,6 +167,23 @@ namespace BravaRex.Core.Client
                     }
 
                     return profileLibrary;
+                }
+            }
+        }
+
+        public IClientTuningProfiles Profiles
+        {
+            get
+            {
+                lock (this)
+                {
+                    if (profiles == null)
+                    {
+                        profiles = new ClientTuningProfiles();
+                        profiles.Initialize(string.Empty);
+                    }
+
+                    return profiles;
                 }
             }
         }

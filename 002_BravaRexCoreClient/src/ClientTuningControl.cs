@@ -1,5 +1,6 @@
 namespace BravaRex.Core.Client
 {
+    using System;
     using System.Collections.Generic;
     using System.Diagnostics.CodeAnalysis;
     using System.Globalization;
@@ -7,7 +8,7 @@ namespace BravaRex.Core.Client
     /// <summary>
     /// Describes a tuning option for the client
     /// </summary>
-    public class ClientTuningControl
+    public class ClientTuningControl : IComparable<ClientTuningControl>
     {
         /// <summary>
         /// Gets or sets the control ID
@@ -104,6 +105,20 @@ namespace BravaRex.Core.Client
         /// Gets or sets the trail length of the control
         /// </summary>
         public uint TrailLength { get; set; }
+
+        /// <summary>
+        /// Gets or sets a value indicating whether this is the ratio control of a core the
+        /// processor favours
+        /// </summary>
+        public bool IsFavoredCore { get; set; }
+
+        /// <summary>
+        /// Orders controls by ID
+        /// </summary>
+        public int CompareTo(ClientTuningControl other)
+        {
+            return other == null ? 1 : this.Id.CompareTo(other.Id);
+        }
 
         /// <summary>
         /// Gets the min possible value

@@ -28,6 +28,10 @@ namespace BravaRex.Core.Client
 
         public string MaxProcFrequency { get; set; }
 
+        public string MaxEcoreFrequency { get; set; }
+
+        public string BenchmarkVersion { get; set; }
+
         public string HighestCPUTemperature { get; set; }
 
         public bool PowerSourceChange { get; set; }

@@ -233,7 +233,7 @@ namespace BravaRex.Core.Client
                 "Score",
                 "PreventExport",
                 "OverclockingRestricted",
-                "IsEngineeringSample"
+                "EngineeringSample"
             };
 
             var removeChildProps = new string[]

@@ -29,6 +29,9 @@ namespace BravaRex.Core.Client
         // profile library
         IProfileLibrary ProfileLibrary { get; }
 
+        // the profile database as stored
+        IClientTuningProfiles Profiles { get; }
+
         // stress testing
         IClientStressTesting StressTesting { get; }
 

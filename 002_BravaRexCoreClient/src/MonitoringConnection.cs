@@ -129,6 +129,15 @@ namespace BravaRex.Core.Client
             return this.monitoringConnection.MonitorIsReady(id);
         }
 
+        /// <summary>
+        /// The server's monitoring endpoint this connection chose, pipe or in-process; null until
+        /// Initialize has connected.
+        /// </summary>
+        internal IXtuMonitoring Server
+        {
+            get { return this.monitoringConnection; }
+        }
+
         private static IXtuMonitoring DirectConnect()
         {
             IXtuMonitoring monitoring = IoC.Resolve<IDirectServerConnection>().Monitoring;
@@ -148,6 +157,7 @@ namespace BravaRex.Core.Client
                 {
                     // Create a pipe to the configuration service
                     NetNamedPipeBinding monitoringBinding = new NetNamedPipeBinding();
+                    monitoringBinding.TransferMode = TransferMode.Streamed;
                     // The factory is built once and reused; each Connect call opens a new channel
                     // from it.
                     this.monitoringChannelFactory = new ChannelFactory<IXtuMonitoring>(monitoringBinding, "net.pipe://localhost/ExtremeTuningUtility/Monitoring");

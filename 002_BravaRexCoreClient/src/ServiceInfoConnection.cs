@@ -94,6 +94,15 @@ namespace BravaRex.Core.Client
             return this.systemInfoConnection.IsWatchdogRunning();
         }
 
+        /// <summary>
+        /// The server's service information endpoint this connection chose, pipe or in-process;
+        /// null until Initialize has connected.
+        /// </summary>
+        internal IXtuServiceInfo Server
+        {
+            get { return this.systemInfoConnection; }
+        }
+
         private static IXtuServiceInfo DirectConnect()
         {
             // This may be null if the in-process server could not be created; lookups then log the
@@ -111,6 +120,7 @@ namespace BravaRex.Core.Client
                 {
                     // Create a pipe to the configuration service
                     NetNamedPipeBinding systemInfoBinding = new NetNamedPipeBinding();
+                    systemInfoBinding.TransferMode = TransferMode.Streamed;
                     this.systemInfoChannelFactory = new ChannelFactory<IXtuServiceInfo>(systemInfoBinding, "net.pipe://localhost/ExtremeTuningUtility/ServiceInfo");
                 }
 

@@ -11,6 +11,7 @@ namespace BravaRex.Core.Client
     using Common.Interfaces;
     using Intel.Overclocking.SDK.ServiceInfo;
     using Intel.Overclocking.SDK.StressTesting;
+    using BravaRex.Core.Client.StressTesting;
     using System.IO;
     using System.Xml.Linq;
     using Intel.Overclocking.SDK.Tuning;
@@ -310,7 +311,7 @@ namespace BravaRex.Core.Client
                 // Locks on this, the same lock as StartTest and CancelTest.
                 lock (this)
                 {
-                    StressTestStatus status = new StressTestStatus() { TestState = StressTestState.Idle };
+                    StressTestStatus status = new StressTestStatus() { TestState = StressTestState.None };
                     if (currentTest != null)
                     {
                         status.TimeElapsed = currentTest.TimeElapsed;

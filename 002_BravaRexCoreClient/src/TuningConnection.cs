@@ -61,7 +61,7 @@ namespace BravaRex.Core.Client
 
         event Action GraphicsDriverReset;
 
-        bool ApplyChanges(bool forceRestart);
+        TuningResult ApplyChanges(bool forceRestart);
 
         void Close();
 
@@ -79,10 +79,11 @@ namespace BravaRex.Core.Client
 
         void Initialize(bool directConnect);
 
-        bool ProposeChange(
+        TuningResult ProposeChange(
             List<ClientTuningProposal> proposals,
             out List<ClientTuningProposalResult> proposalDelta,
-            out bool requiresReboot);
+            out bool requiresReboot,
+            bool isProfile = false);
 
         void Restart();
     }
@@ -415,11 +416,11 @@ namespace BravaRex.Core.Client
             return controls;
         }
 
-        public bool ApplyChanges(bool forceRestart)
+        public TuningResult ApplyChanges(bool forceRestart)
         {
             // Exceptions from the server call propagate to the caller. Only handler exceptions are
             // caught below. Handlers run whether apply succeeded or not.
-            bool result = tuning.ApplyChanges(forceRestart);
+            TuningResult result = tuning.ActivateChanges(forceRestart);
 
             try
             {
@@ -441,10 +442,11 @@ namespace BravaRex.Core.Client
             "CA1062:Validate arguments of public methods",
             MessageId = "1",
             Justification="Suppression makes no sense")]
-        public bool ProposeChange(
+        public TuningResult ProposeChange(
             List<ClientTuningProposal> proposals,
             out List<ClientTuningProposalResult> proposalDelta,
-            out bool requiresReboot)
+            out bool requiresReboot,
+            bool isProfile = false)
         {
             requiresReboot = false;
             proposalDelta = new List<ClientTuningProposalResult>();
@@ -456,7 +458,7 @@ namespace BravaRex.Core.Client
             if (proposals == null || proposals.Count == 0)
             {
                 // return true in this case since nothing was proposed
-                return true;
+                return new TuningResult();
             }
 
             List<XtuTuningProposal> xtuProposals = new List<XtuTuningProposal>();
@@ -470,7 +472,7 @@ namespace BravaRex.Core.Client
 
             List<XtuTuningProposalResult> result;
 
-            bool validChanges = tuning.ProposeChange(xtuProposals, out result, out requiresReboot);
+            TuningResult validChanges = tuning.ProposeChangeWithResult(xtuProposals, isProfile, out result, out requiresReboot);
 
             // When the server rejects the changes or returns no result, proposalDelta stays empty.
             // Subscribers are still notified, with requiresReboot as the server set it.
@@ -592,6 +594,7 @@ namespace BravaRex.Core.Client
                 if (tuningChannelFactory == null)
                 {
                     NetNamedPipeBinding namedPipeBinding = new NetNamedPipeBinding();
+                    namedPipeBinding.TransferMode = TransferMode.Streamed;
                     XmlDictionaryReaderQuotas quotas = new XmlDictionaryReaderQuotas();
                     // Reader quotas bound the size of incoming messages. MaxReceivedMessageSize is
                     // raised separately to 20971520 bytes (20 × 1024 × 1024).
@@ -679,6 +682,7 @@ namespace BravaRex.Core.Client
             result.RequiresReboot = control.RequiresReboot;
             result.ReadOnly = control.ReadOnly;
             result.Enabled = control.Enabled;
+            result.IsFavoredCore = control.IsFavoredCore;
 
             if (control.SupportedValues != null && control.SupportedValues.Count > 0)
             {
@@ -742,6 +746,15 @@ namespace BravaRex.Core.Client
             }
 
             return result;
+        }
+
+        /// <summary>
+        /// The server's tuning endpoint this connection chose, pipe or in-process; null until
+        /// Initialize has connected.
+        /// </summary>
+        internal IXtuTuning Server
+        {
+            get { return tuning; }
         }
 
         #region Members

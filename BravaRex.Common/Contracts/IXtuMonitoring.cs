@@ -26,5 +26,27 @@ namespace BravaRex.Common
 
         [OperationContract]
         bool MonitorIsReady(uint id);
+
+        /// <summary>
+        /// The current value of every monitor, by id.
+        /// </summary>
+        [OperationContract]
+        Dictionary<uint, decimal> GetValues();
+
+        /// <summary>
+        /// Start, Stop and UpdatePollingPeriod (milliseconds) drive the server's polling of the
+        /// monitors.
+        /// </summary>
+        [OperationContract]
+        void Start();
+
+        [OperationContract]
+        void Stop();
+
+        [OperationContract]
+        bool IsRunning();
+
+        [OperationContract]
+        void UpdatePollingPeriod(int period);
     }
 }

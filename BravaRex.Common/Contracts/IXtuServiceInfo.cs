@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.ServiceModel;
 
 namespace BravaRex.Common
@@ -20,5 +21,11 @@ namespace BravaRex.Common
 
         [OperationContract]
         bool IsWatchdogRunning();
+
+        /// <summary>
+        /// Why the platform cannot be tuned, or only in part, one line each.
+        /// </summary>
+        [OperationContract]
+        List<string> GenerateFeatureIssueList();
     }
 }

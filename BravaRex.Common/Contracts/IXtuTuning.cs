@@ -46,5 +46,36 @@ namespace BravaRex.Common
 
         [OperationContract]
         void Restart();
+
+        /// <summary>
+        /// ProposeChange with the engine's result, which names the error of each refused value;
+        /// isProfile marks the values of a saved profile.
+        /// </summary>
+        [OperationContract]
+        TuningResult ProposeChangeWithResult(List<XtuTuningProposal> proposals, bool isProfile, out List<XtuTuningProposalResult> proposalDelta, out bool requiresReboot);
+
+        /// <summary>
+        /// ApplyChanges with the engine's result.
+        /// </summary>
+        [OperationContract]
+        TuningResult ActivateChanges(bool forceRestart);
+
+        [OperationContract]
+        decimal GetCoreVoltageValue();
+
+        [OperationContract]
+        TuningResult SetRatiosBeforeCharacterization(decimal ratio, bool isFirstRatio);
+
+        [OperationContract]
+        TuningResult RestoreRatiosAfterCharacterization();
+
+        [OperationContract]
+        bool GetDoRestoreUserValuesAtBoot();
+
+        [OperationContract]
+        void SetDoRestoreUserValuesAtBoot(bool restore);
+
+        [OperationContract]
+        void RefreshActiveValuesFromHardwareAccess();
     }
 }

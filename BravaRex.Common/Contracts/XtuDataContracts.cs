@@ -54,6 +54,12 @@ namespace BravaRex.Common
 
         [DataMember]
         public bool Enabled { get; set; }
+
+        /// <summary>
+        /// Set on the per-core ratio control of a core the processor favours.
+        /// </summary>
+        [DataMember]
+        public bool IsFavoredCore { get; set; }
     }
 
     /// <summary>

@@ -9,6 +9,7 @@ namespace BravaRex.Core.Client.AutoTuning
     using BravaRex.Core.Client.StressTesting;
     using BravaRex.Core.Client.Tuning.Profiles;
     using BravaRex.Core.Client.Tuning.TuningApp;
+    using Intel.Overclocking.SDK.StressTesting;
 
     [SuppressMessage(
         "Microsoft.Design",
@@ -803,14 +804,14 @@ namespace BravaRex.Core.Client.AutoTuning
         private static void StressTurbo(IClientStressTesting stressTest, bool testMemory, TimeSpan testDuration, EventWaitHandle cancelEvent, StressProgressHandler progressHandler, string sessionId, int step)
         {
             // Determine the type of stress test to run
-            StressTestType type = StressTestType.CpuTest;
+            StressTestType type = StressTestType.TurboBoostMax;
             if (testMemory)
             {
-                type = StressTestType.MemoryTest;
+                type = StressTestType.TestMemory;
             }
 
             // Start a stress test
-            bool success = stressTest.StartTest(type, testDuration, true, true);
+            bool success = stressTest.StartTest(type, testDuration);
             // If the test cannot be started, that counts as a stress failure, so the session
             // completes and reverts.
             if (!success)

@@ -32,6 +32,7 @@ namespace BravaRex.Core.Client.Launcher
                 Log.LogInformation("Process Launcher Request - Path: {0}, Args: {1}, Supress Window: {2}", path, args, suppressWindow);
 
                 NetNamedPipeBinding binding = new NetNamedPipeBinding();
+                binding.TransferMode = TransferMode.Streamed;
                 // The factory is closed explicitly right after the call. The using block still
                 // disposes it on any exception.
                 using (ChannelFactory<IXtuUiLauncher> channelFactory = new ChannelFactory<IXtuUiLauncher>(binding, UiLauncherBindingUri))

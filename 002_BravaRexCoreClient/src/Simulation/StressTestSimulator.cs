@@ -4,6 +4,7 @@ using System.Linq;
 using System.Threading;
 using System.Diagnostics;
 using Intel.Overclocking.SDK.StressTesting;
+using BravaRex.Core.Client.StressTesting;
 using Intel.Overclocking.SDK.ServiceInfo;
 using Intel.Overclocking.SDK.Tuning;
 using BravaRex.Common;
@@ -17,7 +18,7 @@ namespace BravaRex.Core.Client.Simulation
     public class StressTestSimulator : IClientStressTesting
     {
         private StressSimulation simulator = null;
-        private StressTestState stressState = StressTestState.Waiting;
+        private StressTestState stressState = StressTestState.None;
         private Thread stressThread = null;
         private TimeSpan requestedStressDuration;
         private IServiceInfoLibrary serviceInformationLibrary = null;
@@ -47,7 +48,7 @@ namespace BravaRex.Core.Client.Simulation
                     // populate a status from current values
                     StressTestStatus currentStatus = new StressTestStatus()
                     {
-                        TestState = StressTestState.Waiting,
+                        TestState = StressTestState.None,
 
                     };
 
@@ -83,7 +84,7 @@ namespace BravaRex.Core.Client.Simulation
                         Where(k => k.Key.ToString().Equals(serviceInformationLibrary.Processor.ProcessorModel())).FirstOrDefault().Value;
                 }
                 List<StressTestInfo> availableTests = new List<StressTestInfo>();
-                availableTests.Add(new StressTestInfo { TestType = StressTestType.Cpu, Name = "CPU Stress Test", Description = "Places the system's processor under load to test for stability." });
+                availableTests.Add(new StressTestInfo { TestType = StressTestType.TurboBoostMax, Name = "CPU Stress Test", Description = "Places the system's processor under load to test for stability." });
                 // With no matching processor entry, only the plain CPU and memory tests are
                 // offered.
                 if (entry != null)
@@ -102,8 +103,8 @@ namespace BravaRex.Core.Client.Simulation
                         }
                         if (avxSupported)
                         {
-                            availableTests.Add(new StressTestInfo { TestType = StressTestType.CpuAvx, Name = "CPU Stress Test with AVX", Description = "Places the system's processor under load to test for stability utilizing up to AVX instructions." });
-                            availableTests.Add(new StressTestInfo { TestType = StressTestType.CpuAvx2, Name = "CPU Stress Test with AVX2", Description = "Places the system's processor under load to test for stability utilizing up to AVX2 instructions." });
+                            availableTests.Add(new StressTestInfo { TestType = StressTestType.TurboBoostAvx, Name = "CPU Stress Test with AVX", Description = "Places the system's processor under load to test for stability utilizing up to AVX instructions." });
+                            availableTests.Add(new StressTestInfo { TestType = StressTestType.TurboBoostAvx2, Name = "CPU Stress Test with AVX2", Description = "Places the system's processor under load to test for stability utilizing up to AVX2 instructions." });
                         }
                     }
                     // AVX-512 is only checked when AVX was not reported disabled. A disabled AVX
@@ -120,12 +121,12 @@ namespace BravaRex.Core.Client.Simulation
                         }
                         if (avxSupported)
                         {
-                            availableTests.Add(new StressTestInfo { TestType = StressTestType.CpuAvx512, Name = "CPU Stress Test with AVX-512", Description = "Places the system's processor under load to test for stability utilizing up to AVX-512 instructions." });
+                            availableTests.Add(new StressTestInfo { TestType = StressTestType.TurboBoostAvx512, Name = "CPU Stress Test with AVX-512", Description = "Places the system's processor under load to test for stability utilizing up to AVX-512 instructions." });
                         }
                     }
 
                 }
-                availableTests.Add(new StressTestInfo { TestType = StressTestType.Memory, Name = "Memory Stress Test", Description = "Places the system's memory under load to test for stability." });
+                availableTests.Add(new StressTestInfo { TestType = StressTestType.TestMemory, Name = "Memory Stress Test", Description = "Places the system's memory under load to test for stability." });
                 return availableTests;
             }
         }
@@ -162,7 +163,7 @@ namespace BravaRex.Core.Client.Simulation
         {
             // Setting Cancelled makes the loop in RunStress exit within about 500 ms. Join then
             // blocks the caller until it does.
-            this.stressState = StressTestState.Cancelled;
+            this.stressState = StressTestState.Canceled;
             if(this.stressThread != null)
                 this.stressThread.Join();
         }
@@ -184,7 +185,7 @@ namespace BravaRex.Core.Client.Simulation
                 currentCoreVoltage = market_VoltCtrl.ActiveValue;
             // Checks in 500 ms ticks. A 10 s duration completes on the 20th tick unless throttling
             // or a crash happens first.
-            while (this.stressState != StressTestState.Cancelled)
+            while (this.stressState != StressTestState.Canceled)
             {
                 Thread.Sleep(500);
                 this.elapsedTime += 500;
@@ -202,7 +203,7 @@ namespace BravaRex.Core.Client.Simulation
                     // below the voltage, the result is Throttled.
                     if (simulator.ThrottleAt <= currentCoreVoltage)
                     {
-                        this.stressState = StressTestState.Throttled;
+                        this.stressState = StressTestState.ThrottleDetected;
                         return;
                     }
                     else if (simulator.CrashAt <= currentCoreVoltage)

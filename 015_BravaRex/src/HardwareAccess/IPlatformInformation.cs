@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using BravaRex.Common;
-using BravaRex.Common.ProcessorInfo;
+using static BravaRex.Common.ProcessorInfo;
 
 namespace BravaRex.HardwareAccess
 {

@@ -3,7 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using BravaRex.Common;
-using BravaRex.Common.ProcessorInfo;
+using static BravaRex.Common.ProcessorInfo;
 using BravaRex.HardwareServices;
 
 namespace BravaRex.HardwareAccess
@@ -16,32 +16,6 @@ namespace BravaRex.HardwareAccess
     /// </summary>
     public class PlatformInformation : IPlatformInformation
     {
-        /// <summary>
-        /// What each known processor supports, by family and model.
-        /// </summary>
-        private static readonly Dictionary<KeyValuePair<ProcessorFamily, ProcessorModel>, ProcessorInfoEntry> Processors =
-            new Dictionary<KeyValuePair<ProcessorFamily, ProcessorModel>, ProcessorInfoEntry>
-            {
-                {
-                    new KeyValuePair<ProcessorFamily, ProcessorModel>(ProcessorFamily.ArrowLake, ProcessorModel.ArrowLakeS),
-                    new ProcessorInfoEntry
-                    {
-                        PlatformType = PlatformType.Desktop, IsClient = true, SupportsAVX2Instructions = true,
-                        SupportsPerCoreRatios = true, SupportsFavoredCoreRatio = true, SupportsSpeedOptimizer = true,
-                        MaxTurboRatioBuckets = 8, MemoryFrequencyPointsCount = 4
-                    }
-                },
-                {
-                    new KeyValuePair<ProcessorFamily, ProcessorModel>(ProcessorFamily.ArrowLake, ProcessorModel.ArrowLakeM),
-                    new ProcessorInfoEntry
-                    {
-                        PlatformType = PlatformType.Mobile, IsClient = true, SupportsAVX2Instructions = true,
-                        SupportsPerCoreRatios = true, SupportsFavoredCoreRatio = true, SupportsSpeedOptimizer = true,
-                        MaxTurboRatioBuckets = 8, MemoryFrequencyPointsCount = 4
-                    }
-                }
-            };
-
         private readonly IIpfService ipf;
         private readonly IOcMailboxAccess mailbox;
         private readonly ICpuidInfoAccess cpuid;
@@ -116,7 +90,7 @@ namespace BravaRex.HardwareAccess
 
                 ProcessorFamily = cpuid.GetProcessorFamily();
                 ProcessorModel = cpuid.GetProcessorModel();
-                if (Processors.TryGetValue(ProcessorDesignation, out ProcessorInfoEntry entry))
+                if (Entries.TryGetValue(ProcessorFamily, out var models) && models.TryGetValue(ProcessorModel, out ProcessorInfoEntry entry))
                 {
                     ProcessorConstants = entry;
                 }
