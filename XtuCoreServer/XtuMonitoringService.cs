@@ -49,5 +49,30 @@ namespace BravaRex.Core.Server
         {
             return monitoring.CurrentValues.ContainsKey(id);
         }
+
+        public Dictionary<uint, decimal> GetValues()
+        {
+            return monitoring.CurrentValues.ToDictionary(v => v.Key, v => v.Value);
+        }
+
+        public void Start()
+        {
+            monitoring.Start();
+        }
+
+        public void Stop()
+        {
+            monitoring.Stop();
+        }
+
+        public bool IsRunning()
+        {
+            return monitoring.IsRunning;
+        }
+
+        public void UpdatePollingPeriod(int period)
+        {
+            monitoring.UpdatePollingPeriod(period);
+        }
     }
 }

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System;
 using System.ServiceModel;
 using BravaRex.Common;
@@ -39,6 +40,11 @@ namespace BravaRex.Core.Server
         public bool IsWatchdogRunning()
         {
             return information.IsWatchdogRunning();
+        }
+
+        public List<string> GenerateFeatureIssueList()
+        {
+            return information.GenerateFeatureIssueList();
         }
     }
 }

@@ -47,23 +47,24 @@ namespace BravaRex.Core.Server
                 SupportedValues = control.SupportedValues?.ToList(),
                 RequiresReboot = control.RebootRequired,
                 ReadOnly = !control.Settable,
-                Enabled = control.Enabled
+                Enabled = control.Enabled,
+                IsFavoredCore = control.IsFavoredCore
             };
         }
 
         /// <summary>
-        /// False when the engine refuses a value; the valid rest is still proposed, and the delta is
-        /// null when nothing valid was left.
+        /// The valid rest of a proposal with a refused value is still proposed; the delta is null
+        /// when nothing valid was left.
         /// </summary>
-        public bool ProposeChange(List<XtuTuningProposal> proposals, out List<XtuTuningProposalResult> proposalDelta, out bool requiresReboot)
+        public TuningResult ProposeChange(List<XtuTuningProposal> proposals, out List<XtuTuningProposalResult> proposalDelta, out bool requiresReboot, bool isProfile)
         {
             TuningResult result = tuning.ProposeChange(proposals.Select(p => new TuningProposal { ControlId = p.Id, ProposedValue = p.Value }).ToList(),
-                clientToken, out IList<TuningProposalResult> delta, out requiresReboot);
+                clientToken, out IList<TuningProposalResult> delta, out requiresReboot, isProfile);
             proposalDelta = Results(delta);
             return result;
         }
 
-        public bool ApplyChanges(bool forceRestart)
+        public TuningResult ApplyChanges(bool forceRestart)
         {
             return tuning.ActivateChanges(forceRestart, XtuHardwareConstants.XtuTuningDelay, clientToken);
         }
@@ -95,6 +96,36 @@ namespace BravaRex.Core.Server
         public void Restart()
         {
             tuning.Reboot();
+        }
+
+        public decimal GetCoreVoltageValue()
+        {
+            return tuning.GetCoreVoltageValue();
+        }
+
+        public TuningResult SetRatiosBeforeCharacterization(decimal ratio, bool isFirstRatio)
+        {
+            return tuning.SetRatiosBeforeCharacterization(ratio, isFirstRatio, clientToken);
+        }
+
+        public TuningResult RestoreRatiosAfterCharacterization()
+        {
+            return tuning.RestoreRatiosAfterCharacterization(clientToken);
+        }
+
+        public bool GetDoRestoreUserValuesAtBoot()
+        {
+            return tuning.DoRestoreUserValuesAtBoot;
+        }
+
+        public void SetDoRestoreUserValuesAtBoot(bool restore)
+        {
+            tuning.DoRestoreUserValuesAtBoot = restore;
+        }
+
+        public void RefreshActiveValuesFromHardwareAccess()
+        {
+            tuning.RefreshActiveValuesFromHardwareAccess();
         }
 
         private static List<XtuTuningProposalResult> Results(IEnumerable<TuningProposalResult> results)

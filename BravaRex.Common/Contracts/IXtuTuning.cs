@@ -21,13 +21,14 @@ namespace BravaRex.Common
 
         /// <summary>
         /// proposalDelta lists the controls the proposal changed; requiresReboot is set when one
-        /// of them takes effect only after a restart.
+        /// of them takes effect only after a restart. The result names the error of each refused
+        /// value; isProfile marks the values of a saved profile.
         /// </summary>
         [OperationContract]
-        bool ProposeChange(List<XtuTuningProposal> proposals, out List<XtuTuningProposalResult> proposalDelta, out bool requiresReboot);
+        TuningResult ProposeChange(List<XtuTuningProposal> proposals, out List<XtuTuningProposalResult> proposalDelta, out bool requiresReboot, bool isProfile);
 
         [OperationContract]
-        bool ApplyChanges(bool forceRestart);
+        TuningResult ApplyChanges(bool forceRestart);
 
         /// <summary>
         /// changeList reports the controls whose proposals were dropped.
@@ -46,5 +47,23 @@ namespace BravaRex.Common
 
         [OperationContract]
         void Restart();
+
+        [OperationContract]
+        decimal GetCoreVoltageValue();
+
+        [OperationContract]
+        TuningResult SetRatiosBeforeCharacterization(decimal ratio, bool isFirstRatio);
+
+        [OperationContract]
+        TuningResult RestoreRatiosAfterCharacterization();
+
+        [OperationContract]
+        bool GetDoRestoreUserValuesAtBoot();
+
+        [OperationContract]
+        void SetDoRestoreUserValuesAtBoot(bool restore);
+
+        [OperationContract]
+        void RefreshActiveValuesFromHardwareAccess();
     }
 }

@@ -91,8 +91,8 @@ namespace BravaRex.Tests
                 IXtuTuning tuning = TuningChannel();
                 Assert.True(Call(() => tuning.GetControlIds()).Count > 100);
                 List<XtuTuningProposalResult> delta = null;
-                Assert.False(Call(() => tuning.ProposeChange(new List<XtuTuningProposal> { new XtuTuningProposal { Id = OneCoreTurboRatio, Value = 99 } }, out delta, out _)));
-                Assert.True(Call(() => tuning.ProposeChange(new List<XtuTuningProposal> { new XtuTuningProposal { Id = OneCoreTurboRatio, Value = 57 } }, out delta, out _)));
+                Assert.False(Call(() => tuning.ProposeChange(new List<XtuTuningProposal> { new XtuTuningProposal { Id = OneCoreTurboRatio, Value = 99 } }, out delta, out _, false)));
+                Assert.True(Call(() => tuning.ProposeChange(new List<XtuTuningProposal> { new XtuTuningProposal { Id = OneCoreTurboRatio, Value = 57 } }, out delta, out _, false)));
                 Assert.Contains(delta, d => d.Id == OneCoreTurboRatio && d.Value == 57);
                 Assert.True(Call(() => tuning.ApplyChanges(false)));
                 XtuTuningControl control = Call(() => tuning.GetControl(OneCoreTurboRatio));
