@@ -10,6 +10,8 @@ namespace BravaRex.Core.Client
 	using Intel.Overclocking.SDK.StressTesting;
 	using Intel.Overclocking.SDK.Tuning;
 	using BravaRex.Core.Client.Simulation;
+	using BravaRex.Core.Client.AutoTuning;
+	using BravaRex.Core.Client.Tuning.Profiles;
 	using System;
 	using System.Collections.Generic;
 	using System.Diagnostics.CodeAnalysis;
@@ -31,6 +33,7 @@ namespace BravaRex.Core.Client
         private IProfileLibrary profileLibrary;
         private IEventBroadcastLibrary eventBroadcastLibrary;
         private IClientTuningProfiles profiles;
+        private IAutoTuning autoTuning;
 
         public bool DirectConnect { get; private set; }
 
@@ -184,6 +187,33 @@ namespace BravaRex.Core.Client
                     }
 
                     return profiles;
+                }
+            }
+        }
+
+        /// <summary>
+        /// Works on the tuning library's own connection, with this library's stress tester and
+        /// profiles, and keeps its sessions in the profile database.
+        /// </summary>
+        public IAutoTuning AutoTuning
+        {
+            get
+            {
+                lock (this)
+                {
+                    if (autoTuning == null)
+                    {
+                        // Tuning is read first, so the stress tester is given the connected library.
+                        ITuningLibrary tuning = Tuning;
+                        autoTuning = new AutoTuning.AutoTuning(
+                            TuningLibrary.Instance.Connection,
+                            StressTesting,
+                            Profiles,
+                            new AutoTuneDb(Path.Combine(FileSystemCommon.XtuDataDirectory, "Profiles2.sdf")));
+                        autoTuning.Initialize();
+                    }
+
+                    return autoTuning;
                 }
             }
         }

@@ -330,6 +330,7 @@ namespace BravaRex.Core.Client
         /// <summary>
         /// Returns every instance of the class along with its count, or null with a count of zero
         /// when WMI returns none.
+        /// A query WMI cannot answer is treated the same way.
         /// </summary>
         private static ManagementObjectCollection GetSystemInfoClass(string wmiClass, out int count)
         {
@@ -338,6 +339,7 @@ namespace BravaRex.Core.Client
             // The searcher is disposed on return, but the returned collection remains usable and
             // is read later by GetSystemInfoProperty.
             using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(queryStr))
+            try
             {
                 count = 0;
                 var classes = searcher.Get();
@@ -350,6 +352,13 @@ namespace BravaRex.Core.Client
                 // Logs an empty result as an error; callers treat null together with a zero count
                 // as "skip this category".
                 Log.LogError("No WMI objects retrieved for class " + wmiClass);
+                return null;
+            }
+            catch (Exception ex)
+            {
+                // A class WMI lacks, or no WMI at all (as under Mono).
+                Log.LogError(ex, "No WMI objects retrieved for class " + wmiClass);
+                count = 0;
                 return null;
             }
         }

@@ -5,6 +5,7 @@ using Intel.Overclocking.SDK.Monitoring;
 using Intel.Overclocking.SDK.StressTesting;
 using Intel.Overclocking.SDK.Event;
 using Intel.Overclocking.SDK.Profile;
+using BravaRex.Core.Client.AutoTuning;
 
 namespace BravaRex.Core.Client
 {
@@ -34,6 +35,9 @@ namespace BravaRex.Core.Client
 
         // stress testing
         IClientStressTesting StressTesting { get; }
+
+        // auto-tuning, initialized: a session left in the database is resumed
+        IAutoTuning AutoTuning { get; }
 
         // methods
         void Initialize(bool useDirectConnect, string simulationFile);

@@ -11,10 +11,10 @@ namespace BravaRex.Common.Database
 {
     /// <summary>
     /// Stores objects in a database file, one row per object: a table is named by the caller and
-    /// its columns are T's public read/write properties of simple type (lists are skipped). Tables
-    /// and columns are made when first used. The file is SQLite; a file that is not (an older
-    /// SQL Server Compact database) reads as empty and IsOldDatabase is set, so the caller can
-    /// recreate it. Values always go in as parameters.
+    /// its columns are T's public read/write properties of simple type, enums as their numbers
+    /// (lists are skipped). Tables and columns are made when first used. The file is SQLite; a
+    /// file that is not (an older SQL Server Compact database) reads as empty and IsOldDatabase is
+    /// set, so the caller can recreate it. Values always go in as parameters.
     /// </summary>
     public class SqlCompactAdapter : IDisposable
     {
@@ -205,9 +205,14 @@ namespace BravaRex.Common.Database
                 return "BIT";
             }
 
-            if (type == typeof(int) || type == typeof(uint))
+            if (type == typeof(int) || type == typeof(uint) || type.IsEnum)
             {
                 return "INTEGER";
+            }
+
+            if (type == typeof(decimal))
+            {
+                return "NUMERIC";
             }
 
             return type == typeof(string) ? "TEXT" : null;
@@ -218,6 +223,11 @@ namespace BravaRex.Common.Database
             if (type == typeof(Guid) && !(value is Guid))
             {
                 return value is byte[] bytes ? new Guid(bytes) : Guid.Parse(value.ToString());
+            }
+
+            if (type.IsEnum)
+            {
+                return Enum.ToObject(type, value);
             }
 
             return Convert.ChangeType(value, type, CultureInfo.InvariantCulture);

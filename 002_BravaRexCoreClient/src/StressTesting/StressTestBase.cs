@@ -1,7 +1,11 @@
 namespace BravaRex.Core.Client.StressTesting
 {
     using System;
+    using System.Diagnostics;
+    using System.Globalization;
     using System.IO;
+    using System.Reflection;
+    using System.Threading;
     using BravaRex.Common;
     using BravaRex.Common.Interfaces;
     using Intel.Overclocking.SDK.StressTesting;
@@ -39,17 +43,26 @@ namespace BravaRex.Core.Client.StressTesting
     }
 
     /// <summary>
-    /// Loads the processor, or the memory, with the linpack program started through the process
-    /// launcher. The program, its arguments and how its result is read are not joined yet: until
-    /// they are, a run ends at once as Failed.
+    /// Loads the processor, or the memory, with the linpack program (Linpack.exe beside this
+    /// library unless another is named) started through the process launcher as
+    /// <c>"input file" "output file"</c>. The input file holds the seconds to run and the test's
+    /// name; once its time is up the program writes PASSED or FAILED to the output file and ends.
+    /// Until it ends the run's time is kept and the throttle read is sampled every second.
     /// </summary>
     public class TestLinPac : StressTestBase
     {
+        /// <summary>
+        /// Where the linpack program writes its result.
+        /// </summary>
+        public static string linpack_output_file = Path.Combine(FileSystemCommon.XtuTempDirectory, "linpack_output.txt");
+
         private readonly IProcessLaunchLibrary processLauncher;
         private readonly string testExePath;
+        private Process process;
+        private Thread worker;
 
         public TestLinPac(IProcessLaunchLibrary processLauncher)
-            : this(processLauncher, string.Empty)
+            : this(processLauncher, Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "Linpack.exe"))
         {
         }
 
@@ -69,16 +82,74 @@ namespace BravaRex.Core.Client.StressTesting
             return File.Exists(testExePath);
         }
 
+        /// <summary>
+        /// The temperature read is not used: the program's result and the throttle read decide.
+        /// </summary>
         public override bool Start(StressTestType testType, TimeSpan duration, Func<decimal> temperatureRead, Func<bool> throttleRead)
         {
-            Log.LogError("No linpack load program is joined; the {0} run fails", testType);
-            TestState = StressTestState.Failed;
-            return false;
+            TimeElapsed = TimeSpan.Zero;
+            TimeRemaining = duration;
+            File.Delete(linpack_output_file);
+            File.WriteAllLines(linpack_input_file, new[] { ((int)duration.TotalSeconds).ToString(CultureInfo.InvariantCulture), (TestMemory ? StressTestType.TestMemory : testType).ToString() });
+            try
+            {
+                process = processLauncher.LaunchProcess(testExePath, "\"" + linpack_input_file + "\" \"" + linpack_output_file + "\"", 1);
+            }
+            catch (Exception ex)
+            {
+                Log.LogError(ex, "Unable to start the linpack program " + testExePath);
+            }
+
+            if (process == null)
+            {
+                TestState = StressTestState.Failed;
+                return false;
+            }
+
+            TestState = StressTestState.Running;
+            worker = new Thread(() => Run(duration, throttleRead)) { IsBackground = true };
+            worker.Start();
+            return true;
         }
 
+        /// <summary>
+        /// Ends the program and waits for the run to stop.
+        /// </summary>
         public override void Cancel()
         {
             TestState = StressTestState.Canceled;
+            if (!process.HasExited)
+            {
+                process.Kill();
+            }
+
+            worker.Join();
+        }
+
+        private void Run(TimeSpan duration, Func<bool> throttleRead)
+        {
+            DateTime start = DateTime.Now;
+            while (!process.WaitForExit(1000))
+            {
+                TimeElapsed = DateTime.Now - start;
+                TimeRemaining = duration > TimeElapsed ? duration - TimeElapsed : TimeSpan.Zero;
+                try
+                {
+                    ThrottlingDetected |= throttleRead != null && throttleRead();
+                }
+                catch (Exception ex)
+                {
+                    Log.LogError(ex, "Unable to read the throttle monitors");
+                }
+            }
+
+            if (TestState == StressTestState.Running)
+            {
+                TimeElapsed = DateTime.Now - start;
+                TimeRemaining = TimeSpan.Zero;
+                bool passed = File.Exists(linpack_output_file) && File.ReadAllText(linpack_output_file).Trim() == "PASSED";
+                TestState = passed ? StressTestState.Completed : StressTestState.Failed;
+            }
         }
     }
 }
