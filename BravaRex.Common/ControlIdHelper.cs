@@ -153,6 +153,13 @@ namespace BravaRex.Common
             new uint[] { 34, 79, 83, 85, 112, 10003, 32003, AVX2VoltageOffset, AVX512VoltageOffset }
                 .Concat(ProcessorCoreVoltageOffset).Concat(EfficientCoreVoltageOffsets).ToList();
 
+        /// <summary>
+        /// The voltage offsets, the V/F points' included: the controls that lower a voltage, which
+        /// the platform may refuse while under-volt protection is on.
+        /// </summary>
+        public static IEnumerable<uint> UndervoltProtectedControls { get; } =
+            VoltageOffsetControls.Concat(CoreVFPointVoltageOffset).Concat(CacheVFPointVoltageOffset).ToList();
+
         /// <summary>Per-core families remapped together when cores are disabled.</summary>
         public static IEnumerable<IEnumerable<uint>> PerCorePerformanceCoreControlIdLists { get; } = new[]
         {

@@ -72,6 +72,7 @@ namespace BravaRex.Common
     [Flags]
     public enum SystemCompatibility : long
     {
+        Compatible = 0,
         IpfObsolete = 1 << 0,
         IpfNotInstalled = 1 << 1,
         IpfDisabled = 1 << 2,
@@ -84,7 +85,11 @@ namespace BravaRex.Common
         BiosUnpatchable = 1 << 9,
         WindowsUnpatchable = 1 << 10,
         VbsPresent = 1 << 11,
-        UnsupportedProcessor = 1 << 12
+        UnsupportedProcessor = 1 << 12,
+        /// <summary>
+        /// The platform detection may not be overridden; the system is compatible otherwise.
+        /// </summary>
+        OverrideDisallowed = 1 << 13
     }
 
     /// <summary>

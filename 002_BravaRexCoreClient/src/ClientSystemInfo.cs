@@ -340,11 +340,18 @@ namespace BravaRex.Core.Client
             using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(queryStr))
             {
                 count = 0;
+                try
+                {
                 var classes = searcher.Get();
                 count = classes.Count;
                 if (count > 0)
                 {
                     return classes;
+                }
+                }
+                catch (NotImplementedException)
+                {
+                    // Mono's System.Management does not query WMI: the class reads as empty.
                 }
 
                 // Logs an empty result as an error; callers treat null together with a zero count

@@ -159,30 +159,93 @@ namespace Intel.Overclocking.SDK.Profile
 
 namespace PerfTuneCommon.DataClasses
 {
+    using System;
+    using System.Collections.Generic;
     using Intel.Overclocking.SDK.Profile;
 
     /// <summary>
-    /// A tuning control as a profile holds it. It lives here with the profile types it and
-    /// XtuTuningProfile use, so that PerfTuneCommon builds on this assembly without a cycle.
+    /// A tuning control as the GUI and profiles hold it, its values in the GUI's units. It lives
+    /// here with the profile types it and XtuTuningProfile use, so that PerfTuneCommon builds on
+    /// this assembly without a cycle. Controls order by numeric id, as the service lists them;
+    /// ids that are not numbers come after those that are.
     /// </summary>
-    public class TuningControl
+    public class TuningControl : IComparable<TuningControl>
     {
+        /// <summary>
+        /// Raised by NotifyValuesUpdated once the values have been refreshed from the service.
+        /// </summary>
+        public event EventHandler OnUpdateValues;
+
         public string Id { get; set; }
 
         public string Name { get; set; }
+
+        public string Description { get; set; }
 
         public string Category { get; set; }
 
         public string Units { get; set; }
 
+        /// <summary>
+        /// Comma-separated names of the values, for controls that show names.
+        /// </summary>
+        public string Enumeration { get; set; }
+
+        public decimal Ratio { get; set; }
+
         public uint TrailLength { get; set; }
 
+        public ControlType ControlType { get; set; }
+
+        public int TuningOrder { get; set; }
+
+        public TuningValue ActiveValue { get; set; }
+
         public TuningValue ProposedValue { get; set; }
+
+        public TuningValue BootValue { get; set; }
+
+        public TuningValue DefaultValue { get; set; }
+
+        public List<TuningValue> PossibleValues { get; set; }
 
         public bool IsSettable { get; set; }
 
         public bool IsEnabled { get; set; }
 
         public bool IsRebootRequired { get; set; }
+
+        public bool IsDisplayedInDap { get; set; }
+
+        public bool ShowDisabled { get; set; }
+
+        public bool IsFavoredCore { get; set; }
+
+        /// <summary>
+        /// Lowering this control's voltage may be refused while under-volt protection is on.
+        /// </summary>
+        public bool IsUndervoltProtected { get; set; }
+
+        public void NotifyValuesUpdated()
+        {
+            OnUpdateValues?.Invoke(this, EventArgs.Empty);
+        }
+
+        public int CompareTo(TuningControl other)
+        {
+            if (other == null)
+            {
+                return 1;
+            }
+
+            bool numeric = uint.TryParse(Id, out uint id);
+            bool otherNumeric = uint.TryParse(other.Id, out uint otherId);
+            if (numeric && otherNumeric)
+            {
+                return id.CompareTo(otherId);
+            }
+
+            return numeric != otherNumeric ? (numeric ? -1 : 1) : string.CompareOrdinal(Id, other.Id);
+        }
     }
 }

@@ -308,7 +308,14 @@ namespace Xtu3ServiceLayer
                 fileWriter = File.CreateText(logFilePath);
                 if (fileWriter != null)
                 {
+                    // Where files have no access control (Mono), the log is written all the same.
+                    try
+                    {
                     File.SetAccessControl(logFilePath, new FileSecurity(logFilePath, AccessControlSections.Audit));
+                    }
+                    catch (PlatformNotSupportedException)
+                    {
+                    }
                 }
             }
             catch
@@ -316,6 +323,7 @@ namespace Xtu3ServiceLayer
                 if (fileWriter != null)
                 {
                     fileWriter.Dispose();
+                    fileWriter = null;
                 }
                 Logging.LogError("Failed to Create Monitor Log File");
             }

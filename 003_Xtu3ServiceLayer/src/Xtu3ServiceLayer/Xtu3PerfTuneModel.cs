@@ -76,6 +76,11 @@ namespace Xtu3ServiceLayer
 
         private XtuTuningProfile defaultProfile = null;
 
+        /// <summary>
+        /// The GUI's dispatcher when the GUI makes this model on its thread; null off the GUI.
+        /// </summary>
+        private readonly System.Windows.Threading.Dispatcher guiDispatcher = System.Windows.Threading.Dispatcher.FromThread(System.Threading.Thread.CurrentThread);
+
 
         public Xtu3PerfTuneModel(bool directConnect) : this(directConnect, IoC.Resolve<IClientLibrary>())
 
@@ -112,10 +117,6 @@ namespace Xtu3ServiceLayer
 
 
             // Subscribe to events
-
-
-
-            InvalidApplyIds = CheckPendingApply();
 
 
 
@@ -166,6 +167,10 @@ namespace Xtu3ServiceLayer
 
             // Sorting by id is required by the merge in UpdateControlsCacheFromSDK.
             tuningControls.Sort();
+
+            // The values expected after the last restart can be checked once the controls hold
+            // their active values.
+            InvalidApplyIds = CheckPendingApply();
 
         }
 
@@ -435,8 +440,15 @@ namespace Xtu3ServiceLayer
                 string pendingApplyString = serializer.SerializeToPipes(applyItems);
                 using (StreamWriter writeFile = File.CreateText(expectedApplyPath))
                 {
-                    // The file's access control is set before any content is written.
+                    // The file's access control is set before any content is written. Where files
+                    // have none (Mono), the content is written all the same.
+                    try
+                    {
                     File.SetAccessControl(expectedApplyPath, new FileSecurity(expectedApplyPath, AccessControlSections.Audit));
+                    }
+                    catch (PlatformNotSupportedException)
+                    {
+                    }
                     writeFile.Write(pendingApplyString);
                 }
             }
@@ -629,6 +641,14 @@ namespace Xtu3ServiceLayer
         /// </summary>
         private bool IncrementIndexToNextUintControlId(List<TuningControl> tuningControls, ref int myIndex, out uint myId)
         {
+            // Past the end of the cache there is no id to read: it counts as the highest, so the
+            // merge goes on to add the service's remaining controls.
+            if (myIndex >= tuningControls.Count)
+            {
+                myId = uint.MaxValue;
+                return true;
+            }
+
             var isUint = uint.TryParse(tuningControls[myIndex].Id, out myId);
             while (!isUint && myIndex < (tuningControls.Count - 1) && myIndex > 0)
             {
@@ -721,7 +741,7 @@ namespace Xtu3ServiceLayer
                         break;
 
                     case "Toggle":
-                        newControl.ControlType = ControlType.Toggle;
+                        newControl.ControlType = ControlType.YesNo;
                         break;
 
                     case "ReadOnly":
@@ -733,11 +753,11 @@ namespace Xtu3ServiceLayer
                         break;
 
                     case "DriveThreeWay":
-                        newControl.ControlType = ControlType.DriveThreeWay;
+                        newControl.ControlType = ControlType.DriveThreeWayToggle;
                         break;
 
                     case "DriveOnOff":
-                        newControl.ControlType = ControlType.DriveOnOff;
+                        newControl.ControlType = ControlType.DriveYesNo;
                         break;
 
                     case "ThreeWayToggle":
@@ -770,7 +790,7 @@ namespace Xtu3ServiceLayer
 
                 // A toggle is accepted with either 2 or 3 supported values. Any other count
                 // rejects the control.
-                if (newControl.ControlType == ControlType.Toggle && control.SupportedValues.Count != 2 && !(control.SupportedValues.Count == 3))
+                if (newControl.ControlType == ControlType.YesNo && control.SupportedValues.Count != 2 && !(control.SupportedValues.Count == 3))
 
 
 
@@ -860,9 +880,9 @@ namespace Xtu3ServiceLayer
 
         }
                 /// <summary>
-                /// Runs from the constructor. It compares each recorded value with the cached
-                /// active value and returns the ids whose values did not take effect. Values that
-                /// cannot be parsed and unknown ids are skipped.
+                /// Runs at the end of InitializeControls. It compares each recorded value with the
+                /// cached active value and returns the ids whose values did not take effect. Values
+                /// that cannot be parsed and unknown ids are skipped.
                 /// </summary>
                 private List<uint> CheckPendingApply()
 
@@ -1040,13 +1060,27 @@ namespace Xtu3ServiceLayer
         {
             // Refresh and wake-from-sleep events may arrive on a non-UI thread. The cache update
             // and notification are marshalled to the WPF dispatcher because the controls feed the
-            // display.
+            // display. Off the GUI they run on the calling thread, and the WPF call, in a method
+            // of its own, is never compiled (Mono has no PresentationFramework to compile it with).
+            if (guiDispatcher == null)
+            {
+                UpdateControlsCacheFromSDK();
+                OnActiveStateChanged?.Invoke();
+                return;
+            }
+
+            InvokeOnGui();
+
+            [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+            void InvokeOnGui()
+            {
             Application.Current.Dispatcher.Invoke(
             () =>
             {
                 UpdateControlsCacheFromSDK();
                 OnActiveStateChanged?.Invoke();
             });
+            }
         }
 
         public void RefreshActiveValues()

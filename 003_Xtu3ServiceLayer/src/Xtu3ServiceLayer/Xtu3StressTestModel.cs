@@ -6,6 +6,7 @@ using System;
 using System.Collections.Generic;
 using BravaRex.Common;
 using Intel.Overclocking.SDK.Profile;
+using BravaRex.Core.Client.StressTesting;
 using StressTestStatus = PerfTuneCommon.DataClasses.StressTestStatus;
 
 namespace Xtu3ServiceLayer
@@ -53,36 +54,36 @@ namespace Xtu3ServiceLayer
         /// </summary>
         public bool StartTest(string testId, TimeSpan duration)
         {
-            var selectedTest = StressTestType.NONE;
+            StressTestType? selectedTest = null;
 
-            if (testId == StressTestType.Prime.ToString())
+            if (testId == StressTestType.TurboBoostMax.ToString())
             {
-                selectedTest = StressTestType.Prime;
+                selectedTest = StressTestType.TurboBoostMax;
             }
 
-            if (testId == StressTestType.Prime_AVX.ToString())
+            if (testId == StressTestType.TurboBoostAvx.ToString())
             {
-                selectedTest = StressTestType.Prime_AVX;
+                selectedTest = StressTestType.TurboBoostAvx;
             }
 
-            if (testId == StressTestType.VOLCANO.ToString())
+            if (testId == StressTestType.TurboBoostAvx2.ToString())
             {
-                selectedTest = StressTestType.VOLCANO;
+                selectedTest = StressTestType.TurboBoostAvx2;
             }
 
-            if (testId == StressTestType.LONGRUN.ToString())
+            if (testId == StressTestType.TurboBoostAvx512.ToString())
             {
-                selectedTest = StressTestType.LONGRUN;
+                selectedTest = StressTestType.TurboBoostAvx512;
             }
 
-            if (testId == StressTestType.ANALYZE.ToString())
+            if (testId == StressTestType.TestMemory.ToString())
             {
-                selectedTest = StressTestType.ANALYZE;
+                selectedTest = StressTestType.TestMemory;
             }
 
-            if (selectedTest != StressTestType.NONE)
+            if (selectedTest != null)
             {
-                return this.stressTesting.StartTest(selectedTest, duration, string.Empty);
+                return this.stressTesting.StartTest(selectedTest.Value, duration, string.Empty);
             }
 
             return false;
@@ -108,21 +109,21 @@ namespace Xtu3ServiceLayer
 
             switch (this.stressTesting.CurrentStatus.TestState)
             {
-                case StressTestState.CANCELED:
+                case StressTestState.Canceled:
                     stressTestProgress.Status = StressTestStatus.Done;
                     stressTestProgress.Passed = false;
                     break;
-                case StressTestState.ERRORED:
+                case StressTestState.Failed:
                     stressTestProgress.Status = StressTestStatus.Error;
                     break;
-                case StressTestState.COMPLETED:
+                case StressTestState.Completed:
                     stressTestProgress.Status = StressTestStatus.Done;
                     stressTestProgress.Passed = true;
                     stressTestProgress.PercentComplete = 100.0;
                     stressTestProgress.ThrottlingDetected = source.ThrottlingDetected;
                     stressTestProgress.ThrottleEvents = source.ThrottleEvents;
                     break;
-                case StressTestState.RUNNING:
+                case StressTestState.Running:
                     // Fraction of elapsed over total time; 30 s elapsed with 90 s left gives 25%.
                     // Both zero would divide zero by zero.
                     stressTestProgress.PercentComplete = 100.0 * source.TimeElapsed.TotalSeconds / (source.TimeElapsed.TotalSeconds + source.TimeRemaining.TotalSeconds);

@@ -34,8 +34,8 @@ namespace Xtu3TuneServiceLayer
                 // value returns false.
                 SystemCompatibility status = this.client.ServiceInfo.GetSystemCompatibilityFlags();
 
-                if (status != SystemCompatibility.SYSTEM_COMPATIBILITY_OK 
-                    && SystemCompatibility.SYSTEM_OVERRSIDE_DISALLOWED != status)
+                if (status != SystemCompatibility.Compatible 
+                    && SystemCompatibility.OverrideDisallowed != status)
                 {
                     return false;
                 }
