@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using BravaRex.Common;
 using BravaRex.Common.Interfaces;
 using BravaRex.Core.Client;
@@ -182,13 +183,22 @@ namespace BravaRex.Tests
             Process started = null;
             try
             {
-                // Until the launcher has opened its pipe the call fails and returns null.
-                for (int i = 0; i < 100 && started == null; i++)
+                // Until the launcher has opened its pipe the call fails and returns null. Under
+                // Mono a call to a pipe whose host has closed (another one at this address, say)
+                // never returns, hence the time limit.
+                Task<Process> launch = Task.Run(() =>
                 {
-                    Thread.Sleep(200);
-                    started = new UiProcessLauncher().LaunchProcessAsUser("/bin/sleep", "30");
-                }
+                    Process process = null;
+                    for (int i = 0; i < 100 && process == null; i++)
+                    {
+                        Thread.Sleep(200);
+                        process = new UiProcessLauncher().LaunchProcessAsUser("/bin/sleep", "30");
+                    }
 
+                    return process;
+                });
+                Assert.True(launch.Wait(TimeSpan.FromSeconds(60)));
+                started = launch.Result;
                 Assert.NotNull(started);
                 Assert.False(started.HasExited);
             }
