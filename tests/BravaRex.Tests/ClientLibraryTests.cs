@@ -32,21 +32,22 @@ namespace BravaRex.Tests
             ClientLibrary client = new ClientLibrary();
             IoC.RegisterInstance(typeof(IClientLibrary), client);
             client.Initialize(true, string.Empty);
-            try
             {
                 Assert.Equal("Simulated Desktop Processor 8P+8E @ 3.40GHz", client.ServiceInfo.Processor.GetBrandString());
 
                 ITuningLibrary tuning = client.Tuning;
                 ClientTuningControl ratio = tuning.GetAvailableControls().Single(c => c.Id == OneCoreTurboRatio);
-                Assert.Equal(("Turbo Ratio Limit (1 Active Core)", 55m), (ratio.Name, ratio.ActiveValue));
+                Assert.Equal("Turbo Ratio Limit (1 Active Core)", ratio.Name);
+                // The in-process server is shared with the other tests, which may have tuned it.
+                decimal target = ratio.ActiveValue == 57m ? 56m : 57m;
 
                 TuningResult refused = Propose(tuning, 99, out List<ClientTuningProposalResult> delta);
                 Assert.Equal(TuningErrorCode.ValueOutOfRange, refused.GeneralCode);
                 Assert.Empty(delta);
-                Assert.True(Propose(tuning, 57, out delta));
-                Assert.Contains(delta, d => d.Id == OneCoreTurboRatio && d.Value == 57);
+                Assert.True(Propose(tuning, target, out delta));
+                Assert.Contains(delta, d => d.Id == OneCoreTurboRatio && d.Value == target);
                 Assert.True(tuning.ApplyChanges(false));
-                Assert.Equal(57m, tuning.GetAvailableControls().Single(c => c.Id == OneCoreTurboRatio).ActiveValue);
+                Assert.Equal(target, tuning.GetAvailableControls().Single(c => c.Id == OneCoreTurboRatio).ActiveValue);
 
                 IMonitoringLibrary monitoring = client.Monitoring;
                 ClientMonitor temperature = monitoring.GetAvailableMonitors().Single(m => m.Id == PackageTemperature);
@@ -57,10 +58,6 @@ namespace BravaRex.Tests
                 }
 
                 Assert.Equal(49m, monitoring.GetValue(PackageTemperature));
-            }
-            finally
-            {
-                IoC.Resolve<IDirectServerConnection>().Stop();
             }
         }
     }

@@ -201,6 +201,9 @@ namespace BravaRex.Tests
                 started = launch.Result;
                 Assert.NotNull(started);
                 Assert.False(started.HasExited);
+                Thread.Sleep(50);
+                // The service answers false for a program that does not exist.
+                Assert.Null(new UiProcessLauncher().LaunchProcessAsUser("/no/such/program", string.Empty));
             }
             finally
             {
