@@ -104,7 +104,7 @@ namespace BravaRex.Core.Client
             {
                 foreach (XtuMonitorData monitorData in this.monitoringConnection.GetMonitorIds())
                 {
-                    this.availableMonitors.Add(this.CreateClientMonitor(monitorData));
+                    this.availableMonitors.Add(this.CreateClientMonitor(monitorData.Id));
                 }
             }
         }
@@ -187,12 +187,14 @@ namespace BravaRex.Core.Client
             return null;
         }
 
-        private ClientMonitor CreateClientMonitor(XtuMonitorData monitorData)
+        private ClientMonitor CreateClientMonitor(uint monitorId)
         {
-            uint monitorId = monitorData.Id;
             ClientMonitor newMonitor = new ClientMonitor();
             newMonitor.Id = monitorId;
 
+            // The full monitor list is fetched again for every monitor, so building n monitors
+            // makes n + 1 calls.
+            XtuMonitorData monitorData = this.monitoringConnection.GetMonitorIds().Find(m => m.Id == monitorId);
             newMonitor.Minimum = monitorData.Minimum;
             newMonitor.Maximum = monitorData.Maximum;
 
