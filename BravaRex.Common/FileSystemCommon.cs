@@ -11,7 +11,7 @@ namespace BravaRex.Common
     {
         public static string IntelAppDataDirectory
         {
-            get { return Create(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Intel")); }
+            get { return Create(); }
         }
 
         public static string IntelApplicationDataDirectory
@@ -21,26 +21,35 @@ namespace BravaRex.Common
 
         public static string XtuDataDirectory
         {
-            get { return Create(Path.Combine(IntelAppDataDirectory, "Xtu")); }
+            get { return Create("Xtu"); }
         }
 
         public static string XtuLogDataDirectory
         {
-            get { return Create(Path.Combine(XtuDataDirectory, "Logs")); }
+            get { return Create("Xtu", "Logs"); }
         }
 
         public static string XtuMonitorLogsDirectory
         {
-            get { return Create(Path.Combine(XtuDataDirectory, "MonitorLogs")); }
+            get { return Create("Xtu", "MonitorLogs"); }
         }
 
         public static string XtuTempDirectory
         {
-            get { return Create(Path.Combine(XtuDataDirectory, "Temp")); }
+            get { return Create("Xtu", "Temp"); }
         }
 
-        private static string Create(string path)
+        /// <summary>
+        /// The folder below the Intel application-data folder, created with its parents in one call.
+        /// </summary>
+        private static string Create(params string[] below)
         {
+            string path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Intel");
+            foreach (string part in below)
+            {
+                path = Path.Combine(path, part);
+            }
+
             Directory.CreateDirectory(path);
             return path;
         }

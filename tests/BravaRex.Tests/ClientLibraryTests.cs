@@ -32,33 +32,31 @@ namespace BravaRex.Tests
             ClientLibrary client = new ClientLibrary();
             IoC.RegisterInstance(typeof(IClientLibrary), client);
             client.Initialize(true, string.Empty);
+            Assert.Equal("Simulated Desktop Processor 8P+8E @ 3.40GHz", client.ServiceInfo.Processor.GetBrandString());
+
+            ITuningLibrary tuning = client.Tuning;
+            ClientTuningControl ratio = tuning.GetAvailableControls().Single(c => c.Id == OneCoreTurboRatio);
+            Assert.Equal("Turbo Ratio Limit (1 Active Core)", ratio.Name);
+            // The in-process server is shared with the other tests, which may have tuned it.
+            decimal target = ratio.ActiveValue == 57m ? 56m : 57m;
+
+            TuningResult refused = Propose(tuning, 99, out List<ClientTuningProposalResult> delta);
+            Assert.Equal(TuningErrorCode.ValueOutOfRange, refused.GeneralCode);
+            Assert.Empty(delta);
+            Assert.True(Propose(tuning, target, out delta));
+            Assert.Contains(delta, d => d.Id == OneCoreTurboRatio && d.Value == target);
+            Assert.True(tuning.ApplyChanges(false));
+            Assert.Equal(target, tuning.GetAvailableControls().Single(c => c.Id == OneCoreTurboRatio).ActiveValue);
+
+            IMonitoringLibrary monitoring = client.Monitoring;
+            ClientMonitor temperature = monitoring.GetAvailableMonitors().Single(m => m.Id == PackageTemperature);
+            Assert.Equal(("Package Temperature", "°C"), (temperature.Name, temperature.Units));
+            for (int i = 0; i < 40 && !monitoring.MonitorIsReady(PackageTemperature); i++)
             {
-                Assert.Equal("Simulated Desktop Processor 8P+8E @ 3.40GHz", client.ServiceInfo.Processor.GetBrandString());
-
-                ITuningLibrary tuning = client.Tuning;
-                ClientTuningControl ratio = tuning.GetAvailableControls().Single(c => c.Id == OneCoreTurboRatio);
-                Assert.Equal("Turbo Ratio Limit (1 Active Core)", ratio.Name);
-                // The in-process server is shared with the other tests, which may have tuned it.
-                decimal target = ratio.ActiveValue == 57m ? 56m : 57m;
-
-                TuningResult refused = Propose(tuning, 99, out List<ClientTuningProposalResult> delta);
-                Assert.Equal(TuningErrorCode.ValueOutOfRange, refused.GeneralCode);
-                Assert.Empty(delta);
-                Assert.True(Propose(tuning, target, out delta));
-                Assert.Contains(delta, d => d.Id == OneCoreTurboRatio && d.Value == target);
-                Assert.True(tuning.ApplyChanges(false));
-                Assert.Equal(target, tuning.GetAvailableControls().Single(c => c.Id == OneCoreTurboRatio).ActiveValue);
-
-                IMonitoringLibrary monitoring = client.Monitoring;
-                ClientMonitor temperature = monitoring.GetAvailableMonitors().Single(m => m.Id == PackageTemperature);
-                Assert.Equal(("Package Temperature", "°C"), (temperature.Name, temperature.Units));
-                for (int i = 0; i < 40 && !monitoring.MonitorIsReady(PackageTemperature); i++)
-                {
-                    Thread.Sleep(50);
-                }
-
-                Assert.Equal(49m, monitoring.GetValue(PackageTemperature));
+                Thread.Sleep(50);
             }
+
+            Assert.Equal(49m, monitoring.GetValue(PackageTemperature));
         }
     }
 }
