@@ -36,6 +36,11 @@ namespace BravaRex.Common
     public interface IRegistryAbstraction
     {
         string IpfNullOverride { get; }
+
+        /// <summary>
+        /// Where benchmark results are compared online; empty when none is set.
+        /// </summary>
+        string BenchmarkCompareAddress { get; }
     }
 
     /// <summary>
@@ -46,14 +51,15 @@ namespace BravaRex.Common
     {
         private const string ServiceKey = @"SOFTWARE\Intel\XTUService";
 
-        public string IpfNullOverride
+        public string IpfNullOverride => Read("IpfNullOverride");
+
+        public string BenchmarkCompareAddress => Read("BenchmarkCompareAddress");
+
+        private static string Read(string name)
         {
-            get
+            using (RegistryKey key = Registry.LocalMachine.OpenSubKey(ServiceKey))
             {
-                using (RegistryKey key = Registry.LocalMachine.OpenSubKey(ServiceKey))
-                {
-                    return key?.GetValue("IpfNullOverride") as string ?? string.Empty;
-                }
+                return key?.GetValue(name) as string ?? string.Empty;
             }
         }
     }
