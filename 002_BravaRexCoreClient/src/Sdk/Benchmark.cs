@@ -162,7 +162,8 @@ namespace Intel.Benchmark.SDK.Profile
         public IEnumerable<BenchmarkType> AvailableBenchmarks => available ?? Enumerable.Empty<BenchmarkType>();
 
         /// <summary>
-        /// The version a result is stored under in a profile.
+        /// The version a result is stored under in a profile; the profiles screen offers the online
+        /// compare for version 2.0 alone.
         /// </summary>
         public static string getBenchmarkVersionString(BenchmarkId id)
         {
