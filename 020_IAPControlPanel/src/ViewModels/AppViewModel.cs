@@ -3,6 +3,7 @@ namespace IAPControlPanel.ViewModels
     using System;
     using System.Diagnostics.CodeAnalysis;
     using System.Diagnostics.Contracts;
+    using System.Windows;
     using IAPControlPanel.Models;
     using IAPControlPanel.Storage;
 
@@ -13,6 +14,18 @@ namespace IAPControlPanel.ViewModels
     {
         private readonly AppModel _model;
         private PairingsViewModel _pairingsViewModel;
+
+        /// <summary>
+        /// Initializes a new instance of the AppViewModel class over the application's model; the
+        /// main window's XAML creates it.
+        /// </summary>
+        public AppViewModel()
+        {
+            _model = ((App)Application.Current).Model;
+            _pairingsViewModel = new PairingsViewModel();
+            _pairingsViewModel.LoadFromList(_model.Pairings);
+            _model.PairingDataChanged += ModelPairingDataChanged;
+        }
 
         /// <summary>
         /// Gets or sets the pairings view model instance
