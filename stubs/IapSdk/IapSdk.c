@@ -10,9 +10,8 @@
  *   pairing  <id>  <SID>  <user name>  <device>  <application>  trusted|untrusted|denied
  *
  * A flag that is not stored is on. Other processes may change the file; a watch notices.
- * Built by .ci/run: gcc -shared -fPIC -fvisibility=hidden IapSdk.c -o bin/libIapSdk.so -lpthread
+ * Built by .ci/run into stubs/IapSdk/bin/libIapSdk.so, which 021's project copies beside its assembly.
  */
-#include <errno.h>
 #include <pthread.h>
 #include <stdio.h>
 #include <stdlib.h>
