@@ -45,11 +45,11 @@ namespace Intel.ApplicationPairing
 
             // As for the pairing methods: the first call gives the count, the second fills the array.
             int count = 0;
-            ThrowIfFailed(NativeMethods.IapPairingEnumerate(sid, null, ref count));
+            SdkInstance.ThrowIfFailed(NativeMethods.IapPairingEnumerate(sid, null, ref count));
             if (count > 0)
             {
                 pairings = new Pairing[count];
-                ThrowIfFailed(NativeMethods.IapPairingEnumerate(sid, pairings, ref count));
+                SdkInstance.ThrowIfFailed(NativeMethods.IapPairingEnumerate(sid, pairings, ref count));
             }
 
             return pairings;
@@ -60,7 +60,7 @@ namespace Intel.ApplicationPairing
         /// </summary>
         public static void DeletePairing(int pairingId)
         {
-            ThrowIfFailed(NativeMethods.IapPairingDelete(pairingId));
+            SdkInstance.ThrowIfFailed(NativeMethods.IapPairingDelete(pairingId));
         }
 
         /// <summary>
@@ -73,15 +73,7 @@ namespace Intel.ApplicationPairing
                 throw new ArgumentNullException("userSid");
             }
 
-            ThrowIfFailed(NativeMethods.IapUserPairingsDelete(userSid.Value));
-        }
-
-        private static void ThrowIfFailed(IapStatus status)
-        {
-            if (IapStatus.NoError != status)
-            {
-                throw new IapStatusException(status);
-            }
+            SdkInstance.ThrowIfFailed(NativeMethods.IapUserPairingsDelete(userSid.Value));
         }
     }
 

@@ -42,7 +42,7 @@ namespace Intel.ApplicationPairing
             }
         }
 
-        private static void ThrowIfFailed(IapStatus status)
+        internal static void ThrowIfFailed(IapStatus status)
         {
             if (IapStatus.NoError != status)
             {

@@ -262,6 +262,16 @@ EXPORT int IapUserIsEnabled(int *isEnabled, const char *userSid)
     return store_close(&store, status);
 }
 
+static int has_id(const IapPairing *pairing, const void *id)
+{
+    return pairing->id == *(const int *)id;
+}
+
+static int has_user(const IapPairing *pairing, const void *userSid)
+{
+    return strcmp(pairing->userSid, userSid) == 0;
+}
+
 /* Lists the pairings of userSid, or of all users when it is NULL. With no array, or one too
  * small, count is set to the number there are. */
 EXPORT int IapPairingEnumerate(const char *userSid, IapPairing *pairings, int *count)
@@ -276,7 +286,7 @@ EXPORT int IapPairingEnumerate(const char *userSid, IapPairing *pairings, int *c
     }
     int found = 0;
     for (int i = 0; i < store.pairingCount; i++) {
-        if (userSid == NULL || strcmp(store.pairings[i].userSid, userSid) == 0) {
+        if (userSid == NULL || has_user(&store.pairings[i], userSid)) {
             if (pairings != NULL && found < *count) {
                 pairings[found] = store.pairings[i];
             }
@@ -290,30 +300,9 @@ EXPORT int IapPairingEnumerate(const char *userSid, IapPairing *pairings, int *c
     return store_close(&store, status);
 }
 
-EXPORT int IapPairingDelete(int pairingId)
+/* Deletes the pairings that match the key; where none does, the status is noneStatus. */
+static int delete_pairings(int (*matches)(const IapPairing *, const void *), const void *key, int noneStatus)
 {
-    Store store;
-    int status = store_open(&store);
-    if (status != NoError) {
-        return store_close(&store, status);
-    }
-    status = PairingNotFound;
-    for (int i = 0; i < store.pairingCount; i++) {
-        if (store.pairings[i].id == pairingId) {
-            memmove(&store.pairings[i], &store.pairings[i + 1], (store.pairingCount - i - 1) * sizeof *store.pairings);
-            store.pairingCount--;
-            status = store_save(&store) == 0 ? NoError : PairingDeleteFailure;
-            break;
-        }
-    }
-    return store_close(&store, status);
-}
-
-EXPORT int IapUserPairingsDelete(const char *userSid)
-{
-    if (userSid == NULL) {
-        return BadParameter;
-    }
     Store store;
     int status = store_open(&store);
     if (status != NoError) {
@@ -321,15 +310,31 @@ EXPORT int IapUserPairingsDelete(const char *userSid)
     }
     int kept = 0;
     for (int i = 0; i < store.pairingCount; i++) {
-        if (strcmp(store.pairings[i].userSid, userSid) != 0) {
+        if (!matches(&store.pairings[i], key)) {
             store.pairings[kept++] = store.pairings[i];
         }
     }
-    if (kept != store.pairingCount) {
+    if (kept == store.pairingCount) {
+        status = noneStatus;
+    } else {
         store.pairingCount = kept;
         status = store_save(&store) == 0 ? NoError : PairingDeleteFailure;
     }
     return store_close(&store, status);
+}
+
+EXPORT int IapPairingDelete(int pairingId)
+{
+    return delete_pairings(has_id, &pairingId, PairingNotFound);
+}
+
+/* Deletes every pairing of the user; a user without any is not an error. */
+EXPORT int IapUserPairingsDelete(const char *userSid)
+{
+    if (userSid == NULL) {
+        return BadParameter;
+    }
+    return delete_pairings(has_user, userSid, NoError);
 }
 
 /* A watch: a thread that looks at the store file every 100 ms and calls back when it changed. */

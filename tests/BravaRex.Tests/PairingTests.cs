@@ -104,17 +104,15 @@ namespace BravaRex.Tests
             Assert.True(_model.EnablePairingAllowed);
             _model.EnablePairing = false;
             Assert.False(_model.EnablePairing);
-            Assert.False(_model.IsRebootRequired);
 
             // This user's setting is locked while pairing is off for all users.
             _model.ShowAllUsers = false;
             Assert.False(_model.EnablePairingAllowed);
             _model.ShowAllUsers = true;
 
-            // Turned on while it was off: the change waits for a restart.
             _model.EnablePairing = true;
             Assert.True(_model.EnablePairing);
-            Assert.True(_model.IsRebootRequired);
+            Assert.False(_model.IsRebootRequired);
 
             _model.ShowAllUsers = false;
             Assert.True(_model.EnablePairingAllowed);
@@ -123,6 +121,22 @@ namespace BravaRex.Tests
             Assert.True(ScopedSdkInstance.IsIapHostEnabled());
             _model.EnablePairing = true;
             Assert.True(_model.EnablePairing);
+        }
+
+        [Fact]
+        public void ChangingPairingThatWasOffWhenThePanelStartedNeedsARestart()
+        {
+            ScopedSdkInstance.EnableIapHost(false);
+            var model = AppModelFactory.CreateModel();
+            try
+            {
+                model.EnablePairing = true;
+                Assert.True(model.IsRebootRequired);
+            }
+            finally
+            {
+                model.Close();
+            }
         }
     }
 }

@@ -17,6 +17,12 @@ namespace IAPControlPanel.Models
         private readonly bool _isElevated;
 
         /// <summary>
+        /// Whether pairing was off for all users when the panel started, so that a change of the
+        /// setting takes effect only after a restart.
+        /// </summary>
+        private readonly bool _iapDisabledAtStart;
+
+        /// <summary>
         /// The SID of each user name in the last listing, for deleting a user's pairings by name.
         /// </summary>
         private readonly Dictionary<string, SecurityIdentifier> _userSids = new Dictionary<string, SecurityIdentifier>();
@@ -32,6 +38,7 @@ namespace IAPControlPanel.Models
             _isElevated = isElevated;
             // An elevated run is the "show all users" one.
             _showAllUsers = isElevated;
+            _iapDisabledAtStart = !ScopedSdkInstance.IsIapHostEnabled();
             _subscription = PairingSubscription.Create(OnPairingsChanged, IntPtr.Zero);
         }
 
@@ -58,7 +65,6 @@ namespace IAPControlPanel.Models
                     return;
                 }
 
-                bool iapDisabled = !ScopedSdkInstance.IsIapHostEnabled();
                 if (_showAllUsers)
                 {
                     ScopedSdkInstance.EnableIapHost(value);
@@ -68,7 +74,7 @@ namespace IAPControlPanel.Models
                     ScopedSdkInstance.EnableIapUser(value, _userSid);
                 }
 
-                _isRebootRequired |= iapDisabled;
+                _isRebootRequired |= _iapDisabledAtStart;
             }
         }
 
@@ -99,7 +105,7 @@ namespace IAPControlPanel.Models
         }
 
         /// <summary>
-        /// Gets whether EnablePairing was changed while pairing was off for all users.
+        /// Gets whether EnablePairing was changed while pairing was off for all users at the start.
         /// </summary>
         public bool IsRebootRequired
         {
