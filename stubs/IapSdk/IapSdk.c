@@ -344,6 +344,7 @@ typedef struct {
     OnPairingsChanged onChanged;
     void *context;
     char path[4096];
+    struct stat last;
     pthread_t thread;
     pthread_mutex_t lock;
     pthread_cond_t stopped;
@@ -360,8 +361,7 @@ static void file_stamp(const char *path, struct stat *stamp)
 static void *watch_run(void *argument)
 {
     Watch *watch = argument;
-    struct stat last, now;
-    file_stamp(watch->path, &last);
+    struct stat now;
     pthread_mutex_lock(&watch->lock);
     while (!watch->stop) {
         struct timespec until;
@@ -376,9 +376,10 @@ static void *watch_run(void *argument)
             break;
         }
         file_stamp(watch->path, &now);
-        if (now.st_ino != last.st_ino || now.st_size != last.st_size
-            || now.st_mtim.tv_sec != last.st_mtim.tv_sec || now.st_mtim.tv_nsec != last.st_mtim.tv_nsec) {
-            last = now;
+        struct stat *last = &watch->last;
+        if (now.st_ino != last->st_ino || now.st_size != last->st_size
+            || now.st_mtim.tv_sec != last->st_mtim.tv_sec || now.st_mtim.tv_nsec != last->st_mtim.tv_nsec) {
+            *last = now;
             pthread_mutex_unlock(&watch->lock);
             watch->onChanged(watch->context);
             pthread_mutex_lock(&watch->lock);
@@ -406,6 +407,8 @@ EXPORT int IapPairingWatch(OnPairingsChanged onChanged, void *context, void **su
     watch->onChanged = onChanged;
     watch->context = context;
     copy_field(watch->path, sizeof watch->path, store_path());
+    /* Taken before the call returns, so that a change made right after it is seen. */
+    file_stamp(watch->path, &watch->last);
     pthread_mutex_init(&watch->lock, NULL);
     pthread_cond_init(&watch->stopped, NULL);
     if (pthread_create(&watch->thread, NULL, watch_run, watch) != 0) {
