@@ -20,7 +20,6 @@ using BravaRex.Core.Client;
 using Intel.Overclocking.SDK.ServiceInfo;
 using Intel.Overclocking.SDK.SoftwareTrustVerification;
 using Intel.Overclocking.SDK.Tuning;
-using Perftune;
 using PerfTune.Managers;
 using PerfTune.Models;
 using PerfTune.Models.SoftwareUpdate;
@@ -249,7 +248,7 @@ namespace PerfTune
                 IoC.RegisterInstance(typeof(Managers.IShutdownManager), shutdownManager);
 
                 IoC.RegisterSingleton(typeof(IOperationNotifier), typeof(OperationNotifier));
-                IoC.RegisterSingleton(typeof(IErrorReporter), typeof(PerfTune.Managers.ErrorReporter));
+                IoC.RegisterSingleton(typeof(IErrorReporter), typeof(PerfTune.ErrorReporter));
                 IoC.RegisterSingleton(typeof(IProcessLaunchLibrary), typeof(ProcessLaunchLibrary));
                 IoC.RegisterSingleton(typeof(IPowerWatcher), typeof(PowerWatcher));
                 IoC.RegisterSingleton(typeof(Managers.IControlSettings), typeof(ControlSettings));
@@ -284,10 +283,10 @@ namespace PerfTune
                 IoC.RegisterSingleton(typeof(Managers.IColorManager), typeof(PerfTune.Managers.ColorManager));
 
                 // help manager
-                IoC.RegisterSingleton(typeof(PerfTune.Managers.IHelpManager), typeof(PerfTune.Managers.HelpManager));
+                IoC.RegisterSingleton(typeof(PerfTune.Managers.IHelpManager), typeof(PerfTune.HelpManager));
 
                 // link manager
-                IoC.RegisterSingleton(typeof(PerfTune.Managers.ILinkManager), typeof(PerfTune.Managers.LinkManager));
+                IoC.RegisterSingleton(typeof(PerfTune.Managers.ILinkManager), typeof(PerfTune.LinkManager));
       
                 //Manager classes need to be available so VMs don't try to create their own instances..
                 IoC.RegisterSingleton(typeof(Managers.INoviceTuningManager), typeof(NoviceTuningManager));
@@ -1460,7 +1459,7 @@ namespace PerfTune
                         TelemetryInitialize();
 
                         // move to primary window of main thread
-                        System.Windows.Application.Current.MainWindow = new PerfTune.Views.PrimaryWindow();
+                        System.Windows.Application.Current.MainWindow = new PerfTune.PrimaryWindow();
                         System.Windows.Application.Current.MainWindow.Show();
                     };
 

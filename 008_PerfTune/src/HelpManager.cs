@@ -10,6 +10,8 @@ namespace PerfTune
     using BravaRex.Common;
     using BravaRex.Common.Interfaces;
 
+    using PerfTune.Managers;
+
     using PerfTuneCommon;
 
     /// <summary>

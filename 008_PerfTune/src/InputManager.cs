@@ -1,6 +1,7 @@
 namespace PerfTune
 {
     using BravaRex.Common;
+    using PerfTune.Managers;
 
     /// <summary>
     /// Forwards each prompt unchanged, either to ISaveInput, resolved on every call, or to the

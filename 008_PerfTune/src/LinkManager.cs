@@ -4,6 +4,7 @@ namespace PerfTune
     using System.Net.NetworkInformation;
 
     using PerfTune.Interfaces;
+    using PerfTune.Managers;
 
     public class LinkManager : ILinkManager
     {

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Intel.Overclocking.SDK.Profile;
 using Intel.Overclocking.SDK.ServiceInfo;
 using Intel.Overclocking.SDK.Tuning;
 using BravaRex.Common;
@@ -302,6 +303,27 @@ namespace PerfTune.Models
         {
             // Returns null when no profile has this id.
             return _profiles.Where(x => x.Key.Id == id).FirstOrDefault().Value;
+        }
+
+        /// <summary>
+        /// Proposes each control id with its value and applies the change at once.
+        /// </summary>
+        public XmpTuningRequestResult ApplyProfile(IEnumerable<KeyValuePair<uint, decimal>> controlsToTune)
+        {
+            var tuningManager = IoC.Resolve<IManualTuningManager>();
+            var changes = new XtuTuningChangeList();
+            foreach (var control in controlsToTune)
+            {
+                changes.ProposedValues.Add(new TuningItem(control.Key.ToString(), new TuningValue { Value = control.Value }, true));
+            }
+
+            if (!tuningManager.ProposeChanges(changes))
+            {
+                return new XmpTuningRequestResult(false, "The values could not be proposed.");
+            }
+
+            bool applied = tuningManager.ApplyChanges(tuningManager.RebootRequired, false);
+            return new XmpTuningRequestResult(applied, applied ? string.Empty : "The values could not be applied.");
         }
     }
 }

@@ -1,0 +1,7 @@
+namespace PerfTune
+{
+    public interface IButtonViewModel
+    {
+        void ButtonClick(string propertyName);
+    }
+}

@@ -1,0 +1,7 @@
+namespace PerfTune
+{
+    public interface ICheckBoxViewModel
+    {
+        void UpdateCheck(string propertyName, bool isChecked);
+    }
+}

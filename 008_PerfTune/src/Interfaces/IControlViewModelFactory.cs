@@ -1,0 +1,6 @@
+namespace PerfTune.Interfaces
+{
+    public interface IControlViewModelFactory
+    {
+    }
+}

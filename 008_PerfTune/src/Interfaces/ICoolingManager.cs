@@ -1,0 +1,9 @@
+using System.Windows.Media;
+
+namespace PerfTune
+{
+    public interface ICoolingManager
+    {
+        Color GetControllerColor(string controllerId, string zoneId);
+    }
+}

@@ -1,0 +1,9 @@
+using BravaRex.Common;
+
+namespace PerfTune
+{
+    public interface IErrorReporter
+    {
+        void ReportError(TuningError error);
+    }
+}

@@ -1,0 +1,7 @@
+namespace PerfTune
+{
+    public interface IExpanderViewModel
+    {
+        void Expand(string propertyName, bool expanded);
+    }
+}

@@ -1,0 +1,7 @@
+namespace PerfTune
+{
+    public interface IMenuItemViewModel
+    {
+        void MenuClick(string propertyName);
+    }
+}

@@ -1,0 +1,7 @@
+namespace PerfTune
+{
+    public interface IMouseUpViewModelHandler
+    {
+        void MouseUp(string propertyName);
+    }
+}

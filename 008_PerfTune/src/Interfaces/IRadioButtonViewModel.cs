@@ -1,0 +1,6 @@
+namespace PerfTune
+{
+    public interface IRadioButtonViewModel
+    {
+    }
+}

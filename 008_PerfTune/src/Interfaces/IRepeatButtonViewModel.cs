@@ -1,0 +1,7 @@
+namespace PerfTune
+{
+    public interface IRepeatButtonViewModel
+    {
+        void RepeatButtonClick(string propertyName);
+    }
+}

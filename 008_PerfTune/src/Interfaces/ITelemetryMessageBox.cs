@@ -1,0 +1,7 @@
+namespace PerfTune
+{
+    public interface ITelemetryMessageBox
+    {
+        void PromptTelemetryMessageBox();
+    }
+}

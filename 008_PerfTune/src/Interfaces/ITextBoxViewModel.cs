@@ -1,0 +1,7 @@
+namespace PerfTune
+{
+    public interface ITextBoxViewModel
+    {
+        void TextChanged(string propertyName, string text);
+    }
+}

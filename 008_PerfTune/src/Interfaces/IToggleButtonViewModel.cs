@@ -1,0 +1,7 @@
+namespace PerfTune
+{
+    public interface IToggleButtonViewModel
+    {
+        void Click(string propertyname);
+    }
+}

@@ -1,0 +1,11 @@
+using BravaRex.Common;
+
+namespace PerfTune
+{
+    public interface IXmpControlInfo
+    {
+        string Name { get; }
+        decimal Value { get; }
+        ControlIdHelper.XmpControls XmpControlType { get; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace PerfTune.Managers
+{
+    public interface IHelpManager
+    {
+        void ShowHelp(string topicId);
+    }
+}

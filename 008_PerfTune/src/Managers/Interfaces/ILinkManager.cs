@@ -1,0 +1,8 @@
+namespace PerfTune.Managers
+{
+    public interface ILinkManager
+    {
+        bool CheckInternetConnection();
+        void ShowLink(string linkId);
+    }
+}

@@ -1,0 +1,6 @@
+namespace PerfTune.Managers
+{
+    public interface IRestorePointManager
+    {
+    }
+}

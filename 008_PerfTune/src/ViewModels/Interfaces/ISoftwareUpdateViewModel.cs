@@ -1,0 +1,6 @@
+namespace PerfTune.ViewModels
+{
+    public interface ISoftwareUpdateViewModel
+    {
+    }
+}
