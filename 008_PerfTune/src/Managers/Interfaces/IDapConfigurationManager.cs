@@ -12,6 +12,7 @@ namespace PerfTune.Managers
         event CategoryOrderChangedHandler OnCategoryOrderChanged;
         event PropertyChangedEventHandler PropertyChanged;
         void ReOrderCategory(string categoryId);
+        void RevertToDefaults();
         void UpdateSizeAvailable(double newSize);
     }
 }

@@ -31,13 +31,10 @@ namespace PerfTune.Views.Modals
             get { return PromptCheckBox.IsChecked == true; }
         }
 
-        private void OkButton_Click(object sender, RoutedEventArgs e)
-        {
-            Result = true;
-            Close();
-        }
-
-        private void YesButton_Click(object sender, RoutedEventArgs e)
+        /// <summary>
+        /// OK and Yes.
+        /// </summary>
+        private void AcceptButton_Click(object sender, RoutedEventArgs e)
         {
             Result = true;
             Close();

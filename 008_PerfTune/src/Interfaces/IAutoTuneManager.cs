@@ -1,6 +1,0 @@
-namespace PerfTune.Interfaces
-{
-    public interface IAutoTuneManager
-    {
-    }
-}
