@@ -11,10 +11,10 @@ namespace PerfTune.Interfaces
         BasicMonitor GetMonitorById(String id);
         Boolean IsRunning();
         bool MonitorAsFahrenheit { get; }
-        System.Windows.Media.Color MonitorColor { get; }
-        System.Windows.Media.Color MonitorDangerColor { get; }
+        Color MonitorColor { get; }
+        Color MonitorDangerColor { get; }
         double MonitorValueFontSize { get; }
-        System.Windows.Media.Color MonitorWarningColor { get; }
+        Color MonitorWarningColor { get; }
         Boolean MonitorsReady();
         void MoveMonitor(String monitorId, int direction);
         event Action OnFontSizeChanged;

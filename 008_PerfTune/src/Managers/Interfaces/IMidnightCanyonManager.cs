@@ -33,7 +33,7 @@ namespace PerfTune.Managers.Interfaces
         bool RemoveProcessProfile(string processName);
         void Start();
         void StartHotkeyPairing();
-        void Stop( bool manualTrigger = false );
+        void Stop(bool manualTrigger = false);
         void StopHotkeyPairing();
         bool UpdateProfilePaired(string processName, string newAcProfileName, string newBatteryProfileName);
     }

@@ -11,6 +11,7 @@ namespace PerfTune.Managers
         bool CheckIsoWarning();
         bool CheckOCSupported(string capability);
         bool CheckSpeedOptimizerSupported();
+        bool CheckSpeedOptimizerSupported(IsoType isoType);
         List<TuningItemDataDisplay> GetActiveValuesFromIsoControls();
         List<TuningItemDataDisplay> GetIsoTuningValues(List<XtuTuningProposal> proposals);
         TuningControl GetNoviceControl(string contolID);
