@@ -3,6 +3,7 @@ namespace PerfTune.Managers
     using System.Collections.Generic;
     using System.Linq;
     using System.Windows.Media;
+    using BravaRex.Common;
     using PerfTune.Managers.Interfaces;
     using PerfTuneCommon;
 

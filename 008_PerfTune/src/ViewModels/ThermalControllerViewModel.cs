@@ -5,6 +5,8 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Media;
+using BravaRex.Common;
+using Intel.Overclocking.SDK.Profile;
 using PerfTune.InterfaceImplementations;
 using PerfTune.Interfaces;
 using PerfTune.Managers.Interfaces;

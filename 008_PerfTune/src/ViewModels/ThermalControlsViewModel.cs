@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using System.Linq;
+using BravaRex.Common;
+using Intel.Overclocking.SDK.Profile;
 using PerfTune.Interfaces;
 using PerfTune.ViewModelHelpers;
 using PerfTuneCommon;

@@ -5,6 +5,7 @@ namespace PerfTune.ViewModels
     using System.Diagnostics.CodeAnalysis;
     using System.Linq;
     using System.Windows;
+    using BravaRex.Common;
     using PerfTune.Interfaces;
     using PerfTune.ViewModelHelpers;
     using PerfTuneCommon;

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
 using System.Windows;
+using BravaRex.Common;
 using PerfTune.Interfaces;
 using PerfTune.Managers.Interfaces;
 using PerfTune.Utilities;

@@ -8,6 +8,8 @@ namespace PerfTune.ViewModels
     using System.Windows.Controls;
     using System.Xml;
     using System.Xml.Linq;
+    using BravaRex.Common;
+    using Intel.Overclocking.SDK.Profile;
     using PerfTune.Interfaces;
     using PerfTune.ViewModelHelpers;
     using PerfTuneCommon;
