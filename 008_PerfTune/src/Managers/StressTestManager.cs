@@ -106,7 +106,7 @@ namespace PerfTune.Managers
             return this.stressTestModel.GetStatus();
         }
 
-        private void OnTestProgressChanged(object sender, StressTestRunStatus status)
+        private void OnTestProgressChanged(object sender, StressTestProgress status)
         {
             if(this.OnTestProgress != null)
             {
@@ -114,7 +114,7 @@ namespace PerfTune.Managers
             }
         }
 
-        private void OnTestCompletedEvent(object sender, StressTestRunStatus status)
+        private void OnTestCompletedEvent(object sender, StressTestProgress status)
         {
             if(this.OnTestCompleted != null)
             {

@@ -4,7 +4,7 @@ using System.Diagnostics.CodeAnalysis;
 using System.Windows;
 using PerfTune.ViewModelHelpers;
 using BravaRex.Common;
-using PerfTuneCommon.SystemInfo;
+using PerfTuneCommon.DataClasses;
 
 namespace PerfTune.ViewModels.SystemInfo
 {
@@ -24,7 +24,7 @@ namespace PerfTune.ViewModels.SystemInfo
         public SystemInfoCategory(INavigationViewModel navModel)
         {
             Contract.Assert(navModel != null, "NavigationViewModel must not be null");
-            this.Settings = new List<SystemInfoSetting>();
+            this.Settings = new List<ComponentInfo>();
             this.TuneTag = new ButtonTag{PropertyName = "Tune", ViewModel = this};
 
             this.navigationViewModel = navModel;
@@ -39,7 +39,7 @@ namespace PerfTune.ViewModels.SystemInfo
 
         public string Label { get; set; }
         
-        public List<SystemInfoSetting> Settings { get; set; }
+        public List<ComponentInfo> Settings { get; set; }
 
 
         public int Order {  get; set; }
