@@ -18,7 +18,7 @@ namespace BravaRex.Common
         }
     }
 
-    public static class EnumerableExtensions
+    public static class EnumerableExtensionMethods
     {
         /// <summary>
         /// True when any item matches the predicate.
@@ -26,6 +26,17 @@ namespace BravaRex.Common
         public static bool Contains<T>(this IEnumerable<T> items, Func<T, bool> predicate)
         {
             return items.Any(predicate);
+        }
+
+        /// <summary>
+        /// Runs the action on each item, in order.
+        /// </summary>
+        public static void ForEach<T>(this IEnumerable<T> items, Action<T> action)
+        {
+            foreach (T item in items)
+            {
+                action(item);
+            }
         }
     }
 }

@@ -116,6 +116,13 @@ namespace BravaRex.Common
         public static IReadOnlyList<uint> CoreVFPointVoltageOffset { get; } = Block(22300, 15);
         public static IReadOnlyList<uint> CacheVFPointVoltageOffset { get; } = Block(22400, 15);
         public static IReadOnlyList<uint> ProcessorCoreParking { get; } = Block(22500, 8);
+        public static IReadOnlyList<uint> ProcessorECoreParking { get; } = Block(22600, 16);
+
+        /// <summary>
+        /// The read-only controls the engine computes from others (DerivedControls): maximum
+        /// non-turbo clock, maximum turbo clock and maximum graphics turbo clock.
+        /// </summary>
+        public static IReadOnlyList<uint> DerivedControls { get; } = new uint[] { 0xD0000000u, 0xD0000002u, 0xD0000004u };
 
         /// <summary>Override and mode ids of one voltage: a domain's, or one core's.</summary>
         public class VoltageControlSet
@@ -213,6 +220,20 @@ namespace BravaRex.Common
         public static bool IsPerCoreRatioControl(uint controlId)
         {
             return ProcessorCoreRatioLimit.Contains(controlId) || EfficientCoreRatioLimits.Contains(controlId);
+        }
+
+        /// <summary>
+        /// The ratio controls of the cores: turbo ratio limits by active-core count and per-core
+        /// ratio limits, of both core kinds.
+        /// </summary>
+        public static bool IsCoreRatioControl(uint controlId)
+        {
+            return IsTurboRatioControl(controlId) || IsEfficientCoreTurboRatioControl(controlId) || IsPerCoreRatioControl(controlId);
+        }
+
+        public static bool IsPercoreVoltageControl(uint controlId)
+        {
+            return IsPerCoreVoltageOffsetControl(controlId) || IsPerCoreVoltageOverrideControl(controlId);
         }
 
         public static bool IsPerCoreVoltageOffsetControl(uint controlId)
@@ -344,6 +365,17 @@ namespace BravaRex.Common
         public static bool IsMemoryPointTimingControl(uint controlId)
         {
             return (controlId & TagMask) == MemoryPointTag;
+        }
+
+        /// <summary>
+        /// The frequency control of each memory point, in point order.
+        /// </summary>
+        public static IReadOnlyList<uint> MemoryPointFrequencies { get; } =
+            Enumerable.Range(0, MemoryPoints).Select(t => MemoryPointTag | ((uint)t << 8) | (uint)RealTimeMemoryControls.Frequency).ToList();
+
+        public static bool IsMemoryPointFrequencyControl(string controlId)
+        {
+            return uint.TryParse(controlId, out uint id) && MemoryPointFrequencies.Contains(id);
         }
 
         public static void ParseMemoryPointTimingControlId(uint controlId, out RealTimeMemoryControls control, out uint tValue)

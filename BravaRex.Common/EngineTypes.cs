@@ -89,7 +89,14 @@ namespace BravaRex.Common
         /// <summary>
         /// The platform detection may not be overridden; the system is compatible otherwise.
         /// </summary>
-        OverrideDisallowed = 1 << 13
+        OverrideDisallowed = 1 << 13,
+        /// <summary>
+        /// Set by the GUI when the service could not be reached.
+        /// </summary>
+        CouldNotContactService = 1 << 14,
+        HwbotUnlockRequired = 1 << 15,
+        OverclockingLockRequired = 1 << 16,
+        OverclockingLockEngineeringRequired = 1 << 17
     }
 
     /// <summary>

@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Security.AccessControl;
+using System.Security.Principal;
 
 namespace BravaRex.Common
 {
@@ -37,6 +39,30 @@ namespace BravaRex.Common
         public static string XtuTempDirectory
         {
             get { return Create("Xtu", "Temp"); }
+        }
+
+        /// <summary>
+        /// The program's name as its window titles end with it.
+        /// </summary>
+        public const string XtuApplicationName = "XTU";
+
+        /// <summary>
+        /// Takes from the built-in Users group the access it inherits to the XTU data folder, which
+        /// the telemetry library is handed as its store, so that only administrators reach what it
+        /// keeps there. Windows only.
+        /// </summary>
+        public static void RemoveTelemetryDirectoryAccess()
+        {
+            if (Environment.OSVersion.Platform != PlatformID.Win32NT)
+            {
+                return;
+            }
+
+            DirectoryInfo folder = new DirectoryInfo(XtuDataDirectory);
+            DirectorySecurity security = folder.GetAccessControl();
+            security.SetAccessRuleProtection(true, true);
+            security.PurgeAccessRules(new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, null));
+            folder.SetAccessControl(security);
         }
 
         /// <summary>

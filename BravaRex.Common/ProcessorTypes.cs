@@ -8,6 +8,7 @@ namespace BravaRex.Common
     public enum ProcessorFamily
     {
         Unknown,
+        Clarkdale,
         RaptorLake,
         MeteorLake,
         ArrowLake

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
+using System.Security.Principal;
 using System.Xml;
 using System.Xml.Schema;
 using System.Xml.Serialization;
@@ -80,6 +81,34 @@ namespace BravaRex.Common
     /// </summary>
     public class SecurityCheck
     {
+        /// <summary>
+        /// True when the process runs with administrator rights; on other systems, as root.
+        /// </summary>
+        public bool HasAdministrativeRights
+        {
+            get
+            {
+                if (Environment.OSVersion.Platform != PlatformID.Win32NT)
+                {
+                    return Environment.UserName == "root";
+                }
+
+                using (WindowsIdentity identity = WindowsIdentity.GetCurrent())
+                {
+                    return new WindowsPrincipal(identity).IsInRole(WindowsBuiltInRole.Administrator);
+                }
+            }
+        }
+
+        /// <summary>
+        /// True when the folder is a symbolic link or junction.
+        /// </summary>
+        public bool IsDirectorySymlink(string path)
+        {
+            DirectoryInfo folder = new DirectoryInfo(path);
+            return folder.Exists && (folder.Attributes & FileAttributes.ReparsePoint) != 0;
+        }
+
         public void RemoveFileIfSymOrHardLink(string path)
         {
             FileInfo file = new FileInfo(path);

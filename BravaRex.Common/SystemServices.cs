@@ -36,6 +36,10 @@ namespace BravaRex.Common
     public interface IRegistryAbstraction
     {
         string IpfNullOverride { get; }
+
+        uint UIInterfaceLevelOverride { get; }
+
+        bool EnableMidnightCanyon { get; }
     }
 
     /// <summary>
@@ -54,6 +58,30 @@ namespace BravaRex.Common
                 {
                     return key?.GetValue("IpfNullOverride") as string ?? string.Empty;
                 }
+            }
+        }
+
+        /// <summary>
+        /// The GUI's interface level set by an administrator; 0, the default, sets none.
+        /// </summary>
+        public uint UIInterfaceLevelOverride
+        {
+            get { return (uint)ReadDword("UIInterfaceLevelOverride"); }
+        }
+
+        /// <summary>
+        /// Whether application and hotkey profile pairing is turned on; off by default.
+        /// </summary>
+        public bool EnableMidnightCanyon
+        {
+            get { return ReadDword("EnableMidnightCanyon") != 0; }
+        }
+
+        private static int ReadDword(string name)
+        {
+            using (RegistryKey key = Registry.LocalMachine.OpenSubKey(ServiceKey))
+            {
+                return key?.GetValue(name) as int? ?? 0;
             }
         }
     }

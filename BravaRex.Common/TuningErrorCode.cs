@@ -1,3 +1,5 @@
+using System.Text.RegularExpressions;
+
 namespace BravaRex.Common
 {
     /// <summary>
@@ -24,7 +26,10 @@ namespace BravaRex.Common
         SettingError,
         UVPViolation,
         UndervoltProtectionEnabled,
-        ValueOutOfRange
+        ValueOutOfRange,
+        DifferentValuePerCore,
+        NoSettings,
+        UserCanceled
     }
 
     public static class TuningErrorCodeExtensions
@@ -41,6 +46,19 @@ namespace BravaRex.Common
             }
 
             return code;
+        }
+
+        public static bool IsSuccess(this TuningErrorCode code)
+        {
+            return code == TuningErrorCode.Success;
+        }
+
+        /// <summary>
+        /// The code's name in words, "ValueOutOfRange" giving "Value Out Of Range".
+        /// </summary>
+        public static string ToErrorName(this TuningErrorCode code)
+        {
+            return Regex.Replace(code.ToString(), "(?<=[a-z])(?=[A-Z])|(?<=[A-Z])(?=[A-Z][a-z])", " ");
         }
     }
 }

@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Xml.Serialization;
 
@@ -19,9 +20,14 @@ namespace BravaRex.Common
 
         public static T DeserializeObject<T>(string xml)
         {
+            return (T)DeserializeObject(xml, typeof(T));
+        }
+
+        public static object DeserializeObject(string xml, Type type)
+        {
             using (StringReader reader = new StringReader(xml))
             {
-                return (T)new XmlSerializer(typeof(T)).Deserialize(reader);
+                return new XmlSerializer(type).Deserialize(reader);
             }
         }
 

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
@@ -69,12 +70,28 @@ namespace PerfTuneCommon.DataClasses
     /// A monitor as the GUI shows it: what it measures, its last value, and the lowest, highest
     /// and average value of those it was given.
     /// </summary>
-    public class BasicMonitor
+    public class BasicMonitor : PerfTuneCommon.Interfaces.ISortableItem
     {
         private decimal total;
         private int count;
 
         public delegate void ValueChangedHandler(string id);
+
+        public delegate void DisplayChangedHandler(object sender, string monitorId);
+
+        /// <summary>
+        /// Raised by UpdateDisplay when how the monitor is shown has changed.
+        /// </summary>
+        public event DisplayChangedHandler DisplayChanged;
+
+        public int SortOrder { get; set; }
+
+        public bool Visible { get; set; }
+
+        /// <summary>
+        /// True once the monitor has been given a value.
+        /// </summary>
+        public bool MonitorIsReady { get; private set; }
 
         public event ValueChangedHandler OnValueUpdated;
 
@@ -109,8 +126,33 @@ namespace PerfTuneCommon.DataClasses
         /// Takes a polled value and raises OnValueUpdated, and the recorded-value events when it
         /// is a new lowest or highest.
         /// </summary>
+        /// <summary>
+        /// Starts recording the lowest, highest and average value anew.
+        /// </summary>
+        public void Start()
+        {
+            Reset();
+        }
+
+        /// <summary>
+        /// Forgets the recorded values; the last value stays.
+        /// </summary>
+        public void Reset()
+        {
+            total = 0;
+            count = 0;
+            MinimumRecordedValue = 0;
+            MaximumRecordedValue = 0;
+        }
+
+        public void UpdateDisplay()
+        {
+            DisplayChanged?.Invoke(this, Id);
+        }
+
         public void UpdateValue(decimal value)
         {
+            MonitorIsReady = true;
             bool lowest = count == 0 || value < MinimumRecordedValue;
             bool highest = count == 0 || value > MaximumRecordedValue;
             Value = value;
@@ -134,6 +176,8 @@ namespace PerfTuneCommon.DataClasses
 
     public class ProfileHelperMethods
     {
+        public static ProfileHelperMethods Instance { get; } = new ProfileHelperMethods();
+
         /// <summary>
         /// The voltage offsets, which the service holds in mV and the GUI shows in V; the same ids
         /// as Xtu3PerfTuneModel scales.
@@ -163,5 +207,23 @@ namespace PerfTuneCommon.DataClasses
                 : result.Value.ToString("F" + trailLength, CultureInfo.CurrentCulture) + (string.IsNullOrEmpty(units) ? string.Empty : " " + units);
             return result;
         }
+    }
+
+    /// <summary>
+    /// A category of tuning controls, as the manual view and the DAP panel group them.
+    /// </summary>
+    public class TuningCategory
+    {
+        public delegate void ReOrderHandler(object sender, EventArgs e);
+
+        public event ReOrderHandler OnReOrder;
+
+        public string Id { get; set; }
+
+        public string DisplayName { get; set; }
+
+        public int Order { get; set; }
+
+        public List<TuningControl> Controls { get; set; } = new List<TuningControl>();
     }
 }

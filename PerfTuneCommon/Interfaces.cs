@@ -48,6 +48,8 @@ namespace PerfTuneCommon.Interfaces
 
         bool WatchdogError { get; }
 
+        bool ApplyErrorsExist();
+
         void Start();
 
         void Stop();

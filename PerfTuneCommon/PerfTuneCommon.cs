@@ -51,6 +51,79 @@ namespace PerfTuneCommon
     }
 
     /// <summary>
+    /// The GUI's checks of what it relies on: a broken one is logged, and the caller goes on.
+    /// </summary>
+    public static class Error
+    {
+        public static void Check(bool condition, string message = "Check failed")
+        {
+            Contract.Assert(condition, message);
+        }
+
+        public static void Log(string message)
+        {
+            Logging.LogError(message);
+        }
+    }
+
+    /// <summary>
+    /// Text as the GUI formats it: neutral text for ids and logs, text for the user in the user's
+    /// culture, monitor values with their units, and objects read back from XML.
+    /// </summary>
+    public static class StringHelpers
+    {
+        public static string FormatNeutral(string format, params object[] args)
+        {
+            return string.Format(CultureInfo.InvariantCulture, format, args);
+        }
+
+        public static string FormatLog(string format, params object[] args)
+        {
+            return string.Format(CultureInfo.InvariantCulture, format, args);
+        }
+
+        public static string FormatUI(string format, params object[] args)
+        {
+            return string.Format(CultureInfo.CurrentCulture, format, args);
+        }
+
+        /// <summary>
+        /// A monitor value in the number format given (braces are dropped, so "{0.0}" is "0.0"),
+        /// followed by its units; a Celsius value is shown in Fahrenheit when asked.
+        /// </summary>
+        public static string FormatMonitorValue(string format, string units, decimal value, bool fahrenheit)
+        {
+            if (fahrenheit && units == "°C")
+            {
+                value = (value * 9 / 5) + 32;
+                units = "°F";
+            }
+
+            string pattern = (format ?? string.Empty).Replace("{", string.Empty).Replace("}", string.Empty);
+            string text = value.ToString(pattern.Length == 0 ? "0" : pattern, CultureInfo.CurrentCulture);
+            return string.IsNullOrEmpty(units) ? text : text + " " + units;
+        }
+
+        public static object DeserializeObject(string xml, Type type)
+        {
+            return XmlSerializationHelper.DeserializeObject(xml, type);
+        }
+
+        public static object DeserializeFile(string path, Type type)
+        {
+            return XmlSerializationHelper.DeserializeObject(File.ReadAllText(path), type);
+        }
+
+        /// <summary>
+        /// The characters a profile name may not hold (those a file name may not), for a message.
+        /// </summary>
+        public static string GetInvalidProfileNameCharsString()
+        {
+            return string.Join(" ", Path.GetInvalidFileNameChars().Where(c => !char.IsControl(c)));
+        }
+    }
+
+    /// <summary>
     /// Writes a list of flat objects as text and reads it back: a first line names T's public
     /// properties, then each line holds one item's values (invariant culture), all separated by
     /// pipes.

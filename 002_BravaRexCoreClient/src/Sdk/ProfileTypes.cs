@@ -169,8 +169,27 @@ namespace PerfTuneCommon.DataClasses
     /// this assembly without a cycle. Controls order by numeric id, as the service lists them;
     /// ids that are not numbers come after those that are.
     /// </summary>
-    public class TuningControl : IComparable<TuningControl>
+    public class TuningControl : IComparable<TuningControl>, PerfTuneCommon.Interfaces.ISortableItem
     {
+        public TuningControl()
+        {
+        }
+
+        /// <summary>
+        /// A copy with the same values; the value objects and lists are shared, and handlers of
+        /// OnUpdateValues are not copied.
+        /// </summary>
+        public TuningControl(TuningControl other)
+        {
+            foreach (System.Reflection.PropertyInfo property in typeof(TuningControl).GetProperties())
+            {
+                if (property.CanWrite)
+                {
+                    property.SetValue(this, property.GetValue(other));
+                }
+            }
+        }
+
         /// <summary>
         /// Raised by NotifyValuesUpdated once the values have been refreshed from the service.
         /// </summary>
@@ -226,6 +245,52 @@ namespace PerfTuneCommon.DataClasses
         /// </summary>
         public bool IsUndervoltProtected { get; set; }
 
+        /// <summary>
+        /// Where the GUI shows the control: its category and up to three levels below it.
+        /// </summary>
+        public string PrimaryCategory { get; set; }
+
+        public string SubCategory1 { get; set; }
+
+        public string SubCategory2 { get; set; }
+
+        public string SubCategory3 { get; set; }
+
+        public int SortOrder { get; set; }
+
+        public string FormatString { get; set; }
+
+        public string Error { get; set; }
+
+        /// <summary>
+        /// Comma-separated ids of the controls that go with this one.
+        /// </summary>
+        public string RelatedControls { get; set; }
+
+        public bool IsLockedPart { get; set; }
+
+        /// <summary>
+        /// A control the GUI makes to show several others together; the service does not know it.
+        /// </summary>
+        public bool IsCompoundControl { get; set; }
+
+        public bool Hidden { get; set; }
+
+        public bool AllowForceReboot { get; set; }
+
+        /// <summary>
+        /// The active value when the GUI first read the control.
+        /// </summary>
+        public TuningValue SessionStartValue { get; set; }
+
+        /// <summary>
+        /// The lowest possible value in the current culture, or empty when there is none.
+        /// </summary>
+        public string GetMinPossibleValue()
+        {
+            return PossibleValues != null && PossibleValues.Count > 0 ? PossibleValues[0].Value.ToString() : string.Empty;
+        }
+
         public void NotifyValuesUpdated()
         {
             OnUpdateValues?.Invoke(this, EventArgs.Empty);
@@ -247,5 +312,19 @@ namespace PerfTuneCommon.DataClasses
 
             return numeric != otherNumeric ? (numeric ? -1 : 1) : string.CompareOrdinal(Id, other.Id);
         }
+    }
+}
+
+namespace PerfTuneCommon.Interfaces
+{
+    /// <summary>
+    /// An item the GUI lets the user order: monitors, trend lines and controls. It lives here,
+    /// with TuningControl, so that TuningControl can be one.
+    /// </summary>
+    public interface ISortableItem
+    {
+        string Id { get; }
+
+        int SortOrder { get; set; }
     }
 }

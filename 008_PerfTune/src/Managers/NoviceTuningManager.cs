@@ -1,5 +1,5 @@
 using IntelOverclockingSDK.Common;
-using IntelOverclockingSDK.Common.Constants;
+using static IntelOverclockingSDK.Common.Constants;
 using Intel.Overclocking.SDK.Event;
 using Intel.Overclocking.SDK.Profile;
 using Intel.Overclocking.SDK.Tuning;

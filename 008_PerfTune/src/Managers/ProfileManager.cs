@@ -468,11 +468,11 @@ namespace PerfTune.Managers
             profileChanges.ProposedValues.RemoveAll((p) => BravaRex.Common.ControlIdHelper.RealTimeMemoryControlsList.Contains(Convert.ToUInt32(p.ControlId)));
 
             TuningResult validation = tuningManager.ProposeProfile(profileChanges);
-            // TuningResult converts to bool for success. NoChangesDetected is reported to the
+            // TuningResult converts to bool for success. NoChangesFromProposal is reported to the
             // user, while other codes are left to the error reporter.
             if (!(bool)validation)
             {
-                if (validation.GeneralCode == TuningErrorCode.NoChangesDetected)
+                if (validation.GeneralCode == TuningErrorCode.NoChangesFromProposal)
                 {
                     DisplayMessageBox("Profile Already Active", "There were no value changes in this profile to propose.", string.Empty);
                 }

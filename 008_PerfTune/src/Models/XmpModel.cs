@@ -96,7 +96,7 @@ namespace PerfTune.Models
             // away.
             var profileId = 0;
 
-            var xmpControlTypes = Enum.GetValues(typeof(ControlIdHelper.XmpControls));
+            var xmpControlTypes = Enum.GetValues(typeof(ControlIdHelper.XmpControls)).Cast<ControlIdHelper.XmpControls>().Distinct();
             var tuningControls = tuningManager.GetControls();
 
             foreach (var dimm in serviceInfo.SpdInfo)
@@ -249,39 +249,39 @@ namespace PerfTune.Models
         {
             switch (controlType)
             {
-                case ControlIdHelper.XmpControls.MemoryFrequency:
+                case ControlIdHelper.XmpControls.FrequencyMT:
                     return XmpControlGroup.Frequency;
 
-                case ControlIdHelper.XmpControls.MemorySvOffset:
-                case ControlIdHelper.XmpControls.MemoryVccDimm:
-                case ControlIdHelper.XmpControls.MemoryVccsa:
-                case ControlIdHelper.XmpControls.MemoryVpp:
+                case ControlIdHelper.XmpControls.VoltageVDD:
+                case ControlIdHelper.XmpControls.VoltageVDDQ:
+                case ControlIdHelper.XmpControls.VoltageVDD2:
+                case ControlIdHelper.XmpControls.VoltageVPP:
                     return XmpControlGroup.Voltage;
 
-                case ControlIdHelper.XmpControls.MemoryTcl:
-                case ControlIdHelper.XmpControls.MemoryTrcd:
-                case ControlIdHelper.XmpControls.MemoryTrp:
-                case ControlIdHelper.XmpControls.MemoryCr:
-                case ControlIdHelper.XmpControls.MemoryTras:
-                case ControlIdHelper.XmpControls.MemoryTfaw:
+                case ControlIdHelper.XmpControls.TimingCL:
+                case ControlIdHelper.XmpControls.TimingtRCD:
+                case ControlIdHelper.XmpControls.TimingtRPmin:
+                case ControlIdHelper.XmpControls.TimingtRCDmin:
+                case ControlIdHelper.XmpControls.TimingtRAS:
+                case ControlIdHelper.XmpControls.TimingtFAW:
                     return XmpControlGroup.PrimaryTiming;
 
-                case ControlIdHelper.XmpControls.MemoryTrtl:
-                case ControlIdHelper.XmpControls.MemoryTrrds:
-                case ControlIdHelper.XmpControls.MemoryTrrdl:
-                case ControlIdHelper.XmpControls.MemoryTwtr:
-                case ControlIdHelper.XmpControls.MemoryTwtrs:
-                case ControlIdHelper.XmpControls.MemoryTwtrl:
-                case ControlIdHelper.XmpControls.MemoryTwr:
-                case ControlIdHelper.XmpControls.MemoryTrfc:
+                case ControlIdHelper.XmpControls.TimingtRCmin:
+                case ControlIdHelper.XmpControls.TimingtRRDDS:
+                case ControlIdHelper.XmpControls.TimingtRRDLR:
+                case ControlIdHelper.XmpControls.TimingtRFCmin:
+                case ControlIdHelper.XmpControls.TimingtRFCminX:
+                case ControlIdHelper.XmpControls.TimingtRFCminSamebank:
+                case ControlIdHelper.XmpControls.TimingtWR:
+                case ControlIdHelper.XmpControls.TimingtWRmin:
                     return XmpControlGroup.SecondaryTiming;
 
-                case ControlIdHelper.XmpControls.MemoryRttNomWr:
-                case ControlIdHelper.XmpControls.MemoryRttWr:
-                case ControlIdHelper.XmpControls.MemoryRttPark:
-                case ControlIdHelper.XmpControls.MemoryCccd:
-                case ControlIdHelper.XmpControls.MemoryLpddrDqOdt:
-                case ControlIdHelper.XmpControls.MemoryLpddrCaOdt:
+                case ControlIdHelper.XmpControls.TimingtCCD_Lmin:
+                case ControlIdHelper.XmpControls.TimingtRRDSG:
+                case ControlIdHelper.XmpControls.TimingtRRDDLx2:
+                case ControlIdHelper.XmpControls.TimingtRRDDLx4:
+                case ControlIdHelper.XmpControls.TimingtRRDDLx8:
+                case ControlIdHelper.XmpControls.TimingtODT_RTT_ON_RTT_OFF:
                     return XmpControlGroup.TertiaryTiming;
 
                 default:

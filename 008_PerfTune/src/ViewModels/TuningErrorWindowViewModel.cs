@@ -107,7 +107,7 @@ namespace PerfTune.ViewModels
 
             //If a control is undervolt protected and default profile was selected and an error occurred, show extra help (since it could just be profile mismatch) 
             //OR show control specific messages
-            if (control.IsUndervoltProtected && errorCode == BravaRex.Common.TuningErrorCode.ErrorVoltageError && profileName?.Equals("Default") == true)
+            if (control.IsUndervoltProtected && errorCode == BravaRex.Common.TuningErrorCode.UndervoltProtectionEnabled && profileName?.Equals("Default") == true)
             {
                 errorText = "Default values can become invalid with Undervolt Protection enabled, if the value has been changed in BIOS or a reboot has occurred since the value was changed.";
             }
@@ -115,7 +115,7 @@ namespace PerfTune.ViewModels
             {
                 errorText = "In Adaptive mode, unable to set requested voltage at this frequency. Switch to Static mode or raise the core ratio for the relevant core to achieve desired voltage";
             }
-            else if (errorCode == BravaRex.Common.TuningErrorCode.ErrorRequestedValueNotSupported && control.Id == 32006u.ToString())
+            else if (errorCode == BravaRex.Common.TuningErrorCode.ValueOutOfRange && control.Id == 32006u.ToString())
             {
                 errorText = "Sometimes this error will occur because TccOffset is locked in BIOS. Please check with your board manufacturer for more information on unlocking TccOffset.";
             }

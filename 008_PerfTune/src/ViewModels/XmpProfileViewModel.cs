@@ -4,7 +4,7 @@ using System.ComponentModel;
 using System.Linq;
 using System.Windows;
 using BravaRex.Common;
-using BravaRex.Common.ControlIdHelper;
+using static BravaRex.Common.ControlIdHelper;
 using PerfTune.Models;
 using PerfTune.Models.Common;
 using PerfTune.Managers;
