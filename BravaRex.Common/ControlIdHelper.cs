@@ -416,4 +416,14 @@ namespace BravaRex.Common
             return -1;
         }
     }
+
+    /// <summary>
+    /// The controls the GUI makes of several others: the voltage offset and the frequency of each
+    /// V/F curve point.
+    /// </summary>
+    public enum CompoundControlId : uint
+    {
+        CurveOffsetPerPointV = 0xD0000005u,
+        CurveOffsetPerPointF = 0xD0000006u
+    }
 }

@@ -46,4 +46,19 @@ namespace BravaRex.Common
             return Enumerable.Range(0, count).Select(i => 0xA2000000u | (kind << 8) | (firstCore + (uint)i)).ToArray();
         }
     }
+
+    /// <summary>
+    /// The monitors the GUI shows as throttling indicators. Only ThermalThrottling is a monitor of
+    /// this build's service; the other ids belong to no monitor here.
+    /// </summary>
+    public enum MonitorGroup : uint
+    {
+        ThermalThrottling = MonitorIdHelper.ThermalThrottling,
+        TVAThermalThrottling,
+        NonTVAThermalThrottling,
+        HWPThermal,
+        CoreTemperature,
+        PECICurrentTemperature,
+        ePcieT
+    }
 }

@@ -20,7 +20,6 @@ using BravaRex.Core.Client;
 using Intel.Overclocking.SDK.ServiceInfo;
 using Intel.Overclocking.SDK.SoftwareTrustVerification;
 using Intel.Overclocking.SDK.Tuning;
-using Perftune;
 using PerfTune.Managers;
 using PerfTune.Models;
 using PerfTune.Models.SoftwareUpdate;

@@ -1,3 +1,5 @@
+using PerfTune.Managers;
+
 namespace PerfTune
 {
     using BravaRex.Common;

@@ -1,3 +1,4 @@
+using BravaRex.Core.Client;
 using BravaRex.Common;
 using Intel.Overclocking.SDK.Tuning;
 using BravaRex.Core;

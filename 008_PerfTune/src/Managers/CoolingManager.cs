@@ -1,5 +1,6 @@
 namespace PerfTune.Managers
 {
+    using BravaRex.Common;
     using System.Collections.Generic;
     using System.Linq;
     using System.Windows.Media;

@@ -7,7 +7,6 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows;
 using Intel;
-using Intel.Benchmark3;
 using Intel.Overclocking.SDK.Profile;
 using IntelOverclockingSDK.Common;
 using BravaRex.Common;

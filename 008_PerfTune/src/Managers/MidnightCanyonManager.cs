@@ -1,12 +1,8 @@
 using Intel.Overclocking.SDK.Profile;
-using IntelCore.Interface;
 using BravaRex.Common;
-using BravaRex.Common.IntelSettings;
 using BravaRex.Common.ProcessWatcher;
-using PerfTune.Common;
 using PerfTune.Interfaces;
 using PerfTune.Managers.Interfaces;
-using PerfTune.Tuning;
 using PerfTune.Views.Modals;
 using System;
 using System.Collections.Generic;

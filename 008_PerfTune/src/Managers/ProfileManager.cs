@@ -17,7 +17,6 @@ using PerfTuneCommon.Interfaces;
 using Intel.Overclocking.SDK.ServiceInfo;
 using System.Globalization;
 using Intel.Benchmark.SDK.Profile;
-using BravaRex.Core.OperationContracts;
 using XtuCoreClient;
 namespace PerfTune.Managers
 {
@@ -745,20 +744,20 @@ namespace PerfTune.Managers
             return value;
         }
 
-        private bool IsValueAboveMaxAllowedValueWithMatchingUnits(decimal value, TuningControlItem control)
+        private bool IsValueAboveMaxAllowedValueWithMatchingUnits(decimal value, TuningControl control)
         {
             decimal adjustedValue = AdjustForMillivolts(value, control.Units);
             // Max and Min throw if PossibleValues is empty.
             return adjustedValue > control.PossibleValues.Max(v => v.Value);
         }
 
-        private bool IsValueBelowMinAllowedValueWithMatchingUnits(decimal value, TuningControlItem control)
+        private bool IsValueBelowMinAllowedValueWithMatchingUnits(decimal value, TuningControl control)
         {
             decimal adjustedValue = AdjustForMillivolts(value, control.Units);
             return adjustedValue < control.PossibleValues.Min(v => v.Value);
         }
 
-        private bool IsValueOutOfRangeWithMatchingUnits(decimal value, TuningControlItem control)
+        private bool IsValueOutOfRangeWithMatchingUnits(decimal value, TuningControl control)
         {
             return IsValueAboveMaxAllowedValueWithMatchingUnits(value, control) ||
                    IsValueBelowMinAllowedValueWithMatchingUnits(value, control);

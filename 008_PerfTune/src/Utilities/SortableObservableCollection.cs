@@ -33,7 +33,7 @@ namespace PerfTune.Utilities
             OnCollectionChanged( new NotifyCollectionChangedEventArgs( NotifyCollectionChangedAction.Reset ) );
         }
 
-        public void Sort<TKey>(System.Func<T,TKey> keySelector, ListSortDirection direction)
+        public void Sort<TKey>(System.Func<T,TKey> keySelector, ListSortDirection direction = ListSortDirection.Ascending)
         {
             // Any other direction value leaves the order unchanged.
             switch (direction)

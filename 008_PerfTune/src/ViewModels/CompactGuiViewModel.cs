@@ -7,17 +7,13 @@ using System.Windows;
 using System.Windows.Input;
 using IntelOverclockingSDK.Common;
 using PerfTune.Interfaces;
-using PerfTune.Interfaces.Driver;
 using PerfTune.Managers;
-using PerfTune.Services;
 using PerfTune.Utilities;
 using PerfTune.Views.Modals;
 using PerfTuneCommon;
 using PerfTuneCommon.DataClasses;
 using PerfTuneCommon.Interfaces;
 using BravaRex.Common;
-using Intel.Common.Extensions;
-using Intel.Overclocking.SDK.Constants;
 using Intel.Overclocking.SDK.Profile;
 
 

@@ -1,7 +1,6 @@
 using Intel.Overclocking.SDK.ServiceInfo;
 using Intel.Overclocking.SDK.Profile;
 using BravaRex.Common;
-using BravaRex.Common.Logging;
 using PerfTune.Interfaces;
 
 

@@ -1,4 +1,3 @@
-using Intel.Overclocking.Meta;
 using Intel.Overclocking.SDK.Profile;
 using BravaRex.Common;
 using PerfTune.Interfaces;
@@ -13,7 +12,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using PerfTuneCommon;
 using PerfTune.Views;
-using Intel.Overclocking.SDK.Profile.Impl;
 using Intel.Overclocking.SDK.ServiceInfo;
 
 namespace PerfTune.ViewModels

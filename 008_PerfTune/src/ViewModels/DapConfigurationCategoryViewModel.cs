@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using XtuCommon.Helpers;
 using System.Windows;
 using System.ComponentModel;
 using PerfTune.Utilities;

@@ -1,7 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using XtuCommon.Helpers;
 using PerfTune.Managers;
 using PerfTune.ViewModelHelpers;
 using PerfTuneCommon.DataClasses;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
-using Components;
 using PerfTune.ViewModels;
 using System.Linq;
 using Xtu3ServiceLayer;

@@ -1,6 +1,4 @@
 using System.ComponentModel;
-using Intel.Overclocking.SDK.Cpu;
-using Intel.Overclocking.SDK.OcFlow;
 using Intel.Overclocking.SDK.Profile;
 using System.Windows.Input;
 

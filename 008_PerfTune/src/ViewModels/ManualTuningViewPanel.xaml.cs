@@ -3,10 +3,8 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using System.Windows;
 using BravaRex.Common;
-using BravaRex.Common.Logging;
 using PerfTune.Interfaces;
 using PerfTuneCommon.DataClasses;
-using XtuCommon.IconLibrary;
 
 namespace PerfTune.ViewModels
 {

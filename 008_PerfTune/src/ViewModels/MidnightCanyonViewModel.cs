@@ -23,7 +23,6 @@ namespace PerfTune.ViewModels
     using PerfTune.Views.Modals;
     using PerfTune.ViewModels.Modals;
     using System.Collections.ObjectModel;
-    using PerfTune.Common;
 
     public class MidnightCanyonViewModel : ViewModelBase<MidnightCanyonViewModel>, IButtonViewModel
     {

@@ -1,7 +1,6 @@
 using Intel.Overclocking.SDK.Profile;
 using BravaRex.Common;
 using Microsoft.Win32;
-using PerfTune.Embedded.StandardTheme;
 using PerfTune.Interfaces;
 using PerfTuneCommon.DataClasses;
 using System;

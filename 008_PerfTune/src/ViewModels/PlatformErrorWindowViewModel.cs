@@ -4,7 +4,6 @@ using System.Linq;
 using System.Windows;
 using BravaRex.Common.Interfaces;
 using BravaRex.Common;
-using Intel.Overclocking.SDK.Net;
 using Intel.Overclocking.SDK.ServiceInfo;
 using System.Windows.Documents;
 

@@ -1,3 +1,4 @@
+using BravaRex.Common;
 using PerfTune.Interfaces;
 using PerfTune.Managers;
 using PerfTuneCommon;

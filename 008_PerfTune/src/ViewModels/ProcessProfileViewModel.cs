@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Windows;
-using Intel.Overclocking.SDK.Net;
 using PerfTune.ViewModelHelpers;
 using Intel.Overclocking.SDK.Profile;
 using PerfTuneCommon;

@@ -1,8 +1,6 @@
 using Intel.Overclocking.SDK.Profile;
 using IntelOverclockingSDK.Common;
 using BravaRex.Common;
-using BravaRex.Common.Core.CommonInterfaces;
-using BravaRex.Common.valueset;
 using PerfTune.Helpers;
 using PerfTune.Interfaces;
 using PerfTune.ViewModelHelpers;

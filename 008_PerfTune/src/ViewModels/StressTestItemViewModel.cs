@@ -1,16 +1,8 @@
-using HardwareHelper;
 using IntelOverclockingSDK;
-using BravaRex.Atom.SystemInformationTypes;
 using BravaRex.Common;
-using BravaRex.Common.Platform;
-using BravaRex.Managers;
-using PerfTune.DataProviders;
 using PerfTune.Managers;
 using PerfTune.ViewModelHelpers;
-using PerfTune.Views.Common;
 using PerfTuneCommon.DataClasses;
-using PerfTuneCommon.Telemetry;
-using PerfTuneCommon.WPF;
 using System;
 using System.Collections.Generic;
 using System.Linq;

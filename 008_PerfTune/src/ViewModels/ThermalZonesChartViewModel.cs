@@ -1,3 +1,4 @@
+using BravaRex.Common;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;

@@ -2,6 +2,7 @@ using System;
 using System.ComponentModel;
 using System.Linq.Expressions;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 
 namespace PerfTune.ViewModels
 {
@@ -124,7 +125,7 @@ namespace PerfTune.ViewModels
         /// Send notification for changed value to subscribers.
         /// </summary>
         /// <param name="propertyName">Name of the property.</param>
-        protected void NotifyPropertyChanged(string propertyName)
+        protected void NotifyPropertyChanged([CallerMemberName] string propertyName = null)
         {
             // With no subscribers, nothing is raised and the call has no effect.
             if (this.PropertyChanged != null)

@@ -1,5 +1,7 @@
 namespace PerfTune.ViewModels
 {
+    using BravaRex.Common;
+    using Intel.Overclocking.SDK.Profile;
     using System;
     using System.Collections.Generic;
     using System.IO;

@@ -14,7 +14,6 @@ using BravaRex.Common;
 using PerfTune.ViewModels;
 using PerfTune.Views.Trend;
 using System.Windows.Interop;
-using Intel.UI.Common;
 
 namespace PerfTune.Views
 {

@@ -1,3 +1,5 @@
+using BravaRex.Common;
+using Intel.Overclocking.SDK.Profile;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -46,7 +48,7 @@ namespace PerfTune.Views
 
             // This captures the user's pending proposal so it can be proposed again after the
             // trial proposal of "Defaults".
-            TuningProfile startingProfile = tuningManager.GetProposedProfile();
+            XtuTuningChangeList startingProfile = tuningManager.GetProposedProfile();
             Error.Check(startingProfile != null, "Starting profile was null");
 
             // Pending changes are dropped so that only the defaults are proposed. The profile

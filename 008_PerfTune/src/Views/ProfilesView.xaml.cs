@@ -5,6 +5,7 @@ using System.Windows.Input;
 using System.Diagnostics.CodeAnalysis;
 
 using BravaRex.Common;
+using PerfTune.Managers;
 using PerfTune.ViewModels;
 
 namespace PerfTune.Views

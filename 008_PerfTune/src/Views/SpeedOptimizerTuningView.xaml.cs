@@ -2,11 +2,9 @@ using System;
 using System.Windows;
 using System.Windows.Controls;
 using BravaRex.Common;
-using BravaRex.Core.Interop.Core;
 using PerfTune.Managers;
 using PerfTune.Models;
 using PerfTune.ViewModels;
-using PerfTune.Windows;
 
 namespace PerfTune.Views {
     public partial class SpeedOptimizerTuningView : UserControl {

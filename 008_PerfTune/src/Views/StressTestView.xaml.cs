@@ -6,7 +6,6 @@ using PerfTune.Managers;
 using PerfTune.Models;
 using PerfTune.Utilities;
 using PerfTune.ViewModels;
-using PerfTune.Windows;
 
 namespace PerfTune.Views {
     public partial class StressTestView : UserControl {

@@ -4,7 +4,6 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using BravaRex.Common;
 using PerfTune.Managers;
-using PerfTune.Models.Metrics.CommonMetrics;
 using PerfTune.ViewModels;
 using PerfTune.ViewModels.Trend;
 using PerfTune.Views.Trend;

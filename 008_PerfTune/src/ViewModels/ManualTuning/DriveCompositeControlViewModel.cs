@@ -1,5 +1,4 @@
 using BravaRex.Common;
-using BravaRex.Common.Controls;
 using PerfTune.Interfaces;
 using PerfTuneCommon.DataClasses;
 using System;

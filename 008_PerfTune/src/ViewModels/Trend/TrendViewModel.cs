@@ -14,9 +14,7 @@ using PerfTune.Utilities;
 using PerfTune.Managers;
 using PerfTune.ViewModelHelpers;
 using PerfTuneCommon;
-using BravaRex.Common.Diagnostics;
 using PerfTune.Interfaces;
-using PerfTuneCore.MonitorData;
 using System.Runtime.CompilerServices;
 
 namespace PerfTune.ViewModels.Trend
