@@ -84,6 +84,18 @@ namespace BravaRex.Tests
         }
 
         [Fact]
+        public void ControlsAreCategorisedByTheLevelsOfTheirCategoryUnlessTheGuiSetsThem()
+        {
+            TuningControl control = new TuningControl { Category = "Processor.Turbo.Ratios" };
+            Assert.Equal("Processor", control.PrimaryCategory);
+            Assert.Equal("Ratios", control.SubCategory2);
+            Assert.Null(control.SubCategory3);
+
+            control.PrimaryCategory = "SSD";
+            Assert.Equal("SSD", new TuningControl(control).PrimaryCategory);
+        }
+
+        [Fact]
         public void SavedControlStatesAreReadBackFromXml()
         {
             string xml = XmlSerializationHelper.SerializeToXml(new List<ComponentInfo> { new ComponentInfo { Id = "BrandString", Value = "Test" } });

@@ -245,16 +245,36 @@ namespace PerfTuneCommon.DataClasses
         /// </summary>
         public bool IsUndervoltProtected { get; set; }
 
+        private readonly string[] categoryLevels = new string[4];
+
         /// <summary>
-        /// Where the GUI shows the control: its category and up to three levels below it.
+        /// Where the GUI shows the control: its category and up to three levels below it. Unless
+        /// set, they are the levels of Category ("Processor.Turbo.Ratios" is Processor, Turbo,
+        /// Ratios), as XtuMetadata's categoryPath gives it.
         /// </summary>
-        public string PrimaryCategory { get; set; }
+        public string PrimaryCategory
+        {
+            get { return CategoryLevel(0); }
+            set { categoryLevels[0] = value; }
+        }
 
-        public string SubCategory1 { get; set; }
+        public string SubCategory1
+        {
+            get { return CategoryLevel(1); }
+            set { categoryLevels[1] = value; }
+        }
 
-        public string SubCategory2 { get; set; }
+        public string SubCategory2
+        {
+            get { return CategoryLevel(2); }
+            set { categoryLevels[2] = value; }
+        }
 
-        public string SubCategory3 { get; set; }
+        public string SubCategory3
+        {
+            get { return CategoryLevel(3); }
+            set { categoryLevels[3] = value; }
+        }
 
         public int SortOrder { get; set; }
 
@@ -282,6 +302,12 @@ namespace PerfTuneCommon.DataClasses
         /// The active value when the GUI first read the control.
         /// </summary>
         public TuningValue SessionStartValue { get; set; }
+
+        private string CategoryLevel(int level)
+        {
+            string[] path = (Category ?? string.Empty).Split('.');
+            return categoryLevels[level] ?? (level < path.Length && path[level].Length > 0 ? path[level] : null);
+        }
 
         /// <summary>
         /// The lowest possible value in the current culture, or empty when there is none.
