@@ -41,6 +41,10 @@ namespace BravaRex.Common
         /// Where benchmark results are compared online; empty when none is set.
         /// </summary>
         string BenchmarkCompareAddress { get; }
+
+        uint UIInterfaceLevelOverride { get; }
+
+        bool EnableMidnightCanyon { get; }
     }
 
     /// <summary>
@@ -51,15 +55,31 @@ namespace BravaRex.Common
     {
         private const string ServiceKey = @"SOFTWARE\Intel\XTUService";
 
-        public string IpfNullOverride => Read("IpfNullOverride");
+        public string IpfNullOverride => Read("IpfNullOverride") as string ?? string.Empty;
 
-        public string BenchmarkCompareAddress => Read("BenchmarkCompareAddress");
+        public string BenchmarkCompareAddress => Read("BenchmarkCompareAddress") as string ?? string.Empty;
 
-        private static string Read(string name)
+        /// <summary>
+        /// The GUI's interface level set by an administrator; 0, the default, sets none.
+        /// </summary>
+        public uint UIInterfaceLevelOverride
+        {
+            get { return (uint)(Read("UIInterfaceLevelOverride") as int? ?? 0); }
+        }
+
+        /// <summary>
+        /// Whether application and hotkey profile pairing is turned on; off by default.
+        /// </summary>
+        public bool EnableMidnightCanyon
+        {
+            get { return (Read("EnableMidnightCanyon") as int? ?? 0) != 0; }
+        }
+
+        private static object Read(string name)
         {
             using (RegistryKey key = Registry.LocalMachine.OpenSubKey(ServiceKey))
             {
-                return key?.GetValue(name) as string ?? string.Empty;
+                return key?.GetValue(name);
             }
         }
     }

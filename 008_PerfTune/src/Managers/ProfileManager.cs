@@ -17,7 +17,6 @@ using PerfTuneCommon.Interfaces;
 using Intel.Overclocking.SDK.ServiceInfo;
 using System.Globalization;
 using Intel.Benchmark.SDK.Profile;
-using BravaRex.Core.OperationContracts;
 using XtuCoreClient;
 namespace PerfTune.Managers
 {
@@ -468,11 +467,11 @@ namespace PerfTune.Managers
             profileChanges.ProposedValues.RemoveAll((p) => BravaRex.Common.ControlIdHelper.RealTimeMemoryControlsList.Contains(Convert.ToUInt32(p.ControlId)));
 
             TuningResult validation = tuningManager.ProposeProfile(profileChanges);
-            // TuningResult converts to bool for success. NoChangesDetected is reported to the
+            // TuningResult converts to bool for success. NoChangesFromProposal is reported to the
             // user, while other codes are left to the error reporter.
             if (!(bool)validation)
             {
-                if (validation.GeneralCode == TuningErrorCode.NoChangesDetected)
+                if (validation.GeneralCode == TuningErrorCode.NoChangesFromProposal)
                 {
                     DisplayMessageBox("Profile Already Active", "There were no value changes in this profile to propose.", string.Empty);
                 }
@@ -745,20 +744,20 @@ namespace PerfTune.Managers
             return value;
         }
 
-        private bool IsValueAboveMaxAllowedValueWithMatchingUnits(decimal value, TuningControlItem control)
+        private bool IsValueAboveMaxAllowedValueWithMatchingUnits(decimal value, TuningControl control)
         {
             decimal adjustedValue = AdjustForMillivolts(value, control.Units);
             // Max and Min throw if PossibleValues is empty.
             return adjustedValue > control.PossibleValues.Max(v => v.Value);
         }
 
-        private bool IsValueBelowMinAllowedValueWithMatchingUnits(decimal value, TuningControlItem control)
+        private bool IsValueBelowMinAllowedValueWithMatchingUnits(decimal value, TuningControl control)
         {
             decimal adjustedValue = AdjustForMillivolts(value, control.Units);
             return adjustedValue < control.PossibleValues.Min(v => v.Value);
         }
 
-        private bool IsValueOutOfRangeWithMatchingUnits(decimal value, TuningControlItem control)
+        private bool IsValueOutOfRangeWithMatchingUnits(decimal value, TuningControl control)
         {
             return IsValueAboveMaxAllowedValueWithMatchingUnits(value, control) ||
                    IsValueBelowMinAllowedValueWithMatchingUnits(value, control);
