@@ -17,6 +17,7 @@ namespace BravaRex.Common
     {
         bool GetSetting(string name, out string value);
         void UpdateSetting(string name, string value);
+        void DeleteSetting(string name);
     }
 
     /// <summary>
@@ -49,9 +50,29 @@ namespace BravaRex.Common
             {
                 Dictionary<string, string> settings = Read();
                 settings[name] = value;
-                new SecurityCheck().RemoveFileIfSymOrHardLink(path);
-                File.WriteAllLines(path, settings.Select(s => s.Key + "=" + s.Value));
+                Write(settings);
             }
+        }
+
+        /// <summary>
+        /// Removes the setting from the file; it then reads as its default again.
+        /// </summary>
+        public void DeleteSetting(string name)
+        {
+            lock (sync)
+            {
+                Dictionary<string, string> settings = Read();
+                if (settings.Remove(name))
+                {
+                    Write(settings);
+                }
+            }
+        }
+
+        private void Write(Dictionary<string, string> settings)
+        {
+            new SecurityCheck().RemoveFileIfSymOrHardLink(path);
+            File.WriteAllLines(path, settings.Select(s => s.Key + "=" + s.Value));
         }
 
         private Dictionary<string, string> Read()

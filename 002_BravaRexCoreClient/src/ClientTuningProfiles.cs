@@ -15,7 +15,7 @@ namespace BravaRex.Core.Client
     {
         string profilePath = string.Empty;
 
-        const string ProfilesDbFileName = "Profiles2.sdf";
+        internal const string ProfilesDbFileName = "Profiles2.sdf";
         const string ProfileStore = "ProfileStore";
         const string ProfileStoreControlSettings = "ProfileStoreControlSettings";
         const string ProfileStoreHardwareSettings = "ProfileStoreHardwareSettings";

@@ -2,6 +2,7 @@ namespace Intel.Overclocking.SDK.Profile
 {
     using System;
     using System.Collections.Generic;
+    using System.IO;
     using System.Linq;
     using BravaRex.Common;
     using BravaRex.Core.Client;
@@ -50,6 +51,37 @@ namespace Intel.Overclocking.SDK.Profile
         /// True for the default profile's name, which a stored profile cannot take.
         /// </summary>
         bool IsReservedProfile(string name);
+
+        /// <summary>
+        /// Stores the profile of a file written by ExportProfile under the file's name, which is
+        /// returned, and keeps the resolution of its values that are out of range.
+        /// </summary>
+        ImportState ImportProfile(string file, out string profileName);
+
+        ExportState ExportProfile(string profileName, string filePath);
+
+        /// <summary>
+        /// Writes the default profile, under the given name, to the file.
+        /// </summary>
+        ExportState ExportDefaultProfile(string profileName, string filePath);
+
+        /// <summary>
+        /// Adds to the profile, at its default value, each settable control that is not at its
+        /// default and that the profile does not set, so that proposing the profile resets it.
+        /// </summary>
+        void AddControlsThatAreNotAtDefaultValueToThisProfileAtTheirDefaultValue(XtuTuningProfile profile);
+
+        /// <summary>
+        /// The controls of the last import whose values were out of range.
+        /// </summary>
+        ImportedControlList GetImportedControlList();
+
+        bool IsSqliteProfileDbPresent();
+
+        /// <summary>
+        /// Whether the profile store of the XML form that came before the SQLite one is there.
+        /// </summary>
+        bool IsXmlProfileDbPresent();
     }
 
     /// <summary>
@@ -59,7 +91,9 @@ namespace Intel.Overclocking.SDK.Profile
     /// </summary>
     public class ProfileLibrary : IProfileLibrary
     {
+        private const string ProfileFileExtension = ".xtu";
         private readonly ClientTuningProfiles profiles = new ClientTuningProfiles();
+        private ImportedControlList importedControls = new ImportedControlList();
         private bool initialized;
 
         public static ProfileLibrary Instance { get; } = new ProfileLibrary();
@@ -134,6 +168,147 @@ namespace Intel.Overclocking.SDK.Profile
         public bool IsReservedProfile(string name)
         {
             return name == GetDefaultProfile().ProfileName;
+        }
+
+        /// <summary>
+        /// Where the default profile is exported once, for the user to import after tuning.
+        /// </summary>
+        public static string GetDefaultProfilePath()
+        {
+            return Path.Combine(FileSystemCommon.XtuDataDirectory, "Defaults" + ProfileFileExtension);
+        }
+
+        public ImportState ImportProfile(string file, out string profileName)
+        {
+            profileName = Path.GetFileNameWithoutExtension(file);
+            if (!string.Equals(Path.GetExtension(file), ProfileFileExtension, StringComparison.OrdinalIgnoreCase))
+            {
+                return ImportState.InvalidFileType;
+            }
+
+            XtuTuningProfile profile;
+            try
+            {
+                profile = XmlSerializationHelper.DeserializeFile<XtuTuningProfile>(file);
+            }
+            catch (InvalidOperationException)
+            {
+                return ImportState.InvalidFileFormat;
+            }
+
+            if (IsReservedProfile(profileName))
+            {
+                return ImportState.ReservedProfileNameError;
+            }
+
+            if (GetProfile(profileName) != null)
+            {
+                return ImportState.ProfileNameExists;
+            }
+
+            if (!TuningLibrary.Instance.Initialize())
+            {
+                return ImportState.NotSupported;
+            }
+
+            importedControls = Resolve(profile, TuningLibrary.Instance.GetAvailableControls());
+            profile.ProfileName = profileName;
+            AddProfile(profile, string.Empty, false, false);
+            return ImportState.Imported;
+        }
+
+        public ExportState ExportProfile(string profileName, string filePath)
+        {
+            XtuTuningProfile profile = GetProfile(profileName);
+            return profile == null ? ExportState.ProfileNotFound : Export(profile, filePath);
+        }
+
+        public ExportState ExportDefaultProfile(string profileName, string filePath)
+        {
+            XtuTuningProfile profile = GetDefaultProfile();
+            profile.ProfileName = profileName;
+            return Export(profile, filePath);
+        }
+
+        public void AddControlsThatAreNotAtDefaultValueToThisProfileAtTheirDefaultValue(XtuTuningProfile profile)
+        {
+            foreach (ClientTuningControl control in TuningLibrary.Instance.GetAvailableControls())
+            {
+                string id = control.Id.ToString();
+                if (!control.ReadOnly && control.ActiveValue != control.DefaultValue && !profile.TuningProfile.ProposedValues.Any(p => p.ControlId == id))
+                {
+                    profile.TuningProfile.ProposedValues.Add(new TuningItem(id, new TuningValue { Value = control.DefaultValue }, control.Enabled, control.RequiresReboot));
+                }
+            }
+        }
+
+        public ImportedControlList GetImportedControlList()
+        {
+            return importedControls;
+        }
+
+        public bool IsSqliteProfileDbPresent()
+        {
+            return File.Exists(Path.Combine(FileSystemCommon.XtuDataDirectory, ClientTuningProfiles.ProfilesDbFileName));
+        }
+
+        public bool IsXmlProfileDbPresent()
+        {
+            return File.Exists(Path.Combine(FileSystemCommon.XtuDataDirectory, "Profiles.xml"));
+        }
+
+        private static ExportState Export(XtuTuningProfile profile, string filePath)
+        {
+            try
+            {
+                XmlSerializationHelper.SerializeToFile(filePath, profile);
+                return ExportState.Succeeded;
+            }
+            catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
+            {
+                Log.LogError(e, "The profile could not be written to " + filePath);
+                return ExportState.WriteFailed;
+            }
+        }
+
+        /// <summary>
+        /// Each imported value outside its control's supported values, with the nearest end of
+        /// them. Values stay in the service's units; the control's possible values are in the
+        /// GUI's, as the caller compares them.
+        /// </summary>
+        private static ImportedControlList Resolve(XtuTuningProfile profile, List<ClientTuningControl> controls)
+        {
+            ImportedControlList resolved = new ImportedControlList();
+            foreach (TuningItem item in profile.TuningProfile.ProposedValues)
+            {
+                ClientTuningControl control = controls.FirstOrDefault(c => c.Id.ToString() == item.ControlId);
+                if (control == null || control.SupportedValues == null || control.SupportedValues.Count == 0)
+                {
+                    continue;
+                }
+
+                decimal min = control.SupportedValues.Min();
+                decimal max = control.SupportedValues.Max();
+                if (item.ProposedValue.Value < min || item.ProposedValue.Value > max)
+                {
+                    decimal scale = control.Units == "mV" ? 1000 : 1;
+                    resolved.ModifiedImportResolutionItems.Add(new ImportResolutionItem
+                    {
+                        Control = new TuningControlItem
+                        {
+                            Id = item.ControlId,
+                            Name = control.Name,
+                            Units = control.Units,
+                            IsEnabled = control.Enabled,
+                            IsRebootRequired = control.RequiresReboot,
+                            PossibleValues = control.SupportedValues.Select(v => new TuningValue { Value = v / scale }).ToList()
+                        },
+                        ProposedValue = new TuningValue { Value = item.ProposedValue.Value < min ? min : max }
+                    });
+                }
+            }
+
+            return resolved;
         }
 
         private static XtuTuningProfile ToXtuProfile(ClientTuningProfile stored)

@@ -155,6 +155,52 @@ namespace Intel.Overclocking.SDK.Profile
 
         public DateTime ModifiedDate { get; set; }
     }
+    /// <summary>
+    /// How an import of a profile file ended. The file is plain XML, so DecryptionError and
+    /// InvalidStreamFormat are not reached; UnlockFailed, EistEnableFailed, TurboEnableFailed
+    /// and DifferentArch are checks this library does not make.
+    /// </summary>
+    public enum ImportState
+    {
+        Imported, Canceled, DifferentArch, InvalidFileFormat, UnlockFailed, EistEnableFailed, TurboEnableFailed,
+        NotSupported, DecryptionError, InvalidStreamFormat, InvalidFileType, ReservedProfileNameError, ProfileNameExists
+    }
+
+    public enum ExportState
+    {
+        Succeeded, ProfileNotFound, WriteFailed
+    }
+
+    /// <summary>
+    /// Where a profile goes to or comes from, beyond this machine.
+    /// </summary>
+    public enum CommunityMode
+    {
+        CompareOnline, Import, Export, Upload
+    }
+
+    /// <summary>
+    /// A control as an import resolution shows it: its possible values in the GUI's units
+    /// (volts for controls in mV), as the values it is compared with are converted.
+    /// </summary>
+    public class TuningControlItem : TuningControl
+    {
+    }
+
+    /// <summary>
+    /// A control whose imported value was out of its range, and the value taken instead.
+    /// </summary>
+    public class ImportResolutionItem
+    {
+        public TuningControlItem Control { get; set; }
+
+        public TuningValue ProposedValue { get; set; }
+    }
+
+    public class ImportedControlList
+    {
+        public List<ImportResolutionItem> ModifiedImportResolutionItems { get; } = new List<ImportResolutionItem>();
+    }
 }
 
 namespace PerfTuneCommon.DataClasses
