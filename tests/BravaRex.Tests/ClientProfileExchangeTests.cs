@@ -91,7 +91,8 @@ namespace BravaRex.Tests
             string name = AddProfile(library, target);
             string pairsFile = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".xml");
             AppProfileLibrary pairing = new AppProfileLibrary { PairsFile = pairsFile };
-            Assert.True(pairing.AddProcessProfile("sleep.exe", name, "No Profile Pairing"));
+            // Paired for mains power only, as the GUI pairs on a machine without a battery.
+            Assert.True(pairing.AddProcessProfile("sleep.exe", name, null));
 
             AppProfileLibrary readBack = new AppProfileLibrary { PairsFile = pairsFile };
             readBack.Initialize();

@@ -261,7 +261,7 @@ namespace Intel.Overclocking.SDK.Profile
             return Change(store =>
             {
                 store.Pairs.RemoveAll(p => string.Equals(p.ProcessName, processName, StringComparison.OrdinalIgnoreCase));
-                store.Pairs.Add(new ProcessProfilePair { ProcessName = processName, ApplicationName = Path.GetFileNameWithoutExtension(processName), Enabled = true });
+                store.Pairs.Add(new ProcessProfilePair { ProcessName = processName, Enabled = true });
                 return Pair(store, processName, acProfileName, batteryProfileName);
             });
         }
@@ -372,7 +372,8 @@ namespace Intel.Overclocking.SDK.Profile
         }
 
         /// <summary>
-        /// Sets the pair's profiles, each with its stored profile's id.
+        /// Sets the pair's profiles, each with its stored profile's id; a side given no name
+        /// (the battery side of a pair for mains power only) has no profile.
         /// </summary>
         private static bool Pair(PairStore store, string processName, string acProfileName, string batteryProfileName)
         {
@@ -382,16 +383,16 @@ namespace Intel.Overclocking.SDK.Profile
                 return false;
             }
 
-            pair.ACProfileName = acProfileName;
-            pair.BatteryProfileName = batteryProfileName;
-            pair.ACProfileId = ProfileId(acProfileName);
-            pair.BatteryProfileId = ProfileId(batteryProfileName);
+            pair.ACProfileName = string.IsNullOrEmpty(acProfileName) ? NoProfile : acProfileName;
+            pair.BatteryProfileName = string.IsNullOrEmpty(batteryProfileName) ? NoProfile : batteryProfileName;
+            pair.ACProfileId = ProfileId(pair.ACProfileName);
+            pair.BatteryProfileId = ProfileId(pair.BatteryProfileName);
             return true;
         }
 
         private static string ProfileId(string profileName)
         {
-            return string.IsNullOrEmpty(profileName) || profileName == NoProfile ? profileName : ProfileLibrary.Instance.GetProfile(profileName)?.ProfileId ?? profileName;
+            return profileName == NoProfile ? profileName : ProfileLibrary.Instance.GetProfile(profileName)?.ProfileId ?? profileName;
         }
 
         /// <summary>
@@ -491,7 +492,7 @@ namespace Intel.Overclocking.SDK.Profile
         {
             ProcessProfilePair pair = GetProcessProfilePairs().FirstOrDefault(p => p.Enabled && p.ProcessName == activeProcess);
             string profileName = pair == null ? null : powerLine == PowerLineStatus.OnBattery ? pair.BatteryProfileName : pair.ACProfileName;
-            if (!string.IsNullOrEmpty(profileName) && profileName != NoProfile)
+            if (profileName != null && profileName != NoProfile)
             {
                 Log.LogImportant("Applying profile {0} for {1}: {2}", profileName, activeProcess, Apply(profileName));
             }
