@@ -196,6 +196,11 @@ namespace Intel.Overclocking.SDK.Profile
                 return ImportState.InvalidFileFormat;
             }
 
+            if (!TuningLibrary.Instance.Initialize())
+            {
+                return ImportState.NotSupported;
+            }
+
             if (IsReservedProfile(profileName))
             {
                 return ImportState.ReservedProfileNameError;
@@ -204,11 +209,6 @@ namespace Intel.Overclocking.SDK.Profile
             if (GetProfile(profileName) != null)
             {
                 return ImportState.ProfileNameExists;
-            }
-
-            if (!TuningLibrary.Instance.Initialize())
-            {
-                return ImportState.NotSupported;
             }
 
             importedControls = Resolve(profile, TuningLibrary.Instance.GetAvailableControls());
