@@ -112,6 +112,9 @@ namespace Intel.Overclocking.SDK.Profile
 
         void Start();
 
+        /// <summary>
+        /// Stops app-profile pairing; whether the user stopped it matters only to the caller.
+        /// </summary>
         void Stop(bool manualTrigger);
 
         IList<ProcessProfilePair> GetProcessProfilePairs();
