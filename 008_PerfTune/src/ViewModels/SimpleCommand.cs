@@ -75,4 +75,24 @@ namespace PerfTune.ViewModels
             CanExecuteChanged?.Invoke(this, emptyArgs);
         }
     }
+
+    /// <summary>
+    /// The command a chart runs with the point clicked.
+    /// </summary>
+    public class ChartCommand<T> : ICommand
+    {
+        public Action<T> ExecuteDelegate { get; set; }
+
+        public event EventHandler CanExecuteChanged { add { } remove { } }
+
+        public bool CanExecute(object parameter)
+        {
+            return ExecuteDelegate != null;
+        }
+
+        public void Execute(object parameter)
+        {
+            ExecuteDelegate((T)parameter);
+        }
+    }
 }
