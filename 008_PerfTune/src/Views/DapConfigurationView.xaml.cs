@@ -1,0 +1,35 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Windows;
+using BravaRex.Common;
+using PerfTune.Interfaces;
+using PerfTune.Managers;
+using PerfTune.ViewModels;
+using StandardTheme;
+
+namespace PerfTune.Views
+{
+    /// <summary>
+    /// Chooses the comparison columns of the dashboard and, per category, the controls it shows
+    /// and their order.
+    /// </summary>
+    public partial class DapConfigurationView : CustomWindow
+    {
+        private readonly IDapConfigurationManager dapConfigurationManager = IoC.Resolve<IDapConfigurationManager>();
+        private readonly List<DapConfigurationCategoryViewModel> categories;
+
+        public DapConfigurationView()
+        {
+            InitializeComponent();
+            categories = IoC.Resolve<ICategoryModel>().GetDapCategories().Select(c => new DapConfigurationCategoryViewModel(c)).ToList();
+            Categories.ItemsSource = categories;
+            DataContext = dapConfigurationManager;
+        }
+
+        private void Revert_Click(object sender, RoutedEventArgs e)
+        {
+            dapConfigurationManager.RevertToDefaults();
+            categories.ForEach(c => c.RevertToDefaults());
+        }
+    }
+}

@@ -1,0 +1,10 @@
+namespace PerfTune.Views.Modals
+{
+    public partial class CoreRatioChangeWindow : ConfirmationWindow
+    {
+        public CoreRatioChangeWindow()
+        {
+            InitializeComponent();
+        }
+    }
+}

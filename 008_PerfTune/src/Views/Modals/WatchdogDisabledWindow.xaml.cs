@@ -1,0 +1,10 @@
+namespace PerfTune.Views.Modals
+{
+    public partial class WatchdogDisabledWindow : ConfirmationWindow
+    {
+        public WatchdogDisabledWindow()
+        {
+            InitializeComponent();
+        }
+    }
+}
