@@ -1,5 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
+using PerfTune.ViewModels;
 
 namespace PerfTune.Views {
     /// <summary>
@@ -15,6 +16,10 @@ namespace PerfTune.Views {
         private void UserControl_Loaded(object sender, RoutedEventArgs e) {
             if (!initialized) {
                 initialized = true;
+                // The side panel lists the dashboard's categories once it is first shown.
+                var viewModel = new DapItemListViewModel();
+                viewModel.Initialize();
+                DataContext = viewModel;
             }
         }
 

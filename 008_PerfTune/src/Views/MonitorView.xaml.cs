@@ -28,21 +28,6 @@ namespace PerfTune.Views
         /// </summary>
         private long directorySizeCheckThreshold = 2000000000;
 
-        [SuppressMessage("Microsoft.Performance", "CA1823:AvoidUnusedPrivateFields")]
-        internal Button StartLogging;
-
-        [SuppressMessage("Microsoft.Performance", "CA1823:AvoidUnusedPrivateFields")]
-        internal Button StopLogging;
-
-        [SuppressMessage("Microsoft.Performance", "CA1823:AvoidUnusedPrivateFields")]
-        internal ComboBox MonitorFreq;
-
-        [SuppressMessage("Microsoft.Performance", "CA1823:AvoidUnusedPrivateFields")]
-        internal ToggleButton TogglePopupButton;
-
-        [SuppressMessage("Microsoft.Performance", "CA1823:AvoidUnusedPrivateFields")]
-        internal Popup myPopup;
-
         /// <summary>
         /// The view model is only resolved in interactive mode. Outside it, viewModel stays null,
         /// and every handler below that dereferences it without a check would throw.

@@ -5,6 +5,7 @@ using System.Windows.Input;
 using System.Diagnostics.CodeAnalysis;
 
 using BravaRex.Common;
+using PerfTune.Managers;
 using PerfTune.ViewModels;
 
 namespace PerfTune.Views
@@ -34,33 +35,6 @@ namespace PerfTune.Views
         private IProfiles viewModel;
         private Managers.IInputManager inputManager;
         private Managers.IMessageBox msgBox;
-
-        [SuppressMessage("Microsoft.Performance", "CA1823:AvoidUnusedPrivateFields")]
-        internal ColumnDefinition NameColumn;
-
-        [SuppressMessage("Microsoft.Performance", "CA1823:AvoidUnusedPrivateFields")]
-        internal ColumnDefinition TypeColumn;
-
-        [SuppressMessage("Microsoft.Performance", "CA1823:AvoidUnusedPrivateFields")]
-        internal ColumnDefinition ScoreColumn;
-
-        [SuppressMessage("Microsoft.Performance", "CA1823:AvoidUnusedPrivateFields")]
-        internal ColumnDefinition PcoreFrequencyColoumn;
-
-        [SuppressMessage("Microsoft.Performance", "CA1823:AvoidUnusedPrivateFields")]
-        internal ColumnDefinition EcoreFrequencyColoumn;
-
-        [SuppressMessage("Microsoft.Performance", "CA1823:AvoidUnusedPrivateFields")]
-        internal ColumnDefinition TemperatureColoumn;
-
-        [SuppressMessage("Microsoft.Performance", "CA1823:AvoidUnusedPrivateFields")]
-        internal ColumnDefinition DateColumn;
-
-        [SuppressMessage("Microsoft.Performance", "CA1823:AvoidUnusedPrivateFields")]
-        internal ColumnDefinition RenameColumn;
-
-        [SuppressMessage("Microsoft.Performance", "CA1823:AvoidUnusedPrivateFields")]
-        internal StackPanel TableBody;
 
         public ProfilesView()
         {
