@@ -29,6 +29,7 @@ namespace PerfTune.Views.Modals
         public void SetErrorTitle(string title)
         {
             viewModel.SetErrorTitle(title);
+            Title = title;
         }
 
         /// <summary>

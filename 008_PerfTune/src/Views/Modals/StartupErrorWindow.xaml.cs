@@ -21,6 +21,7 @@ namespace PerfTune.Views.Modals
         public void SetErrorTitle(string title)
         {
             viewModel.SetErrorTitle(title);
+            Title = title;
         }
 
         public void SetErrorMessage(string message)
