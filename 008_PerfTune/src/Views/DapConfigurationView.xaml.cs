@@ -15,7 +15,6 @@ namespace PerfTune.Views
     /// </summary>
     public partial class DapConfigurationView : CustomWindow
     {
-        private readonly IDapConfigurationManager dapConfigurationManager = IoC.Resolve<IDapConfigurationManager>();
         private readonly List<DapConfigurationCategoryViewModel> categories;
 
         public DapConfigurationView()
@@ -23,12 +22,11 @@ namespace PerfTune.Views
             InitializeComponent();
             categories = IoC.Resolve<ICategoryModel>().GetDapCategories().Select(c => new DapConfigurationCategoryViewModel(c)).ToList();
             Categories.ItemsSource = categories;
-            DataContext = dapConfigurationManager;
+            DataContext = IoC.Resolve<IDapConfigurationManager>();
         }
 
         private void Revert_Click(object sender, RoutedEventArgs e)
         {
-            dapConfigurationManager.RevertToDefaults();
             categories.ForEach(c => c.RevertToDefaults());
         }
     }

@@ -2,8 +2,10 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using BravaRex.Common;
+using PerfTune.Interfaces;
 using PerfTune.Managers;
 using PerfTune.ViewModels;
+using PerfTuneCommon;
 using StandardTheme;
 
 namespace PerfTune.Views
