@@ -22,6 +22,21 @@ namespace PerfTune.Views
             this.BenchmarkGrid.DataContext = this.benchmarkVM;
         }
 
+        /// <summary>
+        /// Hands each gauge to its monitor's view model, which colours it, and labels it with the
+        /// view model's reading.
+        /// </summary>
+        private void Gauge_Loaded(object sender, RoutedEventArgs e)
+        {
+            var gauge = (LiveCharts.Wpf.Gauge)sender;
+            var monitor = gauge.DataContext as GaugeMonitorViewModel;
+            if (monitor != null)
+            {
+                monitor.UiLoaded(gauge);
+                gauge.LabelFormatter = monitor.FormatGaugeLabel;
+            }
+        }
+
         public void RunBenchmark_Click(object sender, RoutedEventArgs e)
         {
             benchmarkVM.MultipleRun(global::PerfTune.ViewModels.BenchmarkMode.NoviceStep3, "CompactView");
