@@ -1,11 +1,13 @@
 using System.Windows;
+using PerfTune.ViewModels.Modals;
 using StandardTheme;
 
 namespace PerfTune.Views.Modals
 {
     /// <summary>
     /// Picks a profile and the hotkey that applies it; the caller sets the view model as
-    /// DataContext and reads its selections when ShowDialog returns true.
+    /// DataContext and reads its selections when ShowDialog returns true, which OK gives only for a
+    /// profile and a hotkey not paired yet.
     /// </summary>
     public partial class AddHotkeyProfilePairWindow : CustomWindow
     {
@@ -16,7 +18,10 @@ namespace PerfTune.Views.Modals
 
         private void OkButton_Click(object sender, RoutedEventArgs e)
         {
-            DialogResult = true;
+            if (((AddHotkeyPairingViewModel)DataContext).IsPairingValid)
+            {
+                DialogResult = true;
+            }
         }
     }
 }
