@@ -12,7 +12,8 @@ namespace PerfTune.Views
 {
     /// <summary>
     /// The application's settings. Step sizes are committed and a changed colour theme is stored
-    /// when the window closes; the theme takes effect at the next start.
+    /// when the window closes; the theme takes effect at the next start, and the application
+    /// records the change when it exits.
     /// </summary>
     public partial class SettingsView : CustomWindow
     {
@@ -23,7 +24,7 @@ namespace PerfTune.Views
             InitializeComponent();
         }
 
-        /// <summary>The view model raises its changes on the UI thread, so the dispatcher is not kept.</summary>
+        /// <summary>Callers hand the dispatcher in; the settings view model needs none.</summary>
         public void Initialize(IViewModelDispatcher viewModelDispatcher)
         {
             viewModel = IoC.Resolve<SettingsViewModel>();
@@ -46,7 +47,6 @@ namespace PerfTune.Views
             {
                 SettingsViewModel.activeTheme = theme;
                 SettingsViewModel.SetColorThemeRegistry(theme);
-                SettingsViewModel.RecordThemeChangeTelemetryEvent(IoC.Resolve<ITelemetryManager>());
             }
         }
     }
