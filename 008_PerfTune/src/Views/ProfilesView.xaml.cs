@@ -36,33 +36,6 @@ namespace PerfTune.Views
         private Managers.IInputManager inputManager;
         private Managers.IMessageBox msgBox;
 
-        [SuppressMessage("Microsoft.Performance", "CA1823:AvoidUnusedPrivateFields")]
-        internal ColumnDefinition NameColumn;
-
-        [SuppressMessage("Microsoft.Performance", "CA1823:AvoidUnusedPrivateFields")]
-        internal ColumnDefinition TypeColumn;
-
-        [SuppressMessage("Microsoft.Performance", "CA1823:AvoidUnusedPrivateFields")]
-        internal ColumnDefinition ScoreColumn;
-
-        [SuppressMessage("Microsoft.Performance", "CA1823:AvoidUnusedPrivateFields")]
-        internal ColumnDefinition PcoreFrequencyColoumn;
-
-        [SuppressMessage("Microsoft.Performance", "CA1823:AvoidUnusedPrivateFields")]
-        internal ColumnDefinition EcoreFrequencyColoumn;
-
-        [SuppressMessage("Microsoft.Performance", "CA1823:AvoidUnusedPrivateFields")]
-        internal ColumnDefinition TemperatureColoumn;
-
-        [SuppressMessage("Microsoft.Performance", "CA1823:AvoidUnusedPrivateFields")]
-        internal ColumnDefinition DateColumn;
-
-        [SuppressMessage("Microsoft.Performance", "CA1823:AvoidUnusedPrivateFields")]
-        internal ColumnDefinition RenameColumn;
-
-        [SuppressMessage("Microsoft.Performance", "CA1823:AvoidUnusedPrivateFields")]
-        internal StackPanel TableBody;
-
         public ProfilesView()
         {
             // This runs before DataContext is assigned, the opposite order from MonitorView.
