@@ -267,6 +267,7 @@ namespace PerfTune
                 IoC.RegisterSingleton(typeof(Managers.IInputManager), typeof(InputManager));
 
                 IoC.RegisterSingleton(typeof(INavigationViewModel), typeof(NavigationViewModel));
+                IoC.RegisterSingleton(typeof(GutterViewModel), typeof(GutterViewModel));
 
                 IoC.RegisterSingleton(typeof(ITelemetryMessageViewModel), typeof(TelemetryMessageViewModel));
                 IoC.RegisterSingleton(typeof(ITelemetryMessageBox), typeof(TelemetryMessageBox));

@@ -97,7 +97,7 @@ namespace PerfTune
                 MinHeight = 650;
                 viewModel = IoC.Resolve<IPrimaryDisplayViewModel>();
                 dapConfigManager = IoC.Resolve<IDapConfigurationManager>();
-                navigationViewModel = IoC.Resolve<NavigationViewModel>();
+                navigationViewModel = IoC.Resolve<INavigationViewModel>();
 
                 _resizeTimer.Tick += ResizeDelay_Tick;
                 _dapButtonTimer.Tick += DelayedDapSplitter_MouseLeave;

@@ -453,7 +453,7 @@ namespace PerfTune.ViewModels
                 {
                     string intelUIThemeRegistryValue = parentRegistryKey.GetValue(IntelUIThemeRegistry) as string;
 
-                    if (intelUIThemeRegistryValue == ((int)UI_THEME.INTEL_THEME_DARK).ToString())
+                    if (intelUIThemeRegistryValue == ((int)UI_THEME.INTEL_THEME_LIGHT).ToString())
                     {
                         currentIntelUITheme = UI_THEME.INTEL_THEME_LIGHT.ToString();
                     }

@@ -38,7 +38,7 @@ namespace PerfTune.Views.Modals
 
         private void OkButton_Click(object sender, RoutedEventArgs e)
         {
-            Close();
+            DialogResult = true;
         }
 
         private void CustomWindow_Loaded(object sender, RoutedEventArgs e)
