@@ -25,17 +25,27 @@ namespace BravaRex.Common
     }
 
     /// <summary>
-    /// The kinds of speed-optimizer (ISO) profile. SpeedOptimizer and CpuTuningControlsIso are
-    /// other names of the standard profile Iso, and AiOptimizerBase of AiOptimizer: each looks up
-    /// the same ISO table and service-information key.
+    /// The kinds of speed-optimizer (ISO) profile. SpeedOptimizer, CpuTuningControlsIso and the
+    /// GUI's Standard, IsoTypeSafest, OverClocking and Aggressive (its one-button overclock) are
+    /// other names of the standard profile Iso; Extreme and IsoTypeExtreme of IsoExtreme;
+    /// AiOptimizerBase of AiOptimizer: each looks up the same ISO table and service-information
+    /// key. Current is no profile: the client library reads it as the type in use (the active
+    /// one, else Iso) before it reaches the server.
     /// </summary>
     public enum IsoType
     {
+        Current = -1,
         Unknown = 0,
         Iso = 1,
         SpeedOptimizer = Iso,
         CpuTuningControlsIso = Iso,
+        Standard = Iso,
+        IsoTypeSafest = Iso,
+        OverClocking = Iso,
+        Aggressive = Iso,
         IsoExtreme = 2,
+        Extreme = IsoExtreme,
+        IsoTypeExtreme = IsoExtreme,
         AiOptimizer = 3,
         AiOptimizerBase = AiOptimizer
     }

@@ -16,19 +16,52 @@ namespace IntelOverclockingSDK.Common
 
         public const uint TuningControlZeroValue = 0;
 
+        /// <summary>
+        /// The engine's codes, each followed by the names the GUI's three generations give it
+        /// (the speed-optimizer manager's, the advanced view's, the compact view's). A state read
+        /// answers ISO_ALREADY_ACTIVATED (or its extreme or AI form) while ISO is on and
+        /// ISO_ACTIVATION_FAILED while it is off; a turn-off answers ISO_SUCCESS, ISO_NOT_ACTIVATED
+        /// when ISO was off, or NO_PRE_ISO_PROFILE when no values from before ISO were kept.
+        /// </summary>
         public enum SPEED_OPTIMIZER_RESULT
         {
             ISO_SUCCESS = 0,
-            ISO_NOT_ACTIVATED,
-            ISO_ACTIVATION_FAILED,
-            ISO_OPTIMIZED_PROCESSOR_ALREADY_OPTIMIZED,
-            ISO_OVERCLOCKING_DISABLED_IN_BIOS,
-            ISO_INVALID_PROCESSOR,
-            ISO_VOLTAGE_FAIL_CANCEL,
-            ISO_UVP_FAIL_CANCEL,
-            ISO_ALREADY_ACTIVATED,
-            ISO_EXTREME_ALREADY_ACTIVATED,
-            ISO_AI_OPTIMIZER_ALREADY_ACTIVATED
+            SUCCESS = ISO_SUCCESS,
+            ISO_RESULT_SUCCESS = ISO_SUCCESS,
+            IS_OPTIMIZED = ISO_SUCCESS,
+            ISO_NOT_ACTIVATED = 1,
+            ISO_OFF = ISO_NOT_ACTIVATED,
+            ISO_RESULT_REDUNDANT = ISO_NOT_ACTIVATED,
+            NOT_OPTIMIZED = ISO_NOT_ACTIVATED,
+            ISO_ACTIVATION_FAILED = 2,
+            ISO_RESULT_ERROR_NOT_TUNABLE = ISO_ACTIVATION_FAILED,
+            UNSPECIFIED_FAILURE = ISO_ACTIVATION_FAILED,
+            ISO_OPTIMIZED_PROCESSOR_ALREADY_OPTIMIZED = 3,
+            ISO_RESULT_ALREADY_OPTIMIZED = ISO_OPTIMIZED_PROCESSOR_ALREADY_OPTIMIZED,
+            ISO_OVERCLOCKING_DISABLED_IN_BIOS = 4,
+            NON_TUNABLE = ISO_OVERCLOCKING_DISABLED_IN_BIOS,
+            ISO_RESULT_ERROR_NO_TURBO = ISO_OVERCLOCKING_DISABLED_IN_BIOS,
+            MULTIPLIER_FAILURE = ISO_OVERCLOCKING_DISABLED_IN_BIOS,
+            ISO_INVALID_PROCESSOR = 5,
+            ISO_UNSUPPORTED = ISO_INVALID_PROCESSOR,
+            ISO_RESULT_INVALID = ISO_INVALID_PROCESSOR,
+            NOT_SUPPORTED = ISO_INVALID_PROCESSOR,
+            ISO_VOLTAGE_FAIL_CANCEL = 6,
+            ISO_UVP_FAIL_CANCEL = 7,
+            FAILED_UVP = ISO_UVP_FAIL_CANCEL,
+            ISO_RESULT_ERROR_UNDERVOLT_PROTECTION = ISO_UVP_FAIL_CANCEL,
+            UNDERVOLT_FAILURE = ISO_UVP_FAIL_CANCEL,
+            ISO_ALREADY_ACTIVATED = 8,
+            ISO_ON = ISO_ALREADY_ACTIVATED,
+            ALREADY_ON = ISO_ALREADY_ACTIVATED,
+            ISO_RESULT_ALREADY_OPTIMIZED_SAFE = ISO_ALREADY_ACTIVATED,
+            ALREADY_OPTIMIZED = ISO_ALREADY_ACTIVATED,
+            ISO_EXTREME_ALREADY_ACTIVATED = 9,
+            EXT_OPT_LOAD = ISO_EXTREME_ALREADY_ACTIVATED,
+            ISO_RESULT_ALREADY_OPTIMIZED_EXTREME = ISO_EXTREME_ALREADY_ACTIVATED,
+            ISO_AI_OPTIMIZER_ALREADY_ACTIVATED = 10,
+            NO_PRE_ISO_PROFILE = 11,
+            IA_CORE_ONLY = 12
         }
     }
 
@@ -66,6 +99,33 @@ namespace IntelOverclockingSDK.Common
                 default:
                     return Constants.SPEED_OPTIMIZER_RESULT.ISO_ALREADY_ACTIVATED;
             }
+        }
+
+        /// <summary>
+        /// The ISO type whose already-activated result this is; false for any other result.
+        /// </summary>
+        public static bool FromAlreadyActivatedResult(this Constants.SPEED_OPTIMIZER_RESULT result, out IsoType isoType)
+        {
+            isoType = result == Constants.SPEED_OPTIMIZER_RESULT.ISO_EXTREME_ALREADY_ACTIVATED ? IsoType.IsoExtreme
+                : result == Constants.SPEED_OPTIMIZER_RESULT.ISO_AI_OPTIMIZER_ALREADY_ACTIVATED ? IsoType.AiOptimizer
+                : result == Constants.SPEED_OPTIMIZER_RESULT.ISO_ALREADY_ACTIVATED ? IsoType.Iso : IsoType.Unknown;
+            return isoType != IsoType.Unknown;
+        }
+
+        /// <summary>
+        /// True for a state read that finds some ISO type on.
+        /// </summary>
+        public static bool IndicatesISOIsOn(this Constants.SPEED_OPTIMIZER_RESULT result)
+        {
+            return result.FromAlreadyActivatedResult(out _);
+        }
+
+        /// <summary>
+        /// True when turning ISO on or off went through.
+        /// </summary>
+        public static bool IndicatesISOAppliedSuccessfully(this Constants.SPEED_OPTIMIZER_RESULT result)
+        {
+            return result == Constants.SPEED_OPTIMIZER_RESULT.ISO_SUCCESS;
         }
 
         /// <summary>

@@ -60,7 +60,7 @@ namespace BravaRex.Core.Server
             ITuning tuning = IoC.Resolve<ITuning>();
             monitoring = IoC.Resolve<IMonitoring>();
             monitoring.Start();
-            ServiceInformation = new XtuServiceInfoService(IoC.Resolve<IServiceInformation>());
+            ServiceInformation = new XtuServiceInfoService(IoC.Resolve<IServiceInformation>(), IoC.Resolve<ISPDAccess>());
             // Resolving it re-applies the settings saved when the server last stopped.
             IoC.Resolve<IApplicationPersistence>();
             Monitoring = new XtuMonitoringService(monitoring);

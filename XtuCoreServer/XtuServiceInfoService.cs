@@ -1,7 +1,9 @@
 using System.Collections.Generic;
 using System;
+using System.Linq;
 using System.ServiceModel;
 using BravaRex.Common;
+using BravaRex.HardwareAccess;
 using BravaRex.XtuApplication;
 
 namespace BravaRex.Core.Server
@@ -13,10 +15,12 @@ namespace BravaRex.Core.Server
     internal class XtuServiceInfoService : IXtuServiceInfo
     {
         private readonly IServiceInformation information;
+        private readonly ISPDAccess spd;
 
-        public XtuServiceInfoService(IServiceInformation information)
+        public XtuServiceInfoService(IServiceInformation information, ISPDAccess spd)
         {
             this.information = information;
+            this.spd = spd;
         }
 
         public bool Connect()
@@ -45,6 +49,11 @@ namespace BravaRex.Core.Server
         public List<string> GenerateFeatureIssueList()
         {
             return information.GenerateFeatureIssueList();
+        }
+
+        public List<XtuXmpSlot> GetXmpSlots()
+        {
+            return spd.XmpSlots.Select(s => new XtuXmpSlot { Index = s.Index, DRAMType = s.DRAMType, XmpNames = s.GetXmpNames() }).ToList();
         }
     }
 }

@@ -128,6 +128,21 @@ namespace BravaRex.Core.Server
             tuning.RefreshActiveValuesFromHardwareAccess();
         }
 
+        public List<XtuTuningProposal> GetSpeedOptimizerValues(int isoType)
+        {
+            return tuning.GetSpeedOptimizerValues((IsoType)isoType).Select(p => new XtuTuningProposal { Id = p.ControlId, Value = p.ProposedValue }).ToList();
+        }
+
+        public int PerformSpeedOptimization(bool optimizedCheckOnly, int isoType)
+        {
+            return tuning.PerformSpeedOptimization(optimizedCheckOnly, isoType, clientToken);
+        }
+
+        public int TurnOffSpeedOptimization(bool restorePreviousSettings)
+        {
+            return tuning.TurnOffSpeedOptimization(restorePreviousSettings, clientToken);
+        }
+
         private static List<XtuTuningProposalResult> Results(IEnumerable<TuningProposalResult> results)
         {
             return results?.Select(r => new XtuTuningProposalResult { Id = r.ControlId, Value = r.ProposedValue, Enabled = r.Enabled, RebootRequired = r.RebootRequired }).ToList();

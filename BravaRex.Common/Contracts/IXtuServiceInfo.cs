@@ -27,5 +27,11 @@ namespace BravaRex.Common
         /// </summary>
         [OperationContract]
         List<string> GenerateFeatureIssueList();
+
+        /// <summary>
+        /// The memory modules with XMP profiles.
+        /// </summary>
+        [OperationContract]
+        List<XtuXmpSlot> GetXmpSlots();
     }
 }

@@ -65,5 +65,25 @@ namespace BravaRex.Common
 
         [OperationContract]
         void RefreshActiveValuesFromHardwareAccess();
+
+        /// <summary>
+        /// The values the speed optimizer of that IsoType would propose; empty when it has none.
+        /// </summary>
+        [OperationContract]
+        List<XtuTuningProposal> GetSpeedOptimizerValues(int isoType);
+
+        /// <summary>
+        /// Turns the speed optimizer of that IsoType on, or only reads whether one is on; a
+        /// SPEED_OPTIMIZER_RESULT.
+        /// </summary>
+        [OperationContract]
+        int PerformSpeedOptimization(bool optimizedCheckOnly, int isoType);
+
+        /// <summary>
+        /// Turns the speed optimizer off, first proposing the values from before it when asked; a
+        /// SPEED_OPTIMIZER_RESULT.
+        /// </summary>
+        [OperationContract]
+        int TurnOffSpeedOptimization(bool restorePreviousSettings);
     }
 }

@@ -63,10 +63,11 @@ namespace BravaRex.Common
     }
 
     /// <summary>
-    /// A value proposed for one control.
+    /// A value proposed for one control. A value type: the GUI reads a missing proposal as the
+    /// default one, Id 0.
     /// </summary>
     [DataContract]
-    public class XtuTuningProposal
+    public struct XtuTuningProposal
     {
         [DataMember]
         public uint Id { get; set; }
@@ -79,8 +80,14 @@ namespace BravaRex.Common
     /// One control changed by a proposal or a discard: its value and state after the change.
     /// </summary>
     [DataContract]
-    public class XtuTuningProposalResult : XtuTuningProposal
+    public class XtuTuningProposalResult
     {
+        [DataMember]
+        public uint Id { get; set; }
+
+        [DataMember]
+        public decimal Value { get; set; }
+
         [DataMember]
         public bool Enabled { get; set; }
 
@@ -100,5 +107,27 @@ namespace BravaRex.Common
 
         [DataMember]
         public string SerialNum { get; set; }
+    }
+
+    /// <summary>
+    /// One memory module's XMP profile names by profile number, as the server's IXMPSlot gives
+    /// them.
+    /// </summary>
+    [DataContract]
+    public class XtuXmpSlot
+    {
+        [DataMember]
+        public byte Index { get; set; }
+
+        [DataMember]
+        public DRAMType DRAMType { get; set; }
+
+        [DataMember]
+        public Dictionary<uint, string> XmpNames { get; set; }
+
+        public Dictionary<uint, string> GetXmpNames()
+        {
+            return XmpNames;
+        }
     }
 }

@@ -3,6 +3,7 @@ namespace Intel.Overclocking.SDK.ServiceInfo
     using System.Collections.Generic;
     using BravaRex.Common;
     using BravaRex.Core.Client;
+    using Intel.Overclocking.SDK.Tuning;
     using IntelOverclockingSDK.Common;
 
     /// <summary>
@@ -83,6 +84,11 @@ namespace Intel.Overclocking.SDK.ServiceInfo
 
         IWatchdogTimer WatchdogTimer { get; }
 
+        /// <summary>
+        /// The memory modules with XMP profiles, with the names of their profiles.
+        /// </summary>
+        IEnumerable<XtuXmpSlot> SpdInfo { get; }
+
         void Initialize();
 
         SystemCompatibility GetSystemCompatibilityFlags();
@@ -114,6 +120,11 @@ namespace Intel.Overclocking.SDK.ServiceInfo
         public IWatchdogTimer WatchdogTimer
         {
             get { return this; }
+        }
+
+        public IEnumerable<XtuXmpSlot> SpdInfo
+        {
+            get { return connection.Server.GetXmpSlots(); }
         }
 
         public IEnumerable<CoreInformation> Cores
@@ -208,7 +219,10 @@ namespace Intel.Overclocking.SDK.ServiceInfo
 
         public bool IsIntelSpeedOptimizerSupported() => IsIntelSpeedOptimizerSupported(IsoType.Iso);
 
-        public bool IsIntelSpeedOptimizerSupported(IsoType isoType) => Flag(isoType.ToServiceInformationKey());
+        /// <summary>
+        /// IsoType.Current asks about the ISO type in use (see TuningLibrary).
+        /// </summary>
+        public bool IsIntelSpeedOptimizerSupported(IsoType isoType) => Flag(TuningLibrary.Instance.ResolveIsoType(isoType).ToServiceInformationKey());
 
         /// <summary>
         /// The item's value; null when the server has none or cannot be reached.

@@ -5,6 +5,8 @@ namespace Intel.Overclocking.SDK.Tuning
     using System.Linq;
     using BravaRex.Common;
     using BravaRex.Core.Client;
+    using Intel.Overclocking.SDK.Profile;
+    using IntelOverclockingSDK.Common;
 
     /// <summary>
     /// How an apply of the proposed changes ended.
@@ -59,6 +61,29 @@ namespace Intel.Overclocking.SDK.Tuning
         TuningResult RestoreRatiosAfterCharacterization();
 
         void RefreshActiveValuesFromHardwareAccess(bool notUsed);
+
+        /// <summary>
+        /// The values the speed optimizer (ISO) of that type would apply.
+        /// </summary>
+        List<XtuTuningProposal> GetSpeedOptimizerValues(IsoType isoType);
+
+        /// <summary>
+        /// Turns ISO of that type on, or turns ISO off; a Constants.SPEED_OPTIMIZER_RESULT.
+        /// </summary>
+        int UpdateSpeedOptimizerState(bool on, IsoType isoType = IsoType.Current);
+
+        /// <summary>
+        /// The already-activated result of the ISO type that is on, or ISO_ACTIVATION_FAILED when
+        /// none is.
+        /// </summary>
+        int GetSpeedOptimizerState();
+
+        /// <summary>
+        /// The values in place before ISO was turned on; null when none are kept.
+        /// </summary>
+        XtuTuningProfile GetPreIsoProfile();
+
+        XtuTuningChangeList GetActiveTuningProfile();
     }
 
     /// <summary>
@@ -67,6 +92,11 @@ namespace Intel.Overclocking.SDK.Tuning
     /// </summary>
     public class TuningLibrary : ITuningLibrary
     {
+        /// <summary>
+        /// The hidden profile that keeps the values from before ISO was turned on.
+        /// </summary>
+        private const string PreIsoProfileName = "{Pre-ISO values}";
+
         private readonly TuningConnection connection = new TuningConnection();
 
         public static TuningLibrary Instance { get; } = new TuningLibrary();
@@ -174,6 +204,95 @@ namespace Intel.Overclocking.SDK.Tuning
         {
             connection.Server.RefreshActiveValuesFromHardwareAccess();
             OnActiveValuesRefresh?.Invoke();
+        }
+
+        public List<XtuTuningProposal> GetSpeedOptimizerValues(IsoType isoType)
+        {
+            return connection.Server.GetSpeedOptimizerValues((int)ResolveIsoType(isoType));
+        }
+
+        /// <summary>
+        /// Before turning ISO on from off, the active values are kept as a hidden profile in the
+        /// profile database, so they outlive the server's memory. Turning off proposes and applies
+        /// them while the server still reports ISO on (OnApplyChanges is raised then), and only
+        /// then turns ISO off on the server.
+        /// </summary>
+        public int UpdateSpeedOptimizerState(bool on, IsoType isoType = IsoType.Current)
+        {
+            bool wasOn = ((Constants.SPEED_OPTIMIZER_RESULT)GetSpeedOptimizerState()).IndicatesISOIsOn();
+            ProfileLibrary profiles = ProfileLibrary.Instance;
+            profiles.Initialize();
+            if (on)
+            {
+                if (!wasOn)
+                {
+                    profiles.RemoveProfile(PreIsoProfileName);
+                    profiles.AddProfile(new XtuTuningProfile { ProfileName = PreIsoProfileName, TuningProfile = ActiveValues(false) }, string.Empty, false, false);
+                }
+
+                int result = connection.Server.PerformSpeedOptimization(false, (int)ResolveIsoType(isoType));
+                if (!wasOn && result != (int)Constants.SPEED_OPTIMIZER_RESULT.ISO_SUCCESS)
+                {
+                    profiles.RemoveProfile(PreIsoProfileName);
+                }
+
+                return result;
+            }
+
+            XtuTuningProfile preIso = GetPreIsoProfile();
+            if (wasOn && preIso != null)
+            {
+                Tune(preIso.TuningProfile.ProposedValues.Select(v => new ClientTuningProposal { Id = uint.Parse(v.ControlId), Value = v.ProposedValue.Value }), out bool reboot);
+                profiles.RemoveProfile(PreIsoProfileName);
+            }
+
+            int turnedOff = connection.Server.TurnOffSpeedOptimization(false);
+            return wasOn && preIso == null ? (int)Constants.SPEED_OPTIMIZER_RESULT.NO_PRE_ISO_PROFILE : turnedOff;
+        }
+
+        public int GetSpeedOptimizerState()
+        {
+            return connection.Server.PerformSpeedOptimization(true, (int)IsoType.Current);
+        }
+
+        public XtuTuningProfile GetPreIsoProfile()
+        {
+            ProfileLibrary.Instance.Initialize();
+            return ProfileLibrary.Instance.GetProfile(PreIsoProfileName);
+        }
+
+        public XtuTuningChangeList GetActiveTuningProfile()
+        {
+            return ActiveValues(true);
+        }
+
+        /// <summary>
+        /// Current stands for the ISO type that is on, else the standard one.
+        /// </summary>
+        internal IsoType ResolveIsoType(IsoType isoType)
+        {
+            if (isoType != IsoType.Current)
+            {
+                return isoType;
+            }
+
+            Initialize();
+            return ((Constants.SPEED_OPTIMIZER_RESULT)GetSpeedOptimizerState()).FromAlreadyActivatedResult(out isoType) ? isoType : IsoType.Iso;
+        }
+
+        /// <summary>
+        /// The controls' active values, read-only ones too or not.
+        /// </summary>
+        private XtuTuningChangeList ActiveValues(bool readOnlyToo)
+        {
+            XtuTuningChangeList values = new XtuTuningChangeList();
+            foreach (ClientTuningControl control in GetAvailableControls().Where(c => readOnlyToo || !c.ReadOnly))
+            {
+                values.ProposedValues.Add(new TuningItem(control.Id.ToString(), new TuningValue { Value = control.ActiveValue }, control.Enabled, control.RequiresReboot));
+                values.RebootRequired |= control.RequiresReboot;
+            }
+
+            return values;
         }
     }
 }

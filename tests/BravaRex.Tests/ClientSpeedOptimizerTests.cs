@@ -1,0 +1,121 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using BravaRex.Common;
+using BravaRex.Common.Interfaces;
+using BravaRex.Core.Client;
+using BravaRex.Core.Client.Launcher;
+using BravaRex.XtuApplication;
+using Intel.Overclocking.SDK.Tuning;
+using IntelOverclockingSDK.Common;
+using Xunit;
+using XtuCoreClient;
+using static IntelOverclockingSDK.Common.Constants;
+
+namespace BravaRex.Tests
+{
+    /// <summary>
+    /// The speed optimizer, SPD information and AI Assist as PerfTune reaches them: a
+    /// ClientLibrary in direct mode over the stand-in platform (an ArrowLakeS part that the
+    /// built-in ISO table has no record for; one DDR5 module).
+    /// </summary>
+    [Collection(EngineTests.SharedContainer)]
+    public class ClientSpeedOptimizerTests
+    {
+        private const uint CoreVoltageOffset = 34;
+        private const uint EightCoreTurboRatio = 97;
+        private const uint PCore0Ratio = 20000;
+
+        /// <summary>
+        /// A speed-optimizer record for the stand-in processor, as the update file brings it: core
+        /// voltage offset +10 mV, P-core ratio 57 (the engine puts it on the 8-core turbo ratio),
+        /// E-core ratios 48, no power or current limits (the stand-in has no such controls).
+        /// </summary>
+        private const string IsoRecord = "<UpgradePackage><PlatformUpdateInfo><Record EntryVersion=\"1\" BrandString=\"Simulated Desktop Processor 8P+8E @ 3.40GHz\" ProcessorNumber=\"8P+8E\" SkuType=\"DESKTOP\" TargetPL1=\"0\" FusedIccMax=\"0\" PerformanceCoreRatioTarget=\"57\" EfficientCoreRatioTarget=\"48\" VoltageOffset=\"10\"/></PlatformUpdateInfo></UpgradePackage>";
+
+        private static ClientLibrary Client()
+        {
+            IoC.RegisterInstance<IProcessLaunchLibrary>(new ProcessLaunchLibrary());
+            IoC.RegisterInstance<IUiPlatformDetect>(new UiPlatformDetect());
+            ClientLibrary client = new ClientLibrary();
+            IoC.RegisterInstance<IClientLibrary>(client);
+            client.Initialize(true, string.Empty);
+            Assert.NotNull(client.Tuning);
+            return client;
+        }
+
+        private static Dictionary<uint, decimal> Active(ITuningLibrary tuning)
+        {
+            return tuning.GetAvailableControls().ToDictionary(c => c.Id, c => c.ActiveValue);
+        }
+
+        /// <summary>
+        /// The in-process engine reads the update file as it does at start-up.
+        /// </summary>
+        private static void ReadIsoUpdateFile()
+        {
+            string update = Path.Combine(FileSystemCommon.XtuDataDirectory, "Update.xml");
+            File.WriteAllText(update, IsoRecord);
+            try
+            {
+                Assert.True(IoC.Resolve<ITuning>().DownloadLatestManifest(0));
+            }
+            finally
+            {
+                File.Delete(update);
+            }
+        }
+
+        [Fact]
+        public void TheSpeedOptimizerAppliesItsValuesAndTurningItOffPutsBackTheValuesFromBefore()
+        {
+            ClientLibrary client = Client();
+            ITuningLibrary tuning = client.Tuning;
+            ReadIsoUpdateFile();
+            Assert.True(client.ServiceInfo.Processor.IsIntelSpeedOptimizerSupported(IsoType.Current));
+            Assert.Equal(SPEED_OPTIMIZER_RESULT.ISO_ACTIVATION_FAILED, (SPEED_OPTIMIZER_RESULT)tuning.GetSpeedOptimizerState());
+            Dictionary<uint, decimal> iso = tuning.GetSpeedOptimizerValues(IsoType.Current).ToDictionary(v => v.Id, v => v.Value);
+            Assert.Equal((10m, 57m, 48m, 48m), (iso[CoreVoltageOffset], iso[EightCoreTurboRatio], iso[ControlIdHelper.EfficientCoreRatioLimits[0]], iso[ControlIdHelper.EfficientCoreMaxTurboRatio[7]]));
+            Dictionary<uint, decimal> before = Active(tuning);
+            Assert.NotEqual(57m, before[EightCoreTurboRatio]);
+
+            Assert.Equal(SPEED_OPTIMIZER_RESULT.ISO_SUCCESS, (SPEED_OPTIMIZER_RESULT)tuning.UpdateSpeedOptimizerState(true, IsoType.Standard));
+            Assert.True(((SPEED_OPTIMIZER_RESULT)tuning.GetSpeedOptimizerState()).FromAlreadyActivatedResult(out IsoType on));
+            Assert.Equal(IsoType.Iso, on);
+            Dictionary<uint, decimal> optimized = Active(tuning);
+            Assert.All(iso, v => Assert.Equal(v.Value, optimized[v.Key]));
+            Assert.Equal(before[EightCoreTurboRatio], tuning.GetPreIsoProfile().TuningProfile.ProposedValues.Single(v => v.ControlId == EightCoreTurboRatio.ToString()).ProposedValue.Value);
+
+            // PerfTune learns that ISO went off from the apply that turning it off raises, while
+            // the server still reports ISO on.
+            var stateAtApply = new List<SPEED_OPTIMIZER_RESULT>();
+            ApplyChangesDelegate onApply = status => stateAtApply.Add((SPEED_OPTIMIZER_RESULT)tuning.GetSpeedOptimizerState());
+            tuning.OnApplyChanges += onApply;
+            try
+            {
+                Assert.Equal(SPEED_OPTIMIZER_RESULT.SUCCESS, (SPEED_OPTIMIZER_RESULT)tuning.UpdateSpeedOptimizerState(false));
+            }
+            finally
+            {
+                tuning.OnApplyChanges -= onApply;
+            }
+
+            Assert.Equal(SPEED_OPTIMIZER_RESULT.ISO_ON, Assert.Single(stateAtApply));
+            Assert.False(((SPEED_OPTIMIZER_RESULT)tuning.GetSpeedOptimizerState()).IndicatesISOIsOn());
+            Dictionary<uint, decimal> after = Active(tuning);
+            Assert.All(iso, v => Assert.Equal(before[v.Key], after[v.Key]));
+            Assert.Null(tuning.GetPreIsoProfile());
+            Assert.Equal(SPEED_OPTIMIZER_RESULT.ISO_OFF, (SPEED_OPTIMIZER_RESULT)tuning.UpdateSpeedOptimizerState(false));
+        }
+
+        [Fact]
+        public void TheMemoryModulesXmpProfileNamesComeFromTheServer()
+        {
+            XtuXmpSlot module = Client().ServiceInfo.SpdInfo.Single();
+            Assert.Equal((0, DRAMType.DDR5), (module.Index, module.DRAMType));
+            Assert.Equal(new Dictionary<uint, string> { { 0, "Profile 1" }, { 3, "Profile 4" }, { 4, "Profile 5" } }, module.GetXmpNames());
+        }
+    }
+}
