@@ -32,7 +32,7 @@ namespace BravaRex.Tests
         private const uint SixCoreTurboRatio = 43;
         private static readonly string[] OfferedTests = { "TurboBoostMax", "TurboBoostAvx", "TurboBoostAvx2", "TestMemory" };
 
-        private static ClientLibrary Client()
+        internal static ClientLibrary Client()
         {
             IoC.RegisterInstance<IProcessLaunchLibrary>(new ProcessLaunchLibrary());
             IoC.RegisterInstance<IUiPlatformDetect>(new UiPlatformDetect());
