@@ -82,7 +82,7 @@ namespace Intel.Overclocking.SDK.Tuning
 
     /// <summary>
     /// The process's one AI Assist library, working through the registered IClientLibrary. A
-    /// characterization sets every core's ratio to the highest active n-core turbo ratio
+    /// characterization sets every P-core's ratio to the highest active n-core turbo ratio
     /// (SetRatiosBeforeCharacterization), runs the processor stress test for
     /// CharacterizationDuration while sampling the package temperature and core voltage monitors
     /// each half second, then restores the ratios; its inference step takes the server's AI
@@ -128,7 +128,7 @@ namespace Intel.Overclocking.SDK.Tuning
                 }
 
                 cancelRequested = false;
-                worker = new Thread(Characterize) { IsBackground = true, Name = "AI Assist characterization" };
+                worker = new Thread(Run) { IsBackground = true, Name = "AI Assist characterization" };
                 worker.Start();
                 return 0;
             }
@@ -214,6 +214,23 @@ namespace Intel.Overclocking.SDK.Tuning
                 NumUsableSamples = samples.Count
             };
             Finish(AiAssistStage.AIInference);
+        }
+
+        /// <summary>
+        /// An error ends the characterization as a failure (its caller then restores the values
+        /// from before), not the process.
+        /// </summary>
+        private void Run()
+        {
+            try
+            {
+                Characterize();
+            }
+            catch (Exception ex)
+            {
+                Log.LogError(ex, "AI Assist characterization failed");
+                Finish(AiAssistStage.Failure);
+            }
         }
 
         private void Report(AiAssistStage stage)

@@ -214,8 +214,8 @@ namespace Intel.Overclocking.SDK.Tuning
         /// <summary>
         /// Before turning ISO on from off, the active values are kept as a hidden profile in the
         /// profile database, so they outlive the server's memory. Turning off proposes and applies
-        /// them while the server still reports ISO on (OnApplyChanges is raised then), and only
-        /// then turns ISO off on the server.
+        /// them while the server still reports ISO on (OnApplyChanges is raised then, even when
+        /// nothing changes), and only then turns ISO off on the server.
         /// </summary>
         public int UpdateSpeedOptimizerState(bool on, IsoType isoType = IsoType.Current)
         {
@@ -242,7 +242,8 @@ namespace Intel.Overclocking.SDK.Tuning
             XtuTuningProfile preIso = GetPreIsoProfile();
             if (wasOn && preIso != null)
             {
-                Tune(preIso.TuningProfile.ProposedValues.Select(v => new ClientTuningProposal { Id = uint.Parse(v.ControlId), Value = v.ProposedValue.Value }), out bool reboot);
+                ProposeChange(preIso.TuningProfile.ProposedValues.Select(v => new ClientTuningProposal { Id = uint.Parse(v.ControlId), Value = v.ProposedValue.Value }).ToList(), out List<ClientTuningProposalResult> delta, out bool reboot, false, false);
+                ApplyChanges(false);
                 profiles.RemoveProfile(PreIsoProfileName);
             }
 
