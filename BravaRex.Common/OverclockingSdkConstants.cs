@@ -16,6 +16,17 @@ namespace IntelOverclockingSDK.Common
 
         public const uint TuningControlZeroValue = 0;
 
+        /// <summary>A control value that lifts its limit; like the two above, never clipped to a range.</summary>
+        public const uint TuningControlUnlimitedValue = 0xFFFFFFFD;
+
+        /// <summary>What the GUI shows for a value it cannot give, such as cores that differ.</summary>
+        public const string TuningControlUndefinedDisplayValue = "--";
+
+        /// <summary>A monitor value that was not read, and what the GUI shows for it.</summary>
+        public const uint MonitorUndefinedValue = 0xFFFFFFFF;
+
+        public const string MonitorUndefinedStringValue = "--";
+
         /// <summary>
         /// The engine's codes, each followed by the names the GUI's three generations give it
         /// (the speed-optimizer manager's, the advanced view's, the compact view's). A state read

@@ -37,6 +37,9 @@ namespace PerfTune.Interfaces
         bool LoadDefaultProfile();
         event EventHandler OnStepValueChanged;
         event EventHandler OnTuningStateChanged;
+        event Action OnTuningModeChanged;
+        PerfTune.Managers.ManualTuningMode TuningMode { get; }
+        void ChangeTuningMode(PerfTune.Managers.ManualTuningMode mode);
         bool PowerControlsAvailable { get; }
         List<decimal> PowerPossibleValidStepSize { get; }
         decimal PowerStepSize { get; set; }

@@ -101,6 +101,13 @@ namespace PerfTune.Managers
 
 		public event EventHandler OnStepValueChanged;
 
+		public event Action OnTuningModeChanged;
+
+		/// <summary>
+		/// The mode the AC/DC profile switching puts the manual tuning in.
+		/// </summary>
+		public ManualTuningMode TuningMode { get; private set; }
+
 		public bool ApplyValid { get; private set; }
 
 		public bool RebootRequired { get; private set; }
@@ -479,6 +486,16 @@ namespace PerfTune.Managers
 			}
 
 			return success;
+		}
+
+		/// <summary>
+		/// Changes the tuning mode and discards all unsaved changes
+		/// </summary>
+		public void ChangeTuningMode(ManualTuningMode mode)
+		{
+			DiscardChanges();
+			TuningMode = mode;
+			OnTuningModeChanged?.Invoke();
 		}
 
 		public TuningResult ProposeProfile(XtuTuningChangeList profile)

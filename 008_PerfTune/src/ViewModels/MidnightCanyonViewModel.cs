@@ -10,6 +10,7 @@ namespace PerfTune.ViewModels
 
     using BravaRex.Common;
     using BravaRex.Common.ProcessWatcher;
+    using PowerLineStatus = BravaRex.Common.ProcessWatcher.PowerLineStatus;
 
     using PerfTune.Interfaces;
     using PerfTune.Managers;

@@ -57,13 +57,12 @@ namespace PerfTune.Views
 
             IProfileManager profileManager = IoC.Resolve<IProfileManager>();
             Error.Check(profileManager != null, "Profile manager was null");
-            bool dontCare;
             // SingleOrDefault throws if more than one profile is named "Defaults". If there is
             // none, the result is null and the dialog is still shown.
-            var defaultProfile = profileManager.GetProfiles().SingleOrDefault(p => p.Name == "Defaults");
+            var defaultProfile = profileManager.GetProfiles().SingleOrDefault(p => p.ProfileName == "Defaults");
             if(defaultProfile != null)
             {
-                if (!tuningManager.ProposeProfile(defaultProfile.TuningProfile, out dontCare))
+                if (!tuningManager.ProposeProfile(defaultProfile.TuningProfile))
                 {
                     Logging.LogError("An error occurrred proposing the default profile");
                     return;
@@ -79,7 +78,7 @@ namespace PerfTune.Views
             tuningManager.DiscardChanges();
             // This restores the user's proposal before asking, so cancelling the dialog leaves the
             // earlier proposal in place.
-            tuningManager.ProposeProfile(startingProfile, out dontCare);
+            tuningManager.ProposeProfile(startingProfile);
             Cursor = Cursors.Arrow;
 
             // Show enable ac/dc dialog
@@ -103,7 +102,7 @@ namespace PerfTune.Views
                 {
                     tuningManager.DiscardChanges();
 
-                    var proposeSuccess = tuningManager.ProposeProfile(defaultProfile.TuningProfile, out dontCare);
+                    var proposeSuccess = tuningManager.ProposeProfile(defaultProfile.TuningProfile);
 
                     if (!proposeSuccess)
                     {

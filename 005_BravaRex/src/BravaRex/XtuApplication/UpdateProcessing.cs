@@ -104,6 +104,9 @@ namespace Intel.Overclocking.SDK.UpdateProcessing
     /// </summary>
     public class UpdateManifest
     {
+        /// <summary>The version of the update file's package.</summary>
+        public Version Version { get; set; }
+
         public IEnumerable<ISOUpdateRecord> IsoUpdateRecords { get; set; } = new List<ISOUpdateRecord>();
     }
 

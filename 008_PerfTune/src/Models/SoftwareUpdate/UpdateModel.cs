@@ -1,5 +1,7 @@
 using BravaRex.Common;
 using BravaRex.Common.Interfaces;
+using Intel.Overclocking.SDK.UpdateProcessing;
+using Intel.Overclocking.SDK.UpdateStorage;
 using Microsoft.Win32;
 using PerfTuneCommon;
 using System;

@@ -21,6 +21,11 @@ namespace Intel.Overclocking.SDK.UpdateStorage
         /// </summary>
         bool DownloadLatestUpdateFile();
 
+        /// <summary>
+        /// This will read the manifest of the local update file
+        /// </summary>
+        bool GetUpdateManifest(uint platformId, out Intel.Overclocking.SDK.UpdateProcessing.UpdateManifest manifest);
+
         #endregion /*APIS*/
     }
 }

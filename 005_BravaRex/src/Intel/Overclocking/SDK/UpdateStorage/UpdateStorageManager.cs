@@ -308,6 +308,30 @@ namespace Intel.Overclocking.SDK.UpdateStorage
         /// <summary>
         /// Downloads the latest manifest from the internet if it is available.
         /// </summary>
+        /// <summary>
+        /// The version of the local update file's package. The file holds one package, as
+        /// ProcessUpdateFile requires, so the platform selects nothing more.
+        /// </summary>
+        public bool GetUpdateManifest(uint platformId, out Intel.Overclocking.SDK.UpdateProcessing.UpdateManifest manifest)
+        {
+            manifest = null;
+            string LocalUpdatePath = Path.Combine(FileSystemCommon.XtuDataDirectory, updateFilename);
+            try
+            {
+                if (FileCheck(LocalUpdatePath))
+                {
+                    XElement package = XDocument.Load(LocalUpdatePath).Descendants("UpgradePackage").Single();
+                    manifest = new Intel.Overclocking.SDK.UpdateProcessing.UpdateManifest { Version = new Version(package.Attribute("Version").Value) };
+                }
+            }
+            catch (Exception exc)
+            {
+                Log.LogError("Exception occurred reading the local update file's version: " + exc.ToString());
+            }
+
+            return manifest != null;
+        }
+
         public bool DownloadLatestUpdateFile()
         {
             // Random query value so intermediate caches return a fresh copy instead of an earlier
