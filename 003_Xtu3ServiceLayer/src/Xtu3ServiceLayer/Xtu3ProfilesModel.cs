@@ -108,9 +108,12 @@ namespace Xtu3ServiceLayer
             return defaultProfile;
         }
 
+        /// <summary>
+        /// The default profile first, as the GUI lists, pins and exports it, then the stored ones.
+        /// </summary>
         public List<XtuTuningProfile> GetProfiles()
         {
-            return profileLib.GetProfiles();
+            return new[] { GetDefaultProfile() }.Concat(profileLib.GetProfiles()).ToList();
         }
 
         /// <summary>

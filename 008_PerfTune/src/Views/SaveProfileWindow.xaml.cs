@@ -20,7 +20,7 @@ namespace PerfTune.Views
         public SaveProfileWindow()
         {
             InitializeComponent();
-            foreach (var profile in IoC.Resolve<IProfileManager>().GetProfiles().Where(p => !p.IsReadOnly))
+            foreach (var profile in IoC.Resolve<IProfileManager>().GetProfiles().Where(p => !p.IsReadOnly && p.IsUserVisible))
             {
                 var item = new SaveProfileViewModel(profile);
                 item.OnItemSelected += (sender, id) => ProfileName.Text = viewModel.OnItemSelected(sender, id);
