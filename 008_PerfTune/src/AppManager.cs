@@ -329,13 +329,13 @@ namespace PerfTune
                 IoC.RegisterInstance(typeof(IProcessorInfo), serviceInfoLibrary.Processor);
 
                 IoC.RegisterInstance(typeof(Intel.Overclocking.SDK.Profile.IProfileLibrary), library.ProfileLibrary);
+                // The default profile that InitializeControls reads asks the platform detect.
+                IoC.RegisterSingleton(typeof(XtuCoreClient.IUiPlatformDetect), typeof(XtuCoreClient.UiPlatformDetect));
                 // Controls are initialised only after the processor info and profile library are
                 // registered, because they are resolved from the container.
                 perfTuneModel.InitializeControls();
 
                 IoC.RegisterInstance(typeof(IAiOptimizerLibrary), AiOptimizerLibrary.Instance);
-
-                IoC.RegisterSingleton(typeof(XtuCoreClient.IUiPlatformDetect), typeof(XtuCoreClient.UiPlatformDetect));
 
                 profileModel = new Xtu3ServiceLayer.Xtu3ProfilesModel();
                 profileModel.Initialize();
