@@ -524,7 +524,7 @@ namespace Intel.Overclocking.SDK.Profile
 
         private static bool Apply(string profileName)
         {
-            if (ProfileLibrary.Instance.FindProfile(profileName) == null)
+            if (ProfileLibrary.Instance.GetProfile(profileName) == null)
             {
                 Log.LogWarning("The paired profile {0} is not stored", profileName);
                 return false;

@@ -159,7 +159,7 @@ namespace Intel.Overclocking.SDK.Profile
 
         public TuningResult ProposeProfile(string name)
         {
-            List<ClientTuningProposal> proposals = FindProfile(name).TuningProfile.ProposedValues
+            List<ClientTuningProposal> proposals = GetProfile(name).TuningProfile.ProposedValues
                 .Select(item => new ClientTuningProposal { Id = uint.Parse(item.ControlId), Value = item.ProposedValue.Value })
                 .ToList();
             return TuningLibrary.Instance.ProposeChange(proposals, out List<ClientTuningProposalResult> delta, out bool reboot, true, false);
@@ -219,7 +219,7 @@ namespace Intel.Overclocking.SDK.Profile
 
         public ExportState ExportProfile(string profileName, string filePath)
         {
-            XtuTuningProfile profile = FindProfile(profileName);
+            XtuTuningProfile profile = GetProfile(profileName);
             return profile == null ? ExportState.ProfileNotFound : Export(profile, filePath);
         }
 
@@ -255,15 +255,6 @@ namespace Intel.Overclocking.SDK.Profile
         public bool IsXmlProfileDbPresent()
         {
             return File.Exists(Path.Combine(FileSystemCommon.XtuDataDirectory, "Profiles.xml"));
-        }
-
-        /// <summary>
-        /// The stored profile of that name or, for the default profile's name, the default
-        /// profile, which the GUI lists with the stored ones; null when there is neither.
-        /// </summary>
-        internal XtuTuningProfile FindProfile(string name)
-        {
-            return GetProfile(name) ?? (IsReservedProfile(name) ? GetDefaultProfile() : null);
         }
 
         private static ExportState Export(XtuTuningProfile profile, string filePath)

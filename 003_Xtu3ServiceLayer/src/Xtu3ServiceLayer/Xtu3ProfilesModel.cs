@@ -108,12 +108,9 @@ namespace Xtu3ServiceLayer
             return defaultProfile;
         }
 
-        /// <summary>
-        /// The default profile first, as the GUI lists, pins and exports it, then the stored ones.
-        /// </summary>
         public List<XtuTuningProfile> GetProfiles()
         {
-            return new[] { GetDefaultProfile() }.Concat(profileLib.GetProfiles()).ToList();
+            return profileLib.GetProfiles();
         }
 
         /// <summary>
