@@ -122,7 +122,7 @@ namespace PerfTune.Models
                     foreach (var xmpControlType in xmpControlTypes)
                     {
                         var controlId = ControlIdHelper.GetXmpControlId((ControlIdHelper.XmpControls)xmpControlType,
-                            (uint)dimm.Index, xmpNumber);
+                            xmpNumber, (uint)dimm.Index);
                         // Control types the tuning manager does not expose are skipped, so a
                         // profile can have fewer controls than the enum has members.
                         // SingleOrDefault throws if two controls share an id.

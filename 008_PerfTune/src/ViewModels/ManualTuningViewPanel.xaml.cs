@@ -68,6 +68,8 @@ namespace PerfTune.ViewModels
                     if (isInitialized)
                     {
                         stateManager.UpdateState("ManualViewState", value.Id);
+                        // The controller's current set follows the saved page, so the chosen page is shown.
+                        OnTuningSetChanged();
                     }
                 }
             }

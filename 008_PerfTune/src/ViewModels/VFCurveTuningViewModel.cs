@@ -1432,7 +1432,7 @@ namespace PerfTune.ViewModels
                     }
 
                     //Somehow wait for the voltage to reach a steady state by exectuing stress test for given time duration
-                    stressTestManager.StartTest("CpuTest", new TimeSpan(0, 0, 5));
+                    stressTestManager.StartTest("TurboBoostMax", new TimeSpan(0, 0, 5));
                     bool running = true;
                     decimal currentVoltage = 0m;
                     List<double> vfPointVoltages = new List<double>();
