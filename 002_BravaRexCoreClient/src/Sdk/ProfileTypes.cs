@@ -64,9 +64,10 @@ namespace Intel.Overclocking.SDK.Profile
     }
 
     /// <summary>
-    /// One control's value in a change list or a profile.
+    /// One control's value in a change list or a profile. Items order by control id as
+    /// TuningControl orders its Id, so a sorted change list pairs up with the sorted controls.
     /// </summary>
-    public struct TuningItem
+    public struct TuningItem : IComparable<TuningItem>
     {
         public TuningItem(string controlId, TuningValue proposedValue, bool isEnabled, bool isRebootRequired = false)
         {
@@ -83,6 +84,11 @@ namespace Intel.Overclocking.SDK.Profile
         public bool IsEnabled { get; set; }
 
         public bool IsRebootRequired { get; set; }
+
+        public int CompareTo(TuningItem other)
+        {
+            return TuningControl.CompareIds(ControlId, other.ControlId);
+        }
     }
 
     public class XtuTuningChangeList
@@ -370,19 +376,19 @@ namespace PerfTuneCommon.DataClasses
 
         public int CompareTo(TuningControl other)
         {
-            if (other == null)
-            {
-                return 1;
-            }
+            return other == null ? 1 : CompareIds(Id, other.Id);
+        }
 
-            bool numeric = uint.TryParse(Id, out uint id);
-            bool otherNumeric = uint.TryParse(other.Id, out uint otherId);
+        internal static int CompareIds(string first, string second)
+        {
+            bool numeric = uint.TryParse(first, out uint id);
+            bool otherNumeric = uint.TryParse(second, out uint otherId);
             if (numeric && otherNumeric)
             {
                 return id.CompareTo(otherId);
             }
 
-            return numeric != otherNumeric ? (numeric ? -1 : 1) : string.CompareOrdinal(Id, other.Id);
+            return numeric != otherNumeric ? (numeric ? -1 : 1) : string.CompareOrdinal(first, second);
         }
     }
 }
