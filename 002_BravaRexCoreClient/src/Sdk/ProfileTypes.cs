@@ -12,9 +12,13 @@ namespace Intel.Overclocking.SDK.Profile
         Range, ReadOnly, YesNo, Checkbox, ThreeWayToggle, DiscreteRange, DiscreteMulti, DiscreteText,
         DriveRange, DriveThreeWayToggle, DriveYesNo, DriveComposite, MemoryTiming, RealTimeMemory,
         ActiveCoreTileGroup, PerCore, PerCoreSelector, Xmp, ThermalControl, DYNAMIC_ADDITIVE,
-        xtcMemoryCompoundCtrl, xtcRealTimeMemoryTimingsMultipleTableCtrl, xtcIOModeGridControl, xtcPerCoreMaxTurboRatioLimit,
-        xtcCoreVMaxTurboRatioLimit, xtcMemoryMrcCtrl, xtcOCLockBins, xtcPlatformOcSupportedStatus, xtcMemoryMrcProfileCtrl,
-        xtcTdpMaxProcessorBinLimitsControl
+        xtcOCLockBins, xtcPlatformOcSupportedStatus, xtcMemoryMrcProfileCtrl, xtcTdpMaxProcessorBinLimitsControl,
+
+        // The compound controls ManualTuningManager makes, under the names that
+        // ControlViewModelFactory reads for their view models.
+        xtcMemoryCompoundCtrl = MemoryTiming, xtcRealTimeMemoryTimingsMultipleTableCtrl = RealTimeMemory,
+        xtcIOModeGridControl = DriveComposite, xtcPerCoreMaxTurboRatioLimit = PerCore,
+        xtcCoreVMaxTurboRatioLimit = ActiveCoreTileGroup, xtcMemoryMrcCtrl = Xmp
     }
 
     /// <summary>
