@@ -100,6 +100,22 @@ namespace PerfTune.ViewModels
         }
 
         /// <summary>
+        /// The range's proposed ratio; choosing one proposes it for every active-core count of the
+        /// range.
+        /// </summary>
+        public TuningValue Ratio
+        {
+            get { return RatioControl?.ProposedValue; }
+            set
+            {
+                var changes = new XtuTuningChangeList();
+                changes.ProposedValues.AddRange(ControlsOf(ratioControlIds).Select(c => new TuningItem(c.Id, value, true)));
+                manualTuningManager.ProposeChanges(changes);
+                PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(Ratio)));
+            }
+        }
+
+        /// <summary>
         /// True when a control of the range has a proposal that differs from its active value.
         /// </summary>
         public bool IsAnythingProposed
