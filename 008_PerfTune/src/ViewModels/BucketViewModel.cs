@@ -108,6 +108,11 @@ namespace PerfTune.ViewModels
             get { return RatioControl?.ProposedValue; }
             set
             {
+                if (value == null)
+                {
+                    return;
+                }
+
                 var changes = new XtuTuningChangeList();
                 changes.ProposedValues.AddRange(ControlsOf(ratioControlIds).Select(c => new TuningItem(c.Id, value, true)));
                 manualTuningManager.ProposeChanges(changes);
