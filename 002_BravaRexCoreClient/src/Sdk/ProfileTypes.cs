@@ -64,9 +64,10 @@ namespace Intel.Overclocking.SDK.Profile
     }
 
     /// <summary>
-    /// One control's value in a change list or a profile.
+    /// One control's value in a change list or a profile. Items sort in the order of their
+    /// controls, which the GUI's manual tuning pairs them with.
     /// </summary>
-    public struct TuningItem
+    public struct TuningItem : IComparable<TuningItem>
     {
         public TuningItem(string controlId, TuningValue proposedValue, bool isEnabled, bool isRebootRequired = false)
         {
@@ -83,6 +84,11 @@ namespace Intel.Overclocking.SDK.Profile
         public bool IsEnabled { get; set; }
 
         public bool IsRebootRequired { get; set; }
+
+        public int CompareTo(TuningItem other)
+        {
+            return TuningControl.CompareIds(ControlId, other.ControlId);
+        }
     }
 
     public class XtuTuningChangeList
@@ -375,14 +381,22 @@ namespace PerfTuneCommon.DataClasses
                 return 1;
             }
 
-            bool numeric = uint.TryParse(Id, out uint id);
-            bool otherNumeric = uint.TryParse(other.Id, out uint otherId);
+            return CompareIds(Id, other.Id);
+        }
+
+        /// <summary>
+        /// Numeric ids in their number's order, before the others in ordinal order.
+        /// </summary>
+        internal static int CompareIds(string x, string y)
+        {
+            bool numeric = uint.TryParse(x, out uint id);
+            bool otherNumeric = uint.TryParse(y, out uint otherId);
             if (numeric && otherNumeric)
             {
                 return id.CompareTo(otherId);
             }
 
-            return numeric != otherNumeric ? (numeric ? -1 : 1) : string.CompareOrdinal(Id, other.Id);
+            return numeric != otherNumeric ? (numeric ? -1 : 1) : string.CompareOrdinal(x, y);
         }
     }
 }

@@ -1,0 +1,168 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using BravaRex.Common;
+using BravaRex.Core.Client;
+using Intel.Benchmark.SDK.Profile;
+using Intel.Overclocking.SDK.Profile;
+using PerfTune;
+using PerfTune.Interfaces;
+using PerfTune.Managers;
+using PerfTune.ViewModels;
+using PerfTuneCommon.DataClasses;
+using PerfTuneCommon.Interfaces;
+using Xtu3ServiceLayer;
+using Xunit;
+
+namespace BravaRex.Tests
+{
+    /// <summary>
+    /// PerfTune's managers (008) joined as AppManager.SetupIoc joins them after ConnectToService
+    /// with /DIRECT, over the service layer that ServiceLayerTests starts in this process.
+    /// AppManager itself derives from the WPF Application, which Mono lacks, so its registrations
+    /// of the classes that load without WPF are made here in its order. The user's answers come
+    /// from the few classes below, in place of the windows (the file dialog, the message box, the
+    /// tuning error window, the benchmarking screen) that Mono cannot load.
+    /// </summary>
+    [Collection(EngineTests.SharedContainer)]
+    public class PerfTuneTests
+    {
+        private const string OneCoreTurboRatio = "29";
+
+        private static ManualTuningManager tuning;
+        private static ProfileManager profiles;
+        private static readonly Answers answers = new Answers();
+
+        /// <summary>
+        /// The user: picks the file given, sees messages and tuning errors as the windows would
+        /// show them, and has no benchmark result. It also takes RestartManager's place, which
+        /// would schedule this program to start at the next logon.
+        /// </summary>
+        private class Answers : IFilePicker, IMessageBox, IErrorReporter, IBenchmarking, IRestartManager
+        {
+            public readonly List<bool> StartsOnReboot = new List<bool>();
+            public string File = string.Empty;
+            public readonly List<string> Messages = new List<string>();
+            public readonly List<TuningErrorWindowViewModel> Errors = new List<TuningErrorWindowViewModel>();
+
+            public string PickFile(string fileName, FilePickerType pickerType) => File;
+            public bool? PromptYesNo(string caption, string message, string yesCaption, string noCaption, bool showCancel = false) => true;
+            public void PromptOk(string caption, string message, string okayCaption, string automationId = null) => Messages.Add(message);
+            public void PromptOkWithHelp(string caption, string message, string okayCaption, string helpTopic) => Messages.Add(message);
+            public bool? PromptCheckbox(string caption, string message, string checkboxMessage, string okayCaption, string automationId = null) => false;
+
+            // As ErrorReporter shows the error: its window's view model, when it lists any.
+            public void ReportError(TuningError error) => Errors.Add(new TuningErrorWindowViewModel(error));
+
+            public void CompareOnline() { }
+            public XtuBenchmarkData GetBenchData(out bool pwrSource, out bool pwrPlan)
+            {
+                pwrSource = pwrPlan = false;
+                return new XtuBenchmarkData();
+            }
+
+            public void MultipleRun(BenchmarkMode mode, string source = "AdvancedView") { }
+            public void RestoreBenchData() { }
+            public void StopBench() { }
+
+            public void StartOnReboot(bool isRetartRquiredApply) => StartsOnReboot.Add(isRetartRquiredApply);
+            public void CleanupReboot() { }
+            public void CleanupRebootIfNecessary() { }
+        }
+
+        public PerfTuneTests()
+        {
+            if (tuning != null)
+            {
+                tuning.DiscardChanges();
+                return;
+            }
+
+            // ConnectToService with /DIRECT and the service layer's models.
+            new ServiceLayerTests();
+            var profilesModel = new Xtu3ProfilesModel();
+            profilesModel.Initialize();
+
+            // SetupIoc, in its order.
+            IoC.RegisterInstance<IShutdownManager>(new ShutdownManager());
+            IoC.RegisterSingleton(typeof(IOperationNotifier), typeof(ManualTuningManager).Assembly.GetType("PerfTune.Managers.OperationNotifier"));
+            IoC.RegisterInstance<IErrorReporter>(answers);
+            IoC.RegisterSingleton<IControlSettings, ControlSettings>();
+            IoC.RegisterSingleton<ISavedSettings, SavedDbSettings>();
+            IoC.RegisterInstance<IStateManager>(new StateManager());
+            IoC.RegisterSingleton<ITelemetryManager, TelemetryManager>();
+            IoC.RegisterInstance<IDapSettings>(new DapSettingsManager());
+            IoC.RegisterInstance<IMonitorSettings>(new MonitorSettings());
+            IoC.RegisterSingleton<IInputManager, InputManager>();
+            IoC.RegisterInstance<IMessageBox>(answers);
+            IoC.RegisterInstance<IFilePicker>(answers);
+            IoC.RegisterInstance<IProfilesModel>(profilesModel);
+            IoC.RegisterInstance<IRestartManager>(answers);
+            tuning = new ManualTuningManager();
+            tuning.Initialize();
+            IoC.RegisterInstance<IManualTuningManager>(tuning);
+            profiles = new ProfileManager();
+            IoC.RegisterInstance<IProfileManager>(profiles);
+            IoC.RegisterInstance<IBenchmarking>(answers);
+        }
+
+        private static IPerfTuneModel Model => IoC.Resolve<IPerfTuneModel>();
+
+        private static TuningControl ModelControl(string id)
+        {
+            return Model.GetAllControls().Single(c => c.Id == id);
+        }
+
+        private static decimal Value(XtuTuningChangeList values, string id)
+        {
+            return values.ProposedValues.Single(v => v.ControlId == id).ProposedValue.Value;
+        }
+
+        /// <summary>
+        /// ManualTuningManager.ProposeChange opens the voltage-mode prompt
+        /// (Views.Modals.VoltageModeProposeWindow, a PresentationFramework Window) in its body, so
+        /// Mono cannot compile it: the proposal is made as it makes it, through the model the
+        /// manager shares, and the manager follows it by the model's proposal event.
+        /// </summary>
+        [Fact]
+        public void ManualTuningAppliesWhatIsProposedAndForgetsADiscard()
+        {
+            int stateChanges = 0;
+            tuning.OnTuningStateChanged += (sender, e) => stateChanges++;
+            Assert.True(Model.ProposeChange(ModelControl(OneCoreTurboRatio), new TuningValue { Value = 57 }, out _));
+            Assert.Equal((1, true, false), (tuning.GetProposedChangesCount(), tuning.ApplyValid, tuning.RebootRequired));
+            Assert.True(stateChanges > 0);
+
+            answers.StartsOnReboot.Clear();
+            Assert.True(tuning.ApplyChanges(false, false));
+            Assert.Equal((57m, 0), (Value(tuning.GetActiveProfile(), OneCoreTurboRatio), tuning.GetProposedChangesCount()));
+            Assert.Equal(new[] { false }, answers.StartsOnReboot);
+
+            Assert.True(Model.ProposeChange(ModelControl(OneCoreTurboRatio), new TuningValue { Value = 56 }, out _));
+            tuning.DiscardChanges();
+            Assert.Equal((57m, 0, false), (ModelControl(OneCoreTurboRatio).ProposedValue.Value, tuning.GetProposedChangesCount(), tuning.ApplyValid));
+
+            Assert.True(Model.ProposeChange(IoC.Resolve<IProfilesModel>().GetDefaultProfile().TuningProfile, true, out _));
+            Assert.True(tuning.ApplyChanges(false, false));
+            Assert.Equal(55m, Value(tuning.GetActiveProfile(), OneCoreTurboRatio));
+        }
+
+        /// <summary>
+        /// A refused value leaves nothing proposed, and the error window that ErrorReporter shows
+        /// names the control and the reason.
+        /// </summary>
+        [Fact]
+        public void ARefusedValueIsShownAgainstItsControl()
+        {
+            TuningResult refused = Model.ProposeChange(ModelControl(OneCoreTurboRatio), new TuningValue { Value = 99 }, out _);
+            Assert.False(refused);
+            Assert.Equal(0, tuning.GetProposedChangesCount());
+
+            var window = new TuningErrorWindowViewModel(new TuningError { Operation = TuningOperation.ControlChanges, Result = refused, Timestamp = DateTime.Now });
+            IndividualErrorViewModel error = Assert.Single(window.ErrorList);
+            Assert.Equal((OneCoreTurboRatio, "Value Out Of Range"), (error.ControlId, error.ErrorName));
+            Assert.StartsWith("An error occurred while ", window.ErrorMessage);
+        }
+    }
+}
