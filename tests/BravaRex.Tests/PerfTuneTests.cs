@@ -29,6 +29,7 @@ namespace BravaRex.Tests
     public class PerfTuneTests
     {
         private const string OneCoreTurboRatio = "29";
+        private const string CacheVoltageOffset = "79";
 
         private static ManualTuningManager tuning;
         private static ProfileManager profiles;
@@ -73,12 +74,20 @@ namespace BravaRex.Tests
 
         public PerfTuneTests()
         {
-            if (tuning != null)
+            if (tuning == null)
             {
-                tuning.DiscardChanges();
-                return;
+                Setup();
             }
 
+            // Each test starts from the default values, nothing proposed.
+            Model.ProposeChange(profiles.DefaultProfile.TuningProfile, true, out _);
+            tuning.ApplyChanges(false, false);
+            answers.Errors.Clear();
+            answers.Messages.Clear();
+        }
+
+        private static void Setup()
+        {
             // ConnectToService with /DIRECT and the service layer's models.
             new ServiceLayerTests();
             var profilesModel = new Xtu3ProfilesModel();
@@ -142,10 +151,6 @@ namespace BravaRex.Tests
             Assert.True(Model.ProposeChange(ModelControl(OneCoreTurboRatio), new TuningValue { Value = 56 }, out _));
             tuning.DiscardChanges();
             Assert.Equal((57m, 0, false), (ModelControl(OneCoreTurboRatio).ProposedValue.Value, tuning.GetProposedChangesCount(), tuning.ApplyValid));
-
-            Assert.True(Model.ProposeChange(IoC.Resolve<IProfilesModel>().GetDefaultProfile().TuningProfile, true, out _));
-            Assert.True(tuning.ApplyChanges(false, false));
-            Assert.Equal(55m, Value(tuning.GetActiveProfile(), OneCoreTurboRatio));
         }
 
         /// <summary>
@@ -163,6 +168,56 @@ namespace BravaRex.Tests
             IndividualErrorViewModel error = Assert.Single(window.ErrorList);
             Assert.Equal((OneCoreTurboRatio, "Value Out Of Range"), (error.ControlId, error.ErrorName));
             Assert.StartsWith("An error occurred while ", window.ErrorMessage);
+        }
+
+        /// <summary>
+        /// A profile holds the active values, voltage offsets in mV as profiles store them.
+        /// Applying a profile (ProfileManager.ProposeProfile with changes) and importing one
+        /// (its summary, Views.Profiles.ImportSummaryWindow) open PresentationFramework windows,
+        /// so Mono cannot compile them: the profile is proposed through the model.
+        /// </summary>
+        [Fact]
+        public void ProfilesAreSavedFromTheActiveValuesExportedRenamedAndDeleted()
+        {
+            Assert.True(Model.ProposeChange(ModelControl(OneCoreTurboRatio), new TuningValue { Value = 57 }, out _));
+            Assert.True(Model.ProposeChange(ModelControl(CacheVoltageOffset), new TuningValue { Value = -0.05m }, out _));
+            Assert.True(tuning.ApplyChanges(false, false));
+
+            string name = "PerfTune " + Guid.NewGuid();
+            string id = profiles.SaveActiveValuesAsProfile(name);
+            XtuTuningProfile stored = profiles.GetProfiles().Single(p => p.ProfileId == id);
+            Assert.Equal((57m, -50m), (Value(stored.TuningProfile, OneCoreTurboRatio), Value(stored.TuningProfile, CacheVoltageOffset)));
+            // Saving under the same name in other letters updates that profile.
+            Assert.Equal(id, profiles.SaveActiveValuesAsProfile(name.ToUpperInvariant()));
+            Assert.Single(profiles.GetProfiles(), p => p.ProfileId == id);
+
+            answers.Messages.Clear();
+            answers.File = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".xtu");
+            profiles.ExportProfile(id);
+            Assert.Empty(answers.Messages);
+            Assert.True(File.Exists(answers.File));
+            File.Delete(answers.File);
+
+            profiles.UpdateProfileName(id, name + " renamed");
+            Assert.Equal(name + " renamed", profiles.GetProfiles().Single(p => p.ProfileId == id).ProfileName);
+            profiles.DeleteProfile(id);
+            Assert.DoesNotContain(profiles.GetProfiles(), p => p.ProfileId == id);
+        }
+
+        [Fact]
+        public void WhatAProfileCannotDoIsToldToTheUser()
+        {
+            Assert.False(profiles.ImportAndProposeProfile(Path.Combine(Path.GetTempPath(), ".xtu")));
+            profiles.ExportProfile("unknown");
+            // The default profile holds the active values: nothing to propose.
+            profiles.ProposeProfile(profiles.DefaultProfile.ProfileId, out _);
+            Assert.Equal(new[]
+            {
+                "Profile name must consist of more than just the file extension. Please rename the profile and try importing again.",
+                "An unexpected profile error occurred.",
+                "There were no value changes in this profile to propose.",
+            }, answers.Messages);
+            Assert.Equal(0, tuning.GetProposedChangesCount());
         }
     }
 }

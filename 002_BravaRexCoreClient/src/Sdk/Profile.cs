@@ -109,9 +109,13 @@ namespace Intel.Overclocking.SDK.Profile
             }
         }
 
+        /// <summary>
+        /// The default profile, then the stored ones: the GUI lists, proposes and exports the
+        /// default profile among the others.
+        /// </summary>
         public List<XtuTuningProfile> GetProfiles()
         {
-            return profiles.GetProfiles().Select(ToXtuProfile).ToList();
+            return new[] { GetDefaultProfile() }.Concat(profiles.GetProfiles().Select(ToXtuProfile)).ToList();
         }
 
         public XtuTuningProfile GetProfile(string name)
