@@ -30,6 +30,7 @@ namespace BravaRex.Tests
     {
         private const string OneCoreTurboRatio = "29";
         private const string CacheVoltageOffset = "79";
+        private const string PackageTemperature = "2701131777";
 
         private static ManualTuningManager tuning;
         private static ProfileManager profiles;
@@ -218,6 +219,59 @@ namespace BravaRex.Tests
                 "There were no value changes in this profile to propose.",
             }, answers.Messages);
             Assert.Equal(0, tuning.GetProposedChangesCount());
+        }
+
+        /// <summary>
+        /// What the user sets is read back at the next start: the side panel's columns and
+        /// control order (DapConfigurationManager over StateManager and DapSettingsManager) and
+        /// the monitors shown (MonitorSettings), each from its own file. TrendSettings cannot be
+        /// loaded under Mono: its colours are System.Windows.Media.Color (PresentationCore).
+        /// </summary>
+        [Fact]
+        public void SettingsAreReadBackAtTheNextStart()
+        {
+            var panel = new DapConfigurationManager();
+            bool boot = panel.RawIsBootEnabled;
+            panel.BootEnabled = !boot;
+            panel.DapCompareColumn1 = DapColumn.Boot;
+            var nextStart = new DapConfigurationManager();
+            Assert.Equal((!boot, DapColumn.Boot), (nextStart.RawIsBootEnabled, nextStart.DapCompareColumn1));
+            Assert.True(new SavedDbSettings().GetSetting("DapConfigurationBootEnabled", out string stored));
+            Assert.Equal((!boot).ToString(), stored);
+            panel.BootEnabled = boot;
+
+            TuningControl ratio = panel.GetSortedItems("Processor").Single(c => c.Id == OneCoreTurboRatio);
+            IoC.Resolve<IDapSettings>().UpdateVisibility(OneCoreTurboRatio, false);
+            Assert.False(new DapSettingsManager().GetState(OneCoreTurboRatio).Visible);
+            panel.GetSortedItems("Processor");
+            Assert.False(ratio.IsDisplayedInDap);
+            IoC.Resolve<IDapSettings>().UpdateVisibility(OneCoreTurboRatio, true);
+
+            IoC.Resolve<IMonitorSettings>().UpdateMonitorState(new MonitorState { Id = PackageTemperature, Visible = false, SortOrder = 3 });
+            MonitorState monitor = new MonitorSettings().GetMonitorState(PackageTemperature);
+            Assert.Equal((false, 3), (monitor.Visible, monitor.SortOrder));
+            IoC.Resolve<IMonitorSettings>().UpdateMonitorState(new MonitorState { Id = PackageTemperature, Visible = true, SortOrder = 3 });
+        }
+
+        /// <summary>
+        /// A stored value is used only when it reads as what is asked for; otherwise the default.
+        /// </summary>
+        [Fact]
+        public void AStoredValueIsUsedOnlyWhenValid()
+        {
+            tuning.VoltageStepSize = 10;
+            Assert.Equal(10, tuning.VoltageStepSize);
+            IStateManager state = IoC.Resolve<IStateManager>();
+            state.UpdateState("StepSizeVoltage", 7.0);
+            Assert.Equal(5, tuning.VoltageStepSize);
+            state.UpdateState("StepSizeVoltage", "x");
+            Assert.Equal((null, null, 5m), (state.GetDoubleState("StepSizeVoltage"), state.GetBoolState("StepSizeVoltage"), tuning.VoltageStepSize));
+            state.DeleteState("StepSizeVoltage");
+            Assert.Equal(string.Empty, state.GetState("StepSizeVoltage"));
+
+            var panel = new DapSettingsManager();
+            panel.UpdateVisibility("unknown", false);
+            Assert.Null(panel.GetState("unknown"));
         }
     }
 }
