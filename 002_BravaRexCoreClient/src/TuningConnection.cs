@@ -328,10 +328,12 @@ namespace BravaRex.Core.Client
             }
 
             // Read-only controls are left out, so the profile holds only settings that can be
-            // applied. Values are stored as text.
+            // applied, and so are the memory modules' XMP profiles, which profiles do not carry
+            // (the GUI keeps them out of saved profiles and gives them no default). Values are
+            // stored as text.
             foreach (ClientTuningControl control in GetAvailableControls())
             {
-                if (!(control.ReadOnly))
+                if (!(control.ReadOnly) && !ControlIdHelper.IsXmpControl(control.Id))
                 {
                     ClientTuningProfile.ControlSetting cs = new ClientTuningProfile.ControlSetting();
                     cs.Id = control.Id;

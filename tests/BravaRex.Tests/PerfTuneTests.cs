@@ -148,6 +148,9 @@ namespace BravaRex.Tests
             Assert.True(tuning.ApplyChanges(false, false));
             Assert.Equal((57m, 0), (Value(tuning.GetActiveProfile(), OneCoreTurboRatio), tuning.GetProposedChangesCount()));
             Assert.Equal(new[] { false }, answers.StartsOnReboot);
+            // Only a core ratio is off its default: the default profile counts as active when
+            // core ratios are ignored (the compact view's revert button).
+            Assert.Equal((false, true), (tuning.IsDefaultProfileActive(false), tuning.IsDefaultProfileActive(true)));
 
             Assert.True(Model.ProposeChange(ModelControl(OneCoreTurboRatio), new TuningValue { Value = 56 }, out _));
             tuning.DiscardChanges();
