@@ -148,6 +148,7 @@ namespace BravaRex.Tests
             Assert.True(tuning.ApplyChanges(false, false));
             Assert.Equal((57m, 0), (Value(tuning.GetActiveProfile(), OneCoreTurboRatio), tuning.GetProposedChangesCount()));
             Assert.Equal(new[] { false }, answers.StartsOnReboot);
+            Assert.Empty(answers.Errors);
             // Only a core ratio is off its default: the default profile counts as active when
             // core ratios are ignored (the compact view's revert button).
             Assert.Equal((false, true), (tuning.IsDefaultProfileActive(false), tuning.IsDefaultProfileActive(true)));
