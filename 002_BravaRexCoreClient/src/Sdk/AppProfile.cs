@@ -21,6 +21,9 @@ namespace Intel.Overclocking.SDK.Profile
         /// </summary>
         public string ProcessName { get; set; }
 
+        /// <summary>
+        /// The name the GUI shows for the program: its process name, as the pair is made from it.
+        /// </summary>
         public string ApplicationName { get; set; }
 
         public string ACProfileName { get; set; }
@@ -264,7 +267,7 @@ namespace Intel.Overclocking.SDK.Profile
             return Change(store =>
             {
                 store.Pairs.RemoveAll(p => string.Equals(p.ProcessName, processName, StringComparison.OrdinalIgnoreCase));
-                store.Pairs.Add(new ProcessProfilePair { ProcessName = processName, Enabled = true });
+                store.Pairs.Add(new ProcessProfilePair { ProcessName = processName, ApplicationName = processName, Enabled = true });
                 return Pair(store, processName, acProfileName, batteryProfileName);
             });
         }
