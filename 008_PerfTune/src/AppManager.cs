@@ -282,6 +282,7 @@ namespace PerfTune
 
                 // Color Manager
                 IoC.RegisterSingleton(typeof(Managers.IColorManager), typeof(PerfTune.Managers.ColorManager));
+                IoC.RegisterSingleton(typeof(ICoolingManager), typeof(CoolingManager));
 
                 // help manager
                 IoC.RegisterSingleton(typeof(PerfTune.Managers.IHelpManager), typeof(PerfTune.HelpManager));
@@ -423,6 +424,13 @@ namespace PerfTune
                 IoC.RegisterSingleton(typeof(ViewModels.ISoftwareUpdateViewModel), typeof(ViewModels.SoftwareUpdateViewModel));
 
                 Log.LogImportant("Initialized Software Update View Model");
+
+                // The update check runs once at start, on its own thread, unless updates are turned off in settings.
+                IUpdateModel updateModel = IoC.Resolve<IUpdateModel>();
+                if (!updateModel.UpdateDisable)
+                {
+                    updateModel.BeginPerformCheck();
+                }
                 
                 PerfTune.AppManager.SuccessfulStartup = true;
             }

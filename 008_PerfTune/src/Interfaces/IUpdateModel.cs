@@ -7,6 +7,7 @@ namespace PerfTune
         string IgnoreVersion { get; }
         string LastUpToDate { get; }
         void LaunchDownloadCenter();
+        void BeginPerformCheck();
         bool ManualCheck { get; }
         event DisableHandler OnDisableChanged;
         event UpdateStatusHandler OnStatusChanged;

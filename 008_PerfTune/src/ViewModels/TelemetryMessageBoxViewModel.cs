@@ -24,7 +24,20 @@ namespace PerfTune.ViewModels
             processLauncher = BravaRex.Common.IoC.Resolve<IProcessLaunchLibrary>();
         }
 
-        public string TelemetryMessage { get; set; }
+        private string telemetryMessage;
+
+        /// <summary>
+        /// Set when the prompt is due, after the window has bound to this view model, so it notifies.
+        /// </summary>
+        public string TelemetryMessage
+        {
+            get { return telemetryMessage; }
+            set
+            {
+                telemetryMessage = value;
+                NotifyPropertyChanged(p => p.TelemetryMessage);
+            }
+        }
 
         public bool PromptTelemetryMessageBox()
         {

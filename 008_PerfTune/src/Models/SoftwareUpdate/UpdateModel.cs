@@ -16,7 +16,7 @@ namespace PerfTune.Models.SoftwareUpdate
   /// </summary>
   public class UpdateModel : IUpdateModel
   {
-    private readonly IProcessLaunchLibrary processLauncher;
+    private readonly IProcessLaunchLibrary processLauncher = IoC.Resolve<IProcessLaunchLibrary>();
     private UpdateStatus status;
     private Thread updateCheckThread;
     private uint _platformId;
