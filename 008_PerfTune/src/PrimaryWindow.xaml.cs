@@ -558,7 +558,8 @@ namespace PerfTune
         private void OnNavigationModeChanged()
         {
             // AIOC mode removes the gutter entirely. The gutterDisabled flag is then cleared only
-            // when returning to FQ, which restores the saved visibility and height.
+            // when returning to All, the mode AI Assist sets when it ends, which restores the saved
+            // visibility and height.
             if (navigationViewModel.CurrentMode == NavigationMode.AIOC)
             {
                 gutterDisabled = true;
@@ -570,7 +571,7 @@ namespace PerfTune
                 ExpandButton.Visibility = Visibility.Collapsed;
                 VerticalSplitter.Visibility = Visibility.Collapsed;
             }
-            else if (navigationViewModel.CurrentMode == NavigationMode.FQ && gutterDisabled)
+            else if (navigationViewModel.CurrentMode == NavigationMode.All && gutterDisabled)
             {
                 gutterDisabled = false;
 
