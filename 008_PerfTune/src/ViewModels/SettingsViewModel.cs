@@ -174,6 +174,14 @@ namespace PerfTune.ViewModels
             timeStepSizeIndex = manualTuningManager.TimePossibleValidStepSize.FindIndex(x => x.Equals(manualTuningManager.TimeDurationStepSize));
             bclkStepSizeIndex = manualTuningManager.BclkPossibleValidStepSize.FindIndex(x => x.Equals(manualTuningManager.BclkStepSize));
 
+            // The buffers start at the current step sizes, so committing one changed step size
+            // keeps the others instead of writing zero for them.
+            powerStepValue = manualTuningManager.PowerStepSize;
+            volatgeStepValue = manualTuningManager.VoltageStepSize;
+            currentStepValue = manualTuningManager.CurrentStepSize;
+            timeStepValue = manualTuningManager.TimeDurationStepSize;
+            bclkStepValue = manualTuningManager.BclkStepSize;
+
             IsPowerStepsAvailable = manualTuningManager.PowerControlsAvailable && manualTuningManager.PowerPossibleValidStepSize.Count != 0;
             IsVoltageStepsAvailable = manualTuningManager.VoltageControlsAvailable && manualTuningManager.VoltagePossibleValidStepSize.Count != 0;
             IsCurrentStepsAvailable = manualTuningManager.CurrentControlsAvailable && manualTuningManager.CurrentPossibleValidStepSize.Count != 0;
