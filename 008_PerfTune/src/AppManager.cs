@@ -162,11 +162,12 @@ namespace PerfTune
                 }
                 else
                 {
-                    const string backupSplashLoc = @"/Graphics/IntelBlue/intel-splash.jpg";
+                    // Named as the build names them: the relative path, without a leading slash.
+                    const string backupSplashLoc = @"Graphics/IntelBlue/intel-splash.jpg";
 
                     if (UI_THEME.INTEL_THEME_DARK.ToString().Equals(activeTheme))
                     {
-                        PerfTune.AppManager.splashScreen = new SplashScreen(@"/Graphics/intel-splash.jpg");
+                        PerfTune.AppManager.splashScreen = new SplashScreen(@"Graphics/intel-splash.jpg");
                     }
                     else
                     {
