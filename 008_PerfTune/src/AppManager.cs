@@ -162,11 +162,12 @@ namespace PerfTune
                 }
                 else
                 {
-                    const string backupSplashLoc = @"/Graphics/IntelBlue/intel-splash.jpg";
+                    // Named as the build names them: the relative path, without a leading slash.
+                    const string backupSplashLoc = @"Graphics/IntelBlue/intel-splash.jpg";
 
                     if (UI_THEME.INTEL_THEME_DARK.ToString().Equals(activeTheme))
                     {
-                        PerfTune.AppManager.splashScreen = new SplashScreen(@"/Graphics/intel-splash.jpg");
+                        PerfTune.AppManager.splashScreen = new SplashScreen(@"Graphics/intel-splash.jpg");
                     }
                     else
                     {
@@ -282,6 +283,7 @@ namespace PerfTune
 
                 // Color Manager
                 IoC.RegisterSingleton(typeof(Managers.IColorManager), typeof(PerfTune.Managers.ColorManager));
+                IoC.RegisterSingleton(typeof(ICoolingManager), typeof(CoolingManager));
 
                 // help manager
                 IoC.RegisterSingleton(typeof(PerfTune.Managers.IHelpManager), typeof(PerfTune.HelpManager));
@@ -423,6 +425,13 @@ namespace PerfTune
                 IoC.RegisterSingleton(typeof(ViewModels.ISoftwareUpdateViewModel), typeof(ViewModels.SoftwareUpdateViewModel));
 
                 Log.LogImportant("Initialized Software Update View Model");
+
+                // The update check runs once at start, on its own thread, unless updates are turned off in settings.
+                IUpdateModel updateModel = IoC.Resolve<IUpdateModel>();
+                if (!updateModel.UpdateDisable)
+                {
+                    updateModel.BeginPerformCheck();
+                }
                 
                 PerfTune.AppManager.SuccessfulStartup = true;
             }
