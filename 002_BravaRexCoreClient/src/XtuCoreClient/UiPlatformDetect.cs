@@ -1,13 +1,15 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using BravaRex.Common;
+using Intel.Benchmark.SDK.Profile;
 using Intel.Overclocking.SDK.ServiceInfo;
 
 namespace XtuCoreClient
 {
     /// <summary>
-    /// Platform features as the server's service information reports them. The server reports
-    /// no HWBOT or MidnightCanyon support, so both read false.
+    /// Platform features as the server's service information and the benchmark library report
+    /// them. The server reports no MidnightCanyon support, so that reads false.
     /// </summary>
     public class UiPlatformDetect : IUiPlatformDetect
     {
@@ -20,9 +22,16 @@ namespace XtuCoreClient
             }
         }
 
+        /// <summary>
+        /// Whether the benchmark library offers a benchmark whose results can be compared online.
+        /// </summary>
         public bool IsHWBOTSupported
         {
-            get { return false; }
+            get
+            {
+                BenchmarkLibrary.Instance.Initialize(false);
+                return BenchmarkLibrary.Instance.AvailableBenchmarks.Any(b => b.HWBOTSupported);
+            }
         }
 
         public bool IsMidnightCanyonSupported
