@@ -29,6 +29,11 @@ namespace PerfTune.ViewModels
 
         public int DapOrder { get; set; }
 
+        public string DisplayName
+        {
+            get { return control.Name; }
+        }
+
         public TuningValue ActiveValue
         {
             get { return control.ActiveValue; }

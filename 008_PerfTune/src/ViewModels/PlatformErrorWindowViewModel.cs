@@ -78,7 +78,7 @@ namespace PerfTune.ViewModels
             set
             {
                 showVbsNoUvpSupportError = value;
-                NotifyPropertyChanged("ShowVbsEnabledNoUvpSupportError");
+                NotifyPropertyChanged((p) => p.ShowVbsNoUvpSupportError);
             }
         }
 
@@ -91,7 +91,7 @@ namespace PerfTune.ViewModels
             set
             {
                 showVbsRunningError = value;
-                NotifyPropertyChanged("ShowVbsEnabledAndRunningError");
+                NotifyPropertyChanged((p) => p.ShowVbsRunningError);
             }
         }
 
