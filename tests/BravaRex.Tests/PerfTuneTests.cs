@@ -130,17 +130,14 @@ namespace BravaRex.Tests
         }
 
         /// <summary>
-        /// ManualTuningManager.ProposeChange opens the voltage-mode prompt
-        /// (Views.Modals.VoltageModeProposeWindow, a PresentationFramework Window) in its body, so
-        /// Mono cannot compile it: the proposal is made as it makes it, through the model the
-        /// manager shares, and the manager follows it by the model's proposal event.
+        /// A value proposed through ManualTuningManager is applied, and a discarded one forgotten.
         /// </summary>
         [Fact]
         public void ManualTuningAppliesWhatIsProposedAndForgetsADiscard()
         {
             int stateChanges = 0;
             tuning.OnTuningStateChanged += (sender, e) => stateChanges++;
-            Assert.True(Model.ProposeChange(ModelControl(OneCoreTurboRatio), new TuningValue { Value = 57 }, out _));
+            Assert.True(tuning.ProposeChange(tuning.GetTuningControlForControlId(uint.Parse(OneCoreTurboRatio)), new TuningValue { Value = 57 }));
             Assert.Equal((1, true, false), (tuning.GetProposedChangesCount(), tuning.ApplyValid, tuning.RebootRequired));
             Assert.True(stateChanges > 0);
 
@@ -153,7 +150,7 @@ namespace BravaRex.Tests
             // core ratios are ignored (the compact view's revert button).
             Assert.Equal((false, true), (tuning.IsDefaultProfileActive(false), tuning.IsDefaultProfileActive(true)));
 
-            Assert.True(Model.ProposeChange(ModelControl(OneCoreTurboRatio), new TuningValue { Value = 56 }, out _));
+            Assert.True(tuning.ProposeChange(tuning.GetTuningControlForControlId(uint.Parse(OneCoreTurboRatio)), new TuningValue { Value = 56 }));
             tuning.DiscardChanges();
             Assert.Equal((57m, 0, false), (ModelControl(OneCoreTurboRatio).ProposedValue.Value, tuning.GetProposedChangesCount(), tuning.ApplyValid));
         }
@@ -165,21 +162,19 @@ namespace BravaRex.Tests
         [Fact]
         public void ARefusedValueIsShownAgainstItsControl()
         {
-            TuningResult refused = Model.ProposeChange(ModelControl(OneCoreTurboRatio), new TuningValue { Value = 99 }, out _);
-            Assert.False(refused);
+            Assert.False(tuning.ProposeChange(tuning.GetTuningControlForControlId(uint.Parse(OneCoreTurboRatio)), new TuningValue { Value = 99 }));
             Assert.Equal(0, tuning.GetProposedChangesCount());
 
-            var window = new TuningErrorWindowViewModel(new TuningError { Operation = TuningOperation.ControlChanges, Result = refused, Timestamp = DateTime.Now });
+            TuningErrorWindowViewModel window = Assert.Single(answers.Errors);
             IndividualErrorViewModel error = Assert.Single(window.ErrorList);
             Assert.Equal((OneCoreTurboRatio, "Value Out Of Range"), (error.ControlId, error.ErrorName));
             Assert.StartsWith("An error occurred while ", window.ErrorMessage);
         }
 
         /// <summary>
-        /// A profile holds the active values, voltage offsets in mV as profiles store them.
-        /// Applying a profile (ProfileManager.ProposeProfile with changes) and importing one
-        /// (its summary, Views.Profiles.ImportSummaryWindow) open PresentationFramework windows,
-        /// so Mono cannot compile them: the profile is proposed through the model.
+        /// A profile holds the active values, voltage offsets in mV as profiles store them, and
+        /// applying it brings them back. Importing one shows its summary
+        /// (Views.Profiles.ImportSummaryWindow), a PresentationFramework window that Mono lacks.
         /// </summary>
         [Fact]
         public void ProfilesAreSavedFromTheActiveValuesExportedRenamedAndDeleted()
@@ -195,6 +190,13 @@ namespace BravaRex.Tests
             // Saving under the same name in other letters updates that profile.
             Assert.Equal(id, profiles.SaveActiveValuesAsProfile(name.ToUpperInvariant()));
             Assert.Single(profiles.GetProfiles(), p => p.ProfileId == id);
+
+            Assert.True(tuning.LoadDefaultProfile());
+            Assert.True(tuning.ApplyChanges(false, false));
+            Assert.Equal(55m, Value(tuning.GetActiveProfile(), OneCoreTurboRatio));
+            profiles.ProposeProfile(id, out _);
+            Assert.True(tuning.ApplyChanges(false, false));
+            Assert.Equal(57m, Value(tuning.GetActiveProfile(), OneCoreTurboRatio));
 
             answers.Messages.Clear();
             answers.File = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".xtu");

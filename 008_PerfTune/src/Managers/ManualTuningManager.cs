@@ -396,9 +396,7 @@ namespace PerfTune.Managers
 					if (control.IsUndervoltProtected && ControlIdHelper.VoltageModeControls.ToList().Contains(uint.Parse(control.Id)) && newValue.Value.Equals(0m) && control.ActiveValue.Value.Equals(1m))
 					{
 						Logging.LogInfo("Displaying voltage mode change dialog");
-						var vmpw = new Views.Modals.VoltageModeProposeWindow();
-						vmpw.Owner = Application.Current.MainWindow;
-						vmpw.ShowDialog();
+						ShowVoltageModeProposeWindow();
 						return false;
 					}
 
@@ -440,6 +438,17 @@ namespace PerfTune.Managers
 			}
 		}
 
+		/// <summary>
+		/// The voltage-mode prompt of the three propose paths, kept apart so that only it needs
+		/// the window.
+		/// </summary>
+		private static void ShowVoltageModeProposeWindow()
+		{
+			var vmpw = new Views.Modals.VoltageModeProposeWindow();
+			vmpw.Owner = Application.Current.MainWindow;
+			vmpw.ShowDialog();
+		}
+
 		public bool ProposeChanges(XtuTuningChangeList changes, TuningOperation operationOverride = TuningOperation.ControlChanges)
 		{
 			bool success = true;
@@ -451,9 +460,7 @@ namespace PerfTune.Managers
 				if (IsVoltageModeChangeInChangeList(changes, true))
 				{
 					Logging.LogInfo("Displaying voltage mode change dialog");
-					var vmpw = new Views.Modals.VoltageModeProposeWindow();
-					vmpw.Owner = Application.Current.MainWindow;
-					vmpw.ShowDialog();
+					ShowVoltageModeProposeWindow();
 					return false;
 				}
 
@@ -513,9 +520,7 @@ namespace PerfTune.Managers
 			if (voltageModeChange)
 			{
 				Logging.LogInfo("Displaying voltage mode change dialog");
-				var vmpw = new Views.Modals.VoltageModeProposeWindow();
-				vmpw.Owner = Application.Current.MainWindow;
-				vmpw.ShowDialog();
+				ShowVoltageModeProposeWindow();
 			}
 
 			TuningResult result = perfTuneModel.ProposeChange(profile, true, out proposedProfile);
