@@ -75,12 +75,12 @@ namespace BravaRex.Tests
             }
 
             benchmarks.StopBenchmarkRun(false);
-
             Assert.False(benchmarks.IsBenchmarkRunning());
+            run.Join();
+
             Assert.Equal(BenchMarkStatus.Abort, completed.Status);
             Assert.Equal(0, completed.BenchmarkScore);
             Assert.Equal(HwbotProfileUploadStatus.ErrorInvalidResultEntry, benchmarks.CompareOnline(string.Empty));
-            run.Join();
         }
     }
 }

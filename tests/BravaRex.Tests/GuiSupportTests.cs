@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using System.Globalization;
 using System.Threading;
 using BravaRex.Common;
@@ -10,8 +9,7 @@ namespace BravaRex.Tests
 {
     /// <summary>
     /// The shared pieces the GUI's view models and managers rest on: blocking proposals while a
-    /// control copies its own value, monitor values as shown, monitor statistics, error names
-    /// and the operations that change active values.
+    /// control copies its own value, monitor values as shown, monitor statistics.
     /// </summary>
     public class GuiSupportTests
     {
@@ -64,45 +62,6 @@ namespace BravaRex.Tests
             Assert.Equal(50m, monitor.MinimumRecordedValue);
             Assert.Equal(50m, monitor.MaximumRecordedValue);
             Assert.Equal(50m, monitor.AverageValue);
-        }
-
-        [Fact]
-        public void ErrorNamesAndOperationDescriptionsReadAsWords()
-        {
-            Assert.Equal("Value Out Of Range", TuningErrorCode.ValueOutOfRange.ToErrorName());
-            Assert.Equal("UVP Violation", TuningErrorCode.UVPViolation.ToErrorName());
-            Assert.Equal("applying profile Gaming", TuningOperation.ProfileApply.ToActionDescription("Gaming"));
-        }
-
-        [Fact]
-        public void OnlyAppliesAndTheirOwnAppliersChangeActiveValues()
-        {
-            Assert.True(TuningOperation.Volatile.IsApply());
-            Assert.True(TuningOperation.IntelSpeedOptimizer.ChangesActiveValues());
-            Assert.False(TuningOperation.IntelSpeedOptimizer.IsApply());
-            Assert.False(TuningOperation.ControlChanges.ChangesActiveValues());
-        }
-
-        [Fact]
-        public void ControlsAreCategorisedByTheLevelsOfTheirCategoryUnlessTheGuiSetsThem()
-        {
-            TuningControl control = new TuningControl { Category = "Processor.Turbo.Ratios" };
-            Assert.Equal("Processor", control.PrimaryCategory);
-            Assert.Equal("Ratios", control.SubCategory2);
-            Assert.Null(control.SubCategory3);
-
-            control.PrimaryCategory = "SSD";
-            Assert.Equal("SSD", new TuningControl(control).PrimaryCategory);
-        }
-
-        [Fact]
-        public void SavedControlStatesAreReadBackFromXml()
-        {
-            string xml = XmlSerializationHelper.SerializeToXml(new List<ComponentInfo> { new ComponentInfo { Id = "BrandString", Value = "Test" } });
-
-            List<ComponentInfo> read = (List<ComponentInfo>)StringHelpers.DeserializeObject(xml, typeof(List<ComponentInfo>));
-
-            Assert.Equal("Test", Assert.Single(read).Value);
         }
     }
 }

@@ -181,24 +181,33 @@ namespace Intel.Overclocking.SDK.Tuning
             }
 
             var samples = new List<IDictionary<uint, decimal>>();
-            while (!cancelRequested && stress.CurrentStatus.TestState == StressTestState.Running)
+            bool completed;
+            try
             {
-                IDictionary<uint, decimal> values = Client.Monitoring.GetValues();
-                if (values.ContainsKey(PackageTemperature) && values.ContainsKey(CoreVoltage))
+                while (!cancelRequested && stress.CurrentStatus.TestState == StressTestState.Running)
                 {
-                    samples.Add(values);
+                    IDictionary<uint, decimal> values = Client.Monitoring.GetValues();
+                    if (values.ContainsKey(PackageTemperature) && values.ContainsKey(CoreVoltage))
+                    {
+                        samples.Add(values);
+                    }
+
+                    Thread.Sleep(500);
+                }
+            }
+            finally
+            {
+                // A cancel, or an error while sampling, ends the stress run before the ratios
+                // come back.
+                if (stress.CurrentStatus.TestState == StressTestState.Running)
+                {
+                    stress.CancelTest();
                 }
 
-                Thread.Sleep(500);
+                completed = stress.CurrentStatus.TestState == StressTestState.Completed && samples.Count > 0;
+                tuning.RestoreRatiosAfterCharacterization();
             }
 
-            if (cancelRequested)
-            {
-                stress.CancelTest();
-            }
-
-            bool completed = stress.CurrentStatus.TestState == StressTestState.Completed && samples.Count > 0;
-            tuning.RestoreRatiosAfterCharacterization();
             if (cancelRequested || !completed)
             {
                 Finish(cancelRequested ? AiAssistStage.Cancel : AiAssistStage.Failure);

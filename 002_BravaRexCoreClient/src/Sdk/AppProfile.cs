@@ -408,23 +408,22 @@ namespace Intel.Overclocking.SDK.Profile
         private bool Change(Func<PairStore, bool> change)
         {
             bool removed = false;
-            bool changed;
+            bool changed = false;
             lock (sync)
             {
                 try
                 {
                     store = File.Exists(PairsFile) ? XmlSerializationHelper.DeserializeFile<PairStore>(PairsFile) : new PairStore();
-                    changed = change(store);
                 }
                 catch (InvalidOperationException e)
                 {
                     Log.LogError(e, "The app-profile pairs file is not valid; its pairs are removed");
                     pairsRemoved = removed = true;
                     store = new PairStore();
-                    changed = false;
                     XmlSerializationHelper.SerializeToFile(PairsFile, store);
                 }
 
+                changed = !removed && change(store);
                 if (changed)
                 {
                     XmlSerializationHelper.SerializeToFile(PairsFile, store);

@@ -277,7 +277,7 @@ namespace Intel.Benchmark.SDK.Profile
 
         /// <summary>
         /// Ends the benchmark program; the run ends as Abort. Unless immediateCancel, waits until
-        /// the run has been reported.
+        /// the run has ended.
         /// </summary>
         public void StopBenchmarkRun(bool immediateCancel)
         {

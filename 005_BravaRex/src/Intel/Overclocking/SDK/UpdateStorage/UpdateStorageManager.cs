@@ -306,9 +306,6 @@ namespace Intel.Overclocking.SDK.UpdateStorage
         }
 
         /// <summary>
-        /// Downloads the latest manifest from the internet if it is available.
-        /// </summary>
-        /// <summary>
         /// The version of the local update file's package. The file holds one package, as
         /// ProcessUpdateFile requires, so the platform selects nothing more.
         /// </summary>
@@ -332,6 +329,9 @@ namespace Intel.Overclocking.SDK.UpdateStorage
             return manifest != null;
         }
 
+        /// <summary>
+        /// Downloads the latest manifest from the internet if it is available.
+        /// </summary>
         public bool DownloadLatestUpdateFile()
         {
             // Random query value so intermediate caches return a fresh copy instead of an earlier
