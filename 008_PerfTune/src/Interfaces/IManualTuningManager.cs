@@ -39,7 +39,6 @@ namespace PerfTune.Interfaces
         event EventHandler OnTuningStateChanged;
         event Action OnTuningModeChanged;
         PerfTune.Managers.ManualTuningMode TuningMode { get; }
-        void ChangeTuningMode(PerfTune.Managers.ManualTuningMode mode);
         bool PowerControlsAvailable { get; }
         List<decimal> PowerPossibleValidStepSize { get; }
         decimal PowerStepSize { get; set; }

@@ -104,7 +104,8 @@ namespace PerfTune.Managers
 		public event Action OnTuningModeChanged;
 
 		/// <summary>
-		/// The mode the AC/DC profile switching puts the manual tuning in.
+		/// The mode the AC/DC profile switching puts the manual tuning in; that switching
+		/// (PowerProfileManager) stays out of this build, so the mode stays DisplayAC.
 		/// </summary>
 		public ManualTuningMode TuningMode { get; private set; }
 
@@ -493,16 +494,6 @@ namespace PerfTune.Managers
 			}
 
 			return success;
-		}
-
-		/// <summary>
-		/// Changes the tuning mode and discards all unsaved changes
-		/// </summary>
-		public void ChangeTuningMode(ManualTuningMode mode)
-		{
-			DiscardChanges();
-			TuningMode = mode;
-			OnTuningModeChanged?.Invoke();
 		}
 
 		public TuningResult ProposeProfile(XtuTuningChangeList profile)
