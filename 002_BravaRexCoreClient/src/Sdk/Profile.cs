@@ -163,7 +163,12 @@ namespace Intel.Overclocking.SDK.Profile
 
         public TuningResult ProposeProfile(string name)
         {
-            List<ClientTuningProposal> proposals = GetProfile(name).TuningProfile.ProposedValues
+            return ProposeProfile(GetProfile(name));
+        }
+
+        internal static TuningResult ProposeProfile(XtuTuningProfile profile)
+        {
+            List<ClientTuningProposal> proposals = profile.TuningProfile.ProposedValues
                 .Select(item => new ClientTuningProposal { Id = uint.Parse(item.ControlId), Value = item.ProposedValue.Value })
                 .ToList();
             return TuningLibrary.Instance.ProposeChange(proposals, out List<ClientTuningProposalResult> delta, out bool reboot, true, false);

@@ -242,8 +242,7 @@ namespace Intel.Overclocking.SDK.Tuning
             XtuTuningProfile preIso = GetPreIsoProfile();
             if (wasOn && preIso != null)
             {
-                if (!ProposeChange(preIso.TuningProfile.ProposedValues.Select(v => new ClientTuningProposal { Id = uint.Parse(v.ControlId), Value = v.ProposedValue.Value }).ToList(), out List<ClientTuningProposalResult> delta, out bool reboot, false, false)
-                    || !ApplyChanges(false))
+                if (!ProfileLibrary.ProposeProfile(preIso) || !ApplyChanges(false))
                 {
                     return (int)Constants.SPEED_OPTIMIZER_RESULT.ISO_ACTIVATION_FAILED;
                 }
