@@ -177,9 +177,12 @@ namespace BravaRex.Tests
             monitoring.UpdateMonitorPollingPeriod(100);
             monitoring.SetActiveMonitorControlIds(new List<string> { PackageTemperature, PackagePower });
             monitoring.UpdateTemperatureUnits(true);
-            monitoring.SetMonitorLoggingStatus(true);
             monitoring.Start();
-            WaitFor(() => updates >= 5 && temperature.Value == 49);
+            // The log starts once the engine's monitors have their first values.
+            WaitFor(() => temperature.Value == 49);
+            monitoring.SetMonitorLoggingStatus(true);
+            int logged = updates;
+            WaitFor(() => updates >= logged + 5);
             monitoring.Stop();
 
             Assert.Equal(49m, temperature.Value);
