@@ -1,4 +1,5 @@
 using System.Windows;
+using System.Windows.Controls;
 using System.Windows.Input;
 
 namespace StandardTheme
@@ -9,6 +10,11 @@ namespace StandardTheme
     /// </summary>
     public class CustomWindow : Window
     {
+        static CustomWindow()
+        {
+            DefaultStyleKeyProperty.OverrideMetadata(typeof(CustomWindow), new FrameworkPropertyMetadata(typeof(CustomWindow)));
+        }
+
         public CustomWindow()
         {
             PreviewKeyDown += OnPreviewKeyDown;
@@ -36,6 +42,34 @@ namespace StandardTheme
         public void ShowMaximize()
         {
             ResizeMode = ResizeMode.CanResize;
+        }
+
+        /// <summary>
+        /// Joins the header of the theme's template: dragging it moves the window, and its close
+        /// button goes through Close, so the window's Closing handlers still decide.
+        /// </summary>
+        public override void OnApplyTemplate()
+        {
+            base.OnApplyTemplate();
+            if (GetTemplateChild("PART_Header") is UIElement header)
+            {
+                header.MouseLeftButtonDown += (sender, e) => DragMove();
+            }
+
+            if (GetTemplateChild("PART_Minimize") is Button minimize)
+            {
+                minimize.Click += (sender, e) => WindowState = WindowState.Minimized;
+            }
+
+            if (GetTemplateChild("PART_Maximize") is Button maximize)
+            {
+                maximize.Click += (sender, e) => WindowState = WindowState == WindowState.Maximized ? WindowState.Normal : WindowState.Maximized;
+            }
+
+            if (GetTemplateChild("PART_Close") is Button close)
+            {
+                close.Click += (sender, e) => Close();
+            }
         }
 
         private void OnPreviewKeyDown(object sender, KeyEventArgs e)

@@ -330,9 +330,10 @@ namespace PerfTune
                 // we need to register the processor info with the new supporting platform info sdk
                 IoC.RegisterInstance(typeof(IProcessorInfo), serviceInfoLibrary.Processor);
 
-                IoC.RegisterInstance(typeof(Intel.Overclocking.SDK.Profile.IProfileLibrary), library.ProfileLibrary);
-                // The default profile that InitializeControls reads asks the platform detect.
+                // The profile library's start, and the default profile that InitializeControls
+                // reads, ask the platform detect.
                 IoC.RegisterSingleton(typeof(XtuCoreClient.IUiPlatformDetect), typeof(XtuCoreClient.UiPlatformDetect));
+                IoC.RegisterInstance(typeof(Intel.Overclocking.SDK.Profile.IProfileLibrary), library.ProfileLibrary);
                 // Controls are initialised only after the processor info and profile library are
                 // registered, because they are resolved from the container.
                 perfTuneModel.InitializeControls();
@@ -758,6 +759,13 @@ namespace PerfTune
                     if (OnAppExit != null)
                     {
                         OnAppExit();
+                    }
+
+                    // With /DIRECT the server runs in this process, and its monitoring thread
+                    // would keep the process alive after the window closes.
+                    if (IoC.IsRegistered<IDirectServerConnection>())
+                    {
+                        IoC.Resolve<IDirectServerConnection>().Stop();
                     }
                 }
                 catch (Exception e)

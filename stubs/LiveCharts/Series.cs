@@ -1,5 +1,7 @@
 // STAND-IN: this is not LiveCharts 0.9. It is a small stand-in with the members PerfTune's view
-// models use: a line series, its look as dependency properties, and the points it plots.
+// models use: a line series, its look as dependency properties, and the points it plots. What the
+// view models read or set from their worker threads (Title, Values, IsSeriesVisible,
+// PointGeometrySize) are plain properties, served on any thread; the chart redraws on its own.
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -12,12 +14,6 @@ namespace LiveCharts.Wpf
     /// <summary>A series of values a chart draws; raises Changed when the chart should redraw.</summary>
     public abstract class Series : FrameworkElement, ISeriesView
     {
-        public static readonly DependencyProperty TitleProperty =
-            DependencyProperty.Register(nameof(Title), typeof(string), typeof(Series));
-
-        public static readonly DependencyProperty ValuesProperty =
-            DependencyProperty.Register(nameof(Values), typeof(IChartValues), typeof(Series));
-
         public static readonly DependencyProperty StrokeProperty =
             DependencyProperty.Register(nameof(Stroke), typeof(Brush), typeof(Series));
 
@@ -32,18 +28,38 @@ namespace LiveCharts.Wpf
 
         private readonly List<ChartPoint> points = new List<ChartPoint>();
 
+        private IChartValues values;
+
+        private bool isSeriesVisible = true;
+
         internal event EventHandler Changed;
 
-        public string Title
-        {
-            get { return (string)GetValue(TitleProperty); }
-            set { SetValue(TitleProperty, value); }
-        }
+        public string Title { get; set; }
 
         public IChartValues Values
         {
-            get { return (IChartValues)GetValue(ValuesProperty); }
-            set { SetValue(ValuesProperty, value); }
+            get
+            {
+                return values;
+            }
+
+            set
+            {
+                if (values != null)
+                {
+                    values.CollectionChanged -= OnValuesChanged;
+                    values.PointChanged -= OnValuesChanged;
+                }
+
+                values = value;
+                if (values != null)
+                {
+                    values.CollectionChanged += OnValuesChanged;
+                    values.PointChanged += OnValuesChanged;
+                }
+
+                OnValuesChanged(this, EventArgs.Empty);
+            }
         }
 
         public Brush Stroke
@@ -70,7 +86,7 @@ namespace LiveCharts.Wpf
             set { SetValue(StrokeDashArrayProperty, value); }
         }
 
-        public bool IsSeriesVisible => Visibility == Visibility.Visible;
+        public bool IsSeriesVisible => isSeriesVisible;
 
         public IPointMapper Configuration { get; set; }
 
@@ -106,19 +122,9 @@ namespace LiveCharts.Wpf
         protected override void OnPropertyChanged(DependencyPropertyChangedEventArgs e)
         {
             base.OnPropertyChanged(e);
-            if (e.Property == ValuesProperty)
+            if (e.Property == VisibilityProperty)
             {
-                if (e.OldValue is IChartValues oldValues)
-                {
-                    oldValues.CollectionChanged -= OnValuesChanged;
-                    oldValues.PointChanged -= OnValuesChanged;
-                }
-
-                if (e.NewValue is IChartValues newValues)
-                {
-                    newValues.CollectionChanged += OnValuesChanged;
-                    newValues.PointChanged += OnValuesChanged;
-                }
+                isSeriesVisible = (Visibility)e.NewValue == Visibility.Visible;
             }
 
             if (e.Property == VisibilityProperty || typeof(Series).IsAssignableFrom(e.Property.OwnerType))
@@ -127,7 +133,7 @@ namespace LiveCharts.Wpf
             }
         }
 
-        private void OnValuesChanged(object sender, EventArgs e)
+        protected void OnValuesChanged(object sender, EventArgs e)
         {
             Changed?.Invoke(this, EventArgs.Empty);
         }
@@ -139,8 +145,7 @@ namespace LiveCharts.Wpf
         public static readonly DependencyProperty LineSmoothnessProperty =
             DependencyProperty.Register(nameof(LineSmoothness), typeof(double), typeof(LineSeries), new PropertyMetadata(0.7));
 
-        public static readonly DependencyProperty PointGeometrySizeProperty =
-            DependencyProperty.Register(nameof(PointGeometrySize), typeof(double), typeof(LineSeries), new PropertyMetadata(8.0));
+        private double pointGeometrySize = 8.0;
 
         /// <summary>Kept for the callers; this stand-in draws straight lines whatever its value.</summary>
         public double LineSmoothness
@@ -152,8 +157,16 @@ namespace LiveCharts.Wpf
         /// <summary>The diameter of the dot drawn at each point.</summary>
         public double PointGeometrySize
         {
-            get { return (double)GetValue(PointGeometrySizeProperty); }
-            set { SetValue(PointGeometrySizeProperty, value); }
+            get
+            {
+                return pointGeometrySize;
+            }
+
+            set
+            {
+                pointGeometrySize = value;
+                OnValuesChanged(this, EventArgs.Empty);
+            }
         }
 
         internal override void Draw(DrawingContext context, Func<ChartPoint, Point> toScreen, double bottom)

@@ -6,6 +6,8 @@ using BravaRex.Common;
 using BravaRex.Core.Client;
 using Intel.Benchmark.SDK.Profile;
 using Intel.Overclocking.SDK.Profile;
+using Intel.Overclocking.SDK.ServiceInfo;
+using Intel.Overclocking.SDK.Tuning;
 using PerfTune;
 using PerfTune.Interfaces;
 using PerfTune.Managers;
@@ -45,11 +47,12 @@ namespace BravaRex.Tests
         {
             public readonly List<bool> StartsOnReboot = new List<bool>();
             public string File = string.Empty;
+            public bool? Answer = true;
             public readonly List<string> Messages = new List<string>();
             public readonly List<TuningErrorWindowViewModel> Errors = new List<TuningErrorWindowViewModel>();
 
             public string PickFile(string fileName, FilePickerType pickerType) => File;
-            public bool? PromptYesNo(string caption, string message, string yesCaption, string noCaption, bool showCancel = false) => true;
+            public bool? PromptYesNo(string caption, string message, string yesCaption, string noCaption, bool showCancel = false) => Answer;
             public void PromptOk(string caption, string message, string okayCaption, string automationId = null) => Messages.Add(message);
             public void PromptOkWithHelp(string caption, string message, string okayCaption, string helpTopic) => Messages.Add(message);
             public bool? PromptCheckbox(string caption, string message, string checkboxMessage, string okayCaption, string automationId = null) => false;
@@ -67,6 +70,7 @@ namespace BravaRex.Tests
             public void MultipleRun(BenchmarkMode mode, string source = "AdvancedView") { }
             public void RestoreBenchData() { }
             public void StopBench() { }
+            public event Action<HwbotProfileUploadStatus, BenchmarkMode> ProfileUploadStatus { add { } remove { } }
 
             public void StartOnReboot(bool isRetartRquiredApply) => StartsOnReboot.Add(isRetartRquiredApply);
             public void CleanupReboot() { }
@@ -209,6 +213,26 @@ namespace BravaRex.Tests
             Assert.Equal(name + " renamed", profiles.GetProfiles().Single(p => p.ProfileId == id).ProfileName);
             profiles.DeleteProfile(id);
             Assert.DoesNotContain(profiles.GetProfiles(), p => p.ProfileId == id);
+        }
+
+        /// <summary>
+        /// A memory profile's values take effect at the next boot, so the XMP page's Apply asks
+        /// first; on no, nothing is applied and the change stays proposed.
+        /// </summary>
+        [Fact]
+        public void XmpApplyAsksBeforeAChangeThatNeedsARestart()
+        {
+            string frequency = ControlIdHelper.GetXmpControlId(ControlIdHelper.XmpControls.FrequencyMT, 3, 0).ToString();
+            decimal active = ModelControl(frequency).ActiveValue.Value;
+            Type xmpModel = typeof(ManualTuningManager).Assembly.GetType("PerfTune.Models.XmpModel");
+            object model = Activator.CreateInstance(xmpModel, TuningLibrary.Instance, ServiceInfoLibrary.Instance);
+            answers.Answer = false;
+            object result = xmpModel.GetMethod("ApplyProfile").Invoke(model, new object[] { new Dictionary<uint, decimal> { { uint.Parse(frequency), 6000 } } });
+            answers.Answer = true;
+
+            Assert.False((bool)result.GetType().GetProperty("Succeeded").GetValue(result));
+            Assert.Equal((active, 6000m, true), (ModelControl(frequency).ActiveValue.Value, ModelControl(frequency).ProposedValue.Value, tuning.RebootRequired));
+            tuning.DiscardChanges();
         }
 
         [Fact]

@@ -6,6 +6,7 @@ using Intel.Overclocking.SDK.ServiceInfo;
 using Intel.Overclocking.SDK.Tuning;
 using BravaRex.Common;
 using PerfTune.Interfaces;
+using PerfTune.Managers;
 using PerfTune.Models.Common;
 
 namespace PerfTune.Models
@@ -306,7 +307,9 @@ namespace PerfTune.Models
         }
 
         /// <summary>
-        /// Proposes each control id with its value and applies the change at once.
+        /// Proposes each control id with its value and applies the change. A change that needs a
+        /// reboot is applied only when the user agrees, asked as the manual tuning page asks; on
+        /// no it stays proposed, as there.
         /// </summary>
         public XmpTuningRequestResult ApplyProfile(IEnumerable<KeyValuePair<uint, decimal>> controlsToTune)
         {
@@ -320,6 +323,11 @@ namespace PerfTune.Models
             if (!tuningManager.ProposeChanges(changes))
             {
                 return new XmpTuningRequestResult(false, "The values could not be proposed.");
+            }
+
+            if (tuningManager.RebootRequired && IoC.Resolve<IInputManager>().MessageBoxYesNo(IoC.Resolve<IMessageBox>(), string.Empty, "Applying this change requires a reboot, would you like to proceed?", "Yes", "No", false) != true)
+            {
+                return new XmpTuningRequestResult(false, "The change was not applied.");
             }
 
             bool applied = tuningManager.ApplyChanges(tuningManager.RebootRequired, false);

@@ -1108,7 +1108,7 @@ namespace PerfTune.ViewModels
             {
                 this.CompareEnabled = false;
 
-                if (!this.LastBenchScoreType.HWBOTSupported)
+                if (this.LastBenchScoreType != null && !this.LastBenchScoreType.HWBOTSupported)
                 {
                     this.CompareOnlineDescriptorText = COMPARE_ONLINE_UNSUPPORTED_MESSAGE;
                 }

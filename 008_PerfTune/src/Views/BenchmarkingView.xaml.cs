@@ -1,6 +1,8 @@
+using System;
 using System.Windows;
 using System.Windows.Controls;
 using BravaRex.Common;
+using Intel.Benchmark.SDK.Profile;
 using PerfTune.Managers;
 using PerfTune.ViewModels;
 
@@ -33,9 +35,15 @@ namespace PerfTune.Views
             viewModel.StopBench();
         }
 
+        /// <summary>
+        /// The compact view shares the view model, so this view shows only the status of its own call.
+        /// </summary>
         private void CompareOnline_Click(object sender, RoutedEventArgs e)
         {
+            Action<HwbotProfileUploadStatus, BenchmarkMode> showStatus = (status, mode) => ProfilesView.UploadStatusMessageBox(status);
+            viewModel.ProfileUploadStatus += showStatus;
             viewModel.CompareOnline();
+            viewModel.ProfileUploadStatus -= showStatus;
         }
     }
 }

@@ -1,5 +1,7 @@
 using System.Windows;
 using System.Windows.Controls;
+using BravaRex.Common;
+using PerfTune.Managers;
 using PerfTune.ViewModels;
 
 namespace PerfTune.Views {
@@ -12,6 +14,11 @@ namespace PerfTune.Views {
         public DapView() {
             InitializeComponent();
         }
+
+        /// <summary>
+        /// The configuration's choice of the active and proposed columns, which the rows show.
+        /// </summary>
+        public IDapConfigurationManager Columns { get; } = IoC.Resolve<IDapConfigurationManager>();
 
         private void UserControl_Loaded(object sender, RoutedEventArgs e) {
             if (!initialized) {

@@ -33,8 +33,8 @@ namespace PerfTune.Views
         /// </summary>
         const string HwBotUsed = "HWBOT";
         private IProfiles viewModel;
-        private Managers.IInputManager inputManager;
-        private Managers.IMessageBox msgBox;
+        private static Managers.IInputManager inputManager;
+        private static Managers.IMessageBox msgBox;
 
         public ProfilesView()
         {
@@ -55,9 +55,10 @@ namespace PerfTune.Views
 
         /// <summary>
         /// Only success records telemetry. Status values not listed here fall through to the
-        /// default case and show no message.
+        /// default case and show no message. The benchmarking views show their Compare Online
+        /// status through it too.
         /// </summary>
-        private void UploadStatusMessageBox(Intel.Benchmark.SDK.Profile.HwbotProfileUploadStatus status)
+        internal static void UploadStatusMessageBox(Intel.Benchmark.SDK.Profile.HwbotProfileUploadStatus status)
         {
             switch (status)
             {
@@ -93,7 +94,7 @@ namespace PerfTune.Views
         /// The input and message-box services are resolved on first use and cached on the view. An
         /// empty or null help topic shows a plain OK box; otherwise a help option is added.
         /// </summary>
-        private void DisplayMessageBox(string caption, string message, string helpTopic)
+        private static void DisplayMessageBox(string caption, string message, string helpTopic)
         {
             if (inputManager == null)
             {

@@ -1,3 +1,4 @@
+using System;
 using Intel.Benchmark.SDK.Profile;
 
 namespace PerfTune.ViewModels
@@ -9,5 +10,6 @@ namespace PerfTune.ViewModels
         void MultipleRun(BenchmarkMode mode, string source = "AdvancedView");
         void RestoreBenchData();
         void StopBench();
+        event Action<HwbotProfileUploadStatus, BenchmarkMode> ProfileUploadStatus;
     }
 }

@@ -99,7 +99,7 @@ namespace PerfTune.ViewModels.SystemInfo
 
         public void ButtonClick(string propertyName)
         {
-            this.navigationViewModel.NavigateToItem(this.TuningLink, "Manual Tuning");
+            this.navigationViewModel.NavigateToItem(this.TuningLink, "Advanced Tuning");
         }
 
         #endregion
