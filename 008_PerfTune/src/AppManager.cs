@@ -760,13 +760,6 @@ namespace PerfTune
                     {
                         OnAppExit();
                     }
-
-                    // With /DIRECT the server runs in this process, and its monitoring thread
-                    // would keep the process alive after the window closes.
-                    if (IoC.IsRegistered<IDirectServerConnection>())
-                    {
-                        IoC.Resolve<IDirectServerConnection>().Stop();
-                    }
                 }
                 catch (Exception e)
                 {

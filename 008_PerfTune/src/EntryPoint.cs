@@ -8,6 +8,8 @@ namespace PerfTune
     using System.Windows;
     using System.Windows.Forms;
 
+    using BravaRex.Common;
+    using BravaRex.Core.Client;
     using PerfTuneCommon;
     using MessageBox = System.Windows.MessageBox;
     using SystemInformation = System.Windows.Forms.SystemInformation;
@@ -37,6 +39,13 @@ namespace PerfTune
                     try
                     {
                         app.Run();
+
+                        // With /DIRECT the server runs in this process: however the application
+                        // ended, its monitoring thread would keep the process alive.
+                        if (IoC.IsRegistered<IDirectServerConnection>())
+                        {
+                            IoC.Resolve<IDirectServerConnection>().Stop();
+                        }
                     }
                     catch (RemotingException ex)
                     {

@@ -230,7 +230,7 @@ namespace BravaRex.Tests
             object result = xmpModel.GetMethod("ApplyProfile").Invoke(model, new object[] { new Dictionary<uint, decimal> { { uint.Parse(frequency), 6000 } } });
             answers.Answer = true;
 
-            Assert.False((bool)result.GetType().GetProperty("Succeeded").GetValue(result));
+            Assert.Null(result);
             Assert.Equal((active, 6000m, true), (ModelControl(frequency).ActiveValue.Value, ModelControl(frequency).ProposedValue.Value, tuning.RebootRequired));
             tuning.DiscardChanges();
         }

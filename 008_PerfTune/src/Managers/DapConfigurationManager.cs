@@ -247,6 +247,9 @@ namespace PerfTune.Managers
             }
 
             Logging.LogInfo("New Visible Slots: " + GetVisibleSlots().ToString(CultureInfo.InvariantCulture));
+            // The side panel's rows show the active and proposed columns that fit.
+            NotifyPropertyChanged(nameof(ActiveEnabled));
+            NotifyPropertyChanged(nameof(ProposedEnabled));
         }
 
         /// <summary>

@@ -309,7 +309,7 @@ namespace PerfTune.Models
         /// <summary>
         /// Proposes each control id with its value and applies the change. A change that needs a
         /// reboot is applied only when the user agrees, asked as the manual tuning page asks; on
-        /// no it stays proposed, as there.
+        /// no it stays proposed, as there, and the result is null.
         /// </summary>
         public XmpTuningRequestResult ApplyProfile(IEnumerable<KeyValuePair<uint, decimal>> controlsToTune)
         {
@@ -327,7 +327,7 @@ namespace PerfTune.Models
 
             if (tuningManager.RebootRequired && IoC.Resolve<IInputManager>().MessageBoxYesNo(IoC.Resolve<IMessageBox>(), string.Empty, "Applying this change requires a reboot, would you like to proceed?", "Yes", "No", false) != true)
             {
-                return new XmpTuningRequestResult(false, "The change was not applied.");
+                return null;
             }
 
             bool applied = tuningManager.ApplyChanges(tuningManager.RebootRequired, false);

@@ -239,6 +239,13 @@ namespace PerfTune.ViewModels
             // Call into the model to set the proposed values for the profile
             XmpTuningRequestResult result = _xmpModel.ApplyProfile(proposals);
 
+            // The user chose not to restart: the values stay proposed and shown, as the manual
+            // tuning page leaves them.
+            if (result == null)
+            {
+                return;
+            }
+
             // If there were no errors, commit the proposed values
             if (result.Succeeded)
             {
