@@ -71,6 +71,18 @@ namespace PerfTune.ViewModels
     }
 
     /// <summary>
+    /// How the last auto-tune session ended.
+    /// </summary>
+    public enum AutoTuneResultType
+    {
+        None,
+        Cancelled,
+        FailedDefaultTurbo,
+        FailedDefaultThermal,
+        FailedDefaultOther
+    }
+
+    /// <summary>
     /// What a bucket of active-core ratios went through when the buckets were made anew.
     /// </summary>
     public enum BucketRegenerationHint

@@ -9,6 +9,7 @@ namespace PerfTune.ViewModels.AutoTuning
     using BravaRex.Common;
     using BravaRex.Core.Client;
     using BravaRex.Core.Client.AutoTuning;
+    using Intel.Overclocking.SDK.Profile;
     using PerfTune.Interfaces;
     using PerfTune.Managers;
     using PerfTuneCommon.DataClasses;
@@ -172,8 +173,7 @@ namespace PerfTune.ViewModels.AutoTuning
 
                 if (profile != null)
                 {
-                    bool isInvalid = false;
-                    TuningProfile tProfile = new TuningProfile();
+                    XtuTuningChangeList tProfile = new XtuTuningChangeList();
                     foreach (ClientTuningProfile.ControlSetting control in profile.ControlSettings)
                     {
                         // Read-only settings are left out of the proposed profile.
@@ -187,11 +187,11 @@ namespace PerfTune.ViewModels.AutoTuning
                         }
                     }
 
-                    bool success = IoC.Resolve<IManualTuningManager>().ProposeProfile(tProfile, out isInvalid);
-                    if (!success)
+                    TuningResult result = IoC.Resolve<IManualTuningManager>().ProposeProfile(tProfile);
+                    if (!result)
                     {
                         Log.LogError("Error proposing profile");
-                        Log.LogError("Contains invalid items: " + isInvalid);
+                        Log.LogError("Contains invalid items: " + result);
                     }
                     else
                     {

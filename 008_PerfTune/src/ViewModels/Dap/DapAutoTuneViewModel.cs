@@ -3,6 +3,7 @@ namespace PerfTune.ViewModels.Dap
     using System;
     using System.Collections.Generic;
     using System.Linq;
+    using BravaRex.Common;
     using PerfTune.Interfaces;
     using PerfTune.Managers;
     using PerfTuneCommon;

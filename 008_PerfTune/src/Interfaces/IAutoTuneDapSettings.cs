@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace PerfTune
+{
+    public interface IAutoTuneDapSettings
+    {
+        List<string> Ids { get; }
+    }
+}
