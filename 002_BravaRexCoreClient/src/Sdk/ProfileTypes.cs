@@ -343,6 +343,11 @@ namespace PerfTuneCommon.DataClasses
         /// </summary>
         public string RelatedControls { get; set; }
 
+        /// <summary>
+        /// Comma-separated names of the fans that go with this control.
+        /// </summary>
+        public string RelatedFans { get; set; }
+
         public bool IsLockedPart { get; set; }
 
         /// <summary>

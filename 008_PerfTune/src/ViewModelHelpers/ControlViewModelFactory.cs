@@ -133,6 +133,9 @@ namespace PerfTune.ViewModelHelpers
                     // The Xmp view model takes no control and is built the same way for every key.
                     ctrlVm = new XmpViewModel();
                     break;
+                case ControlType.ThermalControl:
+                    ctrlVm = new ThermalControlsViewModel(ctrl);
+                    break;
             }
 
             return ctrlVm;

@@ -7,7 +7,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using BravaRex.Common;
 using Intel.Overclocking.SDK.Profile;
-using PerfTune.InterfaceImplementations;
 using PerfTune.Interfaces;
 using PerfTune.Managers.Interfaces;
 using PerfTune.ViewModelHelpers;
@@ -122,14 +121,14 @@ namespace PerfTune.ViewModels
             foreach (TuningControl curControl in controls)
             {
 
-                // Only Slider and CheckBox controls get a view model. Other types are not shown.
+                // Only Range and Checkbox controls get a view model. Other types are not shown.
                 switch (curControl.ControlType)
                 {
-                    case ControlType.Slider:
+                    case ControlType.Range:
                         this.Controls.Add(new RangeControlViewModel(curControl));
                         break;
 
-                    case ControlType.CheckBox:
+                    case ControlType.Checkbox:
                         this.Controls.Add(new CheckboxControlViewModel(curControl));
                         break;
 
