@@ -1,0 +1,11 @@
+using System;
+
+namespace PerfTune
+{
+    public interface IPocketXtuManager
+    {
+        void CancelConnection();
+        event Action<string> ClientPairing;
+        event Action PairingCompleted;
+    }
+}
