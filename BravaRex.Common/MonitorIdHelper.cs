@@ -41,6 +41,15 @@ namespace BravaRex.Common
             return throttleMonitors.TryGetValue(monitorId, out string name) ? name : monitorId.ToString();
         }
 
+        /// <summary>
+        /// How a monitor is named where its metadata cannot be read: its id, as ControlIdHelper
+        /// names a control.
+        /// </summary>
+        public static string MonitorIdToMonitorName(uint monitorId)
+        {
+            return ControlIdHelper.ControlIdToString(monitorId);
+        }
+
         private static uint[] PerCore(uint kind, uint firstCore, int count)
         {
             return Enumerable.Range(0, count).Select(i => 0xA2000000u | (kind << 8) | (firstCore + (uint)i)).ToArray();

@@ -7,7 +7,7 @@ namespace BctCore.Models
     using BctCore.Interfaces;
     using BravaRex.Common;
     using BravaRex.HardwareAccess;
-    using Microsoft.Practices.Unity;
+    using Unity;
 
     /// <summary>
     /// Class to retrieve debug monitor values
@@ -62,7 +62,7 @@ namespace BctCore.Models
                     Type = BctCore.Models.AcpiMonitoringModel.GetMonitorType(v.Id),
                     MonitorId = BctCore.Models.AcpiMonitoringModel.GetMonitorId(v.Id),
                     MonitorName = BravaRex.Common.MonitorIdHelper.MonitorIdToMonitorName(v.Id),
-                    HardwareValue = v.HardwareValue,
+                    HardwareValue = (uint)v.HardwareValue,
                     Value = v.Value,
                 };
 

@@ -5,7 +5,7 @@ namespace BctCore.Models
     using BctCore.Interfaces;
     using BravaRex.Common;
     using BravaRex.HardwareAccessInterfaces;
-    using Microsoft.Practices.Unity;
+    using Unity;
 
     /// <summary>
     /// Implementation of IRunTimeTurboModel
@@ -110,7 +110,7 @@ namespace BctCore.Models
         public bool SetActiveValue(decimal value)
         {
             // Every result other than Success, whatever its kind, is returned as false.
-            return this.runtimeTurboDevice.Write(0x0000003F, value) == WriteResult.Success;
+            return this.runtimeTurboDevice.Write(0x0000003F, value);
         }
 
         #endregion
