@@ -47,18 +47,18 @@ namespace LiveCharts.Wpf
             {
                 if (values != null)
                 {
-                    values.CollectionChanged -= OnValuesChanged;
-                    values.PointChanged -= OnValuesChanged;
+                    values.CollectionChanged -= OnChanged;
+                    values.PointChanged -= OnChanged;
                 }
 
                 values = value;
                 if (values != null)
                 {
-                    values.CollectionChanged += OnValuesChanged;
-                    values.PointChanged += OnValuesChanged;
+                    values.CollectionChanged += OnChanged;
+                    values.PointChanged += OnChanged;
                 }
 
-                OnValuesChanged(this, EventArgs.Empty);
+                OnChanged(this, EventArgs.Empty);
             }
         }
 
@@ -129,11 +129,12 @@ namespace LiveCharts.Wpf
 
             if (e.Property == VisibilityProperty || typeof(Series).IsAssignableFrom(e.Property.OwnerType))
             {
-                Changed?.Invoke(this, EventArgs.Empty);
+                OnChanged(this, EventArgs.Empty);
             }
         }
 
-        protected void OnValuesChanged(object sender, EventArgs e)
+        /// <summary>Tells the chart to redraw; it may come from any thread.</summary>
+        protected void OnChanged(object sender, EventArgs e)
         {
             Changed?.Invoke(this, EventArgs.Empty);
         }
@@ -165,7 +166,7 @@ namespace LiveCharts.Wpf
             set
             {
                 pointGeometrySize = value;
-                OnValuesChanged(this, EventArgs.Empty);
+                OnChanged(this, EventArgs.Empty);
             }
         }
 

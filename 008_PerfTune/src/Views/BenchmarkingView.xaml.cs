@@ -1,8 +1,6 @@
-using System;
 using System.Windows;
 using System.Windows.Controls;
 using BravaRex.Common;
-using Intel.Benchmark.SDK.Profile;
 using PerfTune.Managers;
 using PerfTune.ViewModels;
 
@@ -35,15 +33,9 @@ namespace PerfTune.Views
             viewModel.StopBench();
         }
 
-        /// <summary>
-        /// The compact view shares the view model, so this view shows only the status of its own call.
-        /// </summary>
         private void CompareOnline_Click(object sender, RoutedEventArgs e)
         {
-            Action<HwbotProfileUploadStatus, BenchmarkMode> showStatus = (status, mode) => ProfilesView.UploadStatusMessageBox(status);
-            viewModel.ProfileUploadStatus += showStatus;
-            viewModel.CompareOnline();
-            viewModel.ProfileUploadStatus -= showStatus;
+            ProfilesView.CompareOnline(viewModel);
         }
     }
 }

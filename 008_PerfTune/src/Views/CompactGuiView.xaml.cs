@@ -1,8 +1,6 @@
-using System;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
-using Intel.Benchmark.SDK.Profile;
 using PerfTune.ViewModels;
 using System.Diagnostics.CodeAnalysis;
 
@@ -49,15 +47,9 @@ namespace PerfTune.Views
             benchmarkVM.StopBench();
         }
 
-        /// <summary>
-        /// The benchmarking view shares the view model, so this view shows only the status of its own call.
-        /// </summary>
         private void CompareOnline(object sender, RoutedEventArgs e)
         {
-            Action<HwbotProfileUploadStatus, BenchmarkMode> showStatus = (status, mode) => ProfilesView.UploadStatusMessageBox(status);
-            benchmarkVM.ProfileUploadStatus += showStatus;
-            benchmarkVM.CompareOnline();
-            benchmarkVM.ProfileUploadStatus -= showStatus;
+            ProfilesView.CompareOnline(benchmarkVM);
         }
 
         /// <summary>

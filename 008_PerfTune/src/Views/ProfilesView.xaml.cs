@@ -55,10 +55,9 @@ namespace PerfTune.Views
 
         /// <summary>
         /// Only success records telemetry. Status values not listed here fall through to the
-        /// default case and show no message. The benchmarking views show their Compare Online
-        /// status through it too.
+        /// default case and show no message.
         /// </summary>
-        internal static void UploadStatusMessageBox(Intel.Benchmark.SDK.Profile.HwbotProfileUploadStatus status)
+        private static void UploadStatusMessageBox(Intel.Benchmark.SDK.Profile.HwbotProfileUploadStatus status)
         {
             switch (status)
             {
@@ -88,6 +87,19 @@ namespace PerfTune.Views
                 default:
                     break;
             }
+        }
+
+        /// <summary>
+        /// Compare Online of the benchmarking views, with its status shown here. The benchmarking
+        /// view and the compact view share the view model, so the status is taken only around this
+        /// call, and only the view clicked shows it.
+        /// </summary>
+        internal static void CompareOnline(IBenchmarking benchmarking)
+        {
+            Action<Intel.Benchmark.SDK.Profile.HwbotProfileUploadStatus, BenchmarkMode> showStatus = (status, mode) => UploadStatusMessageBox(status);
+            benchmarking.ProfileUploadStatus += showStatus;
+            benchmarking.CompareOnline();
+            benchmarking.ProfileUploadStatus -= showStatus;
         }
 
         /// <summary>
