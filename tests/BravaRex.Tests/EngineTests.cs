@@ -163,6 +163,23 @@ namespace BravaRex.Tests
         }
 
         [Fact]
+        public void AnXmpTimingNeedsItsEmptyProfilesFrequencyInTheProposal()
+        {
+            ITuning tuning = StartEngine();
+            uint frequency = ControlIdHelper.GetXmpControlId(ControlIdHelper.XmpControls.FrequencyMT, 3, 0);
+            uint casLatency = ControlIdHelper.GetXmpControlId(ControlIdHelper.XmpControls.TimingCL, 3, 0);
+
+            TuningResult alone = Propose(tuning, casLatency, 40);
+
+            Assert.Contains(new KeyValuePair<uint, TuningErrorCode>(casLatency, TuningErrorCode.ValueOutOfRange), alone.AllCodes);
+            Assert.True(tuning.ProposeChange(new List<TuningProposal>
+                {
+                    new TuningProposal { ControlId = frequency, ProposedValue = 4800 },
+                    new TuningProposal { ControlId = casLatency, ProposedValue = 40 }
+                }, SdkClientToken.Default, out _, out _));
+        }
+
+        [Fact]
         public void DiscardReturnsEveryProposalToItsActiveValue()
         {
             ITuning tuning = StartEngine();

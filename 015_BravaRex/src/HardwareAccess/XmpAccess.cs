@@ -101,7 +101,8 @@ namespace BravaRex.HardwareAccess
         /// The proposed XMP values that their profile refuses. Only the timings, kept as times
         /// and written in clocks, have a check beyond their supported values: whether the clocks
         /// fit at the frequency the same profile will have (the proposed one, else the one
-        /// already proposed, else its own).
+        /// already proposed, else its own). A profile with no frequency cannot convert them, so
+        /// any but an empty timing is refused there.
         /// </summary>
         public IEnumerable<Pair<uint, TuningErrorCode>> ValidateProposal(Dictionary<TuningControlData, decimal> currentProposed, Dictionary<uint, decimal> proposal)
         {
@@ -135,7 +136,7 @@ namespace BravaRex.HardwareAccess
                     }
                 }
 
-                if (!profile.IsProposedValueValid(field, entry.Value, speed))
+                if ((speed == 0 && entry.Value != 0) || !profile.IsProposedValueValid(field, entry.Value, speed))
                 {
                     failures.Add(new Pair<uint, TuningErrorCode>(entry.Key, TuningErrorCode.ValueOutOfRange));
                 }
