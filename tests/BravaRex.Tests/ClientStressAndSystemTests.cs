@@ -115,6 +115,7 @@ namespace BravaRex.Tests
             IAutoTuning autoTuning = client.AutoTuning;
             var seen = new List<AutoTuneProgress>();
             var ended = new AutoResetEvent(false);
+            bool? startedAgain = null;
             autoTuning.OnStateChanged += (state, stressState) =>
             {
                 if (state == AutoTuneState.Complete || state == AutoTuneState.Canceled)
@@ -129,12 +130,19 @@ namespace BravaRex.Tests
                 {
                     client.Tuning.ProposeChange(new List<ClientTuningProposal> { new ClientTuningProposal { Id = OneCoreTurboRatio, Value = oneCore + 2 } }, out _, out _, false, false);
                 }
+
+                // A second start while a step is stressed is refused and leaves the session as it was.
+                if (progress.State == AutoTuneState.Running && progress.Step == AutoTuneStep.Stressing && progress.StepNumber == 1 && startedAgain == null)
+                {
+                    startedAgain = autoTuning.StartTuning(AutoTuneTarget.Turbo, TimeSpan.FromSeconds(4), true);
+                }
             };
 
             Assert.Equal(AutoTuneTarget.Turbo, autoTuning.SupportedTargets.Single());
             Assert.True(autoTuning.StartTuning(AutoTuneTarget.Turbo, TimeSpan.FromSeconds(4), true));
             Assert.True(ended.WaitOne(TimeSpan.FromSeconds(60)));
             string session = autoTuning.CurrentSessionId;
+            Assert.False(startedAgain);
 
             // A library started afterwards (as after a restart) reads the session back.
             IAutoTuning restarted = new ClientLibrary().AutoTuning;

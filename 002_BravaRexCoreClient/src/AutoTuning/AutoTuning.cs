@@ -452,9 +452,6 @@ namespace BravaRex.Core.Client.AutoTuning
         public bool StartTuning(AutoTuneTarget target, TimeSpan stressTime, bool startAtDefault)
         {
             Contract.Assert(this.stressTesting != null, "Stress test cannot be null in start tuning");
-            this.startingValue = null;
-            // Any stress test left over is cancelled before the new session starts.
-            this.stressTesting.CancelTest();
 
             if (!this.SupportedTargets.Contains(target))
             {
@@ -490,6 +487,10 @@ namespace BravaRex.Core.Client.AutoTuning
             }
 
             this.canceled = false;
+            this.startingValue = null;
+
+            // Any stress test left over is cancelled before the new session starts.
+            this.stressTesting.CancelTest();
 
             // A fresh GUID names both the session and its starting profile. Step profiles append
             // the step number to it.
@@ -1190,6 +1191,11 @@ namespace BravaRex.Core.Client.AutoTuning
 
                 // Revert to the known good state
                 this.RevertToStartingProfile();
+                if (this.State == AutoTuneState.Error)
+                {
+                    return;
+                }
+
                 this.UpdateProgress(
                     new AutoTuneProgress
                     {
@@ -1214,6 +1220,11 @@ namespace BravaRex.Core.Client.AutoTuning
 
                 // Revert to the known good state
                 this.RevertToStartingProfile();
+                if (this.State == AutoTuneState.Error)
+                {
+                    return;
+                }
+
                 this.UpdateState(AutoTuneState.Complete, StressTestState.None);
             }
             catch (AutoTuneStressCanceledException ex)
@@ -1344,6 +1355,11 @@ namespace BravaRex.Core.Client.AutoTuning
                 List<ClientTuningProposal> proposalValues = new List<ClientTuningProposal>();
                 foreach (ClientTuningProfile.ControlSetting setting in profile.ControlSettings)
                 {
+                    if (setting.RebootRequired)
+                    {
+                        continue;
+                    }
+
                     proposalValues.Add(new ClientTuningProposal
                     {
                         Id = setting.Id,
@@ -1352,17 +1368,40 @@ namespace BravaRex.Core.Client.AutoTuning
                 }
 
                 bool requiresReboot = false;
+                bool success = false;
 
                 List<ClientTuningProposalResult> proposalResult = null;
-                // The success result of ProposeChange is not checked. Controls stored in the
-                // profile are proposed together as one batch.
-                this.tuning.ProposeChange(proposalValues, out proposalResult, out requiresReboot);
-
-                // The starting values are applied only when the proposal needs no reboot.
-                // Otherwise the proposal is left pending and nothing is applied here.
-                if (!requiresReboot)
+                // Runtime controls stored in the profile are proposed together as one batch.
+                // The starting values are applied only when the proposal succeeds and needs no
+                // reboot. Otherwise the revert is reported as an error.
+                try
                 {
-                    this.tuning.ApplyChanges(false);
+                    TuningResult result = this.tuning.ProposeChange(proposalValues, out proposalResult, out requiresReboot);
+                    if (result && !requiresReboot)
+                    {
+                        result = this.tuning.ApplyChanges(false);
+                    }
+
+                    // NoChangesFromProposal means the starting values are already in effect.
+                    success = (result && !requiresReboot) || result.GeneralCode == TuningErrorCode.NoChangesFromProposal;
+                }
+                catch (Exception ex)
+                {
+                    Log.LogError(ex, "Exception occurred reverting to starting profile");
+                    success = false;
+                }
+
+                if (!success)
+                {
+                    Log.LogError("Unable to revert to starting profile");
+                    this.UpdateState(AutoTuneState.Error, StressTestState.None);
+                    this.UpdateProgress(new AutoTuneProgress
+                    {
+                        State = AutoTuneState.Error,
+                        EventTime = DateTime.Now,
+                        SessionId = this.CurrentSessionId,
+                        Message = "Unable to restore starting values"
+                    });
                 }
             }
         }
