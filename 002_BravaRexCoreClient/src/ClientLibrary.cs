@@ -38,8 +38,8 @@ namespace BravaRex.Core.Client
         public bool DirectConnect { get; private set; }
 
         /// <summary>
-        /// Returns null when TuningLibrary initialization fails; the failed instance stays cached,
-        /// so later calls return it without retrying Initialize.
+        /// Returns null when TuningLibrary initialization fails; nothing is cached then, so later
+        /// calls retry Initialize.
         /// </summary>
         [SuppressMessage("Microsoft.Reliability", "CA2000:Dispose objects before losing scope", Justification = "This is a dumb warning")]
         public ITuningLibrary Tuning
@@ -56,6 +56,7 @@ namespace BravaRex.Core.Client
                         if(!tuningConnection.Initialize())
                         {
                             Log.LogError("Failed to initialize TuningLibrary");
+                            tuningConnection = null;
                             return null;
                         }
                     }
