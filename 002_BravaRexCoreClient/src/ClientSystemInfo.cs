@@ -53,9 +53,10 @@ namespace BravaRex.Core.Client
 
                 string capacityProperty = ClientSystemInfo.GetSystemInfoProperty(memoryInfo, "Capacity", instance);
 
-                // An empty or non-numeric capacity string makes Convert.ToUInt64 throw; this sits
-                // outside the try block, so the whole method would fail rather than skip the bank.
-                ulong capacity = Convert.ToUInt64(capacityProperty, CultureInfo.InvariantCulture);
+                // An empty or non-numeric capacity string counts as zero toward the total, so the
+                // bank's rows are still listed.
+                ulong capacity;
+                ulong.TryParse(capacityProperty, NumberStyles.Integer, CultureInfo.InvariantCulture, out capacity);
                 // Summed as raw bytes so the total can be formatted once; two 8 GiB banks give
                 // 17179869184 bytes, shown as "16.00 GB".
                 installedMemory += capacity;
