@@ -79,8 +79,8 @@ namespace BravaRex.Core.Client.Simulation
                 if (this.serviceInformationLibrary != null)
                 {
                     // FirstOrDefault on a dictionary yields a default pair whose Value is null. So
-                    // an unknown family throws here, and an unknown model leaves entry null.
-                    entry = BravaRex.Common.ProcessorInfo.Entries.Where(k => k.Key.ToString().Equals(serviceInformationLibrary.Processor.ProcessorFamily())).FirstOrDefault().Value.
+                    // an unknown family or an unknown model leaves entry null.
+                    entry = BravaRex.Common.ProcessorInfo.Entries.Where(k => k.Key.ToString().Equals(serviceInformationLibrary.Processor.ProcessorFamily())).FirstOrDefault().Value?.
                         Where(k => k.Key.ToString().Equals(serviceInformationLibrary.Processor.ProcessorModel())).FirstOrDefault().Value;
                 }
                 List<StressTestInfo> availableTests = new List<StressTestInfo>();
