@@ -211,10 +211,18 @@ namespace BravaRex.Core.Client
                 if (clientLib != null)
                 {
                     // Enum.Parse throws if the service reports a family or model name not in the
-                    // enum; a missing table entry also throws.
-                    ProcessorFamily processorFamily = (ProcessorFamily)Enum.Parse(typeof(ProcessorFamily), clientLib?.ServiceInfo.Processor.ProcessorFamily());
-                    ProcessorModel supportedModel = (ProcessorModel)Enum.Parse(typeof(ProcessorModel), clientLib?.ServiceInfo.Processor.ProcessorModel());
-                    entry = ProcessorInfo.Entries[processorFamily][supportedModel];
+                    // enum; a missing table entry also throws. Either leaves entry null.
+                    try
+                    {
+                        ProcessorFamily processorFamily = (ProcessorFamily)Enum.Parse(typeof(ProcessorFamily), clientLib?.ServiceInfo.Processor.ProcessorFamily());
+                        ProcessorModel supportedModel = (ProcessorModel)Enum.Parse(typeof(ProcessorModel), clientLib?.ServiceInfo.Processor.ProcessorModel());
+                        entry = ProcessorInfo.Entries[processorFamily][supportedModel];
+                    }
+                    catch (Exception ex) when (ex is ArgumentException || ex is KeyNotFoundException)
+                    {
+                        Log.LogInformation("No processor entry found; offering base stress tests only");
+                        entry = null;
+                    }
                 }
 
                 // An optional TestConfig.xml under skin lists test names to hide.
