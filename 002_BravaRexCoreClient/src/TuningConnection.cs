@@ -576,7 +576,14 @@ namespace BravaRex.Core.Client
                 while (m_syncEvent.WaitOne())
                 {
                     Log.LogInformation("Graphics driver reset event triggered");
-                    graphicsDriverResetEvent();
+                    try
+                    {
+                        graphicsDriverResetEvent();
+                    }
+                    catch (Exception ex)
+                    {
+                        Log.LogError(ex, "Exception notifying that the graphics driver was reset");
+                    }
                     m_syncEvent.Reset();
                 }
             }
