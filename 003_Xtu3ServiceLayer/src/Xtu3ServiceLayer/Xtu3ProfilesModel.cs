@@ -49,7 +49,7 @@ namespace Xtu3ServiceLayer
             foreach (XtuTuningProfile profile in profiles)
             {
                 // save all acceptable profiles with the new format;
-                if (ConformProfileToCurrentStandards(profile) && profile.ProfileId != GetDefaultProfile().ProfileId)
+                if (ConformProfileToCurrentStandards(profile) && (GetDefaultProfile() == null || profile.ProfileId != GetDefaultProfile().ProfileId))
                 {
                     UpdateProfile(profile);
                 }
