@@ -239,10 +239,17 @@ namespace BravaRex.Tests
             tuning = StartEngine(new PresentWatchdog());
             Assert.Contains(IoC.Resolve<IApplicationPersistenceDevice>().PlatformChanges, p => p.ControlId == OneCoreTurboRatio && p.ProposedValue == 57);
             Assert.Equal(55u, Mailbox(OcMailboxAccess.PCoreTurboRatioLimits));
-            IoC.Resolve<IApplicationPersistence>();
+            var persistence = (ApplicationPersistence)IoC.Resolve<IApplicationPersistence>();
 
             Assert.Equal(57m, Control(tuning, OneCoreTurboRatio).Active);
             Assert.Equal(57u, Mailbox(OcMailboxAccess.PCoreTurboRatioLimits));
+
+            // A stored core ratio limit below every supported one, as after a processor change, is
+            // restored as the lowest supported ratio.
+            ProposableTuningControl ratio = Control(tuning, ControlIdHelper.ProcessorCoreRatioLimit[0]);
+            TuningProposal restored = persistence.ValidateRestoreList(new[] { new TuningProposal { ControlId = ratio.ControlId, ProposedValue = 1 } },
+                new[] { new TuningProposal { ControlId = ratio.ControlId, ProposedValue = ratio.AtBoot } }).Single();
+            Assert.Equal(ratio.SupportedValues.Min(), restored.ProposedValue);
         }
 
         [Fact]

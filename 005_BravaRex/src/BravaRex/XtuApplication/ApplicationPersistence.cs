@@ -237,9 +237,14 @@ namespace BravaRex.XtuApplication
                         {
                             // Picks the nearest supported value at or below the proposal. For
                             // example, with supported values {30, 35, 40} and a proposal of 37,
-                            // the candidates are {30, 35} and 35 is applied. It never rounds up
-                            // past the stored value.
-                            restoreEntry.ProposedValue = control.SupportedValues.Where(x => x <= restoreEntry.ProposedValue).OrderBy(x => Math.Abs(restoreEntry.ProposedValue - x)).First();
+                            // the candidates are {30, 35} and 35 is applied. When no supported
+                            // value is at or below the proposal, the next higher one is applied.
+                            var candidates = control.SupportedValues.Where(x => x <= restoreEntry.ProposedValue);
+                            if (!candidates.Any())
+                            {
+                                candidates = control.SupportedValues.Where(x => x > restoreEntry.ProposedValue);
+                            }
+                            restoreEntry.ProposedValue = candidates.OrderBy(x => Math.Abs(restoreEntry.ProposedValue - x)).First();
                             Log.LogWarning("-> Changing control {0} to {1}.",
                                            ControlIdHelper.ControlIdToString(restoreEntry.ControlId), restoreEntry.ProposedValue);
                         }
