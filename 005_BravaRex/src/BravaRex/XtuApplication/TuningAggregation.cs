@@ -44,6 +44,10 @@ namespace BravaRex.XtuApplication
             var device = (from items in hardwareAccessDevices.ToList()
                           where items.ToString() == "BravaRex.HardwareAccess.OcMailboxTuning"
                           select items).FirstOrDefault();
+            if (device == null)
+            {
+                throw new ArgumentOutOfRangeException(nameof(controlID), controlID, "No OC mailbox device on this system");
+            }
             return device.GetTuningControlByID(controlID);
         }
 
