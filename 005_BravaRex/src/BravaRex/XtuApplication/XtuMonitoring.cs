@@ -169,8 +169,6 @@ namespace BravaRex.XtuApplication
                         // end the new thread immediately.
                         this.monitorRunEvent.Reset();
 
-                        this.runThread = new Thread(this.Run);
-
                         Log.LogImportant("XtuMonitoring -> Starting monitoring access devices");
 
                         foreach (IHardwareMonitorAccess curAccess in this.hardwareAccessMonitors)
@@ -181,6 +179,7 @@ namespace BravaRex.XtuApplication
 
                         Log.LogInformation("XtuMonitoring -> Starting monitoring thread");
 
+                        this.runThread = new Thread(this.Run);
                         this.runThread.Start();
 
                         // No reset event is raised while suspend or resume is in progress. The
@@ -271,6 +270,7 @@ namespace BravaRex.XtuApplication
             {
                 if (disposing)
                 {
+                    Stop();
                     monitorRunEvent.Close();
                 }
                 disposed = true;
