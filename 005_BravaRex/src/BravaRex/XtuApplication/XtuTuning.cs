@@ -1937,6 +1937,7 @@ namespace BravaRex.XtuApplication
             catch (Exception ex)
             {
                 Log.LogError("GetSpeedOptimizerValues : Exception " + ex);
+                proposeList.Clear();
             }
 
             bool removed = false;
