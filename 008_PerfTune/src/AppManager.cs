@@ -864,6 +864,7 @@ namespace PerfTune
                 if (!singleInstance.IsGlobalInstance)
                 {
                     ShowErrorDialogThenExit(string.Format("An instance of {0} is already running \non this system.", applicationName), "Application already running");
+                    return;
                 }
 
                 // connect to our service asynchronously so that we can continue to show the splash screen and do other things....
@@ -1375,9 +1376,9 @@ namespace PerfTune
             PerfTuneCommon.Logging.LogException(e.Exception, "Unhandled exception on dispatcher occurred");
 
             // This test is true when the exception's runtime type is
-            // CommunicationObjectFaultedException or one of its base types. Only then is the
+            // CommunicationObjectFaultedException or one of its derived types. Only then is the
             // lost-connection dialog shown.
-            if (e.Exception.GetType().IsAssignableFrom(typeof(CommunicationObjectFaultedException)))
+            if (typeof(CommunicationObjectFaultedException).IsAssignableFrom(e.Exception.GetType()))
             {
                 LostConnection();
             }
@@ -1474,10 +1475,12 @@ namespace PerfTune
                         System.Windows.Application.Current.MainWindow.Show();
                     };
 
-                    // Dispatched even when SetupIoc returned false above, because the check
-                    // happens before the assignment. The window is only reached if shutdown has
-                    // not already begun.
-                    this.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Send, dispatch);
+                    // Dispatched only when SetupIoc succeeded, so nothing is queued ahead of a
+                    // shutdown that a failed setup has already requested.
+                    if (success)
+                    {
+                        this.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Send, dispatch);
+                    }
                 }
                 else
                 {
