@@ -52,8 +52,8 @@ namespace PerfTune.Managers
         return;
       }
 
-      // Invoke blocks while the lock is held. The callback reads the count at the moment it runs.
-      Application.Current.Dispatcher.Invoke((Action) (() =>
+      // The update reads the count at the moment it runs.
+      Action update = () =>
       {
         if (CursorManager._waitCursorCount > 0)
         {
@@ -63,7 +63,18 @@ namespace PerfTune.Managers
         {
           Mouse.OverrideCursor = (Cursor) null;
         }
-      }));
+      };
+
+      // On the UI thread the cursor changes at once, for the caller's own work; from another
+      // thread the update is queued, never waited on while the lock is held.
+      if (Application.Current.Dispatcher.CheckAccess())
+      {
+        update();
+      }
+      else
+      {
+        Application.Current.Dispatcher.BeginInvoke(update);
+      }
     }
   }
 }
