@@ -491,6 +491,7 @@ namespace PerfTune.Managers
 			else
 			{
 				Log.LogError($"Attempted to propose values while an operation ({_operationNotifier.ActiveOperation}) was running.");
+				success = false;
 			}
 
 			return success;
@@ -676,7 +677,7 @@ namespace PerfTune.Managers
 					foreach (var control in proposedVoltageModes)
 					{
 						// Return true here only if the TuningControl was Adaptive when the user proposed its being changed to Static
-						if (control.ActiveValue.Equals(1))
+						if (control.ActiveValue.Value.Equals(1m))
 						{
 							return true;
 						}
