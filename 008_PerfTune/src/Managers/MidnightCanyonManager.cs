@@ -165,12 +165,12 @@ namespace PerfTune.Managers
     }
 
     /// <summary>
-    /// The finalizer takes the disposing path, so Stop and the navigation change can also run on
+    /// The finalizer takes the non-disposing path, so Stop and the navigation change do not run on
     /// the finalizer thread.
     /// </summary>
     ~MidnightCanyonManager()
     {
-      this.Dispose(true);
+      this.Dispose(false);
     }
 
     /// <summary>
