@@ -88,7 +88,7 @@ namespace PerfTune.Managers
         public void UpdateIsoTuningIds(IsoType isoType = IsoType.Current)
         {
             // The ids are rebuilt from scratch on each call, so stale controls drop out.
-            _isoTuningIds = GetSpeedOptimizerValues().Select(val => val.Id.ToString()).ToList();
+            _isoTuningIds = GetSpeedOptimizerValues(isoType).Select(val => val.Id.ToString()).ToList();
             // For each control, get the correct name and display type (could be different from what's driver returns)
             _isoTuningControls = manualTuningManager.GetAllControls().Where(tc => _isoTuningIds.Contains(tc.Id)).ToList();
             // The controls are re-sorted on every refresh. All value lists below follow this
