@@ -165,6 +165,8 @@ namespace PerfTune.Managers
                 // Assigning readonly fields is allowed here because this is still the constructor.
                 // Nulling them marks a failed setup for the exit handler.
                 Log.LogError(e, "PocketXtuManager - Exception caught during creation");
+                monitoringManager.MonitorUpdate -= OnMonitoringUpdate;
+                tuningManager.TuningControlsUpdated -= OnTuningControlsUpdated;
                 this.monitoringManager = null;
                 frameworkServer = null;
                 interconnect = null;
@@ -567,7 +569,14 @@ namespace PerfTune.Managers
                 foreach (KeyValuePair<String, DateTime> removedFileName in contentOverrides.Where(kvp => directoryListing.Contains(kvp.Key) == false))
                 {
                     Log.LogInformation("PocketXtuManager->ReadContentOverrides - Removing content override - {0}", removedFileName.Key);
-                    interconnect.RemoveRequiredFile(removedFileName.Key);
+                    if (requiredContent.Contains(removedFileName.Key))
+                    {
+                        AddRequiredFileFromResources(removedFileName.Key, ResourceBasePath + removedFileName.Key);
+                    }
+                    else
+                    {
+                        interconnect.RemoveRequiredFile(removedFileName.Key);
+                    }
                     removedList.Add(removedFileName.Key);
 
                     modificationDetected = true;
