@@ -41,21 +41,24 @@ namespace PerfTune.Managers
                         if (outPara == null)
                         {
                             Logging.LogError("Create Restore Point returned null");
+                            return false;
                         }
                     }
                     else
                     {
                         Logging.LogError("Getting Method parameters for Restore Point returned null");
+                        return false;
                     }
                 }
             }
             catch(Exception e)
             {
                 Logging.LogError(e + "Exception occurred creating restore point");
+                return false;
             }
 
-            // Always true, even after a logged error or exception, so callers cannot use the
-            // result to tell whether a restore point exists.
+            // True once the WMI call has been made; a logged error or exception above returns
+            // false instead.
             return true;
         }
     }
