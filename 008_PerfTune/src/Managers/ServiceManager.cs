@@ -109,9 +109,9 @@ namespace PerfTune.Managers
                     try
                     {
                         Logging.LogInfo("Waiting up to 30 seconds for service to start");
-                        // 60 polls of 100 ms make the 30 seconds the log message states; DoEvents
+                        // 300 polls of 100 ms make the 30 seconds the log message states; DoEvents
                         // keeps a Windows Forms UI on this thread responsive meanwhile.
-                        for (int i = 0; i < 60; i++)
+                        for (int i = 0; i < 300; i++)
                         {
                             Logging.LogInfo(".");
                             var checkService = ServiceController.GetServices().FirstOrDefault(p => p.ServiceName.ToUpper(CultureInfo.InvariantCulture) == XTUServiceName.ToUpper(CultureInfo.InvariantCulture));
