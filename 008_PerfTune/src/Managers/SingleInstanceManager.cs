@@ -22,13 +22,13 @@ namespace PerfTune.Managers
         /// </summary>
         public SingleInstanceManager(string[] args)
         {
-            string sessionId = BravaRex.Common.NativeMethods.GetConsoleSessionId().ToString(CultureInfo.InvariantCulture);
+            string sessionId = System.Diagnostics.Process.GetCurrentProcess().SessionId.ToString(CultureInfo.InvariantCulture);
 
             // Create global unique identifier with session id to allow same exe in different
             // user sessions.
             globalInstanceString = string.Format(@"Global\{{{0}}}", instanceGuidIdentifier);
 
-            // The session id is appended so each console session has its own mutex and pipe name.
+            // The session id is appended so each session has its own mutex and pipe name.
             this.instanceString = this.instanceGuidIdentifier.ToString() + sessionId;            
 
             try
@@ -51,7 +51,7 @@ namespace PerfTune.Managers
                     "must assume that this is the first instance.");
                 // If the mutex cannot be created, running twice is preferred over not running at
                 // all.
-                this.firstInstance = true;
+                this.firstInstance = this.singleInstanceLock == null || this.firstInstance;
             }
 
             if (this.firstInstance)
