@@ -447,15 +447,15 @@ namespace PerfTune.Managers
                         {
                             if (Pd.Name == "Manufacturer")
                             {
-                                Vendor = Pd.Value.ToString();
+                                Vendor = Pd.Value?.ToString() ?? string.Empty;
                             }
                             if (Pd.Name == "Product")
                             {
-                                Model = Pd.Value.ToString();
+                                Model = Pd.Value?.ToString() ?? string.Empty;
                             }
                             if (Pd.Name == "SerialNumber")
                             {
-                                SN = Pd.Value.ToString();
+                                SN = Pd.Value?.ToString() ?? string.Empty;
                             }
                         }
                     }
