@@ -231,7 +231,10 @@ namespace PerfTune.Managers
             }
 
             this.preventSort = false;
-            this.OnResort();
+            if (this.OnResort != null)
+            {
+                this.OnResort();
+            }
         }
 
         /// <summary>
