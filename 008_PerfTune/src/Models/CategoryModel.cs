@@ -284,7 +284,7 @@ namespace PerfTune.Models
                 category.DisplayName = categoryId;
             }
 
-            if (categoryId.Contains("XMP"))
+            if (categoryId.Contains("XMP") && categoryId.Length > 4)
             {
                 // Substring(4) strips the "XMP " prefix so the id matches the SubCategory2 written
                 // by GetDapControlCategory. For example, "XMP Slot 0 Profile 2" matches "Slot 0
