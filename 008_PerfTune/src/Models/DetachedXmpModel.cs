@@ -104,7 +104,7 @@ namespace PerfTune.Models
                     }
                 },
                 {
-                    new XmpProfileKey() { Name = "User Profile 2", Number = 22, Slots = new List<int> { 0, 1 }, Id = 2 },
+                    new XmpProfileKey() { Name = "User Profile 2", Number = 22, Slots = new List<int> { 0, 1 }, Id = 6 },
                     new List<XmpControlInfo>
                     {
                         new XmpControlInfo() { ControlIds = new List<uint>() { 513, 51020 }, XmpControlType = XmpControls.Speed, Group= XmpControlGroup.Frequency, Name = "Speed", Value = 0, MaxValue = 5000, ReadOnly = false, Description = "Some control thing."},
