@@ -186,6 +186,10 @@ namespace PerfTune.Models.SoftwareUpdate
             // Throws if the stored value is not a valid version string, and the exception is
             // caught below.
             otherVersion = new Version(IgnoreVersion);
+            if (otherVersion < Assembly.GetExecutingAssembly().GetName().Version)
+            {
+              otherVersion = Assembly.GetExecutingAssembly().GetName().Version;
+            }
           }
           else
           {
@@ -203,10 +207,10 @@ namespace PerfTune.Models.SoftwareUpdate
         {
           Log.LogWarning(string.Format("Error checking for update manifest: {0}", (object) ex));
           UpdateStatus = UpdateStatus.CheckError;
+          return;
         }
 
-        // This runs even after an exception, so a CheckError status is overwritten straight away
-        // by UpToDate.
+        // This is skipped after an exception, so a CheckError status from the exception is kept.
         if (flag)
         {
           SetUpToDateTime();
