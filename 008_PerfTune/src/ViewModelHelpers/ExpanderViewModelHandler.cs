@@ -53,12 +53,18 @@ namespace PerfTune.ViewModelHelpers
 
         private static void ControlCollapsed(object sender, RoutedEventArgs e)
         {
-            OnExpand(sender, false);
+            if (e.OriginalSource == sender)
+            {
+                OnExpand(sender, false);
+            }
         }
 
         private static void ControlExpanded(object sender, RoutedEventArgs e)
         {
-            OnExpand(sender, true);
+            if (e.OriginalSource == sender)
+            {
+                OnExpand(sender, true);
+            }
         }
     }
 
