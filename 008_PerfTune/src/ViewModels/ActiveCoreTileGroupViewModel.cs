@@ -178,6 +178,7 @@ namespace PerfTune.ViewModels
                     if (bucket.LowNumberActiveCores != bucket.HighNumberActiveCores)
                     {
                         targetBucket = bucket;
+                        multiple = true;
                         break;
                     }
                     else
