@@ -256,7 +256,7 @@ namespace PerfTune.ViewModels.AutoTuning
 
             this.Step = progress.Step;
             this.State = progress.State;
-            this.message = progress.Message;
+            this.Message = progress.Message;
             if (progress.Multiplier > 0)
             {
                 // Uses the report's own value, not the kept one: 100 × 45 / 1000 shows "4.50 GHz",
