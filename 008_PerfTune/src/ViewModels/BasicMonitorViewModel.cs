@@ -397,8 +397,9 @@ namespace PerfTune.ViewModels
             {
                 decimal newValue = this.monitor.Value;
                 // Display and colour are refreshed only when the value differs from the last
-                // defined value; the average below is refreshed on every update.
-                if (!this.CurrentValue.Equals(newValue))
+                // defined value or the last reading was undefined; the average below is refreshed
+                // on every update.
+                if (!this.CurrentValue.Equals(newValue) || !this.IsLineVisible)
                 {
                     this.UpdateDisplayValue(newValue);
                     this.UpdateColor(newValue);
