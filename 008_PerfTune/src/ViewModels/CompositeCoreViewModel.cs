@@ -355,7 +355,7 @@ namespace PerfTune.ViewModels
                 if (__TVB1Temp != value)
                 {
                     __TVB1Temp = value;
-                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs("TVB1Temp"));
+                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs("Tvb1Temp"));
                 }
             }
         }
@@ -372,7 +372,7 @@ namespace PerfTune.ViewModels
                 if (__TVB2Temp != value)
                 {
                     __TVB2Temp = value;
-                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs("TVB2Temp"));
+                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs("Tvb2Temp"));
                 }
             }
         }
@@ -389,7 +389,7 @@ namespace PerfTune.ViewModels
                 if (__TVB1Offset != value)
                 {
                     __TVB1Offset = value;
-                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs("TVB1Offset"));
+                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs("Tvb1Offset"));
                 }
             }
         }
@@ -406,7 +406,7 @@ namespace PerfTune.ViewModels
                 if (__TVB2Offset != value)
                 {
                     __TVB2Offset = value;
-                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs("TVB2Offset"));
+                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs("Tvb2Offset"));
                 }
             }
         }
