@@ -976,6 +976,10 @@ namespace PerfTune.ViewModels
                 // 31, 32 and 31 proposed, 32 is proposed next. Nothing happens at the last entry,
                 // or when the proposed value is not in the list. The new value is only proposed
                 // through the manager, not applied.
+                if (_control == null)
+                {
+                    return;
+                }
                 int currIndex = _control.PossibleValues.IndexOf(_control.ProposedValue);
                 if (currIndex > -1 && currIndex < (_control.PossibleValues.Count - 1))
                 {
@@ -996,6 +1000,10 @@ namespace PerfTune.ViewModels
         {
             if (this.Selected)
             {
+                if (_control == null)
+                {
+                    return;
+                }
                 int currIndex = _control.PossibleValues.IndexOf(_control.ProposedValue);
                 // An index of 0 is the lowest choice and -1 means the proposed value is not in the
                 // list. Both leave the ratio unchanged.
