@@ -240,7 +240,7 @@ namespace PerfTune.ViewModels
         /// </summary>
         public void RefreshStatus()
         {
-            this.OnUpdateValues(this, EventArgs.Empty);
+            this.IsHeaderHighlighted = !this.ControlsVisible && this.ContainsProposedChanges();
         }
 
         /// <summary>
