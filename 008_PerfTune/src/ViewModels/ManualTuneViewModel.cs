@@ -569,6 +569,7 @@ namespace PerfTune.ViewModels
             else
             {
                 IsNavigationLocked = false;
+                IsApplyValid = manualTuningManager.ApplyValid;
             }
 
             // Recorded after the checks so the next change can tell which mode was just left.
@@ -582,6 +583,7 @@ namespace PerfTune.ViewModels
         {
             navLockTimer.Stop();
             IsNavigationLocked = false;
+            IsApplyValid = manualTuningManager.ApplyValid;
         }
 
         void OnBenchmarkStart(BenchmarkId benchmarkType)
