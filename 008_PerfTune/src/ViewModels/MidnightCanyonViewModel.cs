@@ -367,7 +367,7 @@ namespace PerfTune.ViewModels
                         var turnOn = result2.GetValueOrDefault();
                         if (turnOn)
                         {
-                            midnightCanyonMgr.StartHotkeyPairing();
+                            ExecuteToggleHotkeyProfilePairing();
                         }
                     }
                 }
@@ -399,11 +399,13 @@ namespace PerfTune.ViewModels
                 }
                 if (result)
                 {
-                    // Hotkey pairing starts only if the legal warning check passes. Navigation is
-                    // opened to All first, since app-profile pairing may have limited it.
+                    // Hotkey pairing starts only if the legal warning check passes. App-profile
+                    // pairing is stopped and navigation opened to All first, since it may have
+                    // limited it.
                     var hotkeyWarningPassed = midnightCanyonMgr.CheckHotkeyProfilePairLegalWarning();
                     if (hotkeyWarningPassed)
                     {
+                        StopMidnightCanyon(true);
                         navigationViewModel.SetNavigationMode(NavigationMode.All);
                         midnightCanyonMgr.StartHotkeyPairing();
                     }
@@ -736,7 +738,7 @@ namespace PerfTune.ViewModels
                 // unchanged.
                 if (midnightCanyonMgr.DoesProcessExist(selectedProcessName))
                 {
-                    updateExistingPair = this.inputManager.MessageBoxYesNo(this.messageBox, "App-Profile Pairing", "Process name matches an existing App-Profile Pair. Would you like to update the existing App-Profile Pair?", "Yes", "Cancel", false).Value;
+                    updateExistingPair = this.inputManager.MessageBoxYesNo(this.messageBox, "App-Profile Pairing", "Process name matches an existing App-Profile Pair. Would you like to update the existing App-Profile Pair?", "Yes", "Cancel", false).GetValueOrDefault();
                 }
 
                 if (updateExistingPair)
