@@ -70,10 +70,9 @@ namespace PerfTune.ViewModels
         /// <param name="controls">The controls.</param>
         public NoviceDapCategoryViewModel(TuningCategory category, List<TuningControl> controls)
         {
-            // A null list falls back to an empty list here, so later refreshes from
-            // RefreshControls do nothing, while Create still builds from the category's own
-            // controls.
-            this.tuningControl = controls ?? new List<TuningControl>();
+            // A null list falls back to the category's own controls here, so later refreshes from
+            // RefreshControls use the same controls that Create builds from.
+            this.tuningControl = controls ?? category.Controls;
             // Create must run before the constructor finishes because it resolves the settings and
             // configuration services, subscribes to events and loads the persisted expansion
             // state.
