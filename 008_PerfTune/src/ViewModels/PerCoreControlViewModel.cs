@@ -165,11 +165,14 @@ namespace PerfTune.ViewModels
             IsSingleCoreSelected = true;
             IsMultipleSelection = false;
 
-            // Needs at least one core of this type. The first core starts selected and is the
+            // With at least one core of this type, the first core starts selected and is the
             // first Shift anchor.
-            CoreList[0].Selected = true;
-            SelectedCore = CoreList[0];
-            LastSelectedCore = CoreList[0];
+            if (CoreList.Count > 0)
+            {
+                CoreList[0].Selected = true;
+                SelectedCore = CoreList[0];
+                LastSelectedCore = CoreList[0];
+            }
 
             IsControlEnabled = Cores.Count() > 0;
         }
