@@ -134,7 +134,8 @@ namespace PerfTune.ViewModels
             SetupMaxPowerLimits();
             SetupControls();
 
-            this.IsPowerUnlimited = CheckIsPowerCurrentUnlimited();
+            _isPowerUnlimited = CheckIsPowerCurrentUnlimited();
+            NotifyPropertyChanged(nameof(IsPowerUnlimited));
             CheckIsPowerLimitEnabled();
             UpdatePowerLimitButton();
         }
@@ -509,7 +510,8 @@ namespace PerfTune.ViewModels
         private void RefreshView()
         {
             SetupControls();
-            this.IsPowerUnlimited = CheckIsPowerCurrentUnlimited();
+            _isPowerUnlimited = CheckIsPowerCurrentUnlimited();
+            NotifyPropertyChanged(nameof(IsPowerUnlimited));
             CheckIsPowerLimitEnabled();
             UpdatePowerLimitButton();
         }
@@ -534,7 +536,8 @@ namespace PerfTune.ViewModels
             }
 
             CheckIsPowerLimitEnabled();
-            this.IsPowerUnlimited = CheckIsPowerCurrentUnlimited();
+            _isPowerUnlimited = CheckIsPowerCurrentUnlimited();
+            NotifyPropertyChanged(nameof(IsPowerUnlimited));
             UpdatePowerLimitButton();
         }
 
