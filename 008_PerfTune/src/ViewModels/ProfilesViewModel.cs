@@ -352,6 +352,7 @@ namespace PerfTune.ViewModels
                 {
                     Logging.LogError("Error proposing profile " + ex.Message);
                     err = true;
+                    proposeTimer.Start();
                 }
             }
         }
