@@ -90,8 +90,8 @@ namespace PerfTune.ViewModels
                 PerfTuneCommon.Interfaces.IPerfTuneModel perfTuneModel = BravaRex.Common.IoC.Resolve<PerfTuneCommon.Interfaces.IPerfTuneModel>();
 
                 // A null list is treated the same as an empty one. ApplyErrorsWindow is set here
-                // but is overwritten below, since every successful path then sets
-                // WatchdogErrorWindow or PrimaryWindow.
+                // and is kept below unless a watchdog error sets
+                // WatchdogErrorWindow.
                 if (perfTuneModel.InvalidApplyIds != null && perfTuneModel.InvalidApplyIds.Count > 0)
                 {
                     // there are apply settings that have invalid platform configs
@@ -108,7 +108,7 @@ namespace PerfTune.ViewModels
                     // A watchdog error takes priority over the primary window.
                     this.Status = StartupStatus.WatchdogErrorWindow;
                 }
-                else
+                else if (this.Status != StartupStatus.ApplyErrorsWindow)
                 {
                     this.Status = StartupStatus.PrimaryWindow;
                 }
