@@ -74,6 +74,7 @@ namespace PerfTune.ViewModels
             if (manager.SelectedTestIds.Contains(this.Id))
             {
                 this.TestSelected = true;
+                this.IsEnabled = true;
             }
 
             // Each automation id ends with the test Id so that controls from different list
