@@ -21,7 +21,7 @@ namespace PerfTune.ViewModels
 
         /// <summary>
         /// Only codes whose control id is known to the tuning manager can appear in the list. With
-        /// no listed failure, ErrorMessage and ErrorHelp stay null.
+        /// no listed failure and a successful general code, ErrorMessage and ErrorHelp stay null.
         /// </summary>
         public TuningErrorWindowViewModel(BravaRex.Common.TuningError error)
         {
@@ -46,7 +46,7 @@ namespace PerfTune.ViewModels
                     .Select(x => new IndividualErrorViewModel(x.Value, failedControls[x.Key], error.ProfileName));
             }
 
-            if (this.ErrorList.Count() > 0)
+            if (this.ErrorList.Count() > 0 || !error.Result.GeneralCode.IsSuccess())
             {
                 // The list is sorted by each control's SortOrder rather than by error code.
                 this.ErrorList = this.ErrorList.OrderBy(x => x.SortOrder);
