@@ -1129,7 +1129,8 @@ namespace PerfTune.ViewModels
 
         /// <summary>
         /// The scan start runs through the exclusive executor. Each exit path below must call
-        /// EndExecute exactly once, and the finally block here does so for StartVFCurveScan.
+        /// EndExecute exactly once, and the finally block in StartVFCurveScan does so when no scan
+        /// thread is started.
         /// </summary>
         public void ExecuteVFCurveScan(bool isDefault)
         {
@@ -1145,6 +1146,7 @@ namespace PerfTune.ViewModels
         /// </summary>
         public void StartVFCurveScan(ExclusiveExecutor executor, bool isDefault)
         {
+            bool scanThreadStarted = false;
             try
             {
                 if (vfCurveManager.IsScanning == false)
@@ -1303,6 +1305,7 @@ namespace PerfTune.ViewModels
                         {
                             runVFCurveScanThread.SetApartmentState(ApartmentState.STA);
                             runVFCurveScanThread.Start();
+                            scanThreadStarted = true;
                         }
                     }
                 }
@@ -1313,7 +1316,10 @@ namespace PerfTune.ViewModels
             }
             finally
             {
-                vfCurveManager.VfCurveExecutor.EndExecute();
+                if (!scanThreadStarted)
+                {
+                    vfCurveManager.VfCurveExecutor.EndExecute();
+                }
             }
         }
 
