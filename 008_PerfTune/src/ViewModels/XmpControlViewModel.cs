@@ -480,9 +480,9 @@ namespace PerfTune.ViewModels
             // This relies on PossibleValues strings and Control.PossibleValues sharing the same
             // order.
             decimal value = this.Control.PossibleValues[CurrentIndex].Value;
-            // The comparison is with the active value, not the proposal, so picking the active
-            // value again leaves ProposedValue untouched.
-            if (value != this.CurrentValue)
+            // The comparison is with the pending proposal, so picking the active value again
+            // replaces an earlier proposal.
+            if (value != this.Value)
             {
                 this.ProposedValue = this.ConvertValueToString(value);
             }
