@@ -99,9 +99,9 @@ namespace PerfTune.Views {
                 SplitterColumn.Width = new GridLength(0);
             } else {
                 gridLength = new GridLength(1, GridUnitType.Star); // Star by default
-                // The ratio is parsed with the current culture but saved with InvariantCulture, so
-                // on a comma-decimal system "0.45" may fail to parse and fall back to one star.
-                if (double.TryParse(ratioString, out double starValue)) {
+                // The ratio is parsed and saved with InvariantCulture, so it reads the same under
+                // any culture; an unparsable value falls back to one star.
+                if (double.TryParse(ratioString, NumberStyles.Float, CultureInfo.InvariantCulture, out double starValue)) {
                     // Zero or negative ratios are ignored, because a zero star column would vanish
                     // while still counted as visible.
                     if (starValue > 0) {
