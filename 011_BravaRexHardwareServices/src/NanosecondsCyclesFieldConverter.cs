@@ -101,7 +101,7 @@ namespace BravaRex.HardwareServices
         /// <returns> closest nanosecond value </returns>
         public int ClosestValueNs(int proposedCycle, int minCycleTime)
         {
-            if (proposedCycle == 0) return 0;
+            if (proposedCycle == 0 || minCycleTime == 0) return 0;
             int accumulator = 0;
             // Same 1-unit search as ClosestValuePs, but stepping in whole ns.
             int seedNs = CyclesToNanoseconds(proposedCycle, minCycleTime);
