@@ -122,8 +122,8 @@ namespace BravaRex.HardwareServices
         /// <returns> clostest picosecond value </returns>
         public int ClosestValuePs(int proposedCycle, int minCycleTime)
         {
-            // Zero cycles maps straight to 0 ps.
-            if (proposedCycle == 0) return 0;
+            // Zero cycles or a zero cycle time maps straight to 0 ps.
+            if (proposedCycle == 0 || minCycleTime == 0) return 0;
             int accumulator = 0;
             // Starts from cycles*tCK and steps 1 ps at a time until the rounded cycle count
             // matches proposedCycle.
