@@ -384,10 +384,11 @@ namespace BravaRex.HardwareServices
                         {
                             for (int j = 0; j < 8; j++)
                             {
-                                if ((_bytes[i] & (1 << j)) > 0)
+                                if ((_bytes[i] & (1 << j)) > 0 && clOffset < 31)
                                 {
                                     // clOffset counts all 32 bits, so bit j of byte i maps to CL
-                                    // base + (i-20)*8 + j.
+                                    // base + (i-20)*8 + j. Bit 31 is the range flag read
+                                    // above, not a CL.
                                     _supportedCLValues.Add(offset + clOffset);
                                 }
                                 clOffset++;
