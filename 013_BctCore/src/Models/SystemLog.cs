@@ -19,7 +19,19 @@ namespace BctCore.Models
 
         public event Func<StatusMessage, bool> OnSystemMessage;
 
-        public List<StatusMessage> Messages { get; private set; }
+        private List<StatusMessage> messages;
+
+        public List<StatusMessage> Messages
+        {
+            get
+            {
+                lock (lockObject)
+                {
+                    return new List<StatusMessage>(messages);
+                }
+            }
+            private set { messages = value; }
+        }
 
         /// <summary>
         /// Adding the message and raising the event both happen under one lock, so handlers see
@@ -33,7 +45,7 @@ namespace BctCore.Models
                 var statusMesssage = new StatusMessage();
                 statusMesssage.Status = statusType;
                 statusMesssage.Message = msg;
-                Messages.Add(statusMesssage);
+                messages.Add(statusMesssage);
                 if (OnSystemMessage != null)
                 {
                     OnSystemMessage(statusMesssage);
