@@ -215,7 +215,10 @@ namespace BctCore.Models
                 Log.LogInformation("Retrieving record for GetAvailalableControls call");
                 IEnumerable<AcpiControlInfo> controlInfo = null;
 
-                Log.LogInformation("Num records raw: " + this.smiHardwareRecording.SmiHardwareRecord.Count);
+                if (this.smiHardwareRecording.SmiHardwareRecord != null)
+                {
+                    Log.LogInformation("Num records raw: " + this.smiHardwareRecording.SmiHardwareRecord.Count);
+                }
 
                 // Built before the loop so each control searches the same parsed SMI read.
                 var smiEntryList = this.GenerateSmiEntryList();
