@@ -53,9 +53,9 @@ namespace XtuService
 
         private void SessionEnded(object sender, SessionEndedEventArgs e)
         {
-            // Unsubscribe first so this handler calls OnStop at most once per subscription.
+            // Unsubscribe first so this handler calls Stop at most once per subscription.
             SystemEvents.SessionEnded -= SessionEnded;
-            OnStop();
+            Stop();
         }
 
         protected override void Dispose(bool disposing)
