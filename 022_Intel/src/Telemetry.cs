@@ -440,11 +440,12 @@ namespace Intel
 
         private static ulong SecondsSince1970(DateTime ts)
         {
-            // Subtraction ignores DateTime.Kind, so a local or unspecified time is treated as if
-            // it were UTC. Convert.ToUInt64 rounds to the nearest second and throws
+            // A local time is converted to UTC first; an unspecified time is treated as if it
+            // were UTC. Convert.ToUInt64 rounds to the nearest second and throws
             // OverflowException for times before 1970, since the difference is negative. Example:
             // 1970-01-01 00:01:30.6 gives 91.
-            return Convert.ToUInt64((ts - (new DateTime(1970, 1, 1, 0, 0, 0, System.DateTimeKind.Utc))).TotalSeconds);
+            DateTime utc = (ts.Kind == System.DateTimeKind.Local ? ts.ToUniversalTime() : ts);
+            return Convert.ToUInt64((utc - (new DateTime(1970, 1, 1, 0, 0, 0, System.DateTimeKind.Utc))).TotalSeconds);
         }
     }
 }
