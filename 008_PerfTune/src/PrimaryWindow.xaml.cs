@@ -125,7 +125,7 @@ namespace PerfTune
                     ExpandButton.Visibility = Visibility.Collapsed;
 
                     string savedGutterSize = stateManager.GetState(GutterHeightKey);
-                    if (double.TryParse(savedGutterSize, out double parsedGutterSize))
+                    if (double.TryParse(savedGutterSize, NumberStyles.Float, CultureInfo.InvariantCulture, out double parsedGutterSize))
                     {
                         // In MonitorsOnly mode the gutter takes all remaining height as a star
                         // row, so the saved pixel height is ignored.
@@ -586,7 +586,7 @@ namespace PerfTune
                     ExpandButton.Visibility = Visibility.Collapsed;
 
                     string savedGutterSize = stateManager.GetState(GutterHeightKey);
-                    if (double.TryParse(savedGutterSize, out double parsedGutterSize))
+                    if (double.TryParse(savedGutterSize, NumberStyles.Float, CultureInfo.InvariantCulture, out double parsedGutterSize))
                     {
                         GutterRow.Height = new GridLength(parsedGutterSize);
                     }
