@@ -67,7 +67,7 @@ namespace BravaRex.Common
         public bool IsWritable => WriteCommand != MailboxCommand.None;
     }
 
-    // The BIOS-mailbox, MSR and ATA field vocabularies that the 015 access interfaces
+    // The BIOS-mailbox, MSR and ATA field vocabularies that the hardware-access interfaces
     // (IBiosMailboxAccess, IMsrAccess, IAtaAccess) are written against. Nothing in this build
     // implements or resolves those interfaces, so the vocabularies are empty.
     public enum BiosMailboxId

@@ -1,4 +1,4 @@
-// STAND-IN: this is not the benchmark program that the client library's BenchmarkLibrary (002)
+// STAND-IN: this is not the benchmark program that the client library's BenchmarkLibrary (BravaRexCoreClient)
 // launches, which cannot be had here. It keeps the contract BenchmarkLibrary uses with it:
 //   Benchmark.exe "<output file>"   (started through IProcessLaunchLibrary)
 //   output file, benchmark_output.txt in the XTU temp folder: one line per pass done, the percent

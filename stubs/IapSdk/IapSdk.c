@@ -1,6 +1,6 @@
 /*
- * Stand-in for the native pairing SDK behind IntelApplicationPairing (021), which cannot be had.
- * It exports only the entry points the control panel's jobs (020) reach: the SDK instance, the
+ * Stand-in for the native pairing SDK behind IntelApplicationPairing, which cannot be had.
+ * It exports only the entry points the control panel's jobs (IAPControlPanel) reach: the SDK instance, the
  * host and user enable flags, and listing, deleting and watching the stored pairings. It keeps
  * them in one text file, named by the environment variable IAP_STORE (default IapStore.txt in the
  * working directory), one tab-separated record a line:
@@ -10,7 +10,7 @@
  *   pairing  <id>  <SID>  <user name>  <device>  <application>  trusted|untrusted|denied
  *
  * A flag that is not stored is on. Other processes may change the file; a watch notices.
- * Built by .ci/run into stubs/IapSdk/bin/libIapSdk.so, which 021's project copies beside its assembly.
+ * Built by .ci/run into stubs/IapSdk/bin/libIapSdk.so, which IntelApplicationPairing's project copies beside its assembly.
  */
 #include <pthread.h>
 #include <stdio.h>
@@ -39,7 +39,7 @@ enum {
 #define MAX_DEVICE 63
 #define MAX_APP 1024
 
-/* The record IapPairingEnumerate fills, laid out as 021's Pairing struct. */
+/* The record IapPairingEnumerate fills, laid out as IntelApplicationPairing's Pairing struct. */
 typedef struct {
     int id;
     int trustStatus; /* 0 trusted, 1 untrusted, 2 denied */

@@ -1,5 +1,5 @@
 // STAND-IN: this is not the platform framework runtime (IPF) nor its client API. It is a small
-// stand-in with the members that the hardware services (011 IpfService) call, so that they run
+// stand-in with the members that the hardware services (BravaRexHardwareServices' IpfService) call, so that they run
 // where the framework is not installed. It answers from a JSON description of one simulated
 // platform (platform.json beside this assembly, or the file named by PlatformFile), keeps the
 // values that are set on it, and answers mailbox and memory commands: a mailbox write stores its

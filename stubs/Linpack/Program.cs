@@ -1,5 +1,5 @@
 // STAND-IN: this is not the linpack program that the client library's stress tests (TestLinPac,
-// 002) launch, which cannot be had here. It keeps the contract TestLinPac uses with it:
+// BravaRexCoreClient) launch, which cannot be had here. It keeps the contract TestLinPac uses with it:
 //   Linpack.exe "<input file>" "<output file>"   (started through IProcessLaunchLibrary)
 //   input file, linpack_input.txt in the XTU temp folder: line 1 the seconds to run, line 2 the
 //     test's StressTestType name (TestMemory for the memory test, which solves larger systems).

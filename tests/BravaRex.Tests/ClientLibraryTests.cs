@@ -10,7 +10,7 @@ using Xunit;
 namespace BravaRex.Tests
 {
     /// <summary>
-    /// ClientLibrary created and registered as PerfTuneService (003) does, in direct mode: its SDK
+    /// ClientLibrary created and registered as PerfTuneService (Xtu3ServiceLayer) does, in direct mode: its SDK
     /// libraries reach the server that DirectServerConnection loads from XtuCoreServer.dll beside
     /// the client library, over the stand-in platform. The SDK libraries are process-wide
     /// singletons, so this process's clients stay on the direct connection once made.

@@ -14,7 +14,7 @@ using XtuCoreClient;
 namespace BravaRex.Tests
 {
     /// <summary>
-    /// What PerfTune (008) does with profiles beyond the database, through ClientLibrary in
+    /// What PerfTune does with profiles beyond the database, through ClientLibrary in
     /// direct mode: export and import of profile files, programs paired with profiles, and the
     /// settings databases its managers derive from SettingsBase.
     /// </summary>

@@ -10,7 +10,7 @@ using XtuCoreClient;
 namespace BravaRex.Tests
 {
     /// <summary>
-    /// The profile database (SQLite behind SqlCompactAdapter) as PerfTuneService (003) reaches it:
+    /// The profile database (SQLite behind SqlCompactAdapter) as PerfTuneService (Xtu3ServiceLayer) reaches it:
     /// a ClientLibrary registered in IoC, the GUI's IUiPlatformDetect, and ProfileLibrary. None
     /// of this needs the server.
     /// </summary>

@@ -20,7 +20,7 @@ using Xunit;
 namespace BravaRex.Tests
 {
     /// <summary>
-    /// PerfTune's managers (008) joined as AppManager.SetupIoc joins them after ConnectToService
+    /// PerfTune's managers joined as AppManager.SetupIoc joins them after ConnectToService
     /// with /DIRECT, over the service layer that ServiceLayerTests starts in this process.
     /// AppManager itself derives from the WPF Application, which Mono lacks, so its registrations
     /// of the classes that load without WPF are made here in its order. The user's answers come

@@ -19,7 +19,7 @@ using StressTestStatus = PerfTuneCommon.DataClasses.StressTestStatus;
 namespace BravaRex.Tests
 {
     /// <summary>
-    /// PerfTuneService and the models (003) joined as the GUI's AppManager joins them in direct
+    /// PerfTuneService and the models (Xtu3ServiceLayer) joined as the GUI's AppManager joins them in direct
     /// mode: the client library runs XtuCoreServer in this process over the stand-in platform
     /// (P-core turbo ratio limits 55, package temperature 49 °C). The SDK libraries are one per
     /// process, so the service and the models are made once, by the first of these tests.
