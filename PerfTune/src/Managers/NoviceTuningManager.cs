@@ -513,7 +513,7 @@ namespace PerfTune.Managers
             public DateTime StartTime;
         }
 
-        // PERF-1640: Our MSR read/write calls are being mistakenly detected as exploitable race conditions
+        // Our MSR read/write calls are being mistakenly detected as exploitable race conditions
         // by PurifyDevToolForFed. We will use a concurrent stack to track our active tuning operations to
         // get rid of that warning
         private System.Collections.Concurrent.ConcurrentStack<TaggedTuningOperation> _operationsStack = new System.Collections.Concurrent.ConcurrentStack<TaggedTuningOperation>();

@@ -472,7 +472,7 @@ namespace Xtu3ServiceLayer
                 {
                     // Monitor Logging -- only if at least monitors have been updated/gathered
                     // len(activeControlIds) > 0 ensures that we always see at least one monitor in a log file
-                    // This could be to due XMVP-7912 -- and as in this jira when certain Pages have NO monitors no .csv file should be output
+                    // When certain Pages have NO monitors no .csv file should be output
                     // When most Pages have no monitors at all this causes very undesireable behavior
                     if (monitorLookup.Count > 0 && activeControlIds != null && activeControlIds.Count > 0)
                     {

@@ -357,7 +357,7 @@ namespace BravaRex.XtuApplication
         /// </summary>
         private IEnumerable<TuningProposal> FilterBootProposalOnRestoretoBootValueList(IEnumerable<TuningProposal> bootProposal)
         {
-            //XTU-28063 we will only restore to boot settings for controls the OEM has specified in the whitelist.
+            //We will only restore to boot settings for controls the OEM has specified in the whitelist.
             //If the whitelist is null or empty by default we will restore all controls.            
             try
             {
