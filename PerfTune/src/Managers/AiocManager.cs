@@ -30,36 +30,34 @@ namespace PerfTune.Managers
 
     public async Task<int> StartCharacterization()
     {
-      int proposedChangesCount = IoC.Resolve<IManualTuningManager>().GetProposedChangesCount();
       // Characterization is refused while manual changes are pending. In that case the method
       // returns 1 without starting anything.
-      if (proposedChangesCount > 0)
+      if (IoC.Resolve<IManualTuningManager>().GetProposedChangesCount() > 0)
       {
         this._inputManager.MessageBoxOk(this._messageBox, "AI Assist", "Please Apply or Discard proposed changes before characterizing.", "OK");
         return 1;
       }
 
       // Run off the UI thread because the characterization call blocks.
-      return await Task.Run<int>((Func<int>) (() => this._aiAssistLibrary.StartSystemCharacterization((DirectoryInfo) null)));
+      return await Task.Run<int>(() => this._aiAssistLibrary.StartSystemCharacterization(null));
     }
 
     public async Task CancelCharacterization()
     {
       // The cancel call is marshalled back to the UI thread through the dispatcher.
-      await Task.Run<int>((Func<int>) (() => Application.Current.Dispatcher.Invoke<int>((Func<int>) (() => this._aiAssistLibrary.CancelSystemCharacterization()))));
+      await Task.Run<int>(() => Application.Current.Dispatcher.Invoke<int>(() => this._aiAssistLibrary.CancelSystemCharacterization()));
     }
 
     public async Task<TuningResult> ApplyCharacterization()
     {
       bool rebootRequired = false;
-      List<XtuTuningProposal> optimizerValues = this._aiAssistLibrary.GetOptimizerValues();
-      List<ClientTuningProposal> proposal = optimizerValues.Select<XtuTuningProposal, ClientTuningProposal>((Func<XtuTuningProposal, ClientTuningProposal>) (v => new ClientTuningProposal()
+      List<ClientTuningProposal> proposal = this._aiAssistLibrary.GetOptimizerValues().Select(v => new ClientTuningProposal()
       {
         Id = v.Id,
         Value = v.Value
-      })).ToList<ClientTuningProposal>();
+      }).ToList();
       // Whether a reboot is required is captured but not passed back to the caller.
-      return await Task.Run<TuningResult>((Func<TuningResult>) (() => TuningLibrary.Instance.Tune((IEnumerable<ClientTuningProposal>) proposal, out rebootRequired)));
+      return await Task.Run<TuningResult>(() => TuningLibrary.Instance.Tune(proposal, out rebootRequired));
     }
   }
 }
