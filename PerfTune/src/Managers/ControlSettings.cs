@@ -24,47 +24,46 @@ namespace PerfTune.Managers
         {
           using (StreamReader streamReader = new StreamReader(manifestResourceStream))
           {
-            string serializedObj = streamReader.ReadToEnd();
             // A duplicate Id in the resource makes ToDictionary throw. The error is logged and the
             // dictionary is left empty.
-            List<ControlState> controlStateList = (List<ControlState>) StringHelpers.DeserializeObject(serializedObj, typeof (List<ControlState>));
-            this.controls = controlStateList.ToDictionary<ControlState, string, ControlState>((Func<ControlState, string>) (p => p.Id), (Func<ControlState, ControlState>) (p => p));
+            List<ControlState> controlStateList = (List<ControlState>) StringHelpers.DeserializeObject(streamReader.ReadToEnd(), typeof (List<ControlState>));
+            this.controls = controlStateList.ToDictionary(p => p.Id, p => p);
           }
         }
       }
       catch (Exception ex)
       {
-        Log.LogError((ex != null ? ((object) ex).ToString() : (string) null) + "Exception occurred loading initial control settings");
+        Log.LogError(ex?.ToString() + "Exception occurred loading initial control settings");
       }
     }
 
     public ControlState GetState(string controlId)
     {
       Contract.Assert(!string.IsNullOrEmpty(controlId), "controlId must not be null");
-      string str = controlId;
-      uint result;
+      string lookupString = controlId;
+      uint numericId;
       // Numeric ids are mapped to control names first. Non-numeric ids are used as they are, after
       // an error is logged.
-      if (uint.TryParse(controlId, out result))
+      if (uint.TryParse(controlId, out numericId))
       {
-        str = ControlIdHelper.ControlIdToControlName(result);
+        lookupString = ControlIdHelper.ControlIdToControlName(numericId);
       }
       else
       {
         Log.LogError("Control Name Lookup failed for id: " + controlId);
       }
 
-      if (this.controls.ContainsKey(str))
+      if (this.controls.ContainsKey(lookupString))
       {
-        Contract.Assert(this.controls[str] != null, "lookupString must have valid controls");
-        return this.controls[str];
+        Contract.Assert(this.controls[lookupString] != null, "lookupString must have valid controls");
+        return this.controls[lookupString];
       }
 
       // Falls back to looking up by the raw id string, for states added by CreateState under
       // numeric ids.
       if (!this.controls.ContainsKey(controlId))
       {
-        return (ControlState) null;
+        return null;
       }
 
       Contract.Assert(this.controls[controlId] != null, "controlId must have valid controls");
