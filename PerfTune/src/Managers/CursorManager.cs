@@ -61,7 +61,7 @@ namespace PerfTune.Managers
         }
         else
         {
-          Mouse.OverrideCursor = (Cursor) null;
+          Mouse.OverrideCursor = null;
         }
       };
 
