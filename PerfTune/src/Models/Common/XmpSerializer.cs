@@ -15,13 +15,13 @@ namespace PerfTune.Models.Common
       serializableXmpProfile.Name = name;
       serializableXmpProfile.DRAMType = dtype;
       // Copies each control into a plain DTO so only the type, name and value get written.
-      serializableXmpProfile.Controls = ((IEnumerable<IXmpControlInfo>) controls).Select(x => new SerializableXmpControlInfo()
+      serializableXmpProfile.Controls = controls.Select(x => new SerializableXmpControlInfo()
       {
         XmpControlType = x.XmpControlType,
         Name = x.Name,
         Value = x.Value
       }).ToList<SerializableXmpControlInfo>();
-      return XmlSerializationHelper.SerializeToXml((object) serializableXmpProfile);
+      return XmlSerializationHelper.SerializeToXml(serializableXmpProfile);
     }
 
     public static SerializableXmpProfile Deserialize(string profile)
