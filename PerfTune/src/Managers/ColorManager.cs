@@ -18,23 +18,23 @@ namespace PerfTune.Managers
     private Color defaultMonitorColor = new Color()
     {
       A = byte.MaxValue,
-      R = (byte) 12,
-      G = (byte) 147,
-      B = (byte) 237
+      R = 12,
+      G = 147,
+      B = 237
     };
     private Color defaultMonitorDangerColor = new Color()
     {
       A = byte.MaxValue,
-      R = (byte) 237,
-      G = (byte) 12,
-      B = (byte) 12
+      R = 237,
+      G = 12,
+      B = 12
     };
     private Color defaultMonitorWarningColor = new Color()
     {
       A = byte.MaxValue,
-      R = (byte) 237,
-      G = (byte) 237,
-      B = (byte) 12
+      R = 237,
+      G = 237,
+      B = 12
     };
 
     public ColorManager()
@@ -53,17 +53,17 @@ namespace PerfTune.Managers
           // The three default colours are inserted at positions 0, 1 and 2 only when they are not
           // already somewhere in the list. If some are already present, the remaining ones can
           // land at other positions.
-          if (!this.colorList.Any<Color>((Func<Color, bool>) (c => c.Equals((object) this.defaultMonitorColor))))
+          if (!this.colorList.Any<Color>(c => c.Equals((object) this.defaultMonitorColor)))
           {
             this.colorList.Insert(0, this.defaultMonitorColor);
           }
 
-          if (!this.colorList.Any<Color>((Func<Color, bool>) (c => c.Equals((object) this.defaultMonitorDangerColor))))
+          if (!this.colorList.Any<Color>(c => c.Equals((object) this.defaultMonitorDangerColor)))
           {
             this.colorList.Insert(1, this.defaultMonitorDangerColor);
           }
 
-          if (!this.colorList.Any<Color>((Func<Color, bool>) (c => c.Equals((object) this.defaultMonitorWarningColor))))
+          if (!this.colorList.Any<Color>(c => c.Equals((object) this.defaultMonitorWarningColor)))
           {
             this.colorList.Insert(2, this.defaultMonitorWarningColor);
           }
@@ -101,14 +101,11 @@ namespace PerfTune.Managers
     /// </summary>
     private static Color ColorFromHex(string hex)
     {
-      string str1 = hex.Substring(0, 2);
       // Parsing is case-insensitive, so "EDAA0C" and "edaa0c" give the same colour.
-      int int32_1 = Convert.ToInt32(str1, 16);
-      string str2 = hex.Substring(2, 2);
-      int int32_2 = Convert.ToInt32(str2, 16);
-      string str3 = hex.Substring(4, 2);
-      int int32_3 = Convert.ToInt32(str3, 16);
-      return Color.FromArgb((byte) byte.MaxValue, (byte) int32_1, (byte) int32_2, (byte) int32_3);
+      int red = Convert.ToInt32(hex.Substring(0, 2), 16);
+      int green = Convert.ToInt32(hex.Substring(2, 2), 16);
+      int blue = Convert.ToInt32(hex.Substring(4, 2), 16);
+      return Color.FromArgb(byte.MaxValue, (byte) red, (byte) green, (byte) blue);
     }
 
     /// <summary>
@@ -118,7 +115,7 @@ namespace PerfTune.Managers
     private void LoadColors()
     {
       this.colorList = new List<Color>();
-      string[] strArray = new string[46]
+      string[] brightHues = new string[46]
       {
         "0c93ed",
         "ed660c",
@@ -167,7 +164,7 @@ namespace PerfTune.Managers
         "D9291D",
         "c44500"
       };
-      string[] strArray1 = new string[46]
+      string[] darkHues = new string[46]
       {
         "8c00c4",
         "731d1d",
@@ -216,7 +213,7 @@ namespace PerfTune.Managers
         "731d3f",
         "731d2e"
       };
-      string[] strArray2 = new string[11]
+      string[] greys = new string[11]
       {
         "474747",
         "535353",
@@ -230,41 +227,35 @@ namespace PerfTune.Managers
         "B9B9B9",
         "c6c6c6"
       };
-      Array.ForEach<string>(strArray, (Action<string>) (p =>
+      Array.ForEach<string>(brightHues, p =>
       {
-        Color color = ColorManager.ColorFromHex(p);
-        this.colorList.Add(color);
-      }));
-      Array.ForEach<string>(strArray1, (Action<string>) (p =>
+        this.colorList.Add(ColorManager.ColorFromHex(p));
+      });
+      Array.ForEach<string>(darkHues, p =>
       {
-        Color color = ColorManager.ColorFromHex(p);
-        this.colorList.Add(color);
-      }));
-      Array.ForEach<string>(strArray2, (Action<string>) (p =>
+        this.colorList.Add(ColorManager.ColorFromHex(p));
+      });
+      Array.ForEach<string>(greys, p =>
       {
-        Color color = ColorManager.ColorFromHex(p);
-        this.colorList.Add(color);
-      }));
+        this.colorList.Add(ColorManager.ColorFromHex(p));
+      });
     }
 
     private void LoadDefaultMonitorColors()
     {
       try
       {
-        object obj1 = Application.Current.TryFindResource((object) "DefaultMonitorColor");
         // Theme resources override the built-in defaults. This runs in the constructor, so it
         // needs Application.Current.
-        this.defaultMonitorColor = ((obj1 != null ? (Color) obj1 : new Color?()) ?? this.defaultMonitorColor);
-        object obj2 = Application.Current.TryFindResource((object) "DefaultMonitorWarningColor");
-        this.defaultMonitorWarningColor = ((obj2 != null ? (Color) obj2 : new Color?()) ?? this.defaultMonitorWarningColor);
-        object obj3 = Application.Current.TryFindResource((object) "DefaultMonitorDangerColor");
-        this.defaultMonitorDangerColor = ((obj3 != null ? (Color) obj3 : new Color?()) ?? this.defaultMonitorDangerColor);
+        this.defaultMonitorColor = (Color?) Application.Current.TryFindResource("DefaultMonitorColor") ?? this.defaultMonitorColor;
+        this.defaultMonitorWarningColor = (Color?) Application.Current.TryFindResource("DefaultMonitorWarningColor") ?? this.defaultMonitorWarningColor;
+        this.defaultMonitorDangerColor = (Color?) Application.Current.TryFindResource("DefaultMonitorDangerColor") ?? this.defaultMonitorDangerColor;
       }
       catch (Exception ex)
       {
         // If a resource is not a Color, the cast throws and the remaining defaults keep their
         // built-in values.
-        Logging.LogError((ex != null ? ((object) ex).ToString() : (string) null) + "Exception thrown while loading monitor colors from resource files.");
+        Logging.LogError(ex?.ToString() + "Exception thrown while loading monitor colors from resource files.");
       }
     }
   }
