@@ -66,7 +66,7 @@ namespace PerfTune.Models.SoftwareUpdate
         }
         catch (Exception ex)
         {
-          Logging.LogError((ex != null ? ((object) ex).ToString() : (string) null) + "Exception getting date of last time XTU was up to date");
+          Logging.LogError(ex?.ToString() + "Exception getting date of last time XTU was up to date");
         }
 
         return string.Empty;
@@ -89,7 +89,7 @@ namespace PerfTune.Models.SoftwareUpdate
         }
         catch (Exception ex)
         {
-          Logging.LogError((ex != null ? ((object) ex).ToString() : (string) null) + "Exception getting software update suppression info");
+          Logging.LogError(ex?.ToString() + "Exception getting software update suppression info");
         }
 
         return false;
@@ -125,18 +125,18 @@ namespace PerfTune.Models.SoftwareUpdate
           RegistryKey registryKey = Registry.CurrentUser.OpenSubKey("SOFTWARE\\Intel\\XTUService");
           if (registryKey != null)
           {
-            string str = registryKey.GetValue("IgnoreVersion") as string;
+            string ignoredVersion = registryKey.GetValue("IgnoreVersion") as string;
             // An empty or missing value reads as "nothing ignored", which makes the check compare
             // against the running assembly version.
-            if (!string.IsNullOrEmpty(str))
+            if (!string.IsNullOrEmpty(ignoredVersion))
             {
-              return str;
+              return ignoredVersion;
             }
           }
         }
         catch (Exception ex)
         {
-          Logging.LogError((ex != null ? ((object) ex).ToString() : (string) null) + "Exception getting ignored updated version info");
+          Logging.LogError(ex?.ToString() + "Exception getting ignored updated version info");
         }
 
         return string.Empty;
@@ -153,12 +153,12 @@ namespace PerfTune.Models.SoftwareUpdate
             registryKey = Registry.CurrentUser.CreateSubKey("SOFTWARE\\Intel\\XTUService");
           }
 
-          registryKey.SetValue("IgnoreVersion", (object) value);
+          registryKey.SetValue("IgnoreVersion", value);
           registryKey.Close();
         }
         catch (Exception ex)
         {
-          Logging.LogError((ex != null ? ((object) ex).ToString() : (string) null) + "Exception while setting ignored update version number");
+          Logging.LogError(ex?.ToString() + "Exception while setting ignored update version number");
         }
       }
     }
@@ -167,7 +167,7 @@ namespace PerfTune.Models.SoftwareUpdate
     {
       // Stays true unless a newer manifest version is found, so a failed download still ends up as
       // UpToDate or Available, not CheckError.
-      bool flag = true;
+      bool upToDate = true;
       try
       {
         try
@@ -199,19 +199,19 @@ namespace PerfTune.Models.SoftwareUpdate
           UpdateManifest manifest;
           if (UpdateStorageManager.Instance.GetUpdateManifest(_platformId, out manifest) && otherVersion < manifest.Version)
           {
-            UpdateVersion = ((object) manifest.Version).ToString();
-            flag = false;
+            UpdateVersion = manifest.Version.ToString();
+            upToDate = false;
           }
         }
         catch (Exception ex)
         {
-          Log.LogWarning(string.Format("Error checking for update manifest: {0}", (object) ex));
+          Log.LogWarning(string.Format("Error checking for update manifest: {0}", ex));
           UpdateStatus = UpdateStatus.CheckError;
           return;
         }
 
         // This is skipped after an exception, so a CheckError status from the exception is kept.
-        if (flag)
+        if (upToDate)
         {
           SetUpToDateTime();
           UpdateStatus = UpdateStatus.UpToDate;
@@ -252,7 +252,7 @@ namespace PerfTune.Models.SoftwareUpdate
       }
       catch (Exception ex)
       {
-        Logging.LogError("Exception occurred setting up software update dialog: " + (ex != null ? ((object) ex).ToString() : (string) null));
+        Logging.LogError("Exception occurred setting up software update dialog: " + ex?.ToString());
       }
     }
 
@@ -267,11 +267,11 @@ namespace PerfTune.Models.SoftwareUpdate
       // Only URIs on this host whose path and query are at most 255 characters get launched.
       if (!new Uri(uri).Host.ToLower().Equals("downloadmirror.vendor.example"))
       {
-        Log.LogWarning("Release notes URL has invalid host name - {0}", (object) uri);
+        Log.LogWarning("Release notes URL has invalid host name - {0}", uri);
       }
       else if (new Uri(uri).PathAndQuery.Length > 255)
       {
-        Log.LogWarning("Release notes URL resource path too long - {0}", (object) uri);
+        Log.LogWarning("Release notes URL resource path too long - {0}", uri);
       }
       else
       {
@@ -281,7 +281,7 @@ namespace PerfTune.Models.SoftwareUpdate
         }
         catch (Exception ex)
         {
-          Logging.LogError((ex != null ? ((object) ex).ToString() : (string) null) + "Exception launching release notes process");
+          Logging.LogError(ex?.ToString() + "Exception launching release notes process");
         }
       }
     }
@@ -295,7 +295,7 @@ namespace PerfTune.Models.SoftwareUpdate
       }
       catch (Exception ex)
       {
-        Logging.LogError((ex != null ? ((object) ex).ToString() : (string) null) + "Exception launching download center process");
+        Logging.LogError(ex?.ToString() + "Exception launching download center process");
       }
     }
 
@@ -319,7 +319,7 @@ namespace PerfTune.Models.SoftwareUpdate
       }
       catch (Exception ex)
       {
-        Logging.LogError((ex != null ? ((object) ex).ToString() : (string) null) + "Exception while clearing ignored update version number");
+        Logging.LogError(ex?.ToString() + "Exception while clearing ignored update version number");
       }
     }
 
@@ -333,7 +333,7 @@ namespace PerfTune.Models.SoftwareUpdate
           registryKey = Registry.CurrentUser.CreateSubKey("SOFTWARE\\Intel\\XTUService");
         }
 
-        registryKey.SetValue("SWUDisplay", (object) "0");
+        registryKey.SetValue("SWUDisplay", "0");
         registryKey.Close();
         // During a manual check the status is left as it is so the dialog keeps showing its
         // result.
@@ -346,7 +346,7 @@ namespace PerfTune.Models.SoftwareUpdate
       }
       catch (Exception ex)
       {
-        Logging.LogError((ex != null ? ((object) ex).ToString() : (string) null) + "Exception while disabling software update");
+        Logging.LogError(ex?.ToString() + "Exception while disabling software update");
       }
     }
 
@@ -360,12 +360,12 @@ namespace PerfTune.Models.SoftwareUpdate
           registryKey = Registry.CurrentUser.CreateSubKey("SOFTWARE\\Intel\\XTUService");
         }
 
-        registryKey.SetValue("SWUDisplay", (object) "1");
+        registryKey.SetValue("SWUDisplay", "1");
         registryKey.Close();
       }
       catch (Exception ex)
       {
-        Logging.LogError((ex != null ? ((object) ex).ToString() : (string) null) + "Exception while enabling software update");
+        Logging.LogError(ex?.ToString() + "Exception while enabling software update");
       }
     }
 
@@ -381,12 +381,12 @@ namespace PerfTune.Models.SoftwareUpdate
 
         // Stored as local time in the current culture's format, and read back unparsed by
         // LastUpToDate.
-        registryKey.SetValue("SWUtoDate", (object) ((object) DateTime.Now).ToString());
+        registryKey.SetValue("SWUtoDate", DateTime.Now.ToString());
         registryKey.Close();
       }
       catch (Exception ex)
       {
-        Logging.LogError((ex != null ? ((object) ex).ToString() : (string) null) + "Exception while setting up to date time");
+        Logging.LogError(ex?.ToString() + "Exception while setting up to date time");
       }
     }
   }
