@@ -248,8 +248,7 @@ namespace PerfTune.Managers
       {
         // This setter only switches the SDK's battery watch on or off. It writes nothing, so the
         // getter's registry value is unaffected.
-        bool opt = value;
-        if (opt == true)
+        if (value == true)
         {
           appProfileLibrary.EnableBatteryLevelWatch();
         }
