@@ -26,9 +26,9 @@ namespace BravaRex.HardwareServices
             //  "byte 0" is the LSB of the value depending on multiplier.
             //  "byte 1" might exist and be the MSB.
             //  "byte 2" is the the minimum cycle AUTO value. The minimum it could ever be.
-            int result1 = PicosecondsToCycles(bytes.ElementAt(0), bytes.ElementAt(1), bytes.ElementAt(3), bytes.ElementAt(4));
-            int result2 = bytes.ElementAt(2) & 0xFF;
-            Value = Math.Max(result1, result2);
+            int cycles = PicosecondsToCycles(bytes.ElementAt(0), bytes.ElementAt(1), bytes.ElementAt(3), bytes.ElementAt(4));
+            int minimumCycles = bytes.ElementAt(2) & 0xFF;
+            Value = Math.Max(cycles, minimumCycles);
             this.BytesValue = bytes.ElementAt(1) << 8 | bytes.ElementAt(0);
         }
 
