@@ -363,8 +363,8 @@ namespace PerfTune.ViewModels
                     _guiState.UpdateState(HOTKEY_FIRST_TIMER, false);
                     if(!IsHotkeyPairingRunning)
                     {
-                        var result2 = inputManager.MessageBoxYesNo(messageBox, "Note", "You've added your first hotkey! Be aware that your hotkeys will not be active until you turn on Hotkey-Profile Pairing with the button below. Would you like to turn it on now?", "Yes", "No", false);
-                        var turnOn = result2.GetValueOrDefault();
+                        var answer = inputManager.MessageBoxYesNo(messageBox, "Note", "You've added your first hotkey! Be aware that your hotkeys will not be active until you turn on Hotkey-Profile Pairing with the button below. Would you like to turn it on now?", "Yes", "No", false);
+                        var turnOn = answer.GetValueOrDefault();
                         if (turnOn)
                         {
                             ExecuteToggleHotkeyProfilePairing();
@@ -394,8 +394,8 @@ namespace PerfTune.ViewModels
                 // a dialog closed without an answer (null), leaves both pairings as they are.
                 if (MidnightCanyonToggle)
                 {
-                    var result2 = inputManager.MessageBoxYesNo(messageBox, "Note", "Turning on Hotkey-Profile Pairing will disable App-Profile Pairing.", "Continue", "Cancel", false);
-                    result = result2.GetValueOrDefault();
+                    var answer = inputManager.MessageBoxYesNo(messageBox, "Note", "Turning on Hotkey-Profile Pairing will disable App-Profile Pairing.", "Continue", "Cancel", false);
+                    result = answer.GetValueOrDefault();
                 }
                 if (result)
                 {
