@@ -234,7 +234,7 @@ namespace Intel.Overclocking.SDK.ServiceInfo
 
         private bool Flag(string itemId)
         {
-            return bool.TryParse(Lookup(itemId), out bool flag) && flag;
+            return bool.TryParse(Lookup(itemId), out bool value) && value;
         }
     }
 }
