@@ -638,10 +638,10 @@ namespace BravaRex.XtuApplication
             Log.LogImportant("Application Persistence -> Received System Suspend Notification Complete");
         }
 
-        private bool IsInteger(decimal num)
+        private bool IsInteger(decimal value)
         {
             // For example, 45.5 gives false and 45 gives true.
-            return num.Equals(Math.Floor(num));
+            return value.Equals(Math.Floor(value));
         }
 
         private void RoundDownGranularRatios()
