@@ -7,14 +7,14 @@ namespace BravaRex.HardwareServices
 {
     class TimebaseCyclesMultibyteFieldConverter : TimebaseCyclesFieldConverter
     {
-        private byte _ubm;
+        private byte _upperByteMask;
         private int _maskStartIndex;
 
         public TimebaseCyclesMultibyteFieldConverter(decimal mtb, decimal ftb) : this(mtb, ftb, 0xFF, 0) { }
 
         public TimebaseCyclesMultibyteFieldConverter(decimal mtb, decimal ftb, byte upperByteMask, int maskStartIndex) : base(mtb, ftb)
         {
-            _ubm = upperByteMask;
+            _upperByteMask = upperByteMask;
             _maskStartIndex = maskStartIndex;
         }
 
@@ -26,7 +26,7 @@ namespace BravaRex.HardwareServices
            
             // Masks the second byte, shifts it down by the mask start index, then places it above
             // the first byte, e.g. 0x34 and 0x01 give 0x134.
-            int adjustedUpperByte = (bytes.ElementAt(0) | ((bytes.ElementAt(1) & _ubm) >> _maskStartIndex) << 8);
+            int adjustedUpperByte = (bytes.ElementAt(0) | ((bytes.ElementAt(1) & _upperByteMask) >> _maskStartIndex) << 8);
             Value = TimebaseToCycles(adjustedUpperByte, bytes.ElementAt(2), bytes.ElementAt(3));
         }
     }
