@@ -235,10 +235,10 @@ namespace XtuMetadata
                         }
 
                         // Missing or non-numeric text leaves CategoryOrder at 0.
-                        int val2 = 0;
-                        if (int.TryParse(categoryOrder, out val2))
+                        int order = 0;
+                        if (int.TryParse(categoryOrder, out order))
                         {
-                            knobItem.CategoryOrder = val2;
+                            knobItem.CategoryOrder = order;
                         }
 
                         // Update the knob
