@@ -287,10 +287,10 @@ namespace PerfTune.ViewModels
                     profile.IsSelected = true;
 
                     //Find profile model
-                    ProfileItemViewModel p2 = Profiles.FirstOrDefault(n => n.Id == id);
-                    if (p2 != null)
+                    ProfileItemViewModel matchingProfile = Profiles.FirstOrDefault(n => n.Id == id);
+                    if (matchingProfile != null)
                     {
-                        profile = p2;
+                        profile = matchingProfile;
                         //Notify profile name.
                         SelectedProfileName?.Invoke(profile.DisplayName);
                         // HWBotEnabled is true only for this exact benchmark label; any other
