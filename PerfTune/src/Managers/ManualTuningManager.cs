@@ -1550,10 +1550,10 @@ namespace PerfTune.Managers
 							// <= test and is dropped. A grid value above every default makes ~idx
 							// equal the count and throws, which is caught below.
 							int idx = defaultPossibleValuesList.BinarySearch(item);
-							decimal value1 = (idx < 0) ? defaultPossibleValuesList[~idx] : defaultPossibleValuesList[idx];
-							if (value1 <= item)
+							decimal hardwareValue = (idx < 0) ? defaultPossibleValuesList[~idx] : defaultPossibleValuesList[idx];
+							if (hardwareValue <= item)
 							{
-								filteredChangeList.Add(value1);
+								filteredChangeList.Add(hardwareValue);
 							}
 						}
 					}
