@@ -55,15 +55,15 @@ namespace PerfTune.Managers
         {
             // The ".db" path and the ".xml" path are passed to the base in the opposite order from
             // how they are declared here.
-            String monitorSettingsFilename = Path.Combine(FileSystemCommon.XtuDataDirectory, "MonitorSettings.db");
-            String databaseFilename = Path.Combine(FileSystemCommon.XtuDataDirectory, "MonitorSettings.xml");
+            String databasePath = Path.Combine(FileSystemCommon.XtuDataDirectory, "MonitorSettings.db");
+            String xmlPath = Path.Combine(FileSystemCommon.XtuDataDirectory, "MonitorSettings.xml");
 
             //call to get settings to populate into the database
             try
             {
                 // A failed initialization is only logged, so the object still exists and later
                 // reads and writes go through their own try blocks.
-                base.InitializeSettings(databaseFilename, monitorSettingsFilename, _xsdMarkup, _initialMonitorSettings, _databaseSchemaVersion);
+                base.InitializeSettings(xmlPath, databasePath, _xsdMarkup, _initialMonitorSettings, _databaseSchemaVersion);
             }
             catch (Exception ex)
             {
