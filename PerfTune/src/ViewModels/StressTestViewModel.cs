@@ -595,29 +595,29 @@ namespace PerfTune.ViewModels
                 var elapsed = TimeSpan.FromMilliseconds(stopWatch.ElapsedMilliseconds);
                 StressTestItemViewModel test = AvailableTests.FirstOrDefault(p => p.Id == ActiveTestId);
                 TimeSpan fullDuration = new TimeSpan(0, 0, test.TestDuration);
-                // Despite its name this is the remaining time; it is clamped at zero below once
-                // the elapsed time passes the duration.
-                TimeSpan elapsedTime = fullDuration - elapsed;
-                if (elapsedTime.Ticks < 0)
+                // The remaining time is clamped at zero below once the elapsed time passes the
+                // duration.
+                TimeSpan remainingTime = fullDuration - elapsed;
+                if (remainingTime.Ticks < 0)
                 {
-                    elapsedTime = new TimeSpan(0, 0, 0, 0);
+                    remainingTime = new TimeSpan(0, 0, 0, 0);
                 }
 
-                RemainingTestTimeDisplay = CreateTimeString(elapsedTime);
+                RemainingTestTimeDisplay = CreateTimeString(remainingTime);
 
                 if (ActiveTests.Count > 0)
                 {
                     // Sums the duration of every available test, selected or not, as the basis for
                     // the total remaining time.
-                    int remainingDuration = AvailableTests.Sum(p => p.TestDuration);
-                    TimeSpan totalduration = new TimeSpan(0, 0, remainingDuration);
-                    TimeSpan totalTimeElapsed = totalduration - elapsed;
-                    if (totalTimeElapsed.Ticks < 0)
+                    int totalDurationSeconds = AvailableTests.Sum(p => p.TestDuration);
+                    TimeSpan totalduration = new TimeSpan(0, 0, totalDurationSeconds);
+                    TimeSpan totalTimeRemaining = totalduration - elapsed;
+                    if (totalTimeRemaining.Ticks < 0)
                     {
-                        totalTimeElapsed = new TimeSpan(0, 0, 0);
+                        totalTimeRemaining = new TimeSpan(0, 0, 0);
                     }
 
-                    TotalTestTimeDisplay = CreateTimeString(totalTimeElapsed);
+                    TotalTestTimeDisplay = CreateTimeString(totalTimeRemaining);
                 }
 
                 if (ActiveTests.Count == 0)
