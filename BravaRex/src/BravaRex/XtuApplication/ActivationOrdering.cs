@@ -234,8 +234,8 @@ namespace BravaRex.XtuApplication
             }
             // Now sort and put everything in order
 
-            var nonGlobalDecreasing = new List<ProposableTuningControl>();
-            var nonGlobalIncreasing = new List<ProposableTuningControl>();
+            var threshold1Changes = new List<ProposableTuningControl>();
+            var threshold2Changes = new List<ProposableTuningControl>();
 
             // Sorting TVB temperatures
             foreach (var currentProp in nonGlobalChanges)
@@ -245,27 +245,26 @@ namespace BravaRex.XtuApplication
                 var containsAll = threshold1AllIds.Contains(currentProp.ControlId);
                 if (containsAll)
                 {
-                    nonGlobalDecreasing.Add(currentProp);
+                    threshold1Changes.Add(currentProp);
                     continue;
                 }
 
                 containsAll = threshold2AllIds.Contains(currentProp.ControlId);
                 if (containsAll)
                 {
-                    nonGlobalIncreasing.Add(currentProp);
+                    threshold2Changes.Add(currentProp);
                 }
             }
 
             IEnumerable<ProposableTuningControl> sortedList;
-            // Lists are named for their use in the decreasing case: threshold 1 controls first
-            // when it drops, threshold 2 first otherwise.
+            // Threshold 1 controls go first when it drops, threshold 2 controls first otherwise.
             if (thresholdOneDecreasing)
             {
-                sortedList = nonGlobalDecreasing.Concat(nonGlobalIncreasing);
+                sortedList = threshold1Changes.Concat(threshold2Changes);
             }
             else
             {
-                sortedList = nonGlobalIncreasing.Concat(nonGlobalDecreasing);
+                sortedList = threshold2Changes.Concat(threshold1Changes);
             }
 
             return sortedList;
