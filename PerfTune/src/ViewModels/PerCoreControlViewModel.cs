@@ -134,7 +134,7 @@ namespace PerfTune.ViewModels
             else if (numItems <= 64)
                 size = CoreTileProperties.CoreTileSize.Medium;
 
-            List<List<CoreViewModel>> cores1 = new List<List<CoreViewModel>>();
+            List<List<CoreViewModel>> coreRows = new List<List<CoreViewModel>>();
             int i = 0;
             // Fills row by row, so the last row can be short or empty. One core gets 2 rows by 1
             // column, leaving the second row empty. The counter i numbers cores within this type
@@ -151,10 +151,10 @@ namespace PerfTune.ViewModels
                         i++;
                     }
                 }
-                cores1.Add(rowCores);
+                coreRows.Add(rowCores);
             }
 
-            Cores = cores1;
+            Cores = coreRows;
 
             foreach (CoreViewModel core in Cores.SelectMany(x => x))
             {
