@@ -105,17 +105,17 @@ namespace PerfTune
                             return;
                         }
 
-                        var Categories = from c in xmlDocument.Descendants("Topic")
-                                         select c;
+                        var topics = from c in xmlDocument.Descendants("Topic")
+                                     select c;
 
-                        foreach (var cat in Categories)
+                        foreach (var topic in topics)
                         {
-                            var twid = (string)cat.Attribute("Id");
-                            var thelp = (string)cat.Attribute("Page");
+                            var topicId = (string)topic.Attribute("Id");
+                            var pageName = (string)topic.Attribute("Page");
 
                             // A duplicate or missing Id makes Add throw. The catch below then
                             // stops at that topic and keeps the ones already added.
-                            this.topicMapping.Add(twid, thelp);
+                            this.topicMapping.Add(topicId, pageName);
                         }
                     }
                     catch (Exception ex)
