@@ -197,7 +197,7 @@ namespace BravaRex.Core.Client.AutoTuning
         /// <summary>
         /// Event fired when state changed
         /// </summary>
-        public event AutoTuneStateHandler OnStateChanged = (param0, param1) => 
+        public event AutoTuneStateHandler OnStateChanged = (state, stressState) => 
         {
             return; 
         };
