@@ -157,8 +157,8 @@ namespace PerfTune.ViewModels
                 {
                     // The enable state follows the proposed value, not the active one, so the TVB
                     // controls are enabled as soon as a change is proposed, before it is applied.
-                    TuningValue active = _tvbControl.ProposedValue;
-                    this.IsTvbEnabled = active.Value.Equals(1);
+                    TuningValue proposed = _tvbControl.ProposedValue;
+                    this.IsTvbEnabled = proposed.Value.Equals(1);
                     _tvbControl.OnUpdateValues += OnTvbUpdate;
                 }
             }
