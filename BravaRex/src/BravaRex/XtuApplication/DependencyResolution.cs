@@ -1158,8 +1158,8 @@ namespace BravaRex.XtuApplication
             IEnumerable<decimal> activeCoreRatioValues = tuningState.Where(tc => ControlIdHelper.CoreMaxTurboRatio.Contains(((BravaRex.Common.TuningControlData)tc).ControlId)).Select(tc => tc.Proposed);
             if (activeCoreRatioValues.Count() > 0)
             {
-                decimal highestProposedRatio = activeCoreRatioValues.Min();
-                newProposals[0xD0000005] = highestProposedRatio;
+                decimal lowestProposedRatio = activeCoreRatioValues.Min();
+                newProposals[0xD0000005] = lowestProposedRatio;
 
                 ApplyDependencyResolution(tuningState, tuningProposal.Select(x => x.ControlId), newProposals);
             }
@@ -1176,8 +1176,8 @@ namespace BravaRex.XtuApplication
             IEnumerable<decimal> activeCoreRatioValues = tuningState.Where(tc => ControlIdHelper.EfficientCoreMaxTurboRatio.Contains(((BravaRex.Common.TuningControlData)tc).ControlId)).Select(tc => tc.Proposed);
             if (activeCoreRatioValues.Count() > 0)
             {
-                decimal highestProposedRatio = activeCoreRatioValues.Min();
-                newProposals[0xD0000006] = highestProposedRatio;
+                decimal lowestProposedRatio = activeCoreRatioValues.Min();
+                newProposals[0xD0000006] = lowestProposedRatio;
 
                 ApplyDependencyResolution(tuningState, tuningProposal.Select(x => x.ControlId), newProposals);
             }
