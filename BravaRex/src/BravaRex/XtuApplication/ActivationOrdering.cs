@@ -57,7 +57,7 @@ namespace BravaRex.XtuApplication
             var coreVoltageOverrideControls = from v in sortChanges where ControlIdHelper.IsPerCoreVoltageOverrideControl(v.ControlId) select v;
             var coreVoltageAdaptiveOffsetControls = from v in sortChanges where ControlIdHelper.IsPerCoreVoltageOffsetControl(v.ControlId) select v;
 
-            var psysDroopControls = from v in sortChanges where v.ControlId == 10011u select v;
+            var psysDroopControls = from v in sortChanges where v.ControlId == ControlIdHelper.MemoryPointSelector select v;
             var msrPointTimingControls = from v in sortChanges where ControlIdHelper.IsMemoryPointTimingControl(v.ControlId) select v;
 
             var tvbChanges = SortTvbChangesToBeLegal(from v in sortChanges where ControlIdHelper.IsTvbControl(v.ControlId) select v, existingControls);
@@ -71,7 +71,7 @@ namespace BravaRex.XtuApplication
                     && !ControlIdHelper.IsPerCoreVoltageOverrideControl(v.ControlId)
                     && !ControlIdHelper.IsPerCoreVoltageOffsetControl(v.ControlId)
                     && !ControlIdHelper.IsTvbControl(v.ControlId)
-                    && v.ControlId != 10011u
+                    && v.ControlId != ControlIdHelper.MemoryPointSelector
                     && !ControlIdHelper.IsMemoryPointTimingControl(v.ControlId)
                 select v;
 
@@ -131,12 +131,12 @@ namespace BravaRex.XtuApplication
         {
             // Control 250 is pulled out of the list so it is placed only by the checks below,
             // never by the threshold sorting.
-            var tvbActivate = tvbChanges.FirstOrDefault(x => x.ControlId == 250u);
+            var tvbActivate = tvbChanges.FirstOrDefault(x => x.ControlId == ControlIdHelper.EnhancedTVB);
 
             IEnumerable<ProposableTuningControl> nonTvbActivateControls = tvbChanges;
             if (tvbActivate != null)
             {
-                nonTvbActivateControls = tvbChanges.Where(x => x.ControlId != 250u).ToList();
+                nonTvbActivateControls = tvbChanges.Where(x => x.ControlId != ControlIdHelper.EnhancedTVB).ToList();
             }
 
             // Order Threshold 1
