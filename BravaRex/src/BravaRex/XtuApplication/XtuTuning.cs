@@ -462,14 +462,14 @@ namespace BravaRex.XtuApplication
             var targetCpuPowerLimit = Enumerable.FirstOrDefault(this.tuningAggregator.TuningControls, v => v.ControlId == 49u);
             // This control's enabled state follows whether the other control's active value equals
             // 1, but only if that other control exists.
-            if (control.ControlId == 47u && targetCpuPowerLimit != null)
+            if (control.ControlId == BravaRex.Common.ControlIdHelper.Platform2Limit && targetCpuPowerLimit != null)
             {
                 return targetCpuPowerLimit.Active.Equals(1);
             }
 
             // With under-volt protection on, this control is disabled while its paired target
             // control is active at the zero value.
-            if (control.ControlId == 76u && platformInfo.IsUnderVoltProtectionEnabled)
+            if (control.ControlId == BravaRex.Common.ControlIdHelper.RingRatioLimit && platformInfo.IsUnderVoltProtectionEnabled)
             {
                 var acUnderVoltTarget = Enumerable.FirstOrDefault(this.tuningAggregator.TuningControls, v => v.ControlId == 77u);
                 if (acUnderVoltTarget != null && acUnderVoltTarget.Active.Equals(IntelOverclockingSDK.Common.Constants.TuningControlZeroValue))
