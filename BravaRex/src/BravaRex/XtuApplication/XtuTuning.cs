@@ -1512,15 +1512,15 @@ namespace BravaRex.XtuApplication
                 // below 4 always count as SpeedOptimizer.
                 switch (manifestReord.EntryVersion)
                 {
-                    case 1:
-                    case 2:
+                    case ISOUpdateRecordVersion.V1:
+                    case ISOUpdateRecordVersion.V2:
                     {
                         IISOUpdateRecord1 updateRecord1 = (IISOUpdateRecord1)manifestReord;
                         UpdateISOTableEntryFromRecord1(updateRecord1, ref isoTableEntry);
                         break;
                     }
 
-                    case 3:
+                    case ISOUpdateRecordVersion.V3:
                     {
                         IISOUpdateRecord3 updateRecord3 = (IISOUpdateRecord3)manifestReord;
                         UpdateISOTableEntryFromRecord1(updateRecord3, ref isoTableEntry);
@@ -1528,7 +1528,7 @@ namespace BravaRex.XtuApplication
                         break;
                     }
 
-                    case 4:
+                    case ISOUpdateRecordVersion.V4:
                     {
                         IISOUpdateRecord4 updateRecord4 = (IISOUpdateRecord4)manifestReord;
                         UpdateISOTableEntryFromRecord1(updateRecord4, ref isoTableEntry);
@@ -1537,7 +1537,7 @@ namespace BravaRex.XtuApplication
                         break;
                     }
 
-                    case 5:
+                    case ISOUpdateRecordVersion.V5:
                     {
                         IISOUpdateRecord5 updateRecord5 = (IISOUpdateRecord5)manifestReord;
                         UpdateISOTableEntryFromRecord1(updateRecord5, ref isoTableEntry);
