@@ -1863,7 +1863,7 @@ namespace BravaRex.XtuApplication
                             proposeList.Add(new TuningProposal() { ControlId = BravaRex.Common.ControlIdHelper.EnhancedTVB, ProposedValue = 1M });
                         }
 
-                        // ISO-17023 Support of hyper-e control(s)
+                        // Support of hyper-e control(s)
                         TuningProposal proposedEcoreControl = default(TuningProposal);
                         var hyperEControlBitState = GetMailBoxActiveValue(BravaRex.Common.ControlIdHelper.OCMailboxBitCrossClusterControl);
                         // E-core targets need the mailbox bit to be nonzero, a defined target and
@@ -1884,10 +1884,8 @@ namespace BravaRex.XtuApplication
                             }
                         }
 
-                        // Below are listed different scenarios for 177005-NEX hyper-p control
-                        // ISO-15943 & NEX-177005 Support of Hyper-P control(s)
-                        // Please refer Dev - Core Tuning and Algorithm.xlsm and Marketing Requirement Document-1086
-                        // for current ISO-17006 Fused per core ratios, favored core ratios, per-core TVB ratios and target-core TVB ratio.
+                        // Below are listed different scenarios for hyper-p control
+                        // Support of Hyper-P control(s)
                         if (entry.ActivePCoreTargetSet != null && entry.ActivePCoreTargetSet.Any())
                         {
                             for (int iter = 0; iter < entry.ActivePCoreTargetSet.Count() && iter < platformInfo.NumPhysicalPCores; iter++)
