@@ -396,7 +396,7 @@ namespace BravaRex.XtuApplication
 
                     if(isEnabled == false && control.Proposed.Equals(control.Active) == false)
                     {
-                        if (control.Proposed.Equals(control.Default) == false && (control.ControlId == 0x4C || control.ControlId == 0x3B))
+                        if (control.Proposed.Equals(control.Default) == false && (control.ControlId == ControlIdHelper.RingRatioLimit || control.ControlId == 0x3B))
                         {
                             Log.LogInformation(String.Format("Dependency Proposal Accepted: {0} P:{1}->{2}",
                                 ControlIdHelper.ControlIdToControlName(control.ControlId), control.Proposed,
@@ -772,7 +772,7 @@ namespace BravaRex.XtuApplication
 
             // A missing proposal comes back with ControlId 0, so these flags only test presence.
             bool changedPackageMode = tuningProposal.FirstOrDefault(x => x.ControlId == 0x58).ControlId != 0;
-            bool changedPackageOffset = tuningProposal.FirstOrDefault(x => x.ControlId == 0x22).ControlId != 0;
+            bool changedPackageOffset = tuningProposal.FirstOrDefault(x => x.ControlId == ControlIdHelper.CoreVoltageOffset).ControlId != 0;
             bool changedPackageOverride = tuningProposal.FirstOrDefault(x => x.ControlId == 0x02).ControlId != 0;
 
             bool anyConstantsChanged = changedPackageMode || changedPackageOffset || changedPackageOverride;
@@ -786,9 +786,9 @@ namespace BravaRex.XtuApplication
 
             var myProposals = new Dictionary<uint, decimal>();
 
-            // 88, 34 and 2 are the same ids as 0x58, 0x22 and 0x02 checked above.
+            // 88 and 2 are the same ids as 0x58 and 0x02 checked above.
             var packageVoltageMode = tuningState.FirstOrDefault(x => ((BravaRex.Common.TuningControlData)x).ControlId == 88);
-            var packageVoltageOffset = tuningState.FirstOrDefault(x => ((BravaRex.Common.TuningControlData)x).ControlId == 34);
+            var packageVoltageOffset = tuningState.FirstOrDefault(x => ((BravaRex.Common.TuningControlData)x).ControlId == ControlIdHelper.CoreVoltageOffset);
             var packageVoltageOverride = tuningState.FirstOrDefault(x => ((BravaRex.Common.TuningControlData)x).ControlId == 2);
 
 
@@ -925,7 +925,7 @@ namespace BravaRex.XtuApplication
             ProposePackageFromPerCoreVoltageControls(ControlIdHelper.ProcessorCoreVoltageMode.Concat(ControlIdHelper.EfficientCoreVoltageModes), 88, tuningState, relevantProposals, myProposals);
 
 
-            ProposePackageFromPerCoreVoltageControls(ControlIdHelper.ProcessorCoreVoltageOffset.Concat(ControlIdHelper.EfficientCoreVoltageOffsets), 34, tuningState, relevantProposals, myProposals);
+            ProposePackageFromPerCoreVoltageControls(ControlIdHelper.ProcessorCoreVoltageOffset.Concat(ControlIdHelper.EfficientCoreVoltageOffsets), ControlIdHelper.CoreVoltageOffset, tuningState, relevantProposals, myProposals);
 
 
             ProposePackageFromPerCoreVoltageControls(ControlIdHelper.ProcessorCoreVoltageOverride.Concat(ControlIdHelper.EfficientCoreVoltageOverrides), 2, tuningState, relevantProposals, myProposals);
@@ -1011,7 +1011,7 @@ namespace BravaRex.XtuApplication
                 {
                     decimal newProposal;
                     // Example: a shared per-core offset of -0.050 becomes -50 for id 34.
-                    if (((BravaRex.Common.TuningControlData)packageControl).ControlId == 34 && myProposal < (decimal)Constants.TuningControlDisabledValue)
+                    if (((BravaRex.Common.TuningControlData)packageControl).ControlId == ControlIdHelper.CoreVoltageOffset && myProposal < (decimal)Constants.TuningControlDisabledValue)
                     {
                         //convert v to mv
                         newProposal = myProposal * 1000;
@@ -1193,7 +1193,7 @@ namespace BravaRex.XtuApplication
             List<uint> tvbDependent = ControlIdHelper.CoreMaxTurboRatio.Concat(ControlIdHelper.EfficientCoreMaxTurboRatio).Concat(ControlIdHelper.ProcessorCoreRatioLimit).Concat(ControlIdHelper.EfficientCoreRatioLimits).ToList();
             foreach (TuningProposal proposal in tuningProposal)
             {
-                if (proposal.ControlId == 0x4C)
+                if (proposal.ControlId == ControlIdHelper.RingRatioLimit)
                 {
                     var configTdp = tuningState.FirstOrDefault(v => ((BravaRex.Common.TuningControlData)v).ControlId == 0x2710);
                     if ((configTdp != null) && (((BravaRex.Common.TuningControlData)configTdp).ControlId != 0))
@@ -1363,7 +1363,7 @@ namespace BravaRex.XtuApplication
 
         static internal void CacheRatioUVP(IEnumerable<ProposableTuningControl> tuningState, IEnumerable<TuningProposal> tuningProposal, IPlatformInformation platformInfo, IOcMailboxAccess mailboxReader)
         {
-            RatioUVPHelper(0x4C, 0x4D, tuningState, tuningProposal, platformInfo);
+            RatioUVPHelper(ControlIdHelper.RingRatioLimit, 0x4D, tuningState, tuningProposal, platformInfo);
         }
 
         /// <summary>
@@ -1375,16 +1375,16 @@ namespace BravaRex.XtuApplication
         /// </summary>
         static internal void PowerLimit1LessThanPowerLimit2(IEnumerable<ProposableTuningControl> tuningState, IEnumerable<TuningProposal> tuningProposal, IPlatformInformation platformInfo, IOcMailboxAccess mailboxReader)
         {
-            if (tuningProposal.Contains(v => v.ControlId == 47) || tuningProposal.Contains(v => v.ControlId == 48) || tuningProposal.Contains(v => v.ControlId == 49))
+            if (tuningProposal.Contains(v => v.ControlId == ControlIdHelper.Platform2Limit) || tuningProposal.Contains(v => v.ControlId == ControlIdHelper.Platform1Limit) || tuningProposal.Contains(v => v.ControlId == 49))
             {
-                ProposableTuningControl packageShortPowerLimit = tuningState.FirstOrDefault(v => ((BravaRex.Common.TuningControlData)v).ControlId == 47);
-                ProposableTuningControl packageExtendedPowerLimit = tuningState.FirstOrDefault(v => ((BravaRex.Common.TuningControlData)v).ControlId == 48);
+                ProposableTuningControl packageShortPowerLimit = tuningState.FirstOrDefault(v => ((BravaRex.Common.TuningControlData)v).ControlId == ControlIdHelper.Platform2Limit);
+                ProposableTuningControl packageExtendedPowerLimit = tuningState.FirstOrDefault(v => ((BravaRex.Common.TuningControlData)v).ControlId == ControlIdHelper.Platform1Limit);
 
                 if (packageShortPowerLimit != null && packageExtendedPowerLimit != null && packageShortPowerLimit.Proposed < packageExtendedPowerLimit.Proposed)
                 {
                     //if proposing PL1 directly, set PL2, otherwise (for PL2 or TDP_SHORT) set PL1
 
-                    if(tuningProposal.Contains( v => v.ControlId == 47) && packageShortPowerLimit.Enabled)
+                    if(tuningProposal.Contains( v => v.ControlId == ControlIdHelper.Platform2Limit) && packageShortPowerLimit.Enabled)
                     {
                         decimal updatedPL2 = packageExtendedPowerLimit.SupportedValues.Where(v => v <= packageShortPowerLimit.Proposed).Max();
                         AdjustProposal(packageExtendedPowerLimit, updatedPL2);
@@ -1409,11 +1409,11 @@ namespace BravaRex.XtuApplication
             {
                 if (configTdp.Proposed.Equals(DisabledValue))
                 {
-                    SetEnabledDefault(tuningState, new uint[] { 47 }, false);
+                    SetEnabledDefault(tuningState, new uint[] { ControlIdHelper.Platform2Limit }, false);
                 }
                 else
                 {
-                    EnableControl(tuningState, new uint[] { 47 }, true);
+                    EnableControl(tuningState, new uint[] { ControlIdHelper.Platform2Limit }, true);
                 }
             }
         }
@@ -1513,7 +1513,7 @@ namespace BravaRex.XtuApplication
         /// </summary>
         static internal void OCTVBTemperatureAndEnabledDependencies(IEnumerable<ProposableTuningControl> tuningState, IEnumerable<TuningProposal> tuningProposal, IPlatformInformation platformInfo, IOcMailboxAccess mailboxReader)
         {
-            var tvbActivationRatioOffsetValue = tuningState.FirstOrDefault(v => ((BravaRex.Common.TuningControlData)v).ControlId == 0xFA);
+            var tvbActivationRatioOffsetValue = tuningState.FirstOrDefault(v => ((BravaRex.Common.TuningControlData)v).ControlId == ControlIdHelper.EnhancedTVB);
             if ((tvbActivationRatioOffsetValue != null) && (((BravaRex.Common.TuningControlData)tvbActivationRatioOffsetValue).ControlId != 0))
             {
                 EnableControl(tvbActivationRatioOffsetValue, platformInfo.OverclockingIsEnabled);
