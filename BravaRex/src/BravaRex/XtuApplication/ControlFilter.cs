@@ -249,7 +249,7 @@ namespace BravaRex.XtuApplication
         /// <param name="core1Ratio">The core 1 ratio read back from OC SDK.</param>
         private static void EnforceMaximumRingRatioValue(List<TuningControlData> filteredList, TuningControlData core1Ratio)
         {
-            TuningControlData ringRatio = filteredList.FirstOrDefault(v => v.ControlId == 76u);
+            TuningControlData ringRatio = filteredList.FirstOrDefault(v => v.ControlId == ControlIdHelper.RingRatioLimit);
             if (ringRatio != null)
             {
                 List<decimal> updatedRingRatioSupportedValuesList = ringRatio.SupportedValues.ToList();
