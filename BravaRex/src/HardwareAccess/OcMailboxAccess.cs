@@ -232,7 +232,7 @@ namespace BravaRex.HardwareAccess
         public uint GetVrAddress(uint iccMaxControl)
         {
             uint[] vrFields = { 0x3E, 0x3B, 0x3C, 0x3D, 0x3F };
-            uint index = iccMaxControl - 102;
+            uint index = iccMaxControl - ControlIdHelper.CPUMaximumCurrentLimit;
             return index < vrFields.Length ? ReadMailboxValue(vrFields[index]) & 1 : 0;
         }
 
