@@ -538,7 +538,7 @@ namespace BravaRex.XtuApplication
 
                     var info = _cpuidInfoAccess.GetCpuidInfo(0, CpuIdLeaf.Leaf01, 0);
                     var mailboxAccess = IoC.Resolve<IOcMailboxAccess>();
-                    dict["NumMemoryChannels"] = mailboxAccess.ReadMailboxValue(185, true).ToString();
+                    dict["NumMemoryChannels"] = mailboxAccess.ReadMailboxValue(OcMailboxAccess.NumMemoryChannels, true).ToString();
                     // These four flags are written as bool.TrueString or bool.FalseString
                     // ("True"/"False"), the same text bool.ToString gives elsewhere in the map.
                     dict["ProcessorIsHybrid"] = _platformInfo.IsHybridArchitecture ? bool.TrueString : bool.FalseString;
