@@ -535,7 +535,7 @@ namespace Intel.Overclocking.SDK.UpdateProcessing
 
                             switch (EntryVersion)
                             {
-                                case 1:
+                                case ISOUpdateRecordVersion.V1:
                                     var update1Record = new ISOUpdateRecord1();
                                     update1Record.EntryVersion = (uint)EntryVersion;
                                     update1Record.Timestamp = this.ParseDate(platformBlock.Attribute("Date"));
@@ -609,7 +609,7 @@ namespace Intel.Overclocking.SDK.UpdateProcessing
                                 // Versions 2 to 4 use the single-letter attribute names; each
                                 // higher version reads the lower versions' attributes and then
                                 // adds its own.
-                                case 2:
+                                case ISOUpdateRecordVersion.V2:
                                     update1Record = new ISOUpdateRecord1();
                                     parseResult = this.UpdateRecordValuesVersion2(platformBlock, EntryVersion, update1Record);
                                     if (parseResult && update1Record != null)
@@ -622,7 +622,7 @@ namespace Intel.Overclocking.SDK.UpdateProcessing
                                     };
                                     break;
 
-                                case 3:
+                                case ISOUpdateRecordVersion.V3:
                                     var update3Record = new ISOUpdateRecord3();
                                     parseResult = this.UpdateRecordValuesVersion2(platformBlock, EntryVersion, update3Record);
                                     // The version 3 step always returns true, so only the version
@@ -638,7 +638,7 @@ namespace Intel.Overclocking.SDK.UpdateProcessing
                                     };
                                     break;
 
-                                case 4:
+                                case ISOUpdateRecordVersion.V4:
                                     var update4Record = new ISOUpdateRecord4();
                                     parseResult = this.UpdateRecordValuesVersion2(platformBlock, EntryVersion, update4Record);
                                     parseResult &= this.UpdateRecordValuesVersion3(platformBlock, update4Record);
@@ -653,7 +653,7 @@ namespace Intel.Overclocking.SDK.UpdateProcessing
                                     };
                                     break;
 
-                                case 5:
+                                case ISOUpdateRecordVersion.V5:
                                     var update5Record = new ISOUpdateRecord5();
                                     parseResult = this.UpdateRecordValuesVersion2(platformBlock, EntryVersion, update5Record);
                                     parseResult &= this.UpdateRecordValuesVersion3(platformBlock, update5Record);
