@@ -265,7 +265,7 @@ namespace BravaRex.Core.Client.AutoTuning
                 case "ReferenceClock": 
                     {
                         // The reference clock uses control id 1 directly.
-                        idToModify = 1;
+                        idToModify = (uint)TuningControls.BclkFrequency;
                     }
 
                     break;
