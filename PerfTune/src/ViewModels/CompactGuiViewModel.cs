@@ -521,8 +521,8 @@ namespace PerfTune.ViewModels
 
         private void SetupMonitors()
         {
-            BasicMonitor tempMonitor = _monitorManager.GetMonitorById(3u.ToString());
-            BasicMonitor powerLimitMonitor = _monitorManager.GetMonitorById(22u.ToString());
+            BasicMonitor tempMonitor = _monitorManager.GetMonitorById(MonitorIdHelper.ThermalThrottling.ToString());
+            BasicMonitor powerLimitMonitor = _monitorManager.GetMonitorById(MonitorIdHelper.PowerLimitThrottling.ToString());
 
             // The frequency gauge maximum defaults to 3. When the ratio control exists, the
             // maximum is the ratio's active value times 0.1, so a ratio of 50 gives 5. It is
