@@ -152,7 +152,7 @@ namespace PerfTune.ViewModels
                 // The global TVB control is looked up only when this core has a first TVB
                 // temperature control. Without it, IsTvbEnabled stays false and the TVB controls
                 // never receive a GlobalEnable value.
-                _tvbControl = mtmControls.Where(x => x.Id == ((uint)250).ToString()).FirstOrDefault();
+                _tvbControl = mtmControls.Where(x => x.Id == ControlIdHelper.EnhancedTVB.ToString()).FirstOrDefault();
                 if(_tvbControl != null)
                 {
                     // The enable state follows the proposed value, not the active one, so the TVB
