@@ -48,7 +48,7 @@ namespace PerfTune.ViewModels.ManualTuning
             List<TuningControl> sagvTimingControls = tuningManager.GetRealTimeMemoryControls();
             // Control 10011 selects the active point; without it the selector stays collapsed but
             // the timing lists are still built.
-            TuningControl sagvPointControlForPointSelect = tuningManager.GetControls().FirstOrDefault(c => c.Id == 10011u.ToString());
+            TuningControl sagvPointControlForPointSelect = tuningManager.GetControls().FirstOrDefault(c => c.Id == ControlIdHelper.MemoryPointSelector.ToString());
             if (sagvPointControlForPointSelect != null)
             {
                 sagvPointControlForPointSelect.OnUpdateValues += OnSagvPointUpdate;
