@@ -22,7 +22,7 @@ namespace PerfTune.ViewModels
         /// Control IDs are kept as invariant-culture strings to match TuningControl.Id lookups.
         /// </summary>
         private readonly string processorRatioControlId = 3489660933u.ToString(CultureInfo.InvariantCulture);
-        private readonly string cacheRatioControlId = 76u.ToString(CultureInfo.InvariantCulture);
+        private readonly string cacheRatioControlId = ControlIdHelper.RingRatioLimit.ToString(CultureInfo.InvariantCulture);
         private readonly string baseClockContolId = 1u.ToString(CultureInfo.InvariantCulture);
         private readonly string efficientRatioControlId = 3489660934u.ToString(CultureInfo.InvariantCulture);
         private TuningControl ratioTuningControl = new TuningControl();
