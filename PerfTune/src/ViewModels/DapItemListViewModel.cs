@@ -121,7 +121,7 @@ namespace PerfTune.ViewModels
                             curControl.Id == 32005u.ToString() ||
                             curControl.Id == 3489660933u.ToString() ||
                             curControl.Id == 3489660934u.ToString() ||
-                            curControl.Id == 76u.ToString())
+                            curControl.Id == BravaRex.Common.ControlIdHelper.RingRatioLimit.ToString())
                         {
                             controlList.Add(curControl);
                         }
