@@ -925,7 +925,7 @@ namespace PerfTune.Managers
 				}
 				// These ids are skipped here. The client block below looks them up in
 				// tuningControls, so on that path they are found only if another step adds them.
-				if (curControl.Id == 0x22.ToString() //Core Voltage control is controlled by control 0x22 which has 0 possible values
+				if (curControl.Id == ControlIdHelper.CoreVoltageOffset.ToString() //Core Voltage control is controlled by control 0x22 which has 0 possible values
 					|| curControl.Id == 0x02.ToString()
 					|| curControl.Id == 0x58.ToString())
 				{
@@ -967,7 +967,7 @@ namespace PerfTune.Managers
 				var coreRatioVf = tuningControls.Where(p => p.PrimaryCategory == "VFPointVoltageOffset" && p.SubCategory1 == "Ratio");
 				var singleCoreRatio = tuningControls.FirstOrDefault(p => p.Id == 0x58.ToString()); // Single core ratio control being disabled.
 				var p1EffectiveFreqRatio = tuningControls.FirstOrDefault(p => p.Id == 0x02.ToString());
-				var coreLevelRatios = tuningControls.FirstOrDefault(p => p.Id == 0x22.ToString());
+				var coreLevelRatios = tuningControls.FirstOrDefault(p => p.Id == ControlIdHelper.CoreVoltageOffset.ToString());
 
 				var coreVoltageOffsetIdBase = BravaRex.Common.ControlIdHelper.CoreVFPointVoltageOffset[0];
 				var cacheVoltageOffsetIdBase = BravaRex.Common.ControlIdHelper.CacheVFPointVoltageOffset[0];
@@ -997,7 +997,7 @@ namespace PerfTune.Managers
 
 					vfCurveControlsEnabledDict.Add(0x58.ToString(), singleCoreRatio.IsEnabled);
 					vfCurveControlsEnabledDict.Add(0x02.ToString(), p1EffectiveFreqRatio.IsEnabled);
-					vfCurveControlsEnabledDict.Add(0x22.ToString(), coreLevelRatios.IsEnabled);
+					vfCurveControlsEnabledDict.Add(ControlIdHelper.CoreVoltageOffset.ToString(), coreLevelRatios.IsEnabled);
 				}
 			}
 
