@@ -38,7 +38,7 @@ namespace PerfTune.ViewModels
         private Dispatcher dispatcher;
         private IMonitoringManager monitoringManager;
         private ITrendManager trendManager;
-        private int currentMonitorPeriod = 1000;
+        private int currentMonitorPeriod = defaultMonitorPeriod;
         private bool isMonitorLoggingActive = false;
         private IPrimaryDisplayViewModel displayViewModel;
         private System.Windows.Visibility StartLoggingEnabled = System.Windows.Visibility.Visible;
