@@ -441,9 +441,9 @@ namespace PerfTune.ViewModels
         {
             ErrorVisibility = Visibility.Collapsed;
             MidnightCanyonEnabled = midnightCanyonMgr.MidnightCanyonAvailable;
-            // 255 is PowerLineStatus.Unknown. This local is never reassigned afterward, so the
-            // check below always falls back to the live watcher status.
-            PowerLineStatus powerSourceFromRegistry = (PowerLineStatus)255;
+            // This local is never reassigned afterward, so the check below always falls back to
+            // the live watcher status.
+            PowerLineStatus powerSourceFromRegistry = PowerLineStatus.Unknown;
             IPowerWatcher powerwatcher = IoC.Resolve<IPowerWatcher>();
 
             // Manager events may come from another thread, so the UI state is changed through the
@@ -456,7 +456,7 @@ namespace PerfTune.ViewModels
                     // restarts.
                     if (
                     ((powerSourceFromRegistry == PowerLineStatus.OnBattery)
-                    || (powerSourceFromRegistry == (PowerLineStatus)255
+                    || (powerSourceFromRegistry == PowerLineStatus.Unknown
                     && powerwatcher.PowerLineStatus == PowerLineStatus.OnBattery)) &&
                     midnightCanyonMgr.BatteryMonitorOpt && midnightCanyonMgr.BatteryCritical)
                     {
