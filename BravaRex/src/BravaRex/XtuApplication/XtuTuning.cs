@@ -462,14 +462,14 @@ namespace BravaRex.XtuApplication
             var targetCpuPowerLimit = Enumerable.FirstOrDefault(this.tuningAggregator.TuningControls, v => v.ControlId == 49u);
             // This control's enabled state follows whether the other control's active value equals
             // 1, but only if that other control exists.
-            if (control.ControlId == 47u && targetCpuPowerLimit != null)
+            if (control.ControlId == BravaRex.Common.ControlIdHelper.Platform2Limit && targetCpuPowerLimit != null)
             {
                 return targetCpuPowerLimit.Active.Equals(1);
             }
 
             // With under-volt protection on, this control is disabled while its paired target
             // control is active at the zero value.
-            if (control.ControlId == 76u && platformInfo.IsUnderVoltProtectionEnabled)
+            if (control.ControlId == BravaRex.Common.ControlIdHelper.RingRatioLimit && platformInfo.IsUnderVoltProtectionEnabled)
             {
                 var acUnderVoltTarget = Enumerable.FirstOrDefault(this.tuningAggregator.TuningControls, v => v.ControlId == 77u);
                 if (acUnderVoltTarget != null && acUnderVoltTarget.Active.Equals(IntelOverclockingSDK.Common.Constants.TuningControlZeroValue))
@@ -1512,15 +1512,15 @@ namespace BravaRex.XtuApplication
                 // below 4 always count as SpeedOptimizer.
                 switch (manifestReord.EntryVersion)
                 {
-                    case 1:
-                    case 2:
+                    case ISOUpdateRecordVersion.V1:
+                    case ISOUpdateRecordVersion.V2:
                     {
                         IISOUpdateRecord1 updateRecord1 = (IISOUpdateRecord1)manifestReord;
                         UpdateISOTableEntryFromRecord1(updateRecord1, ref isoTableEntry);
                         break;
                     }
 
-                    case 3:
+                    case ISOUpdateRecordVersion.V3:
                     {
                         IISOUpdateRecord3 updateRecord3 = (IISOUpdateRecord3)manifestReord;
                         UpdateISOTableEntryFromRecord1(updateRecord3, ref isoTableEntry);
@@ -1528,7 +1528,7 @@ namespace BravaRex.XtuApplication
                         break;
                     }
 
-                    case 4:
+                    case ISOUpdateRecordVersion.V4:
                     {
                         IISOUpdateRecord4 updateRecord4 = (IISOUpdateRecord4)manifestReord;
                         UpdateISOTableEntryFromRecord1(updateRecord4, ref isoTableEntry);
@@ -1537,7 +1537,7 @@ namespace BravaRex.XtuApplication
                         break;
                     }
 
-                    case 5:
+                    case ISOUpdateRecordVersion.V5:
                     {
                         IISOUpdateRecord5 updateRecord5 = (IISOUpdateRecord5)manifestReord;
                         UpdateISOTableEntryFromRecord1(updateRecord5, ref isoTableEntry);
@@ -1863,7 +1863,7 @@ namespace BravaRex.XtuApplication
                             proposeList.Add(new TuningProposal() { ControlId = BravaRex.Common.ControlIdHelper.EnhancedTVB, ProposedValue = 1M });
                         }
 
-                        // ISO-17023 Support of hyper-e control(s)
+                        // Support of hyper-e control(s)
                         TuningProposal proposedEcoreControl = default(TuningProposal);
                         var hyperEControlBitState = GetMailBoxActiveValue(BravaRex.Common.ControlIdHelper.OCMailboxBitCrossClusterControl);
                         // E-core targets need the mailbox bit to be nonzero, a defined target and
@@ -1884,10 +1884,8 @@ namespace BravaRex.XtuApplication
                             }
                         }
 
-                        // Below are listed different scenarios for 177005-NEX hyper-p control
-                        // ISO-15943 & NEX-177005 Support of Hyper-P control(s)
-                        // Please refer Dev - Core Tuning and Algorithm.xlsm and Marketing Requirement Document-1086
-                        // for current ISO-17006 Fused per core ratios, favored core ratios, per-core TVB ratios and target-core TVB ratio.
+                        // Below are listed different scenarios for hyper-p control
+                        // Support of Hyper-P control(s)
                         if (entry.ActivePCoreTargetSet != null && entry.ActivePCoreTargetSet.Any())
                         {
                             for (int iter = 0; iter < entry.ActivePCoreTargetSet.Count() && iter < platformInfo.NumPhysicalPCores; iter++)
