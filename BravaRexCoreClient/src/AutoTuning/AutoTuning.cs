@@ -1190,8 +1190,7 @@ namespace BravaRex.Core.Client.AutoTuning
                 Log.LogError(ex, "Auto tune stress test failed, this is the end of the at progress");
 
                 // Revert to the known good state
-                this.RevertToStartingProfile();
-                if (this.State == AutoTuneState.Error)
+                if (!this.RevertToStartingProfile())
                 {
                     return;
                 }
@@ -1219,8 +1218,7 @@ namespace BravaRex.Core.Client.AutoTuning
                 Log.LogError(ex, "End of tuning range reached during autotuning, completing session");
 
                 // Revert to the known good state
-                this.RevertToStartingProfile();
-                if (this.State == AutoTuneState.Error)
+                if (!this.RevertToStartingProfile())
                 {
                     return;
                 }
@@ -1332,9 +1330,10 @@ namespace BravaRex.Core.Client.AutoTuning
         /// <summary>
         /// Reverts back to the startig profile
         /// used before the tuning task ends, so as to not leave the machine in a 
-        /// dangerous state.
+        /// dangerous state. False when the starting values could not be restored; the session is
+        /// then in Error.
         /// </summary>
-        private void RevertToStartingProfile()
+        private bool RevertToStartingProfile()
         {
             Log.LogInformation("Reverting back to starting profile");
 
@@ -1349,7 +1348,7 @@ namespace BravaRex.Core.Client.AutoTuning
                 ClientTuningProfile profile = this.clientProfiles.GetProfiles().SingleOrDefault(p => p.Name == this.CurrentSessionId);
                 if (profile == null)
                 {
-                    return;
+                    return true;
                 }
 
                 List<ClientTuningProposal> proposalValues = new List<ClientTuningProposal>();
@@ -1388,7 +1387,6 @@ namespace BravaRex.Core.Client.AutoTuning
                 catch (Exception ex)
                 {
                     Log.LogError(ex, "Exception occurred reverting to starting profile");
-                    success = false;
                 }
 
                 if (!success)
@@ -1403,7 +1401,11 @@ namespace BravaRex.Core.Client.AutoTuning
                         Message = "Unable to restore starting values"
                     });
                 }
+
+                return success;
             }
+
+            return true;
         }
     }
 }
