@@ -115,13 +115,10 @@ namespace PerfTune.ViewModels
             var model = BravaRex.Common.IoC.Resolve<IDapConfigurationManager>();
             Contract.Assert(model != null, "manager must not be null");
 
-            // The same filters as the constructor, so a revert does not bring back
-            // rows that were never listed.
-            var items = model.GetSortedItems(tuningCategory.Id).Where(p => !p.IsCompoundControl
-                && !ControlIdHelper.CacheVFPointVoltageOffset.Contains(x => x.ToString() == p.Id)
-                && !ControlIdHelper.CoreVFPointRatio.Contains(x => x.ToString() == p.Id)
-                && p.Id != "XMP"
-                && !model.IgnoreControlIds.Contains(p.Id)).OrderBy(p => p.SortOrder);
+            // Only the controls that already have a row come back, so a revert does not bring back
+            // rows that the constructor never listed.
+            var listedIds = Items.Select(p => p.Id).ToList();
+            var items = model.GetSortedItems(tuningCategory.Id).Where(p => listedIds.Contains(p.Id)).OrderBy(p => p.SortOrder);
 
             Items.Clear();
             foreach (var item in items)
