@@ -17,12 +17,11 @@ namespace BravaRex.HardwareServices
         }
 
         /// <summary>
-        /// Features missing from the map get 0, so every nonzero value read for them is rejected as
-        /// invalid.
+        /// Features missing from the map get no limit, as those listed with ulong.MaxValue.
         /// </summary>
         private ulong GetMaxValidValue()
         {
-            ulong maxValue = 0;
+            ulong maxValue = ulong.MaxValue;
 
             if (maxValidValuesMap.ContainsKey(_feature))
             {

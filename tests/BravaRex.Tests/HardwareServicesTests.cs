@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using BravaRex.Common;
 using BravaRex.HardwareServices;
+using Newtonsoft.Json.Linq;
 using Xunit;
 using Xmp = BravaRex.Common.ControlIdHelper.XmpControls;
 
@@ -159,6 +160,24 @@ namespace BravaRex.Tests
 
             Assert.Equal(1001UL, read.PerCoreMsrData[1]);
             Assert.Equal(1065UL, read.PerCoreMsrData[65]);
+        }
+
+        /// <summary>
+        /// A per-core reading past its feature's limit reads as 0; a feature with no limit keeps
+        /// what was read.
+        /// </summary>
+        [Fact]
+        public void PerCoreProvidersRejectOnlyValuesPastTheirFeaturesLimit()
+        {
+            ulong[] Read(CommonDefinitions.PerCoreFeature feature, params ulong[] values)
+            {
+                PerCoreProviderBase provider = new PerCoreProviderFactory().Make(feature);
+                return provider.GetResponseData(new JObject { [provider.GetResultLabel] = new JObject { ["Values"] = new JArray(values) } }, 2);
+            }
+
+            Assert.Equal(new ulong[] { 0x7F, 0 }, Read(CommonDefinitions.PerCoreFeature.TargetPstateValue, 0x7F, 0x80));
+            Assert.Equal(new ulong[] { 255, 40 }, Read(CommonDefinitions.PerCoreFeature.MAX_PERF, 255, 40));
+            Assert.Equal(new ulong[] { 123456789012, 7 }, Read(CommonDefinitions.PerCoreFeature.APERF, 123456789012, 7));
         }
 
         [Fact]
