@@ -132,6 +132,26 @@ namespace BravaRex.Tests
         }
 
         /// <summary>
+        /// A refresh drops the cached controls that the service no longer reports, between two it
+        /// reports and past its last, and keeps each control it reports once.
+        /// </summary>
+        [Fact]
+        public void ARefreshDropsTheControlsTheServiceNoLongerReports()
+        {
+            List<TuningControl> controls = tuning.GetAllControls();
+            string[] reported = controls.Select(c => c.Id).ToArray();
+            int gap = Enumerable.Range(1, controls.Count - 1).First(i => uint.Parse(controls[i].Id) > uint.Parse(controls[i - 1].Id) + 1);
+            uint last = uint.Parse(reported.Last());
+            controls.Insert(gap, new TuningControl { Id = (uint.Parse(controls[gap - 1].Id) + 1).ToString() });
+            controls.Add(new TuningControl { Id = (last + 1).ToString() });
+            controls.Add(new TuningControl { Id = (last + 2).ToString() });
+
+            tuning.GetActiveProfile();
+
+            Assert.Equal(reported, tuning.GetAllControls().Select(c => c.Id));
+        }
+
+        /// <summary>
         /// A restart request records the values the restart should bring; the next start reports
         /// those that the controls do not hold. Under Mono the request itself then fails: the
         /// Windows calls that would restart the machine do not exist there.

@@ -529,6 +529,8 @@ namespace Xtu3ServiceLayer
                 {
                     Log.LogInformation("  Removing " + tuningControls[myIndex].Id + " because we are past the last control found in the SDK.");
                     tuningControls.RemoveAt(myIndex);
+                    // The next entry has moved into this place, so it is looked at next.
+                    myIndex--;
                     continue;
                 }
 
@@ -553,7 +555,6 @@ namespace Xtu3ServiceLayer
                         Log.LogInformation($"  Removing control {myId} because it is no longer present in the SDK list (> {myId}).");
                         tuningControls.RemoveAt(myIndex);
 
-                        myIndex++;
                         if (!IncrementIndexToNextUintControlId(tuningControls, ref myIndex, out myId))
                             return;
                     }
@@ -569,8 +570,14 @@ namespace Xtu3ServiceLayer
                         else
                         {
                             // When a service control cannot be converted, the next service control
-                            // is tried against the same cache position.
+                            // is tried against the same cache position. Past the service's last,
+                            // the cache entries left are no longer reported.
                             sdkIndex++;
+                            if (sdkIndex == sdkControls.Count)
+                            {
+                                tuningControls.RemoveRange(myIndex, tuningControls.Count - myIndex);
+                                return;
+                            }
                             sdkControl = sdkControls[sdkIndex];
                         }
                     }
