@@ -639,10 +639,11 @@ namespace BravaRex.HardwareServices
                     throw new Exception("Unable to get value from IPF, max number of tries attempted.");
                 }
 
+                // A reply without its response list throws here, before success is reported.
+                var data = JArray.Parse(jsonResponse["MailboxAction"]["response"]?.ToString() ?? string.Empty);
                 // Only reached after the success check above passed, so this is always true here.
                 response.IsSuccessful = bool.Parse(jsonResponse["MailboxAction"]["success"].ToString());
                 var returnCodes = jsonResponse["MailboxAction"]["return_code"]?.ToString() ?? string.Empty;
-                var data = JArray.Parse(jsonResponse["MailboxAction"]["response"]?.ToString() ?? string.Empty);
 
                 if (response.IsSuccessful)
                 {
@@ -794,9 +795,9 @@ namespace BravaRex.HardwareServices
                     throw new Exception("Unable to get value from IPF, max number of tries attempted.");
                 }
 
+                var data = JArray.Parse(jsonResponse["MailboxAction"]["response"]?.ToString() ?? string.Empty);
                 response.IsSuccessful = bool.Parse(jsonResponse["MailboxAction"]["success"].ToString());
                 var returnCodes = jsonResponse["MailboxAction"]["return_code"]?.ToString() ?? string.Empty;
-                var data = JArray.Parse(jsonResponse["MailboxAction"]["response"]?.ToString() ?? string.Empty);
 
                 if (response.IsSuccessful)
                 {
