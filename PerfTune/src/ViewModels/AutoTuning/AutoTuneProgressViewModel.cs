@@ -259,9 +259,9 @@ namespace PerfTune.ViewModels.AutoTuning
             this.Message = progress.Message;
             if (progress.Multiplier > 0)
             {
-                // Uses the report's own value, not the kept one: 100 × 45 / 1000 shows "4.50 GHz",
-                // and a zero value shows "0.00 GHz".
-                decimal speed = (progress.TuningValue * progress.Multiplier) / 1000;
+                // Uses the row's value, kept from an earlier report when this one has none:
+                // 100 × 45 / 1000 shows "4.50 GHz".
+                decimal speed = (this.TuningValue * progress.Multiplier) / 1000;
                 this.DisplaySpeed = string.Format(CultureInfo.CurrentUICulture, "{0:0.00} GHz", speed);
             }
 
