@@ -940,10 +940,11 @@ namespace PerfTune.ViewModels
         {
             try
             {
-                // The loop polls once a second and ends only once a plan change has been flagged.
+                // The loop polls once a second and ends once a plan change has been flagged, or
+                // once its run has ended (CaptureBenchResults) or a new run has started its own.
                 // MultipleRun clears PowerPlan before it starts this thread; without that, the
                 // loop would exit at once on the next run.
-                while (!powerPolicyData.PowerPlan)
+                while (!powerPolicyData.PowerPlan && this.powerPlanMonitorThread == Thread.CurrentThread)
                 {
                     Guid currentGuid = this.GetActivePowerPlan();
 
@@ -1229,6 +1230,7 @@ namespace PerfTune.ViewModels
             // Cleared after every completion event, so a later failure event with a status other
             // than Unknown is ignored until MultipleRun starts a new run.
             isBenchmarkRunning = false;
+            this.powerPlanMonitorThread = null;
         }
 
         private string FormatBenchmarkScore(XtuBenchmarkData benchData)
