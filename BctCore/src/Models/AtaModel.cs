@@ -206,8 +206,6 @@ namespace BctCore.Models
                                 this.AtaItems.Add(item);
                                 break;
 
-                            // This item is named after CurrentPowerMode but its value comes from
-                            // ReadTemp.
                             case AtaFieldId.CurrentPowerMode:
                                 item = new AtaItem()
                                 {
@@ -216,7 +214,7 @@ namespace BctCore.Models
                                     Firmware = drive.FirmwareRev,
                                 };
 
-                                item.Value = (int)this.ataAccess.ReadTemp(drive);
+                                item.Value = (int)this.ataAccess.ReadAtaField(drive, field);
 
                                 this.AtaItems.Add(item);
                                 break;
